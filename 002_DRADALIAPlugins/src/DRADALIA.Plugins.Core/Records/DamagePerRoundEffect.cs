@@ -1,0 +1,10 @@
+#nullable enable
+using DRADALIA.Core;
+
+namespace DRADALIA.Plugins.Records;
+
+/// <summary>
+/// Inflicts <paramref name="Dice"/> as untyped damage to its subject every round.
+/// </summary>
+public sealed record DamagePerRoundEffect(
+    Dice Dice) : Effect;

@@ -1,0 +1,10 @@
+#nullable enable
+using DRADALIA.Core;
+
+namespace DRADALIA.Plugins.Records;
+
+/// <summary>
+/// Inflicts <paramref name="Amount"/> poison damage to its subject.
+/// </summary>
+public sealed record PoisonEffect(
+    Magnitude Amount) : Effect;

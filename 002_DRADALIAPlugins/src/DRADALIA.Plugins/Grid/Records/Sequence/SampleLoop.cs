@@ -1,0 +1,3 @@
+namespace DRADALIA.Plugins.Records;
+
+public sealed record SampleLoop(int Start, int End);

@@ -1,0 +1,3 @@
+namespace DRADALIA.Plugins.Records;
+
+public sealed record SequenceInstrument (RecordId Sample, SampleLoop? Loop = null);

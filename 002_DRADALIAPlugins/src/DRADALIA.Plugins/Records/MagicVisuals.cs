@@ -1,0 +1,9 @@
+namespace DRADALIA.Plugins.Records;
+
+public sealed record MagicVisuals(
+	RecordId? Caster = null,
+	RecordId? Target = null,
+	bool TargetAtHead = false,
+	RecordId? Aura = null,
+	int CasterMemory = 0,
+	int TargetMemory = 0);

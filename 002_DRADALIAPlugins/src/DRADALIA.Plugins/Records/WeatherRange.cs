@@ -1,0 +1,5 @@
+namespace DRADALIA.Plugins.Records {
+
+public sealed record WeatherRange (float Min, float Max);
+
+}

@@ -1,0 +1,4 @@
+namespace DRADALIA.Plugins.Records;
+
+/// <summary>Sends the target fleeing.</summary>
+public sealed record FleeEffect : Effect;

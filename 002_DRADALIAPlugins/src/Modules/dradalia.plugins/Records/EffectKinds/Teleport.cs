@@ -1,0 +1,4 @@
+namespace DRADALIA.Plugins.Records;
+
+/// <summary>Teleports the target.</summary>
+public sealed record TeleportEffect : Effect;

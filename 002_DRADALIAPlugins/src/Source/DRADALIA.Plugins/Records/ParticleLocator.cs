@@ -1,0 +1,5 @@
+using System;
+
+namespace DRADALIA.Plugins.Records {
+    public readonly record struct ParticleLocator(int Index, int Scene);
+}

@@ -1,0 +1,8 @@
+namespace DRADALIA.Plugins.Records;
+
+using Loader.Records;
+
+/// <summary>Body kind with its loudness and per-surface sound rules.</summary>
+public sealed record BodyKind(
+    float Loudness,
+    IReadOnlyList<FootstepSurface> Surfaces);    // per-surface sound rules

@@ -1,0 +1,8 @@
+namespace DRADALIA.Plugins.Records;
+
+using Loader.Records;
+
+/// <summary>Sound keys for a body kind.</summary>
+public sealed record BodySounds(
+    int Kind,
+    IReadOnlyList<SoundKey> Keys);

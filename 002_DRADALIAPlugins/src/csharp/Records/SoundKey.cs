@@ -1,0 +1,9 @@
+namespace DRADALIA.Plugins.Records;
+
+using Loader.Records;
+
+/// <summary>Frac/request pair mapping to a list of sound IDs.</summary>
+public sealed record SoundKey(
+    int Frac,
+    int Request,
+    IReadOnlyList<RecordId> Sounds);    // sound IDs

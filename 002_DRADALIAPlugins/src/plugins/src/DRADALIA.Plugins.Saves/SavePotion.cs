@@ -1,0 +1,6 @@
+namespace DRADALIA.Plugins.Saves;
+
+public sealed record SavePotion(RecordId Potion, uint Timer)
+{
+    public int Power { get; init; }
+}

@@ -1,0 +1,5 @@
+namespace DRADALIA.Rom.Engine;
+
+public readonly record struct VisualBorg(
+    int Borg,
+    int Memory);

@@ -1,0 +1,10 @@
+namespace DRADALIA.Core.Calendar;
+
+public enum PartOfDay
+{
+    Morning,
+    Midday,
+    Afternoon,
+    Evening,
+    Night,
+}

@@ -1,0 +1,8 @@
+namespace DRADALIA.Core.Calendar;
+
+public enum Precipitation : byte
+{
+    None,
+    Rain,
+    Snow,
+}

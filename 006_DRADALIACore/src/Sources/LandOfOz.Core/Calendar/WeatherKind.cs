@@ -1,0 +1,8 @@
+namespace DRADALIA.Core.Calendar;
+
+public enum WeatherKind : byte
+{
+    Clear,
+    Fog,
+    Precipitation,
+}

@@ -1,0 +1,7 @@
+namespace DRADALIA.Core.Cameras;
+
+public enum CameraMode
+{
+    Outdoor,
+    Interior,
+}

@@ -1,0 +1,8 @@
+namespace DRADALIA.Core.Characters;
+
+public enum SpellLearnability
+{
+    Learnable,
+    WizardTooLow,
+    WrongSchool,
+}

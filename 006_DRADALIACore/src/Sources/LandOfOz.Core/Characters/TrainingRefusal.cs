@@ -1,0 +1,12 @@
+namespace DRADALIA.Core.Characters;
+
+public enum TrainingRefusal
+{
+    None,
+    CantLearn,
+    TrainerKnowsNoMore,
+    AtMost,
+    WizardTooLow,
+    WrongSchool,
+    CantAfford,
+}

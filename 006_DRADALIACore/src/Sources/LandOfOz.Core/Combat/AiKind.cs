@@ -1,0 +1,8 @@
+namespace DRADALIA.Core.Combat;
+
+public enum AiKind : byte
+{
+    Melee,
+    Ranged,
+    Caster,
+}

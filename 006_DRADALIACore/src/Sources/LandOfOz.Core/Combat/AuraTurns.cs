@@ -1,0 +1,7 @@
+namespace DRADALIA.Core.Combat;
+
+public enum AuraTurns
+{
+    Battle,
+    EachCharacter,
+}

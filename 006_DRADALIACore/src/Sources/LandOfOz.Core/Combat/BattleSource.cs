@@ -1,0 +1,9 @@
+namespace DRADALIA.Core.Combat;
+
+public enum BattleSource
+{
+    Wanderer,
+    MonsterParty,
+    Camp,
+    Script,
+}

@@ -1,0 +1,6 @@
+namespace DRADALIA.Core.Combat;
+
+public interface ICombatHost
+{
+    void Cue(CombatCue cue);
+}

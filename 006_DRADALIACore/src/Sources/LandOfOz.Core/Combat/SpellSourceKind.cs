@@ -1,0 +1,11 @@
+namespace DRADALIA.Core.Combat;
+
+public enum SpellSourceKind : byte
+{
+    None,
+    Known,
+    Armor,
+    Shield,
+    Weapon,
+    Gear,
+}

@@ -1,0 +1,8 @@
+namespace DRADALIA.Core.Combat;
+
+public enum SpellVisualKind
+{
+    Cast,
+    Resisted,
+    Failed,
+}

@@ -1,0 +1,7 @@
+namespace DRADALIA.Core.Controls;
+
+public enum ControlKind
+{
+    Button,
+    Sources,
+}

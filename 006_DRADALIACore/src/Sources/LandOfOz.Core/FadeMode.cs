@@ -1,0 +1,9 @@
+namespace DRADALIA.Core;
+
+public enum FadeMode
+{
+    None,
+    Out,
+    In,
+    Dip,
+}

@@ -1,0 +1,6 @@
+namespace DRADALIA.Core;
+
+public interface ITransitionHost
+{
+    void Transition(Transition next);
+}

@@ -1,0 +1,10 @@
+namespace DRADALIA.Core.Items;
+
+public enum ContainerStep
+{
+    Gone,
+    Harvest,
+    Trapped,
+    Locked,
+    Open,
+}

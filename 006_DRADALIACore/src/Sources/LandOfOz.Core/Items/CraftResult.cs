@@ -1,0 +1,10 @@
+namespace DRADALIA.Core.Items;
+
+public enum CraftResult
+{
+    Made,
+    Failed,
+    MissingIngredients,
+    StackFull,
+    TooLow,
+}

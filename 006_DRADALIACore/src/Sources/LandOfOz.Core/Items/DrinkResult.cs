@@ -1,0 +1,8 @@
+namespace DRADALIA.Core.Items;
+
+public enum DrinkResult
+{
+    Drunk,
+    NotNow,
+    NotInTrek,
+}

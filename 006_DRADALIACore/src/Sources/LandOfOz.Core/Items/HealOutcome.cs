@@ -1,0 +1,10 @@
+namespace DRADALIA.Core.Items;
+
+public enum HealOutcome
+{
+    Healed,
+    AlreadyWell,
+    Failed,
+    NoHerb,
+    Barred,
+}

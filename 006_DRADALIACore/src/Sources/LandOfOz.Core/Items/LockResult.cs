@@ -1,0 +1,11 @@
+namespace DRADALIA.Core.Items;
+
+public enum LockResult
+{
+    Picked,
+    NoOne,
+    JustBeyond,
+    Beyond,
+    FarBeyond,
+    TooTired,
+}

@@ -1,0 +1,11 @@
+namespace DRADALIA.Core.Items;
+
+public enum TradeResult
+{
+    Done,
+    CantAfford,
+    StackFull,
+    InventoryFull,
+    Refused,
+    NoneLeft,
+}

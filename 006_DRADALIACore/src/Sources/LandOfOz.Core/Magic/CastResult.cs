@@ -1,0 +1,9 @@
+namespace DRADALIA.Core.Magic;
+
+public enum CastResult
+{
+    NotCast,
+    Resisted,
+    Effect,
+    Damage,
+}

@@ -1,0 +1,6 @@
+namespace DRADALIA.Core.Magic;
+
+public interface IEffectVisual
+{
+    void Ended();
+}

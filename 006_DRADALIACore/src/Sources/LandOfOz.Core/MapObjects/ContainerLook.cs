@@ -1,0 +1,8 @@
+namespace DRADALIA.Core.MapObjects;
+
+public enum ContainerLook
+{
+    Closed,
+    Opened,
+    Destroyed,
+}

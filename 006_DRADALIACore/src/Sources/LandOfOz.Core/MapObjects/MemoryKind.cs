@@ -1,0 +1,10 @@
+namespace DRADALIA.Core.MapObjects;
+
+public enum MemoryKind
+{
+    RandomLine,
+    SkillCheck,
+    Opened,
+    Beaten,
+    PutOut,
+}

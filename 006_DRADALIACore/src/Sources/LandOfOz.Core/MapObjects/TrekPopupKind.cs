@@ -1,0 +1,8 @@
+namespace DRADALIA.Core.MapObjects;
+
+public enum TrekPopupKind
+{
+    Message,
+    Damage,
+    Choice,
+}

@@ -1,0 +1,6 @@
+namespace DRADALIA.Core.Movement;
+
+public interface IRootMotion
+{
+    float Tick(int request);
+}

@@ -1,0 +1,7 @@
+namespace DRADALIA.Core.Movement;
+
+public enum MovementMode
+{
+    Original,
+    Modern,
+}

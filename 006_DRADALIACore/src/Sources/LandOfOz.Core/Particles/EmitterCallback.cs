@@ -1,0 +1,3 @@
+namespace DRADALIA.Core.Particles;
+
+public delegate void EmitterCallback(ParticleHead head, Emitter emitter);

@@ -1,0 +1,3 @@
+namespace DRADALIA.Core.Particles;
+
+public delegate void ParticleCallback(ParticleHead head, Emitter emitter, ref Particle particle);

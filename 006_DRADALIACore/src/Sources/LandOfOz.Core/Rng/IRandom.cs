@@ -1,0 +1,6 @@
+namespace DRADALIA.Core.Rng;
+
+public interface IRandom
+{
+    uint Next();
+}

@@ -1,0 +1,6 @@
+namespace DRADALIA.Core.Scripts;
+
+public interface IScriptHost
+{
+    void Cue(ScriptCue cue);
+}

@@ -1,0 +1,10 @@
+namespace DRADALIA.Core.Scripts;
+
+public enum ScriptEndKind
+{
+    Ended,
+    Shop,
+    Battle,
+    Train,
+    Camp,
+}

@@ -1,0 +1,9 @@
+namespace DRADALIA.Core.Scripts;
+
+public enum ScriptSound
+{
+    Table,
+    GoldGained,
+    GoldPaid,
+    Experience,
+}

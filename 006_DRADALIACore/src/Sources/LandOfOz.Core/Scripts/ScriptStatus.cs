@@ -1,0 +1,8 @@
+namespace DRADALIA.Core.Scripts;
+
+public enum ScriptStatus
+{
+    Showing,
+    Waiting,
+    Ended,
+}

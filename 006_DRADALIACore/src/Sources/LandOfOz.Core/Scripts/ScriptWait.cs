@@ -1,0 +1,10 @@
+namespace DRADALIA.Core.Scripts;
+
+public enum ScriptWait
+{
+    Move,
+    Animation,
+    Timer,
+    Camera,
+    Player,
+}

@@ -1,0 +1,7 @@
+namespace DRADALIA.Core.Sky;
+
+public enum SkyPlacement
+{
+    Original,
+    Projected,
+}

@@ -1,0 +1,8 @@
+namespace DRADALIA.Core.Trek;
+
+public enum CampOutcome
+{
+    Refused,
+    Ambushed,
+    Camped,
+}

@@ -1,0 +1,8 @@
+namespace DRADALIA.Core.Trek;
+
+public enum FallRescue
+{
+    SetDown,
+    Breadcrumb,
+    Lifted,
+}

@@ -1,0 +1,9 @@
+namespace DRADALIA.Core.Trek;
+
+public enum TrekStep
+{
+    Ran,
+    Frozen,
+    CutScene,
+    Battle,
+}

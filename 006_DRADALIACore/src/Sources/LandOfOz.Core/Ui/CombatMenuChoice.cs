@@ -1,0 +1,11 @@
+namespace DRADALIA.Core.Ui;
+
+public enum CombatMenuChoice
+{
+    LayOnHands,
+    HealWithHerbs,
+    Perform,
+    Spell,
+    Potion,
+    ItemSpell,
+}

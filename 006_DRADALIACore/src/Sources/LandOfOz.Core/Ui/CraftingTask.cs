@@ -1,0 +1,12 @@
+namespace DRADALIA.Core.Ui;
+
+public enum CraftingTask
+{
+    Alchemy,
+    Armor,
+    HealerTasks,
+    LayOnHands,
+    HealWithHerbs,
+    Restore,
+    RestoreStat,
+}

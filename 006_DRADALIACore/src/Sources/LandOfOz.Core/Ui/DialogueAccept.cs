@@ -1,0 +1,8 @@
+namespace DRADALIA.Core.Ui;
+
+public enum DialogueAccept
+{
+    ShowedChoices,
+    Chose,
+    Continued,
+}

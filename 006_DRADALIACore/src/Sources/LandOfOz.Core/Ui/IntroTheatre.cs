@@ -1,0 +1,10 @@
+namespace DRADALIA.Core.Ui;
+
+public enum IntroCard
+{
+    ExpansionPak,
+    Legal,
+    Nintendo,
+    Thq,
+    H2o,
+}

@@ -1,0 +1,9 @@
+namespace DRADALIA.Core.Ui;
+
+public enum MenuPopupLayer
+{
+    Message,
+    Help,
+    Choice,
+    Details,
+}

@@ -1,0 +1,10 @@
+namespace DRADALIA.Core.Ui;
+
+public enum OptionKind
+{
+    Volume,
+    Choice,
+    Link,
+    Binding,
+    Command,
+}

@@ -1,0 +1,10 @@
+namespace DRADALIA.Core.Ui;
+
+public enum OptionLink
+{
+    Audio,
+    Video,
+    Enhancements,
+    Controls,
+    RenameCharacter,
+}

@@ -1,0 +1,10 @@
+namespace DRADALIA.Core.Ui;
+
+public enum OptionsPage
+{
+    Main,
+    Audio,
+    Video,
+    Enhancements,
+    Controls,
+}

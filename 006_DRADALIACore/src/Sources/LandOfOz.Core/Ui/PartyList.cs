@@ -1,0 +1,9 @@
+namespace DRADALIA.Core.Ui;
+
+public enum PartyList
+{
+    Inventory,
+    Spells,
+    Skills,
+    Stats,
+}

@@ -1,0 +1,11 @@
+namespace DRADALIA.Core.Ui;
+
+public enum PauseScrollPhase
+{
+    Darkening,
+    Unrolling,
+    Open,
+    Rolling,
+    Brightening,
+    Closed,
+}

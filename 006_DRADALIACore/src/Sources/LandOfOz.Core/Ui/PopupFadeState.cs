@@ -1,0 +1,9 @@
+namespace DRADALIA.Core.Ui;
+
+public enum PopupFadeState
+{
+    Opening,
+    Open,
+    Closing,
+    Gone,
+}

@@ -1,0 +1,9 @@
+namespace DRADALIA.Core.Ui;
+
+public enum PressOutcome
+{
+    Ignored,
+    Taken,
+    MenuOpened,
+    Used,
+}

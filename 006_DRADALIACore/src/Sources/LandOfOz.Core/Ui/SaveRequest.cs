@@ -1,0 +1,8 @@
+namespace DRADALIA.Core.Ui;
+
+public enum SaveRequest
+{
+    None,
+    Save,
+    Load,
+}

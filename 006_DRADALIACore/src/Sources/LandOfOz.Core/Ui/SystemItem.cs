@@ -1,0 +1,14 @@
+namespace DRADALIA.Core.Ui;
+
+public enum SystemItem
+{
+    LoadGame,
+    SaveGame,
+    Options,
+    Theater,
+    Credits,
+    Help,
+    Flee,
+    NewGame,
+    Quit,
+}

@@ -1,0 +1,10 @@
+namespace DRADALIA.Core.Ui;
+
+public enum SystemPage
+{
+    List,
+    Options,
+    Saves,
+    Rename,
+    Theatre,
+}

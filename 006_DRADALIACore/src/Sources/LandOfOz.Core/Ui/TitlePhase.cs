@@ -1,0 +1,8 @@
+namespace DRADALIA.Core.Ui;
+
+public enum TitlePhase
+{
+    Cards,
+    Title,
+    Leaving,
+}

@@ -1,0 +1,8 @@
+namespace DRADALIA.Core.Ui;
+
+public enum UiFilter
+{
+    Pixels,
+    VideoOut,
+    Smooth,
+}

@@ -1,0 +1,7 @@
+namespace DRADALIA.Core.Ui;
+
+public enum WorldChoice
+{
+    Camp,
+    Journal,
+}
