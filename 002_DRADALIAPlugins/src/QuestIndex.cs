@@ -218,7 +218,7 @@ public sealed class QuestIndex
                     {
                         // Joining sets the joined flag and clears the left one; leaving does the reverse.
                         bool add = op.Command == DialogueCommand.AddMember;
-                        FlagRole role = add ? FlagRole.Member : FlagRole.MemberLeft;
+                        FlagRole role = add ? FlagRole.Member : FlagRole.MemberRemoved;
                         Use(flags.Joined, d.Id, add ? FlagAccess.Set : FlagAccess.Clear, role, at: node.Index);
                         Use(flags.Left, d.Id, add ? FlagAccess.Clear : FlagAccess.Set, role, at: node.Index);
                     }

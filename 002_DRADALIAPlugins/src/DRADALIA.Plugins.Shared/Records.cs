@@ -1,4 +1,3 @@
-using DRADALIA.Plugins.Kernel;
 
 namespace DRADALIA.Plugins.Records;
 

@@ -1,4 +1,3 @@
-using DRADALIA.Game;
 
 namespace DRADALIA.Plugins.Records;
 

@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using DRADALIA.Core.Text;
 using DRADALIA.Core.Ui;
 using DRADALIA.Plugins;
 using DRADALIA.Plugins.Records;

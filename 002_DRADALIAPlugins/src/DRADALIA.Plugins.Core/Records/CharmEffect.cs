@@ -1,4 +1,3 @@
-using DRADALIA.Core;
 
 namespace DRADALIA.Plugins.Records;
 

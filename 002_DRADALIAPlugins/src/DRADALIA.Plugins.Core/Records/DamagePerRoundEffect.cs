@@ -1,5 +1,4 @@
 #nullable enable
-using DRADALIA.Core;
 
 namespace DRADALIA.Plugins.Records;
 

@@ -1,4 +1,3 @@
-using DRADALIA.Data;
 
 namespace DRADALIA.Plugins;
 

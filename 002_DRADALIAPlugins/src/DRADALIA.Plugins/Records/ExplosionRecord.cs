@@ -1,4 +1,3 @@
-using DRADALIA.Formats.Atk2;
 
 namespace DRADALIA.Plugins.Records;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DRADALIA.Formats.Atk2;
 
 namespace DRADALIA.Plugins.Records;
 

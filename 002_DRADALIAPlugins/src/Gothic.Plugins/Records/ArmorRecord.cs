@@ -1,4 +1,3 @@
-using DRADALIA.Conversions;
 
 namespace DRADALIA.Plugins.Records;
 

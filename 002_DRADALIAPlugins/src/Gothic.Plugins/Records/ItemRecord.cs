@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using DRADALIA.Conversions;
+using Spells = DRADALIA.Plugins.Records;
 
 namespace DRADALIA.Plugins.Records;
 

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 
-using DRADALIA.Plugins.Utilities;
 
 namespace DRADALIA.Plugins.Records;
 

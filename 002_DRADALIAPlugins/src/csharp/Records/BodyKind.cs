@@ -1,6 +1,5 @@
 namespace DRADALIA.Plugins.Records;
 
-using Loader.Records;
 
 /// <summary>Body kind with its loudness and per-surface sound rules.</summary>
 public sealed record BodyKind(

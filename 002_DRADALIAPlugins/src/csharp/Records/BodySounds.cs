@@ -1,6 +1,5 @@
 namespace DRADALIA.Plugins.Records;
 
-using Loader.Records;
 
 /// <summary>Sound keys for a body kind.</summary>
 public sealed record BodySounds(

@@ -1,6 +1,5 @@
 namespace DRADALIA.Plugins.Records;
 
-using Loader.Records;
 
 /// <summary>A lens flare piece.</summary>
 public sealed record FlarePiece(

@@ -1,6 +1,5 @@
 namespace DRADALIA.Plugins.Records;
 
-using Loader.Records;
 
 /// <summary>Frac/request pair mapping to a list of sound IDs.</summary>
 public sealed record SoundKey(

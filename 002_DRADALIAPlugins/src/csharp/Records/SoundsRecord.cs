@@ -1,7 +1,5 @@
 namespace DRADALIA.Plugins.Records;
 
-using Load;
-using Loader.Records;
 
 /// <summary>Sounds record; indexed by its own ID.</summary>
 public sealed record SoundsRecord(

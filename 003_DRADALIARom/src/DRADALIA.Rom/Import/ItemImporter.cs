@@ -3,7 +3,6 @@ using DRADALIA.Plugins.Records;
 using DRADALIA.Rom.Db;
 using DRADALIA.Rom.Engine;
 using DRADALIA.Rom.Quests;
-using DRADALIA.Rom.Scenery;
 using DRADALIA.Rom.Text;
 
 namespace DRADALIA.Rom.Import;

@@ -1,10 +1,8 @@
 using DRADALIA.Plugins;
 using DRADALIA.Plugins.Records;
-using DRADALIA.Rom.Assets;
 using DRADALIA.Rom.Borg;
 using DRADALIA.Rom.Engine;
 using DRADALIA.Rom.Graphics;
-using DRADALIA.Rom.Scene;
 using DRADALIA.Rom.Text;
 namespace DRADALIA.Rom.Import;
 

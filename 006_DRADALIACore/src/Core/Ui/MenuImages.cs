@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using DRADALIA.Core.Dice;
-using DRADALIA.Core.Game;
 using DRADALIA.Plugins;
 using DRADALIA.Plugins.Records;
 

@@ -5,11 +5,9 @@ using DRADALIA.Core.Cameras;
 using DRADALIA.Core.Characters;
 using DRADALIA.Core.Flags;
 using DRADALIA.Core.Items;
-using DRADALIA.Core.Memories;
 using DRADALIA.Core.Physics;
 using DRADALIA.Core.Rng;
 using DRADALIA.Core.Ui;
-using DRADALIA.Core.Ui.Overworld.Scenes;
 using DRADALIA.Plugins.Records;
 
 namespace DRADALIA.Core.MapObjects;

@@ -1,6 +1,5 @@
 namespace DRADALIA.Core.Ui;
 
-using DRADALIA.Plugins.Tables;
 
 /// <summary>
 /// The window of one craft-time task: its title, and its rows laid out in a

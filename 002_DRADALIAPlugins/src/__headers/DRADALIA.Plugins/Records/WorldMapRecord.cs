@@ -1,4 +1,3 @@
-using DRADALIA.Plugins.Landscapes;
 
 using System.Collections.Generic;
 using System.Numerics;
@@ -11,8 +10,8 @@ namespace DRADALIA.Plugins.Records
     /// </summary>
     public sealed record WorldMapRecord(
         RecordId Id,
-        [KeyedList("Flag")] IReadOnlyList<MapPiece> Pieces,
-        [KeyedList("Image")] IReadOnlyList<MapTown> Towns,
+        [property: KeyedList("Flag")] IReadOnlyList<MapPiece> Pieces,
+        [property: KeyedList("Image")] IReadOnlyList<MapTown> Towns,
         RecordId Marker,
         RecordId MapSet,
         Vector2 Origin,

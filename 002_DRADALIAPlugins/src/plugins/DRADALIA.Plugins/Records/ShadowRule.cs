@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DRADALIA.Plugins.Matching;
 
 namespace DRADALIA.Plugins.Records;
 

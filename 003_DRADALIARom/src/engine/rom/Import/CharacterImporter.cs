@@ -2,7 +2,6 @@ using DRADALIA.Plugins;
 using DRADALIA.Plugins.Records;
 using DRADALIA.Rom.Db;
 using DRADALIA.Rom.Engine;
-using DRADALIA.Rom.Items;
 using DRADALIA.Rom.Quests;
 using DRADALIA.Rom.Text;
 

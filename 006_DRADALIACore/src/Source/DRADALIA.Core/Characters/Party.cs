@@ -1,6 +1,5 @@
 using DRADALIA.Core.Flags;
 using DRADALIA.Core.Items;
-using DRADALIA.Core.Records;
 using DRADALIA.Core.Rng;
 using DRADALIA.Plugins;
 using DRADALIA.Plugins.Records;

@@ -1,4 +1,3 @@
-using DRADALIA.Core.Graphics;
 
 namespace DRADALIA.Core.Ui;
 

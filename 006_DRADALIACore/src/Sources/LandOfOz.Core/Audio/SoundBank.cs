@@ -1,4 +1,3 @@
-using DRADALIA.Core.PluginBank;
 using DRADALIA.Plugins;
 using DRADALIA.Plugins.Records;
 

@@ -2,7 +2,6 @@ using System;
 using System.Numerics;
 using System.Text.Json.Serialization;
 
-using DRADALIA.Assets.Paks;
 
 namespace DRADALIA.Plugins.Records;
 

@@ -1,6 +1,5 @@
 using System.Numerics;
 
-using DRADALIA.Assets.Paks;
 
 namespace DRADALIA.Plugins.Records;
 
