@@ -59,6 +59,8 @@ public enum EffectFor
     Allies,
     /// <summary>2.</summary>
     Opponents,
+    /// <summary>3: the caster alone.</summary>
+    Caster,
 }
 
 /// <summary>An effect's element, as the runtime reads it: 17 names.</summary>
@@ -80,6 +82,8 @@ public enum EntityCategory
     Named,
     /// <summary>3.</summary>
     Party,
+    /// <summary>4.</summary>
+    Undead,
     /// <summary>5.</summary>
     Chaos = 5,
     /// <summary>6.</summary>

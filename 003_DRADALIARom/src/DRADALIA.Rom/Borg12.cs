@@ -78,7 +78,7 @@ public sealed class Borg12Sequence
     }
 
     /// <summary>Every note event, as <c>(instrument, pitch)</c>.</summary>
-    public IEnumerable<(int Instrument, int Pitch)> Notes()
+    public IEnumerable<(int Instrument, int Note)> Notes()
         => Events().Where(e => (e.Tag & 0x02) != 0).Select(e => (e.Instrument, e.Pitch));
 
     public IEnumerable<byte> FirstEvents()

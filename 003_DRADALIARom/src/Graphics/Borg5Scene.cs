@@ -167,7 +167,7 @@ public sealed class Borg5Scene
         var op = (Borg5TransformOp)b[2];
         byte childCount = b[3];
         int childList = BinaryPrimitives.ReadInt32BigEndian(b[4..]);
-        if ((flags & ~(Borg5TransformFlags.VisibleFromInside | Borg5TransformFlags.Root)) != 0)
+        if ((flags & ~(Borg5TransformFlags.Billboard | Borg5TransformFlags.Root)) != 0)
             throw new InvalidDataException($"The transform at 0x{offset:X} has unknown flags 0x{(ushort)flags:X}.");
         if (!Enum.IsDefined(op))
             throw new InvalidDataException($"The transform at 0x{offset:X} uses op {(byte)op}, which nothing is known to use.");

@@ -1,4 +1,5 @@
 using System.Numerics;
+using DRADALIA.Plugins.Assets;
 
 namespace DRADALIA.Rom.Maps;
 

@@ -20,8 +20,8 @@ public sealed record RomCollisionTriangle(
     {
         0x1000 => CollisionRole.Toggle,
         0x2000 => CollisionRole.Trigger,
-        0x4000 => CollisionRole.Boundary,
-        _ => CollisionRole.Ground,
+        0x4000 => CollisionRole.ExpansionPak,
+        _ => CollisionRole.Normal,
     };
 
     /// <summary>The toggle, for a toggle triangle.</summary>

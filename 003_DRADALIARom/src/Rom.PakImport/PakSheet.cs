@@ -25,7 +25,7 @@ public sealed record PakSheet(
 	IReadOnlyList<PakPotion> Potions
 )
 {
-	internal static readonly (int stat, int bits)[] StatOrder =
+	internal static readonly (int Index, int Bits)[] StatOrder =
 	[
 		(5, 8), (3, 6), (6, 6),
 		(1, 5), (0, 5), (4, 5), (2, 5)

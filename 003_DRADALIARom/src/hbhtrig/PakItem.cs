@@ -4,7 +4,7 @@ namespace DRADALIA.Rom.Rig;
 /// A single item on the ground (or carried), packed in 28 bits. A stat scroll keeps its owner's
 /// stat and amount in the top 10 bits: <c>stat * 128 + (amount + 50)</c>, 50 meaning “reads 0”.
 /// </summary>
-public sealed record PakItem(int Id, int Charges, int StatMod)
+public sealed record PakItem(int Id, int Charges, int StatMod = 0)
 {
     /// <summary>(stat, amount), or null when this item is not a stat scroll.</summary>
     public (int Stat, int Amount)? Stat => StatMod != 0

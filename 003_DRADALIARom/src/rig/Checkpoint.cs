@@ -9,10 +9,10 @@ public sealed record CheckpointCharacter(ushort Id,
     IReadOnlyList<(ushort Id, int Level)> Spells) {
 
     public CheckpointItem? Weapon { get; init; }
-    public CheckpointItem? Armor { get; init; }
-    public CheckpointItem? Shield { get; init; }
-    public IReadOnlyList<CheckpointItem> Gear { get; init; } = [];
-    public int GearCount { get; init; }
+    public CheckpointItem? Armor { get; set; }
+    public CheckpointItem? Shield { get; set; }
+    public IReadOnlyList<CheckpointItem> Gear { get; set; } = [];
+    public int GearCount { get; set; }
 }
 
 public sealed record CheckpointWeather(int Kind, int Precipitation,

@@ -393,7 +393,7 @@ public static class SceneGltf
         ["locator"] = e.Locator.Index,
         ["locatorScene"] = e.Locator.Scene,
         ["flags"] = e.Flags.ToString(),
-        ["request"] = e.Flags.HasFlag(ParticleEmitterFlags.RequestPool) ? e.Request : null,
+        ["request"] = e.Flags.HasFlag(ParticleEmitterFlags.ActorRequest) ? e.Request : null,
         ["texture"] = e.Texture,
         ["delay"] = e.Delay,
         ["lifetime"] = e.Lifetime,
@@ -406,7 +406,7 @@ public static class SceneGltf
         ["speed"] = e.Speed,
         ["acceleration"] = Vector(e.Acceleration),
         ["accelerationChange"] = Vector(e.AccelerationChange),
-        ["target"] = e.Flags.HasFlag(ParticleEmitterFlags.TargetPosition)
+        ["target"] = e.Flags.HasFlag(ParticleEmitterFlags.Target)
             ? new JsonObject { ["locator"] = e.Target.Index, ["locatorScene"] = e.Target.Scene, ["jitter"] = e.TargetJitter }
             : null,
         ["scale"] = new JsonArray(e.MinScale, e.MaxScale),

@@ -39,10 +39,10 @@ public sealed record Borg13Node(
 
     /// <summary>How this node continues after it has been matched.</summary>
     public DialogueNodeKind Kind =>
-        (Flags & 1) != 0 ? DialogueNodeKind.Keyword :
-        (Flags & 2) != 0 ? DialogueNodeKind.Choice :
-        (Flags & 4) != 0 ? DialogueNodeKind.End :
-        DialogueNodeKind.Pause;
+        (Flags & 1) != 0 ? DialogueNodeKind.If :
+        (Flags & 2) != 0 ? DialogueNodeKind.Case :
+        (Flags & 4) != 0 ? DialogueNodeKind.Menu :
+        DialogueNodeKind.Line;
 
     /// <summary>The condition opcode, if any.</summary>
     public Borg13Op? Condition => Ops.Cast<Borg13Op?>().FirstOrDefault(op => op!.Value.Opcode.IsCondition());

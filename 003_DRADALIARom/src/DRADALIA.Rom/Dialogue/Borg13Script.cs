@@ -93,7 +93,7 @@ public sealed record Borg13Script(ushort Id, ushort DoneFlag, DialogueMode Start
         if (responseText < 0 || responseText + responseLength >= text.Length
             || text[responseText + responseLength] != 0 || text[responseText..(responseText + responseLength)].Contains((byte)0))
             throw new InvalidDataException($"Borg13 node {index} text at 0x{responseText:X} (+{responseLength}) isn't a NUL-terminated string.");
-        return new Borg13Node(index, (DialogueNodeKind)kind, ops, Encoding.ASCII.GetString(text.Slice(responseText, responseLength)), min, max, links);
+        return new Borg13Node(index, kind, ops, Encoding.ASCII.GetString(text.Slice(responseText, responseLength)), min, max, links);
     }
 }
 
@@ -103,7 +103,7 @@ public static class Borg13Text
     {
         var text = new StringBuilder();
         text.Append(CultureInfo.InvariantCulture, $"Borg13 {borgIndex}: {script.StartMode}, id {script.Id}, done flag {script.DoneFlag}");
-        if (script.StartMode == DialogueMode.DungeonAtCamera) text.Append(CultureInfo.InvariantCulture, $", backdrop {script.Backdrop}");
+        if (script.StartMode == DialogueMode.Backdrop) text.Append(CultureInfo.InvariantCulture, $", backdrop {script.Backdrop}");
         text.AppendLine();
         if (script.Actors.Count > 0)
             text.AppendLine("Actors: " + string.Join(", ", script.Actors.Select(Actor)));
@@ -140,8 +140,8 @@ public static class Borg13Text
     /// <summary>The switch case, or for a random branch the case range the runtime follows.</summary>
     private static string Links(Borg13Script script, Borg13Node node) => node.Kind switch
     {
-        DialogueNodeKind.Conditional => $"{node.Links[0]} if 1, else {node.Links[1]}",
-        DialogueNodeKind.Random => string.Join(", ", node.Links.Select(l => $"{l} [{Range(script.Nodes[l])}]")),
+        DialogueNodeKind.If => $"{node.Links[0]} if 1, else {node.Links[1]}",
+        DialogueNodeKind.Case => string.Join(", ", node.Links.Select(l => $"{l} [{Range(script.Nodes[l])}]")),
         _ => string.Join(", ", node.Links)
     };
 

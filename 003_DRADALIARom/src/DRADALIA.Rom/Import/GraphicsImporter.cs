@@ -26,9 +26,9 @@ internal static class GraphicsImporter
 
     /// <summary>A scene's particle emitter as a record.</summary>
     internal static ParticleEmitter Emitter(Borg5ParticleEmitter e, IReadOnlyList<int?> textures) => new(
-        new((int)e.Locator.Index, null, (int)e.Locator.Scene),
-        new((int)e.Target.Index, null, (int)e.Target.Scene),
-        e.Flags.HasFlag(ParticleEmitterFlags.HasRequest) ? (int)e.Request : null,
+        new((int)e.Locator.Index, (int)e.Locator.Scene),
+        new((int)e.Target.Index, (int)e.Target.Scene),
+        e.Flags.HasFlag(ParticleEmitterFlags.ActorRequest) ? (int)e.Request : null,
         e.Flags, (int)e.Lifetime, (int)e.ParticleLifetime, (int)e.Delay, (int)e.Interval,
         (int)e.Burst,
         e.Texture >= 0 && e.Texture < textures.Count && textures[e.Texture] is int t

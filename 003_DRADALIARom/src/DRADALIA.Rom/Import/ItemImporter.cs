@@ -100,7 +100,7 @@ internal static class ItemImporter
             {
                 var bonuses = Bonuses(g.Bonuses, g.Bonuses.SpellLevel);
                 return new ItemRecord(DbRecordIds.Required(g.Id), g.Name, Icon(g.Id), g.Price,
-                    g.Id.Type, g.ExpMultiplier, g.Damage, g.Protection, g.RequiredStrength, g.RequiredIntelligence,
+                    (ItemKind)g.Id.Type, g.ExpMultiplier, g.Damage, g.Protection, g.RequiredStrength, g.RequiredIntelligence,
                     // A record with no effect carries none.
                     bonuses == new GearBonuses(0, null, null, null, null, null) ? null : bonuses, Traits(g.Id),
                     keyItems.TryGetValue(g.Id, out var key) ? new KeyItemFlags(DbRecordIds.Flag(key.Held), key.Region == 0 ? null : DbRecordIds.Flag(key.Region)) : null,

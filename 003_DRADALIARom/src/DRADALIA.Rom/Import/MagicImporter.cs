@@ -25,19 +25,23 @@ internal static class MagicImporter
     private const int Stealth = 7;
     private const int AreaKind = 8;
     private const int PlacedBit = 16;
+    // A failed cast's figures, two rounds in battle or 600 ticks out of it, give a round's ticks.
+    private const int FailRealSeconds = 600;
+    private const int FailTurns = 2;
+    private const int MostDisabled = 2;
 
-    private static readonly EffectDuration Lasting = new(Turns: 1800, Real: 0, UntilBattleEnds: false);
+    private static readonly EffectDuration Lasting = new(PerLevel: 1800, Flat: 0, Battle: false);
 
-    private static readonly EffectDuration PotionLasts = new(Turns: 0, Real: 648000, UntilBattleEnds: false);
+    private static readonly EffectDuration PotionLasts = new(PerLevel: 0, Flat: 648000, Battle: false);
 
-    private static readonly EffectDuration UntilBattleEnds = new(Turns: 0, Real: 0, UntilBattleEnds: true);
+    private static readonly EffectDuration UntilBattleEnds = new(PerLevel: 0, Flat: 0, Battle: true);
 
     public static void Import(ImportContext ctx)
     {
         ctx.Report("Magic");
 
         SpellVisualTables visuals = ctx.SpellVisuals;
-        ctx.WriteRecords("magic.json",
+        ctx.WriteRecords<List<MagicRecord>>("magic.json",
         [
             BuildMagic(CastingFactors.Read(ctx.Rom)) with
             {
@@ -49,18 +53,16 @@ internal static class MagicImporter
 
     internal static MagicRecord BuildMagic(CastingFactors factors) => new(
         RecordId.Decimal("magic", 0),
-        CastChance: new CastChance(4, 6, 1, 5, factors.ByPartOfDay, factors.ByMoon),
+        Chance: new CastChance(4, 6, 1, 5, factors.ByPartOfDay, factors.ByMoon),
         Resist: new ResistRoll(3, 1, 1, factors.SameAspect, factors.OtherAspect),
-        FailRealSeconds: 600,
-        FailTurns: 2,
-        ImproveFactor: factors.Improvement,
-        ItemChance: 10,
-        Potions:
+        RoundTicks: FailRealSeconds / FailTurns,
+        MostDisabled: MostDisabled,
+        Improvement: factors.Improvement,
+        MaxLevel: CharacterImporter.SpellMaxLevel,
+        KeptAfterBattle:
         [
             DbRecordIds.Required(ItemId.Of(DbType.Potion, StealthPotion), null),
-        ],
-        PetitionBonus: 15,
-        LoreBonus: 7);
+        ]);
 
     /// <summary>Resolves a spell's actor, which the bundle keeps and the ROM counts.</summary>
     private static RecordId Visual(BorgArchive archive, int borg, BorgType type, string recordType, string what)
@@ -199,16 +201,16 @@ internal static class MagicImporter
         [
             F(829, "Immolation", 22, [DamagePerRound(1)], Lasting, Resisted.Always),
             F(828, "Escape", 0, [new FleeEffect()]),
-            F(824, "Remove Poison", 83, [new CureEffect([Spell(818)], HealExisting: true)]),
+            F(824, "Remove Poison", 83, [new CureEffect([Spell(818)], BeatsMargin: true)]),
             F(768, "Air Shield", 61, [Protection()], Lasting),
             F(769, "Control Elem", 84, [new CharmEffect()], Lasting, Resisted.Always, new TargetFilter(PartyKinds, null)),
             F(770, "Debilitation", 31, [Boost(4, -2)], Lasting, Resisted.Always),
             F(771, "Dragon Flames", 12, [Damage(2, Element.Fire)], resisted: Resisted.Always),
             F(772, "Earth Smite", 13, [Damage(4, Element.Earth)], resisted: Resisted.Always),
             F(773, "Fireball", 14, [new DamageEffect(Magnitude.Per(1), [Element.Fire])], resisted: Resisted.Always, area: true),
-            F(774, "Lightning", 11, [Damage(2, Element.Lightning)], resisted: Resisted.Always),
+            F(774, "Lightning", 11, [Damage(2, Element.Air)], resisted: Resisted.Always),
             F(776, "Strength", 51, [Boost(4, 2)], Lasting),
-            F(777, "Wind", 12, [new DamageEffect(Magnitude.Fixed(2), [Element.Air]) { For = EffectFor.Target }, new StaminaEffect(Magnitude.Per(2), false, false, true) { For = EffectFor.Caster }, new WeatherEffect(0, null) { For = EffectFor.Caster }], Lasting, Resisted.Partial),
+            F(777, "Wind", 12, [new DamageEffect(Magnitude.Fixed(2), [Element.Air]) { For = EffectFor.Any }, new StaminaEffect(Magnitude.Per(2), false, false, true) { For = EffectFor.Caster }, new WeatherEffect(0, null) { For = EffectFor.Caster }], Lasting, Resisted.Opponents),
             F(826, "Teleportation", 0, [new TeleportEffect()]),
             F(823, "Brilliance", 53, [Boost(0, 2)], Lasting),
             F(822, "Stupidity", 33, [Boost(0, -2)], Lasting, Resisted.Always),
@@ -230,7 +232,7 @@ internal static class MagicImporter
             F(791, "Haste", 73, [new FieldRadiusEffect(Magnitude.Per(1))], Lasting),
             F(792, "Exhaustion", 34, [Boost(5, -2)], Lasting, Resisted.Always),
             F(793, "Stamina", 54, [Boost(5, 2)], Lasting),
-            F(794, "Tap Stamina", 55, [new StaminaEffect(Magnitude.Per(-2)), new StaminaEffect(Magnitude.Per(2), Recover: true)], Lasting, Resisted.Always),
+            F(794, "Tap Stamina", 55, [new StaminaEffect(Magnitude.Per(-2)), new StaminaEffect(Magnitude.Per(2), ToCaster: true)], Lasting, Resisted.Always),
             F(795, "Wall Of Bones", 42, [new ImmobiliseEffect(0, own)], Lasting, Resisted.Always, notResistedBy: [marquis]),
             F(796, "Spirit Shield", 61, [LayeredProtection()], Lasting),
             F(818, "Poison", 21, [new PoisonEffect(Magnitude.Per(0.5f))], Lasting, Resisted.Always),
@@ -243,11 +245,11 @@ internal static class MagicImporter
             F(802, "Dispel Naming", 81, [Disperse(MagicSchool.Naming)]),
             F(803, "Dispel Necro", 81, [Disperse(MagicSchool.Necromancy)]),
             F(804, "Dispel Star", 81, [Disperse(MagicSchool.Star)]),
-            F(825, "Photosynthesis", 83, [new HealPerRoundEffect(DaytimeOnly: true)], Lasting),
+            F(825, "Photosynthesis", 83, [new HealPerRoundEffect(DayOnly: true)], Lasting),
             F(821, "Solar Wrath", 0, [new MoraleEffect(Magnitude.Per(-1))], Lasting, Resisted.Always),
             F(806, "Starlight Shield", 61, [LayeredProtection()], Lasting),
-            F(807, "Detect Moon Phase", 0, [new RevealPhaseEffect(Solar: false)]),
-            F(808, "Detect Sun Phase", 0, [new RevealPhaseEffect(Solar: true)]),
+            F(807, "Detect Moon Phase", 0, [new RevealPhaseEffect(Sun: false)]),
+            F(808, "Detect Sun Phase", 0, [new RevealPhaseEffect(Sun: true)]),
             F(809, "Dexterity", 56, [Boost(2, 2)], Lasting),
             F(810, "Clumsiness", 35, [Boost(2, -2)], Lasting, Resisted.Always),
             F(811, "Frozen Doom", 42, [new ImmobiliseEffect(0, own)], Lasting, Resisted.Always),
@@ -286,7 +288,7 @@ internal static class MagicImporter
                 throw new InvalidDataException($"{s.Id} ({s.Name}) is an area, but the code keys the area by kind {AreaKind}, not {s.Position}.");
             }
 
-            Aspect aspect = (s.Unk1E & 3) switch { 0 => Aspect.Neither, 1 => Aspect.Lunar, 2 => Aspect.Solar, _ => throw new InvalidDataException($"{s.Id} is both Lunar and Solar.") };
+            Aspect aspect = (s.Unk1E & 3) switch { 0 => Aspect.None, 1 => Aspect.Lunar, 2 => Aspect.Solar, _ => throw new InvalidDataException($"{s.Id} is both Lunar and Solar.") };
             return s with
             {
                 Effects = f.Effects,
@@ -306,7 +308,7 @@ internal static class MagicImporter
 
     /// <summary>How a potion is used: the first four are spilled, the stealth potion is dosed, the rest are steady.</summary>
     public static PotionUse PotionUse(int potion) =>
-        potion < 4 ? global::DRADALIA.Plugins.Records.PotionUse.Spilled : potion == StealthPotion ? global::DRADALIA.Plugins.Records.PotionUse.Dosed : global::DRADALIA.Plugins.Records.PotionUse.Steady;
+        potion < 4 ? global::DRADALIA.Plugins.Records.PotionUse.Throw : potion == StealthPotion ? global::DRADALIA.Plugins.Records.PotionUse.DrinkInTrek : global::DRADALIA.Plugins.Records.PotionUse.DrinkInTrek | global::DRADALIA.Plugins.Records.PotionUse.DrinkInBattle;
 
     /// <summary>A potion's effects and how long they last; both null for a potion without any.</summary>
     public static (IReadOnlyList<Effect>? Effects, EffectDuration? Duration) Potion(int potion)
@@ -329,19 +331,19 @@ internal static class MagicImporter
             5 =>
             (
                 [
-                    new CureEffect([Spell(792)], HealExisting: false), // Exhaustion
+                    new CureEffect([Spell(792)], BeatsMargin: false), // Exhaustion
                     new StaminaEffect(Magnitude.Fixed(0), true, false, false),
                 ],
                 null),
 
             6 => ([new HealEffect(40, 60)], null),
 
-            7 => ([new CureEffect([Spell(818)], HealExisting: false)], null), // Poison
+            7 => ([new CureEffect([Spell(818)], BeatsMargin: false)], null), // Poison
 
             8 =>
             (
                 [
-                    new CureEffect([Spell(819), Spell(770), Spell(787), Spell(792), Spell(822), Spell(810)], HealExisting: false), // WraithTouch, Debilitation, Weakness, Exhaustion, Stupidity, Clumsiness
+                    new CureEffect([Spell(819), Spell(770), Spell(787), Spell(792), Spell(822), Spell(810)], BeatsMargin: false), // WraithTouch, Debilitation, Weakness, Exhaustion, Stupidity, Clumsiness
                 ],
                 null),
 

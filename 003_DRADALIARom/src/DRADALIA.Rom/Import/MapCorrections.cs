@@ -14,7 +14,7 @@ internal static class MapCorrections
         MapSet Set, string Chunk, int Object, int Scene, Vector3 At, int FirstTriangle, int Triangles, Vector3 By);
 
     internal static readonly MovedObject RoogCaveMushroom = new(
-        MapSet.Pak, "D01", Object: 12, Scene: 0x0bcb, new(11.234437f, -0.11293948f, 22.542595f),
+        MapSet.RoogCave, "D01", Object: 12, Scene: 0x0bcb, new(11.234437f, -0.11293948f, 22.542595f),
         FirstTriangle: 926, Triangles: 8, By: new(-0.124f, 0f, 0.696f));
 
     internal static IReadOnlyList<MovedObject> Moved(ImportOptions options) => options.FixMushroom ? [RoogCaveMushroom] : [];

@@ -42,7 +42,7 @@ internal static class TriggerImporter
                 ScriptEnding.GameOver => ("script.ended", dialogue, null, [new TriggerEffect.GameOver()]),
 
                 ScriptEnding.RoogCinematic => ("script.ended", dialogue,
-                    new TriggerCondition[] { new(DialogueCommand.TestFlag, null, DbRecordIds.Flag(RoogFlag), null) }, [new TriggerEffect.Cinematic(Cinematic(Roog))]),
+                    new TriggerCondition[] { new(DialogueCommand.CheckFlag, null, DbRecordIds.Flag(RoogFlag), null) }, [new TriggerEffect.Cinematic(Cinematic(Roog))]),
 
                 ScriptEnding.EndingCinematic => ("script.ended", dialogue, null, [new TriggerEffect.Cinematic(Cinematic(Ending))]),
 

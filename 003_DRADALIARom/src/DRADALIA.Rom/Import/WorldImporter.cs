@@ -118,6 +118,17 @@ internal static class WorldImporter
         };
     }
 
+    /// <summary>The weather rules: the seasons' precipitation codes, the rain sky's gradient, and
+    /// the engine's rolls, fades, wind and lightning.</summary>
+    internal static WeatherRecord BuildWeather(WeatherTables tables, IReadOnlyList<int> gradients) => new(
+        RecordId.Decimal("weather", 0), tables.Seasons,
+        // Stand-ins: none of the tables read here holds the engine's weather figures.
+        KeepAtMost: 50, FallBelow: 50, IntensitySpread: 0.2f,
+        FallFog: new WeatherRange(0.1f, 0.4f), Fog: new WeatherRange(0.3f, 0.7f),
+        WindChance: 0.01f, WindTurn: 0.1f, WindRise: new WeatherRange(-0.05f, 0.05f), WindGust: 0.1f, WindMaxSpeed: 1f,
+        FallRate: 0.002f, FogRate: 0.002f, LightningEvery: 30, LightningShare: 0.05f,
+        RainSky: RecordId.Hex("image", gradients[RainSky]));
+
     /// <summary>The world map: its flag-gated pieces, its towns and its fixed layout.</summary>
     internal static WorldMapRecord BuildWorldMap(EngineTables tables, IReadOnlyList<WorldMapTown> towns) => new(
         RecordId.Decimal("worldmap", 0),

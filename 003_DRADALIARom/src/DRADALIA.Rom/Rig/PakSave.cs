@@ -64,25 +64,29 @@ public sealed class PakSave
         var minimaps = Set(ref bits, MinimapBits);
         var party = Sheets(ref bits, PartySlots, true, schoolOf);
         var kept = Sheets(ref bits, KeptSlots, false, schoolOf);
-        var spells = Enumerable.Range(0, AlaronSpellSlots).Select(_ => (int)bits.Read(4)).ToList();
+        var spells = new int[AlaronSpellSlots];
+        for (int i = 0; i < spells.Length; i++) spells[i] = (int)bits.Read(4);
         var inventory = new List<PakStack>();
         for (int i = 0; i < InventorySlots; i++)
         {
             int quantity = (int)bits.Read(8);
             inventory.Add(new PakStack(quantity, PakItem.Read(ref bits)!));
         }
-        var reserved = Enumerable.Range(0, ReservedSlots).Select(_ => (int)bits.Read(8)).ToList();
+        var reserved = new int[ReservedSlots];
+        for (int i = 0; i < reserved.Length; i++) reserved[i] = (int)bits.Read(8);
         var keyGear = new PakItem?[KeyGearSlots];
         for (int i = 0; i < keyGear.Length; i++) keyGear[i] = PakItem.Read(ref bits);
 
         var thumbnail = new ushort[ThumbnailPixels];
         for (int i = 0; i < thumbnail.Length; i++) thumbnail[i] = BinaryPrimitives.ReadUInt16BigEndian(note[(ThumbnailAt + i * 2)..]);
+        var portraits = new ushort[4];
+        for (int i = 0; i < portraits.Length; i++) portraits[i] = BinaryPrimitives.ReadUInt16BigEndian(note[(12 + i * 2)..]);
         return new PakSave
         {
             PlayTime = U32(note, 0),
             Clock = U32(note, 4),
             Gold = U32(note, 8),
-            Portraits = Enumerable.Range(0, 4).Select(i => BinaryPrimitives.ReadUInt16BigEndian(note[(12 + i * 2)..])).ToList(),
+            Portraits = portraits,
             Name = Text(note.Slice(0x14, NameSize)),
             AlaronName = Text(note.Slice(0x24, NameSize)),
             Place = PakPlace.Read(note[PlaceAt..]),

@@ -5,6 +5,7 @@ using DRADALIA.Plugins.Records;
 using DRADALIA.Plugins.Saves;
 using DRADALIA.Rom.Engine;
 using DRADALIA.Rom.Import;
+using DRADALIA.Rom.Quests;
 
 namespace DRADALIA.Rom.Rig;
 
@@ -35,6 +36,8 @@ public sealed class PakSaves
     private readonly PluginSet _plugins;
     private readonly List<ushort> _reserved;
     private readonly List<ushort> _keyGear;
+    /// <summary>The entity each of the note's kept slots holds.</summary>
+    private readonly List<int> _keptEntities;
 
     /// <summary>Each school's spells, in slot order.</summary>
     private readonly Dictionary<MagicSchool, IReadOnlyList<RecordId>> _spellGroups;
@@ -51,6 +54,8 @@ public sealed class PakSaves
         var table = ItemTables.Read(rom);
         _reserved = table.ReservedItems.Select(i => i.Value).ToList();
         _keyGear = table.KeyEquipment.Select(i => i.Value).ToList();
+        var entities = EngineTables.Read(rom).EntityList;
+        _keptEntities = CharacterImporter.KeptMemberPositions.Select(p => (int)entities[p].Value).ToList();
         // The spells with a known slot, grouped by school in slot order.
         _spellGroups = _plugins.All<SpellRecord>("spell")
             .Where(s => s.Position != null)
@@ -114,7 +119,7 @@ public sealed class PakSaves
             Plugins = _plugins.Plugins.Select(p => new SavedPlugin(p.Manifest.Id, p.Manifest.Version)).ToList(),
             PlayTime = pak.PlayTime,
             Time = pak.Clock,
-            Place = new SavePlace(mapSet, chunk?.Name ?? new ChunkEntry(place.Row, place.Column).Name, place.Position, -place.Facing),
+            Place = new SavePlace(mapSet, chunk?.Name ?? new ChunkEntry(place.Row, place.Column, null, null, default, 0).Name, place.Position, -place.Facing),
             // Flag 1 is always written, so it isn't kept.
             Flags = pak.Flags.Where(f => f >= 2).Order().Select(DbRecordIds.Flag).ToList(),
             Party = new()
@@ -165,7 +170,7 @@ public sealed class PakSaves
         for (int i = 0; i < members.Count; i++)
             party[i] = Sheet(members[i], true, problems);
 
-        var kept = PakSave.KeptEntities.Select(e =>
+        var kept = _keptEntities.Select(e =>
         {
             SaveCharacter? c = members.Concat(save.Party.Kept).FirstOrDefault(c => Number(c.Entity) == e);
             return c == null ? null : Sheet(c, false, problems);
@@ -211,7 +216,7 @@ public sealed class PakSaves
             Gold = save.Party.Gold,
             Party = party,
             AlaronName = alaronName,
-            AlaronSpells = new[] { MagicSchool.Black, MagicSchool.White, MagicSchool.Yellow }
+            AlaronSpells = new[] { MagicSchool.Necromancy, MagicSchool.Star, MagicSchool.Naming }
                 .SelectMany(s => Levels(alaron, s, Group(s).Count)).ToList(),
             Kept = kept,
             Inventory = stacks,
@@ -314,7 +319,7 @@ public sealed class PakSaves
         MagicSchool school = BlockSchool(entity);
         // The note keeps only the unschooled spells and those of the character's school.
         var kept = new HashSet<RecordId>(Group(MagicSchool.None).Concat(Group(school)));
-        if (entity == Alaron) kept.UnionWith(new[] { MagicSchool.Black, MagicSchool.White, MagicSchool.Yellow }.SelectMany(Group));
+        if (entity == Alaron) kept.UnionWith(new[] { MagicSchool.Necromancy, MagicSchool.Star, MagicSchool.Naming }.SelectMany(Group));
         foreach (var spell in c.Spells.Where(s => !kept.Contains(s.Spell)))
             problems.Add($"{c.Entity}'s {spell.Spell} isn't saved: the original keeps only the spells of the character's school and unschooled ones.");
         if (party && c.Potions.Count > 0)
@@ -385,7 +390,7 @@ public sealed class PakSaves
         if (alaron != null)
         {
             int offset = 0;
-            foreach (var school in new[] { MagicSchool.Black, MagicSchool.White, MagicSchool.Yellow })
+            foreach (var school in new[] { MagicSchool.Necromancy, MagicSchool.Star, MagicSchool.Naming })
             {
                 int count = Group(school).Count;
                 Add(school, [.. alaron.AlaronSpells.Skip(offset).Take(count)]);

@@ -17,7 +17,7 @@ internal static class DialogueImporter
     [
         Borg13Opcode.Unknown1,
         Borg13Opcode.Unknown2,
-        Borg13Opcode.Unknown19,
+        Borg13Opcode.Backdrop,
         Borg13Opcode.Unknown55,
         Borg13Opcode.Unknown59,
     ];
@@ -34,8 +34,8 @@ internal static class DialogueImporter
         foreach (var entry in archive.Listings.Where(l => l.Type == BorgType.Dialogue))
         {
             var script = Borg13Script.Parse(archive.Read(entry.Index));
-            bool runOnce = script.StartMode is DialogueMode.Action or DialogueMode.Fight or DialogueMode.ActionFight;
-            bool execution = script.StartMode is DialogueMode.Fight or DialogueMode.ActionFight;
+            bool runOnce = script.StartMode is DialogueMode.Cutscene or DialogueMode.Backdrop;
+            bool execution = script.StartMode is DialogueMode.Backdrop;
 
             // A cased node's links aren't goto targets — the game picks among them.
             var cased = script.Nodes
@@ -91,14 +91,14 @@ internal static class DialogueImporter
             case Borg13Opcode.ShowItem:
                 var actor = DbRecordIds.For(new ItemId(op.Value));
                 return actor is { } id
-                    ? new DialogueOp(op.Opcode, Id: id)
-                    : new DialogueOp(op.Opcode, Raw: op.Value);
+                    ? new DialogueOp((DialogueCommand)op.Opcode, Target: id)
+                    : new DialogueOp((DialogueCommand)op.Opcode, Value: op.Value);
             case Borg13Opcode.CheckFlag:
             case Borg13Opcode.SetFlag:
             case Borg13Opcode.ClearFlag:
-                return new DialogueOp(op.Opcode, Id: DbRecordIds.Flag(op.Value));
+                return new DialogueOp((DialogueCommand)op.Opcode, Target: DbRecordIds.Flag(op.Value));
             case Borg13Opcode.RandomLine:
-                return new DialogueOp(op.Opcode, Id: RecordId.Hex("dialogue", op.Value));
+                return new DialogueOp((DialogueCommand)op.Opcode, Target: RecordId.Hex("dialogue", op.Value));
             case Borg13Opcode.CameraTrackOn:
             case Borg13Opcode.CheckPartySize:
             case Borg13Opcode.CheckGold:
@@ -113,9 +113,9 @@ internal static class DialogueImporter
             case Borg13Opcode.CampHeal:
             case Borg13Opcode.WaitForCamera:
             case Borg13Opcode.ResetVisited:
-                return new DialogueOp(op.Opcode);
+                return new DialogueOp((DialogueCommand)op.Opcode);
             default:
-                return new DialogueOp(op.Opcode, Raw: op.Value);
+                return new DialogueOp((DialogueCommand)op.Opcode, Value: op.Value);
         }
     }
 }

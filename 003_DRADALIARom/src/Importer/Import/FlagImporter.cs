@@ -50,9 +50,9 @@ internal static class FlagImporter
 
             var kind = f.Kind switch
             {
-                FlagKind.Logic => FlagFormulaKind.Count,
+                FlagKind.Logic => FlagFormulaKind.Logic,
                 FlagKind.Value => FlagFormulaKind.Value,
-                FlagKind.Count => FlagFormulaKind.Active,
+                FlagKind.Count => FlagFormulaKind.Count,
                 _ => throw new InvalidDataException($"Derived flag {n} is {f.Kind}."),
             };
             // No initial values on derived flags, and every derivation reads plain state flags.
@@ -61,7 +61,7 @@ internal static class FlagImporter
             if (f.Op == FlagOp.Invalid || inputs.Contains(0xFFFF) || inputs.Count > 16 || f.InitialValue != 0)
                 throw new InvalidDataException($"Derived flag {n} ({f}) can't be written as a formula.");
             items.Add(new FlagRecord(DbRecordIds.Flag(n), label, false,
-                new FlagFormula(kind, f.Op, f.Operand, [..inputs.Select(n => DbRecordIds.Flag(n))]),
+                new FlagFormula(kind, (FlagOperation)f.Op, f.Operand, [..inputs.Select(n => DbRecordIds.Flag(n))]),
                 // List position is the journal record's own id.
                 n - 5556 is var i and >= 0 ? i < db.Journal.Count
                     ? RecordId.Decimal("journal", i)

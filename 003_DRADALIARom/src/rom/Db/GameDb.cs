@@ -35,8 +35,8 @@ public sealed record GameDb(
         Shops:            Flat<RomShopRecord>(rom, DbTable.Shops, 108, RomShopRecord.Read),
         DialogEntities:   Flat<DialogEntityRecord>(rom, DbTable.DialogEntities, 24, DialogEntityRecord.Read),
         GameStateFunnel:  GameStateFunnelTable.Read(rom.Table(DbTable.GameStateFunnel)),
-        Journal:          FlaggedText.ReadList(rom.Table(DbTable.Journal), hasTemplate: true),
-        CinematicTitles:  FlaggedText.ReadList(rom.Table(DbTable.TheatreMenu), hasTemplate: false),
+        Journal:          FlaggedText.ReadList(rom.Table(DbTable.Journal), wideLengths: true),
+        CinematicTitles:  FlaggedText.ReadList(rom.Table(DbTable.TheatreMenu), wideLengths: false),
         Captions:         CinematicText.Read(rom.Table(DbTable.CinematicTextIndex), rom.Table(DbTable.CinematicText)),
         CampEncounters:   CampEncounter.ReadAll(rom.Table(DbTable.CampEncounters)),
         Strings:          rom.Layout.StringTables.Keys.Order()

@@ -8,7 +8,7 @@ public sealed record EntityModel(ItemId Entity, int Actor, int Portrait,
     float Strike, float Height, float Radius, float Scale);
 
 /// <summary>A model-viewer line-entity: its entity id, actor, portrait and line shape floats.</summary>
-public sealed record DialogEntityModel(ItemId Entity, int Actor, int Portrait, float Height, float Scale);
+public sealed record DialogEntityModel(ItemId Entity, int Actor, int Portrait, float Height, float Scale, int SpriteGroup);
 
 /// <summary>
 /// The model-viewer's entity list and line (rendered) entity list, each ended by a zero index.
@@ -37,7 +37,7 @@ public sealed record EntityModels(IReadOnlyList<EntityModel> Entities, IReadOnly
             ushort n = Be.U16(b, i);
             if (n == 0) break;
             line.Add(new(ItemId.Of(DbType.DialogEntity, dialogEntities[n - 1]), (int)Be.U32(b, i + 4), (int)Be.U32(b, i + 8),
-                Be.F32(b, i + 12), Be.F32(b, i + 16)));
+                Be.F32(b, i + 12), Be.F32(b, i + 16), Be.U16(b, i + 2)));
         }
         return new(list, line);
     }

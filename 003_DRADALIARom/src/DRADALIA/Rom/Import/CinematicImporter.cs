@@ -18,7 +18,7 @@ internal static class CinematicImporter
    {
       ctx.Report("Cinematics");
       ctx.WriteRecords("cinematics.json", BuildCinematics(ctx.Rom, ctx.Archive, ctx.Db));
-      ctx.WriteRecords("credits.json", [BuildCredits(CreditsTable.Read(ctx.Rom), ctx.Db)]);
+      ctx.WriteRecords<List<CreditsRecord>>("credits.json", [BuildCredits(CreditsTable.Read(ctx.Rom), ctx.Db)]);
    }
 
    private static List<CinematicRecord> BuildCinematics(RomImage rom, BorgArchive archive, GameDb db)

@@ -28,7 +28,7 @@ internal static partial class CombatImporter
    public static void Import(ImportContext ctx)
    {
       ctx.Report("Combat");
-      ctx.WriteRecords("combat.json",
+      ctx.WriteRecords<List<CombatRecord>>("combat.json",
          [BuildCombat(ctx.Engine, ctx.Db, ctx.Items,
             ctx.Rom.Table(CodeTable.BowKindWeapons), ctx.Rom.Table(CodeTable.ThrownKindWeapons), ReadText(ctx.Rom, ctx.Db))]);
    }

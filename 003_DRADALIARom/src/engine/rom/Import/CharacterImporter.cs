@@ -63,6 +63,9 @@ internal static partial class CharacterImporter
     /// <summary>The actor to give an entity no actor was worked out for: a bat.</summary>
     private const int BatActor = 11594;
 
+    /// <summary>The entity categories whose database entries are characters.</summary>
+    private static readonly HashSet<byte> _characters = [.. Enum.GetValues<EntityCategory>().Select(c => (byte)c)];
+
     /// <summary>Every entity there is to know.</summary>
     /// <remarks>
     /// Each carries its own body and its own portrait from the entity models. Deduplicated on id
@@ -134,7 +137,7 @@ internal static partial class CharacterImporter
 
     /// <summary>The body an entity with no body of its own is given: a bat, over a
     /// radius of <paramref name="radius"/>.</summary>
-    public static EntityBody Fallback(float radius) => new(RecordId.Hex("actor", BatActor), radius);
+    public static EntityBody Fallback(float radius) => new(RecordId.Hex("actor", BatActor), radius, Scale: 1f, Height: 0f);
 
     /// <summary>What only the ROM knows of an entity, over its name and portrait from the db.</summary>
     private static EntityRecord Entity(RomEntityRecord e, RecordId? portrait, bool alaron)
@@ -147,10 +150,10 @@ internal static partial class CharacterImporter
                 ? (EntityCategory)e.Category
                 : throw new InvalidDataException($"Entity {e.Id} is in category {e.Category}."),
             e.Aspect, e.School,
-            HasTrueName: e.HasTrueName != 0,
-            IsHeavy: e.IsHeavy != 0,
+            TrueName: e.HasTrueName != 0,
+            Heavy: e.IsHeavy != 0,
             Level: e.Level,
-            Stats: new Attributes(e.Stats[0], e.Stats[1], e.Stats[2], e.Stats[3], e.Stats[4], e.Stats[5]),
+            Attributes: new Attributes(e.Stats[0], e.Stats[1], e.Stats[2], e.Stats[3], e.Stats[4], e.Stats[5]),
             Skills: skills,
             WeaponSkills: weaponSkills,
             ShieldSkill: shieldSkill,
@@ -163,15 +166,15 @@ internal static partial class CharacterImporter
                 : throw new InvalidDataException($"Entity {e.Id} has {e.Weapons.Count} weapon slots."),
             Armor: e.Armor.IsNone ? null : Record(e.Armor, DbType.Armor, e.Id),
             Shield: e.Shield.IsNone ? null : Record(e.Shield, DbType.Shield, e.Id),
-            BaseProtection: e.BaseProtection,
-            Unk4E: e.Unk4E,
+            Protection: e.BaseProtection,
+            Damage: e.Unk4E,
             Morale: e.Morale,
-            Resistances: [.. e.Resistances.Where(r => r.Element != Damage.None)
+            Resistances: [.. e.Resistances.Where(r => r.Element != Element.None)
                 .Select(r => new Resistance(r.Element, r.Amount * ResistanceStep))],
-            ExpReward: e.ExpReward * ExpPerRewardPoint,
+            Experience: e.ExpReward * ExpPerRewardPoint,
             LootCategory: e.LootCategory,
-            Unk55: e.Unk55,
-            Unk56: e.Unk56,
+            Perception: e.Unk55,
+            Unk21: e.Unk56,
             TrueNameFlag: alaron ? DbRecordIds.Flag(AlaronTrueNameFlag) : null);
     }
 
@@ -193,7 +196,7 @@ internal static partial class CharacterImporter
     /// </remarks>
     public static List<SpellRecord> BuildSpells(GameDb db, ItemTables? items = null, MenuTables? menu = null)
         => db.Spells.Select((s, position) => (Record: s, Position: position))
-            .Where(s => s.Record.Type == DbType.Spell)
+            .Where(s => s.Record.Id.Type == DbType.Spell)
             .Select(s => Spell(db, s.Record, s.Position, items, menu))
             .DistinctBy(s => s.Id)
             .OrderBy(s => s.Id.Key, StringComparer.Ordinal)

@@ -60,9 +60,9 @@ internal static class MapImporter
             var record = BuildMap(m.Key, m.Value, types, chunkMaps, maps, lootTables, ScenePair) with
             {
                 Grid = grids?.GetValueOrDefault(m.Key),
+                DrawnNeighbours = neighbours is { } n && n.GetValueOrDefault(m.Key) is > 0 and var bits
+                ? (Neighbours)bits : null,
             };
-            record.DrawnNeighbours = neighbours is { } n && n.GetValueOrDefault(m.Key) is > 0 and var bits
-                ? (Neighbours)bits : null;
             return record;
         }).ToList();
     }
@@ -87,7 +87,7 @@ internal static class MapImporter
         {
             if (o.Type == VoxelType.Code) continue;
             var pak = o.Flags.HasFlag(VoxelFlags.ExpansionPak)
-                ? PakVariant.PakOnly : o.Flags.HasFlag(VoxelFlags.NoExpansionPak) ? PakVariant.NoPakOnly : PakVariant.Always;
+                ? PakVariant.With : o.Flags.HasFlag(VoxelFlags.NoExpansionPak) ? PakVariant.Without : PakVariant.Any;
                 var visible = Gate(o.Visible);
             var enabled = Gate(o.Enabled);
             var used = o.FlagB == 0 ? null : new FlagWrite(DbRecordIds.Flag(o.FlagB),
@@ -135,11 +135,11 @@ internal static class MapImporter
                 { Enabled = enabled, Tangible = o.Flags.HasFlag(VoxelFlags.Tangible) },
                 TriggerData t => (t.Kind switch
                 {
-                    TriggerKind.Exit => new TriggerObject(o.Index, o.Position, o.Radius, pak, visible, t.Kind,
+                    TriggerKind.SetFlag => new TriggerObject(o.Index, o.Position, o.Radius, pak, visible, t.Kind,
                         DbRecordIds.Flag(t.A), null, null, null, null),
-                    TriggerKind.Arrive => new TriggerObject(o.Index, o.Position, o.Radius, pak, visible, t.Kind, null,
+                    TriggerKind.Animate => new TriggerObject(o.Index, o.Position, o.Radius, pak, visible, t.Kind, null,
                         t.A, null, null, null),
-                    TriggerKind.GateCount => new TriggerObject(o.Index, o.Position, o.Radius, pak, visible, t.Kind,
+                    TriggerKind.ChangeCollision => new TriggerObject(o.Index, o.Position, o.Radius, pak, visible, t.Kind,
                         null, null, t.A, t.B, t.C),
                     _ => new TriggerObject(o.Index, o.Position, o.Radius, pak, visible, t.Kind, null, null, null, null, null),
                 }) with { Enabled = enabled, Used = used, Tangible = o.Flags.HasFlag(VoxelFlags.Tangible) },

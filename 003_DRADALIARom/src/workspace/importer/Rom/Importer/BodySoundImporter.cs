@@ -40,7 +40,7 @@ internal static class BodySoundImporter
         {
             if (DbRecordIds.For(db.Weapons[i].Id) is not { } id || !tables.WeaponSounds.TryGetValue(i, out var cues)) continue;
 
-            sounds.TryAdd(id, [Sequence(tables.VoiceSounds[cues.Draw]), Sequence(tables.VoiceSounds[cues.Use])]);
+            sounds.TryAdd(id, [Sequence(tables.VoiceSounds[cues.Fire]), Sequence(tables.VoiceSounds[cues.Impact])]);
         }
 
         return weapons.Select(w => sounds.TryGetValue(w.Id, out var s) ? w with { Sounds = s } : w).ToList();
@@ -67,9 +67,9 @@ internal static class BodySoundImporter
             if (set < 0 || set >= tables.StepSets.Count) return null!;
 
             return new BodyKind((float)BodySoundTables.KindLoudness[kind], [.. tables.StepSets[set].Select(s => new FootstepSurface(
-                Step(tables, s.A),
-                Step(tables, s.B),
-                Step(tables, s.C)))]);
+                Step(tables, s.Set),
+                Step(tables, s.Walk),
+                Step(tables, s.Run)))]);
         }).ToList();
     }
 
