@@ -56,6 +56,14 @@ public static class BasePlugin
 		}
 	}
 
+	/// <summary>Where the importer writes the base plugin among these plugins; null when there is no plugins folder to import into.</summary>
+	public static string? ImportDirectory(string pluginsDirectory)
+		=> string.IsNullOrWhiteSpace(pluginsDirectory) ? null : Path.Combine(pluginsDirectory, Folder);
+
+	/// <summary>Keeps the ROM's path beside the plugins, where the import page looks for it next time.</summary>
+	public static void RememberRom(string pluginsDirectory, string romPath)
+		=> File.WriteAllText(DataPaths.LastRomFor(pluginsDirectory), Path.GetFullPath(romPath) + "\n");
+
 	/// <summary>Throws, with the player-facing message, if the game isn't ready to load.</summary>
 	public static void Require(string pluginsDirectory)
 	{
