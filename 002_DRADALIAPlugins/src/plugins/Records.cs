@@ -80,7 +80,7 @@ public record MapObject(
 }
 
 /// <summary>A single RGBA color, one byte per channel.</summary>
-public readonly record struct Rgba(byte R, byte G, byte B, byte A);
+public record struct Rgba(byte R, byte G, byte B, byte A = 255);
 
 /// <summary>A scene model and its draw distance.</summary>
 public sealed record SceneModel(RecordId Model, float DrawDistance)

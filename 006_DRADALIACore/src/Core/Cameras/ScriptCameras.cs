@@ -15,8 +15,8 @@ public sealed class ScriptCameras
     public const int Most = 7;
 
     /// <summary>Moves with any of these flags count twice toward Busy.</summary>
-    private const CameraFlags Moves = CameraFlags.MovesFixed | CameraFlags.MovesLocus | CameraFlags.MovesLeash
-        | CameraFlags.MovesAngry | CameraFlags.MovesRelative;
+    private const CameraFlags Moves = CameraFlags.Cut | CameraFlags.Pan | CameraFlags.Sine
+        | CameraFlags.EaseIn | CameraFlags.EaseOut;
 
     private readonly Running?[] _slots = new Running[Most + 1];
     private readonly int[] _free = [0, 1, 2, 3, 4, 5, 6, 7];

@@ -530,14 +530,14 @@ public sealed partial class Battle : IMagicHost
 
     /// <summary>Flask detonation: central damage or stamina drain falling off with the squared distance,
     /// or a corrosion that lowers protection.</summary>
-    void IMagicHost.Burst(Combatant t, RecordId source, int damage, bool stamina, Dice? corrode, (int X, int Z)? centre)
+    void IMagicHost.Burst(Combatant t, RecordId source, int damage, bool stamina, Dice? corrode, (int X, int Y)? centre)
     {
         var item = Game.Rules.Magic.Potion(source);
         int cx, cz;
         if (centre is { } at)
         {
             cx = at.X;
-            cz = at.Z;
+            cz = at.Y;
         }
         else
         {

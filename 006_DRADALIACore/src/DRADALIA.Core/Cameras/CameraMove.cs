@@ -7,8 +7,8 @@ namespace DRADALIA.Core.Cameras;
 
 public sealed class CameraMove
 {
-    private const CameraFlags Moves = CameraFlags.Cut | CameraFlags.HeadInterpolated | CameraFlags.ProgressInterpolated
-        | CameraFlags.ThetaInterpolated | CameraFlags.PhiInterpolated;
+    private const CameraFlags Moves = CameraFlags.Cut | CameraFlags.Pan | CameraFlags.Sine
+        | CameraFlags.EaseIn | CameraFlags.EaseOut;
 
     private const float TrackRate = 24f; //the scale distance-to-speed divides
     private const float TrackMost = 0.25f; //the most the aim moves in one step
@@ -32,7 +32,7 @@ public sealed class CameraMove
     public float Duration => Values.Z;
 
     /// <summary>Whether the move drives the camera's aim or its position.</summary>
-    public bool Moving => (Flags & (CameraFlags.Aimed | CameraFlags.Moved)) != 0;
+    public bool Moving => (Flags & (CameraFlags.Aim | CameraFlags.Position)) != 0;
 
     /// <summary>One play tick of the move: <paramref name="focus"/> is the unit's aim point, <paramref name="focusRadius"/> its bounds radius, <paramref name="tick"/> the session tick, and <paramref name="conversation"/> whether a conversation is framed.</summary>
     public void Step(FollowCamera camera, Vector3 focus, float focusRadius, long tick, bool conversation = false)
@@ -46,24 +46,24 @@ public sealed class CameraMove
             if (_due < tick) //a move not stepped on the previous tick starts over
                 Start(camera, focus, focusRadius, conversation, above);
 
-            if (Has(CameraFlags.HeadInterpolated) && _progress > 0)
+            if (Has(CameraFlags.Pan) && _progress > 0)
             {
                 _progress--;
                 Put(camera, Taken(camera) + _from);
             }
-            if (Has(CameraFlags.ProgressInterpolated) && _progress < MathF.PI)
+            if (Has(CameraFlags.Sine) && _progress < MathF.PI)
             {
                 //eased at both ends: (1 - cos) / 2 over half a circle
                 _progress = MathF.Min(_progress + (MathF.PI / Duration), MathF.PI);
                 Put(camera, _from + ((_to - _from) * ((1 - MathF.Cos(_progress)) / 2)));
             }
-            if (Has(CameraFlags.ThetaInterpolated) && _progress < MathF.PI / 2)
+            if (Has(CameraFlags.EaseIn) && _progress < MathF.PI / 2)
             {
                 //eased in: 1 - cos over a quarter circle
                 _progress = MathF.Min(_progress + (MathF.PI / 2 / Duration), MathF.PI / 2);
                 Put(camera, _from + ((_to - _from) * (1 - MathF.Cos(_progress))));
             }
-            if (Has(CameraFlags.PhiInterpolated))
+            if (Has(CameraFlags.EaseOut))
             {
                 //eased out: sin over a quarter circle
                 if (_progress < MathF.PI / 2)
@@ -74,13 +74,13 @@ public sealed class CameraMove
             }
         }
 
-        if (Has(CameraFlags.Tracked))
+        if (Has(CameraFlags.Track))
         {
             camera.AimGoal = above; //the spring carries the aim to it, faster the further it is, never past the pace cap
             FollowCamera.Approach(ref camera.Aim, above, TrackRate, TrackMost);
         }
-        if (Has(CameraFlags.RadiusInterpolated)) camera.HoldDistance(Values.Y);
-        if (Has(CameraFlags.Anchored))
+        if (Has(CameraFlags.Distance)) camera.HoldDistance(Values.Y);
+        if (Has(CameraFlags.Pitch))
         {
             camera.Pitch = Values.X;
             camera.Anchor(focus);
@@ -101,12 +101,12 @@ public sealed class CameraMove
 
         if (Has(CameraFlags.Cut))
         {
-            if (Has(CameraFlags.Tracked)) camera.AimAt(above);
+            if (Has(CameraFlags.Track)) camera.AimAt(above);
             _from = _to;
             Put(camera, _to);
             camera.Cut();
         }
-        if (Has(CameraFlags.HeadInterpolated)) //a fixed step per tick, counted down over the duration
+        if (Has(CameraFlags.Pan)) //a fixed step per tick, counted down over the duration
         {
             _from = (_to - _from) / Duration;
             _progress = Duration;
@@ -116,11 +116,11 @@ public sealed class CameraMove
     private bool Has(CameraFlags flag) => (Flags & flag) != 0;
 
     /// <summary>What the move starts from: the camera's position under a move of the whole camera, else its aim point.</summary>
-    private Vector3 Taken(FollowCamera camera) => Has(CameraFlags.Moved) ? camera.Position : camera.Aim;
+    private Vector3 Taken(FollowCamera camera) => Has(CameraFlags.Position) ? camera.Position : camera.Aim;
 
     private void Put(FollowCamera camera, Vector3 to)
     {
-        if (Has(CameraFlags.Aimed)) camera.Aim = to;
-        if (Has(CameraFlags.Moved)) camera.Position = to;
+        if (Has(CameraFlags.Aim)) camera.Aim = to;
+        if (Has(CameraFlags.Position)) camera.Position = to;
     }
 }

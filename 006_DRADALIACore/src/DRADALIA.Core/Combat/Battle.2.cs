@@ -12,7 +12,6 @@ using DRADALIA.Core.Movement;
 using DRADALIA.Core.Trek;
 using DRADALIA.Core.Ui;
 using DRADALIA.Plugins.Records;
-using Helpers = DRADALIA.Core.Characters.Helpers;
 
 namespace DRADALIA.Core.Combat;
 

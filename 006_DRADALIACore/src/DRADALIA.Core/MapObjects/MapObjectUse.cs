@@ -594,10 +594,10 @@ public sealed class MapObjectUse
 			case LockResult.TooTired:
 				message = _text.Format(452, lock_.Name);
 				break;
-			case LockResult.JustBeyond:
+			case LockResult.Try:
 				message = _text.Format(451, _text[449], lock_.Name);
 				break;
-			case LockResult.Beyond:
+			case LockResult.Pick:
 				message = _text.Format(451, _text[450], lock_.Name);
 				break;
 			default:

@@ -1,8 +1,5 @@
 namespace DRADALIA.Core.Scripts;
 
-/// <summary>A point on the script timeline.</summary>
-public abstract record ScriptCue;
-
 /// <summary>Play a recorded sound.</summary>
 public sealed record SoundCue(ScriptSound Sound, int Index = 0) : ScriptCue;
 

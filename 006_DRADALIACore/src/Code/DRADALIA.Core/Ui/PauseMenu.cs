@@ -368,7 +368,7 @@ public sealed class PauseMenu
 
 	private void Close(PauseExit exit)
 	{
-		if (Scroll.Phase is PauseScrollPhase.Closing or PauseScrollPhase.Closed) return;
+		if (Scroll.Phase is PauseScrollPhase.Rolling or PauseScrollPhase.Closed) return;
 
 		_exit = exit;
 
@@ -398,8 +398,8 @@ public sealed class PauseMenu
 	{
 		if (!IsOpen) return;
 
-		if (Scroll.Phase is not (PauseScrollPhase.Closed or PauseScrollPhase.Closing
-			or PauseScrollPhase.Lightening))
+		if (Scroll.Phase is not (PauseScrollPhase.Closed or PauseScrollPhase.Rolling
+			or PauseScrollPhase.Brightening))
 			SlideSound(opening: false);
 
 		IsOpen = false;

@@ -4,7 +4,7 @@ using DRADALIA.Plugins.Records;
 namespace DRADALIA.Core.Ui;
 
 // The battle HUD sprites.
-public readonly record struct HudSprite(RecordId Image, float X, float Y, float Scale, Rgba Color, (float Width, float Height)? Size = null, ScreenRect? Clip = null)
+public record struct HudSprite(RecordId Image, float X, float Y, float Scale, Rgba Color, (float Width, float Height)? Size = null, ScreenRect? Clip = null)
 {
 	// Truncates to a quarter step.
 	public static float Quarter(float at) => (int)(at * 4) / 4f;
