@@ -59,6 +59,8 @@ public enum EffectFor
     Allies,
     /// <summary>2.</summary>
     Opponents,
+    /// <summary>3: meant for a later turn.</summary>
+    Future,
 }
 
 /// <summary>An effect's element, as the runtime reads it: 17 names.</summary>

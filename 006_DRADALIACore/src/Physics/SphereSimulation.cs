@@ -144,7 +144,7 @@ public static class SpherePhysics
         {
             var t = triangles[n];
             if (s.IgnoresSeeThrough && t.Has(CollisionFlags.SeeThrough)) continue;
-            bool jump = t.Has(CollisionFlags.JumpOnto),
+            bool jump = t.Has(CollisionFlags.Passable),
                  hit = false;
             if (MovingPlane(s.Position, s.Velocity, s.Radius, t, out float distance))
             {
@@ -170,9 +170,9 @@ public static class SpherePhysics
                     CollisionFlags flag;
                     switch (edge)
                     {
-                        case 0: flag = CollisionFlags.EdgesAB; break;
-                        case 1: flag = CollisionFlags.EdgesBC; break;
-                        default: flag = CollisionFlags.EdgesCA; break;
+                        case 0: flag = CollisionFlags.EdgeAB; break;
+                        case 1: flag = CollisionFlags.EdgeBC; break;
+                        default: flag = CollisionFlags.EdgeCA; break;
                     }
                     if (!t.Has(flag)) continue;
 
@@ -222,7 +222,7 @@ public static class SpherePhysics
             if (hit)
             {
                 s.Surface = t.Surface;
-                if (t.Role == CollisionRole.Connector)
+                if (t.Role == CollisionRole.Trigger)
                     s.Trod.Add((t.Part, t.Target));
             }
         }

@@ -773,7 +773,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 		combatant.Ai?.ClearTarget();
 		combatant.Body.ClearPath();
 		combatant.CastMargin = -1;
-		combatant.Flags &= ~CombatantFlags.Casting;
+		combatant.Flags &= ~CombatantFlags.Acted;
 		SpendItem(combatant);
 		combatant.RevertAction(Game?.Party.Inventory, _rules);
 		StowHeldItem(combatant);
@@ -792,7 +792,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 
 	private void Advance()
 	{
-		if (State == CombatState.Won || State == CombatState.Lost)
+		if (State == CombatState.Victory || State == CombatState.Defeat)
 		{
 			return;
 		}

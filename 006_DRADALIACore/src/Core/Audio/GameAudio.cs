@@ -319,7 +319,7 @@ public sealed class MapSounds
     {
         foreach (Records.SoundObject sound in map.Objects.OfType<Records.SoundObject>())
         {
-            if (sound.Pak == Records.PakVariant.MapMusic || SkipsMusic && sound.Flags.HasFlag(Records.SoundFlags.Music)) continue;
+            if (sound.Pak == Records.PakVariant.Without || SkipsMusic && sound.Flags.HasFlag(Records.SoundFlags.Music)) continue;
             if (_bubbles.Count(b => !b.Orphaned) >= MaxSounds) continue;
             Bubble bubble = new(map, sound, map.Origin + sound.Position, () => _there(sound));
 
@@ -391,17 +391,17 @@ public sealed class MapSounds
             // The distance between the aim point and the speaker, over the object's radius.
             float loudness = AudioLevels.Loudness(
                 System.Numerics.Vector3.Distance(aim, bubble.Position), s.Radius);
-            bubble.Fade = s.Flags.HasFlag(Records.SoundFlags.FasterStart)
+            bubble.Fade = s.Flags.HasFlag(Records.SoundFlags.NoFalloff)
                 ? MathF.Min(1f, bubble.Fade + 1f / 90f)
                 : loudness;
 
-            if (!s.Flags.HasFlag(Records.SoundFlags.PanLeftToRight))
+            if (!s.Flags.HasFlag(Records.SoundFlags.NoPan))
                 bubble.Pan = AudioLevels.Pan(bubble.Position, eye, aim, loudness);
 
             if (--bubble.Countdown <= 0)
             {
                 bubble.Countdown = 0;
-                if (s.Flags.HasFlag(Records.SoundFlags.Wait))
+                if (s.Flags.HasFlag(Records.SoundFlags.Repeat))
                 {
                     _audio.Stop(bubble.Handle);
                     bubble.StartNeeded = true;

@@ -41,7 +41,7 @@ public sealed partial class Battle : IMagicHost
         {
             var c = _slots[i];
             if (c is null || ReferenceEquals(c, shadow) || c.Gone || c.Sheet.IsDead
-                || c.Sheet.Record.Category == EntityCategory.Spirit)
+                || c.Sheet.Record.Category == EntityCategory.Chaos)
             {
                 continue;
             }
@@ -272,7 +272,7 @@ public sealed partial class Battle : IMagicHost
         }
         else
         {
-            performer.Flags = (performer.Flags | CombatantFlags.Performing) & ~CombatantFlags.StanceMask;
+            performer.Flags = (performer.Flags | CombatantFlags.Performing) & ~(CombatantFlags.LayOnHands | CombatantFlags.HealWithHerbs);
             var margin = Party.SkillCheckStep((short)(ability - roll));
             TroubadourBonus = margin < 2 ? 1 : margin;
             performer.HoldNotes(true);
@@ -346,7 +346,7 @@ public sealed partial class Battle : IMagicHost
             actor.StopPerforming(this);
         }
 
-        actor.Flags &= ~CombatantFlags.StanceMask;
+        actor.Flags &= ~(CombatantFlags.LayOnHands | CombatantFlags.HealWithHerbs);
         actor.SetDefaultAction(_rules);
         actor.Potion = null;
         actor.Moves = 1;
@@ -385,11 +385,11 @@ public sealed partial class Battle : IMagicHost
         var ability = ThrowChance(a, t, distance);
         var roll = Casting.AdjustRoll(rng.RollD(1, 100), ability,
             a.Sheet.Skills.Modified(Skill.Warrior), rng);
-        var skill = a.Sheet.Skills.Modified((SkillId)WeaponClass.Throwing);
+        var skill = a.Sheet.Skills.Modified((SkillId)WeaponClass.Thrown);
         byte gap = skill >= 6 ? (byte)5 : (byte)((8 - skill) * (8 - skill));
         if (ability <= roll)
         {
-            GainExperience(a, gap >> 1, WeaponClass.Throwing);
+            GainExperience(a, gap >> 1, WeaponClass.Thrown);
             Animate(a, ThrowRequest);
             ConsumeFlask(a, potion);
             Write(Line2(AttacksLine, a, t));
@@ -402,7 +402,7 @@ public sealed partial class Battle : IMagicHost
         Lines.Queue(Line2(AttacksLine, a, t));
         BlastCell = (ArenaGrid.CellOf(t.Cell.X), ArenaGrid.CellOf(t.Cell.Y));
         a.Damage = (byte)damage;
-        GainExperience(a, gap, WeaponClass.Throwing);
+        GainExperience(a, gap, WeaponClass.Thrown);
         Animate(a, ThrowRequest);
         ConsumeFlask(a, potion);
         return 0; // the blast is AfterAttack's, once the flask has flown that far
@@ -416,7 +416,7 @@ public sealed partial class Battle : IMagicHost
         int ability = (short)(attacker.Stats.Modified(Stat.Intelligence)
                               + attacker.Stats.Modified(Stat.Dexterity)
                               + attacker.Stats.Base(Stat.Level));
-        ability = (short)(ability + attacker.Skills.Modified((SkillId)WeaponClass.Throwing) * 6
+        ability = (short)(ability + attacker.Skills.Modified((SkillId)WeaponClass.Thrown) * 6
                           + attacker.Skills.Modified(Skill.Warrior) * 2 + 40);
         ability = (short)(ability - ((ShieldDefence(defender) >> 1 & 0xFF) + defender.Stats.Modified(Stat.Dexterity)
                                      + defender.Stats.Base(Stat.Level)));
@@ -502,7 +502,7 @@ public sealed partial class Battle : IMagicHost
             return 0;
         }
 
-        var landing = new Landing(potion.Id, MagicSchool.Potion, 0, 0xFF,
+        var landing = new Landing(potion.Id, MagicSchool.None, 0, 0xFF,
             new EffectTarget(a.Sheet, a, this), new EffectTarget(t.Sheet, t, this), Game.Random.Combat)
         {
             RecordMargin = 0,
@@ -565,7 +565,7 @@ public sealed partial class Battle : IMagicHost
             if (corrode is not null && distance <= corrodeValue)
             {
                 b.Sheet.AddEffect(source, [new ProtectionEffect(new Magnitude(0, -1f), null)],
-                    corrodeValue / distance, MagicSchool.Potion, 0, CorrosionTicks, b,
+                    corrodeValue / distance, MagicSchool.None, 0, CorrosionTicks, b,
                     this, null, false, true);
                 if (item is not null)
                 {

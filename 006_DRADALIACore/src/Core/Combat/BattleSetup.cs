@@ -89,7 +89,7 @@ public sealed record BattleSetup(
     /// </summary>
     public static BattleSetup Scripted(IEnumerable<RecordId> enemies, int arena,
         int collisionByte, int aniByte, bool canFlee, RecordId? flag) =>
-        new(BattleSource.Scripted, null, null, null,
+        new(BattleSource.Script, null, null, null,
             [.. enemies.Select(e => new PartyEnemy(e, 1, 1))], arena, false, canFlee, flag,
             collisionByte, aniByte);
 

@@ -48,8 +48,8 @@ namespace DRADALIA.Core.Magic
             {
                 var favoured = c.Sheet.Aspect switch
                 {
-                    Aspect.DayActive => !night,
-                    Aspect.NightActive => night,
+                    Aspect.Solar => !night,
+                    Aspect.Lunar => night,
                     _ => false,
                 };
                 return favoured == (c.Hostile == caster.Hostile) ? 1 : -1;

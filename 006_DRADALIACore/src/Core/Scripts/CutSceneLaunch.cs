@@ -9,7 +9,7 @@ public readonly record struct CutSceneLaunch(DialogueRecord Script, ScriptStart 
     /// <summary>The launch point for a dialogue object, or <c>null</c> when its script is not
     /// a mode-1 dialogue or it names no stage chunk.</summary>
     public static CutSceneLaunch? Of(PluginSet plugins, DialogueObject dialogue, RecordId? voxel) =>
-        plugins.TryGet<DialogueRecord>(dialogue.Script) is { Mode: DialogueMode.CutScene } script
+        plugins.TryGet<DialogueRecord>(dialogue.Script) is { Mode: DialogueMode.Cutscene } script
             ? Of(script, dialogue, voxel) : null;
 
     /// <summary>The cut-scene launch point of an already-resolved script record.</summary>

@@ -25,19 +25,19 @@ public static class MenuImages
 	/// The aspect icons, in `Aspect` value order.
 	public static RecordId? AspectIcon(Aspect aspect) => aspect switch
 	{
-		Aspect.Clarity => Image(419),
-		Aspect.Security => Image(420),
+		Aspect.Lunar => Image(419),
+		Aspect.Solar => Image(420),
 		_ => null,
 	};
 
 	/// The school icons; the inner sphere has none.
 	public static RecordId? SchoolIcon(MagicSchool school) => school switch
 	{
-		MagicSchool.World => Image(425),
-		MagicSchool.Earth => Image(421),
-		MagicSchool.Air => Image(422),
-		MagicSchool.Water => Image(423),
-		MagicSchool.Spirit => Image(424),
+		MagicSchool.Chaos => Image(425),
+		MagicSchool.Elemental => Image(421),
+		MagicSchool.Naming => Image(422),
+		MagicSchool.Necromancy => Image(423),
+		MagicSchool.Star => Image(424),
 		_ => null,
 	};
 

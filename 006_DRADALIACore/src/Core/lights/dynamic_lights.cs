@@ -64,10 +64,10 @@ namespace DRADALIA.Core.Lights
         }
 
         // The flame of a fire. It flickers warm.
-        public PointLight? FireLight(Vector3 at, int ticks) => Add(ticks, at, 5f, LightKind.Irregular, 0.75f, new Rgba(96, 0, 0, 0), new Rgba(255, 255, 0, 0));
+        public PointLight? FireLight(Vector3 at, int ticks) => Add(ticks, at, 5f, LightKind.Random, 0.75f, new Rgba(96, 0, 0, 0), new Rgba(255, 255, 0, 0));
 
         // The flash of an explosion. It flares bright and dies at once.
-        public PointLight? BurstLight(Vector3 at) => Add(120, at, 10f, LightKind.Period, 4f, new Rgba(255, 128, 0, 0), default);
+        public PointLight? BurstLight(Vector3 at) => Add(120, at, 10f, LightKind.Alternate, 4f, new Rgba(255, 128, 0, 0), default);
     }
 
     // A light of the level, with a place, a reach and a colour that may move between two.
@@ -113,7 +113,7 @@ namespace DRADALIA.Core.Lights
                 case LightKind.Static:
                     Working = _from;
                     break;
-                case LightKind.Period:
+                case LightKind.Alternate:
                     Phase += 1f / (Speed * 30f) * ticks;
                     if (Phase > 1)
                     {
@@ -122,11 +122,11 @@ namespace DRADALIA.Core.Lights
                     Phase = Wrap(Phase, 1);
                     Working = Blend(_from, _to, Phase);
                     break;
-                case LightKind.Sinusoidal:
+                case LightKind.Sine:
                     Phase = Wrap(Phase + 360f / (Speed * 60f) * ticks, 360);
                     Working = Blend(_from, _to, (MathF.Sin(Phase * 0.017453f) + 1) / 2);
                     break;
-                case LightKind.Irregular:
+                case LightKind.Random:
                     var step = 1f / (Speed * 60f) * ticks;
                     if (MathF.Abs(Phase - Target) < step)
                     {

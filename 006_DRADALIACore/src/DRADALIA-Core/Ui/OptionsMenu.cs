@@ -486,7 +486,7 @@ public sealed class OptionsMenu
             Choice("Pace", ["Original", "Brisk"], () => settings.BriskPace ? 1 : 0, v => settings.BriskPace = v == 1),
             Choice("Movement", ["Original", "Smoother"], () => (int)settings.Movement, v => settings.Movement = (MovementMode)v),
             Choice("Status Auras", ["Original", "More Often"],
-                () => settings.SpellAuras == AuraTurns.EachCharacter ? 1 : 0, v => settings.SpellAuras = v == 1 ? AuraTurns.EachCharacter : AuraTurns.EachRound),
+                () => settings.SpellAuras == AuraTurns.EachCharacter ? 1 : 0, v => settings.SpellAuras = v == 1 ? AuraTurns.EachCharacter : AuraTurns.Battle),
         ];
     }
 

@@ -165,13 +165,13 @@ public sealed class FollowCamera
 
         _carry = false;
         OrbitAngle = 0;
-        Pitch = Mode == CameraMode.Exterior ? DefaultPitch : 0;
+        Pitch = Mode == CameraMode.Outdoor ? DefaultPitch : 0;
     }
 
     public static CameraMode ModeFor(PluginSet plugins, ChunkEntry chunk)
     {
         TerrainRecord? terrain = TerrainRecord.Find(plugins, chunk.Terrain);
-        return terrain is null || terrain.SkyDrawn ? CameraMode.Exterior : CameraMode.Interior;
+        return terrain is null || terrain.SkyDrawn ? CameraMode.Outdoor : CameraMode.Interior;
     }
 
     /// <summary>Set when the camera jumped rather than moved; read once by <see cref="TakeCut"/>.</summary>
@@ -238,7 +238,7 @@ public sealed class FollowCamera
     public void Release(Vector3 player)
     {
         Anchor(player);
-        Pitch = Mode == CameraMode.Exterior ? DefaultPitch : 0;
+        Pitch = Mode == CameraMode.Outdoor ? DefaultPitch : 0;
         Snap = 5;
     }
 

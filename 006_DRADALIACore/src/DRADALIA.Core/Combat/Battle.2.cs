@@ -61,13 +61,13 @@ public sealed partial class Battle : IMagicHost
         Menu = items
             ? new CombatMenu(true, ItemRows(actor), text?.NoItems, cursor)
             : new CombatMenu(false, SpellRows(actor), text?.NoSpells, cursor);
-        State = items ? CombatState.ItemMenu : CombatState.SpellMenu;
+        State = items ? CombatState.MenuItems : CombatState.MenuSpells;
         return true;
     }
 
     public void MoveMenu(int by)
     {
-        if (State is CombatState.SpellMenu or CombatState.ItemMenu)
+        if (State is CombatState.MenuSpells or CombatState.MenuItems)
             Menu?.Move(by);
     }
 
@@ -179,7 +179,7 @@ public sealed partial class Battle : IMagicHost
         PartyInventory inv = Game.Party.Inventory;
         foreach (Item item in inv.Catalog.All)
         {
-            if (!Potions.Use(item).HasFlag(PotionUse.Combat) || !inv.Has(item.Id))
+            if (!Potions.Use(item).HasFlag(PotionUse.DrinkInBattle) || !inv.Has(item.Id))
                 continue;
             if (
                 Potions.CanDrink(c.Sheet, item, readied: true)
@@ -700,7 +700,7 @@ public sealed partial class Battle : IMagicHost
         if (c.Aspect == Aspect.None)
             return chance;
         bool night = PartOfDay == PartOfDay.Night;
-        bool favoured = c.Aspect == Aspect.Night ? night : !night;
+        bool favoured = c.Aspect == Aspect.Lunar ? night : !night;
         return (short)(int)(chance * (favoured ? 1.25f : 0.75f));
     }
 

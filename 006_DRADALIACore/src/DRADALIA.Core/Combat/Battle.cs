@@ -588,7 +588,7 @@ public sealed partial class Battle : IMagicHost
     }
 
     private bool AllowsMelee(WeaponRecord w)
-        => w.Range == 0 || w.Class is WeaponClass.Swords or WeaponClass.Axes
+        => w.Range == 0 || w.Class is WeaponClass.Sword or WeaponClass.Hafted
            || (_rules.CloseRange?.Contains(w.Id) ?? false);
 
     /// <summary>Takes the spare up and keeps the current weapon as the new spare.</summary>
@@ -621,8 +621,8 @@ public sealed partial class Battle : IMagicHost
     public TargetMarks Marks(int slot)
     {
         var marks = TargetMarks.None;
-        if (TargetsA.IsCandidate(slot)) marks |= TargetMarks.WeaponCandidate;
-        if (TargetsA.IsSelected(slot)) marks |= TargetMarks.WeaponSelected;
+        if (TargetsA.IsCandidate(slot)) marks |= TargetMarks.AttackCandidate;
+        if (TargetsA.IsSelected(slot)) marks |= TargetMarks.AttackSelected;
         if (TargetsB.IsCandidate(slot)) marks |= TargetMarks.SpellCandidate;
         if (TargetsB.IsSelected(slot)) marks |= TargetMarks.SpellSelected;
         return marks;

@@ -155,7 +155,7 @@ public sealed class TargetSet
         int old = Cursor;
 
         Clear();
-        if (action == CombatAction.Defend && !combatant.Healing) return;
+        if (action == CombatAction.None && !combatant.Healing) return;
 
         FindAttackTargets(battle, combatant, action);
         SelectAll();

@@ -57,7 +57,7 @@ public sealed class Container
 			return ContainerStep.Gone;
 		}
 
-		if (Record.Kind is ContainerKind.PlantTall or ContainerKind.PlantWide or ContainerKind.Mineral)
+		if (Record.Kind is ContainerKind.Herb or ContainerKind.Spice or ContainerKind.Gem)
 		{
 			return ContainerStep.Harvest;
 		}
@@ -152,8 +152,8 @@ public sealed class Container
 	{
 		RecordId reagent = Record.Kind switch
 		{
-			ContainerKind.PlantTall => items.Rules.Herb,
-			ContainerKind.PlantWide => items.Rules.Spice,
+			ContainerKind.Herb => items.Rules.Herb,
+			ContainerKind.Spice => items.Rules.Spice,
 			_ => items.Rules.Gemstone,       // a mineral
 		};
 

@@ -87,7 +87,7 @@ public sealed class Equipment
         if (_owner.Skills.Modified((SkillId)armament.Class) == 0)
             return EquipRefusal.CantUse;
         return _owner.SoleWeapon is { } essential && essential != weapon.Id
-            ? EquipRefusal.DontBreak : EquipRefusal.None;
+            ? EquipRefusal.Fixed : EquipRefusal.None;
     }
 
     /// <summary>

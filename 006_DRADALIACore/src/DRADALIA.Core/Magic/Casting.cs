@@ -22,7 +22,7 @@ public static class Casting
     public static int TargetCount(SpellRecord spell, int level, int all) => spell.TargetCount switch
     {
         SpellTargetCount.All => all,
-        SpellTargetCount.HalfLevel => (level + 1) / 2,
+        SpellTargetCount.ByLevel => (level + 1) / 2,
         _ => 1
     };
 
@@ -31,17 +31,17 @@ public static class Casting
 
     public static CastRefusal Requirement(SpellRecord spell, Character target) => spell.Special switch
     {
-        SpellSpecial.RequiresTrueName when !target.TrueName => CastRefusal.NeedsTrueName,
-        SpellSpecial.MustBeHeavy when !target.Heavy => CastRefusal.TooLarge,
-        SpellSpecial.RequiresSolarAspect when target.Aspect != Aspect.Solar => CastRefusal.NeedsSolar,
-        SpellSpecial.RequiresLunarAspect when target.Aspect != Aspect.Lunar => CastRefusal.NeedsLunar,
+        SpellSpecial.TrueName when !target.TrueName => CastRefusal.NeedsTrueName,
+        SpellSpecial.Heavy when !target.Heavy => CastRefusal.TooLarge,
+        SpellSpecial.SolarAspect when target.Aspect != Aspect.Solar => CastRefusal.NeedsSolar,
+        SpellSpecial.LunarAspect when target.Aspect != Aspect.Lunar => CastRefusal.NeedsLunar,
         _ => CastRefusal.None
     };
 
     public static bool TimeAllows(SpellRecord spell, PartOfDay partOfDay) => spell.Special switch
     {
-        SpellSpecial.MustBeDay => partOfDay != PartOfDay.Night,
-        SpellSpecial.MustBeNight => partOfDay == PartOfDay.Night,
+        SpellSpecial.Day => partOfDay != PartOfDay.Night,
+        SpellSpecial.Night => partOfDay == PartOfDay.Night,
         _ => true
     };
 
@@ -51,10 +51,10 @@ public static class Casting
             return false;
         var allied = target.Hostile == caster.Hostile;
         if (spell.TargetType == SpellTargetType.Enemy && allied
-            || spell.TargetType == SpellTargetType.Ally && !allied)
+            || spell.TargetType == SpellTargetType.Party && !allied)
             return false;
         // A caster-bound spell reaches only its caster, and a spell's effect does not stack on itself.
-        if (spell.TargetCount == SpellTargetCount.Caster && target != caster
+        if (spell.TargetCount == SpellTargetCount.Self && target != caster
             || target.Sheet.HasEffect(spell.Id))
             return false;
         return Allows(spell.Filter, target.Sheet);
@@ -93,7 +93,7 @@ public static class Casting
         => spell.NotResistedBy?.Contains(target.Entity) != true && spell.Resisted switch
         {
             Resisted.Always => true,
-            Resisted.OnlyByEnemies => target.Hostile != caster.Hostile,
+            Resisted.Opponents => target.Hostile != caster.Hostile,
             _ => false
         };
 
@@ -151,15 +151,15 @@ public static class Casting
     /// <summary> An element meets a spell by the spell's own nature — its aspect, school, or one it names itself. </summary>
     static bool Meets(Element element, SpellRecord spell, IReadOnlyList<Element> elements) => element switch
     {
-        Element.Blessed => true,
+        Element.Magic => true,
         Element.Solar => spell.Aspect == Aspect.Solar,
         Element.Lunar => spell.Aspect == Aspect.Lunar,
-        Element.Magical => spell.School == MagicSchool.Protective,
-        Element.Praying => spell.School == MagicSchool.Psionic,
-        Element.Faerie => spell.School == MagicSchool.Enchanting,
-        Element.NaturalMagic => spell.School == MagicSchool.Invocation,
-        Element.IllusionMagic => spell.School == MagicSchool.Illusionism,
-        Element.Fire or Element.Cold or Element.Lightning or Element.Poison => elements.Contains(element),
+        Element.Chaos => spell.School == MagicSchool.Chaos,
+        Element.Elemental => spell.School == MagicSchool.Elemental,
+        Element.Naming => spell.School == MagicSchool.Naming,
+        Element.Necromancy => spell.School == MagicSchool.Necromancy,
+        Element.Star => spell.School == MagicSchool.Star,
+        Element.Fire or Element.Earth or Element.Water or Element.Air => elements.Contains(element),
         _ => false
     };
 

@@ -155,7 +155,7 @@ internal static class EffectLanding
     /// </summary>
     private static bool Dispel(EffectTarget target, MagicSchool school, int margin)
     {
-        if (school == MagicSchool.Physical)
+        if (school == MagicSchool.None)
             return false;
 
         List<ActiveEffect> active = target.Sheet.Effects.Where(e => e.School == school).ToList();

@@ -82,7 +82,7 @@ internal static class EffectRules
                 sheet.Protection = (byte)(sheet.Protection + protection.Amount.At(power));
                 break;
             case ImmobiliseEffect when target.Combatant is { } caster:
-                caster.Flags &= ~CombatantFlags.Able;
+                caster.Flags &= ~CombatantFlags.Active;
                 break;
             case CharmEffect when target.Combatant is { } target_:
                 target_.Flags ^= CombatantFlags.Hostile;
@@ -110,7 +110,7 @@ internal static class EffectRules
                                  .Where(e => e.Effects.OfType<PartOfDayEffect>().Any(o => o.Night != night.Night))
                                  .ToList())
                         foe.Sheet.RemoveEffect(held, foe, host);
-                host.HoldPartOfDay(night.Night ? PartOfDay.Night : PartOfDay.Day);
+                host.HoldPartOfDay(night.Night ? PartOfDay.Night : PartOfDay.Midday);
                 break;
             }
             case ReflectEffect reflect when target.Combatant is { } target_:
@@ -199,5 +199,48 @@ internal static class EffectRules
         }
 
         return true;
+    }
+    /// <summary>
+    /// Ends the effect at <paramref name="index"/> of a lasting record: undoes what its start
+    /// changed, and lets go of what it held.
+    /// </summary>
+    public static void End(ActiveEffect record, int index, EffectTarget target)
+    {
+        Character sheet = target.Sheet;
+        var power = record.Power;
+        switch (record.Effects[index])
+        {
+            case StatEffect stat:
+                sheet.AddStat(StatId.FromRecord(stat.Stat), -stat.Amount.At(power));
+                break;
+            case SkillEffect skill:
+                sheet.Skills.Modify(SkillId.FromRecord(skill.Skill), -skill.Amount.At(power));
+                break;
+            case ProtectionEffect protection when !record.IsPotion:
+                sheet.Protection = (byte)(sheet.Protection - protection.Amount.At(power));
+                break;
+            case ImmobiliseEffect when target.Combatant is { } held:
+                held.Flags |= CombatantFlags.Active;
+                break;
+            case CharmEffect when target.Combatant is { } charmed:
+                charmed.Flags ^= CombatantFlags.Hostile;
+                break;
+            case MoraleEffect when target.Combatant is { Morale: { } current } combatant:
+                combatant.Morale = current - record.Amounts[index];
+                combatant.MoraleCheckDue = true;
+                break;
+            case StaminaEffect { RaisesMaximum: true } stamina:
+                sheet.AddStat(Stat.Stamina, -stamina.Amount.At(power));
+                break;
+            case WeatherEffect weather when target.Host is { } host:
+                host.ReleaseWeatherClass(weather.During is not null, weather.AtEnd);
+                break;
+            case PartOfDayEffect when target.Host is { } host:
+                host.ReleasePartOfDay();
+                break;
+            case ReflectEffect reflect when target.Combatant is { } mirrored:
+                mirrored.Mirror = (byte)(mirrored.Mirror - reflect.Amount.At(power));
+                break;
+        }
     }
 }

@@ -128,7 +128,7 @@ public sealed class LoadedMap
 
 		// Pass 1: every teleporter decides; every container becomes an item without a look.
 		foreach (var o in record.Objects) {
-			if (o.Pak == PakVariant.Map2) continue;
+			if (o.Pak == PakVariant.Without) continue;
 
 			var active = o switch {
 				ContainerObject c => map.ActivateContainer(c, isSet, memory),
@@ -142,9 +142,9 @@ public sealed class LoadedMap
 		// Pass 2: a container's scene shows by its state; containers after, they span the pass above.
 		foreach (var c in record.Objects.OfType<ContainerObject>()) {
 			var scene = map.Linked<SceneObject>(c);
-			if (scene is null || scene.Pak == PakVariant.Map2) continue;
+			if (scene is null || scene.Pak == PakVariant.Without) continue;
 
-			map.SetActive(scene.Index, c.Kind < ContainerKind.Urn || map.IsActive(c.Index));
+			map.SetActive(scene.Index, c.Kind < ContainerKind.Herb || map.IsActive(c.Index));
 		}
 		return map;
 	}
@@ -160,7 +160,7 @@ public sealed class LoadedMap
 			.Select(c => Linked<SceneObject>(c)?.Index).OfType<int>().ToHashSet();
 		var redrawn = false;
 		foreach (var scene in Record.Objects.OfType<SceneObject>()) {
-			if (scene.Pak == PakVariant.Map2 || notScenes.Contains(scene.Index)) continue;
+			if (scene.Pak == PakVariant.Without || notScenes.Contains(scene.Index)) continue;
 
 			var visible = MapObjectPresence.There(scene, flags.IsSet) && !Remembered(memory, scene);
 			if (visible == IsActive(scene.Index)) continue;
@@ -203,7 +203,7 @@ public sealed class LoadedMap
 	{
 		var item = _containers[o.Index] = new(o);
 		var scene = Linked<SceneObject>(o);
-		if (o.Kind >= ContainerKind.Urn) return MapObjectPresence.There(o, isSet) && !Remembered(memory, o);
+		if (o.Kind >= ContainerKind.Herb) return MapObjectPresence.There(o, isSet) && !Remembered(memory, o);
 
 		if (o.Opened is { } opened && isSet(opened) || Remembered(memory, o)) {
 			if (scene is not null) SetLook(scene.Index, ContainerLook.Opened);

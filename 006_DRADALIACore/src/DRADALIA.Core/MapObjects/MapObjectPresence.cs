@@ -19,7 +19,7 @@ public static class MapObjectPresence
 		{
 			MonsterPartyObject p => (p.Enabled is null || Holds(p.Enabled, isSet))
 				&& (p.Dialogue.HasValue || o.Used is null || !isSet(o.Used.Flag)),
-			ContainerObject { Kind: <= ContainerKind.RotatingWheel } c =>
+			ContainerObject { Kind: <= ContainerKind.Barrel } c =>
 				(c.Opened is not { } opened || !isSet(opened))
 				&& (c.Exploded is not { } exploded || !isSet(exploded)),
 			ContainerObject c => c.Enabled is not { } enabled || Holds(enabled, isSet),

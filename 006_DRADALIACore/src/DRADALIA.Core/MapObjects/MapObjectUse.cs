@@ -355,16 +355,16 @@ public sealed class MapObjectUse
 	{
 		switch (trigger.Kind)
 		{
-			case TriggerKind.Trigger:
+			case TriggerKind.SetFlag:
 				Flags.TrySetAndProcess(trigger.Flag, true);
 				break;
 			// An animation request plays on the trigger's linked scene.
-			case TriggerKind.Animation when trigger.Request is { } request &&
+			case TriggerKind.Animate when trigger.Request is { } request &&
 				map.Linked<SceneObject>(trigger) is { } scene:
 				_host.Animate(map, scene, request);
 				break;
 			// A toggle changes the map's blockers in the collision world.
-			case TriggerKind.Toggle when trigger.Toggle is { } to && World is { } cube:
+			case TriggerKind.ChangeCollision when trigger.Toggle is { } to && World is { } cube:
 				cube.ChangeToggles(map.Key, to, trigger.KeepFlags ?? ushort.MaxValue, trigger.AddFlags ?? 0);
 				break;
 		}
@@ -416,12 +416,12 @@ public sealed class MapObjectUse
 		}
 		else
 		{
-			if (o.Kind is ContainerKind.PlantGreenvein or ContainerKind.PlantWhitepuff or
-				ContainerKind.PlantGoldcap)
+			if (o.Kind is ContainerKind.Herb or ContainerKind.Spice or
+				ContainerKind.Gem)
 				Harvest(map, o, container);
 			else
 			{
-				if (o.Kind == ContainerKind.Target)
+				if (o.Kind == ContainerKind.Custom)
 				{
 					// A target goes inactive as it is used.
 					map.SetActive(o.Index, false);
@@ -470,12 +470,12 @@ public sealed class MapObjectUse
 		SceneObject? scene = map.Linked<SceneObject>(o);
 		if (scene is not null)
 		{
-			if (o.Kind == ContainerKind.Target) map.SetActive(scene.Index, false);
+			if (o.Kind == ContainerKind.Custom) map.SetActive(scene.Index, false);
 			else map.SetLook(scene.Index, ContainerLook.Opened);
 			_host.Changed(map, scene);
 		}
 
-		if (o.Kind != ContainerKind.Target)
+		if (o.Kind != ContainerKind.Custom)
 			_host.Sound(new OneShot(_game.Sounds.Containers.ElementAtOrDefault((int)o.Kind), ContainerSoundTicks));
 
 		map.SetActive(o.Index, false);

@@ -78,7 +78,7 @@ public static class MovementCompare
         var found = new List<(RecordId Script, ScriptStart From, ChunkRef Stage)>();
         void See(RecordId? dialogue, ScriptStart from, ChunkRef? stage)
         {
-            if (dialogue is null || stage is null || Mode(plugins, (RecordId)dialogue) != DialogueMode.CutScene) return;
+            if (dialogue is null || stage is null || Mode(plugins, (RecordId)dialogue) != DialogueMode.Cutscene) return;
             found.Add(((RecordId)dialogue, from, (ChunkRef)stage));
         }
 

@@ -37,7 +37,7 @@ public sealed class ActorParticles
         if (!Starting) return;
         foreach (var emitter in emitters.Emitters)
         {
-            if (!emitter.Flags.HasFlag(ParticleEmitterFlags.Entering) || emitter.Request != request) continue;
+            if (!emitter.Flags.HasFlag(ParticleEmitterFlags.ActorRequest) || emitter.Request != request) continue;
             head.Start(emitter, _anchor);
         }
     }

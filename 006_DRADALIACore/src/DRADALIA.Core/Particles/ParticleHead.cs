@@ -188,7 +188,7 @@ public sealed class ParticleHead
         e.Position = record.Position;
         e.TargetPosition = record.TargetPosition;
         e.Direction = record.Direction;
-        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.MovesWithFloor))
+        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.BounceAtZero))
         {
             e.Floor = 0;
             e.Flags |= EmitterFlags.Bounces;
@@ -196,9 +196,9 @@ public sealed class ParticleHead
         ref Particle head = ref _particles[e.Head];
         head.Flags |= ParticleFlags.MultiplyByW | ParticleFlags.AddVelocity;
         head.Vector = Scaled(record.Acceleration, record.AccelerationScale);
-        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.ChangesAcceleration))
+        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.AccelerationChanges))
             Changer(e, e.Head, Scaled(record.AccelerationChange, record.AccelerationChangeScale));
-        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.UsesAcceleration2))
+        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.Acceleration2))
         {
             short m = AllocModifier(e, record.Lifetime);
             if (m != Sentinel)
@@ -206,10 +206,10 @@ public sealed class ParticleHead
                 _particles[m].Flags |= ParticleFlags.MultiplyByW | ParticleFlags.AddVelocity;
                 _particles[m].Vector = Scaled(record.Acceleration2, record.Acceleration2Scale);
             }
-            if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.ChangesAcceleration2))
+            if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.Acceleration2Changes))
                 Changer(e, m, Scaled(record.Acceleration2Change, record.Acceleration2ChangeScale));
         }
-        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.UsesScale))
+        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.Scales))
         {
             short m = AllocModifier(e, record.Lifetime);
             if (m != Sentinel)
@@ -421,12 +421,12 @@ public sealed class ParticleHead
             return;
         }
         e.Position = locator.Translation;
-        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.MovesWithAnchor))
+        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.LocatorNormal))
         {
             Vector3 d = Vector3.Normalize(new Vector3(locator.M21, locator.M22, locator.M23));
             e.Direction = new Vector3(d.X == 0 ? 0.0001f : d.X, d.Y == 0 ? 0.0001f : d.Y, d.Z == 0 ? 0.0001f : d.Z);
         }
-        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.UsesTargetLocator)
+        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.Target)
             && e.Anchor.TryLocator(record.Target, out Matrix4x4 target))
             e.TargetPosition = target.Translation;
     }
@@ -435,7 +435,7 @@ public sealed class ParticleHead
     {
         DRADALIA.Plugins.Records.ParticleEmitter record = e.Record;
         short start = head.AllocParticle(e, record.ParticleLifetime);
-        Vector3 spawned = head.Direction(record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.UsesExactJitter) ? record.SpawnJitter : head.FloatRange(0, record.SpawnJitter));
+        Vector3 spawned = head.Direction(record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.ExactSpawnJitter) ? record.SpawnJitter : head.FloatRange(0, record.SpawnJitter));
         Vector3 position = e.Position + spawned;
 
         Vector3 velocity = head.Direction(record.VelocityJitter) + e.Direction * record.Speed;
@@ -447,9 +447,9 @@ public sealed class ParticleHead
             head.FloatRange(Byte(record.MinColor.B), Byte(record.MaxColor.B)),
             head.FloatRange(Byte(record.MinColor.A), Byte(record.MaxColor.A)));
 
-        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.UsesTargetLocator))
+        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.Target))
         {
-            Vector3 targeted = head.Direction(record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.UsesExactTargetJitter) ? record.TargetJitter : head.FloatRange(0, record.TargetJitter));
+            Vector3 targeted = head.Direction(record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.ExactTargetJitter) ? record.TargetJitter : head.FloatRange(0, record.TargetJitter));
             velocity += (targeted + e.TargetPosition - position) * (float)(1.0 / record.ParticleLifetime);
         }
         if (start == head.Sentinel)
@@ -459,7 +459,7 @@ public sealed class ParticleHead
         p.Velocity = velocity;
         p.Scale = new Vector2(scale, scale);
         p.Color = color;
-        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.UsesFadeColor))
+        if (record.Flags.HasFlag(DRADALIA.Plugins.Records.ParticleEmitterFlags.Fade))
         {
             Vector4 fadeColor = new(Byte(record.FadeColor.R), Byte(record.FadeColor.G), Byte(record.FadeColor.B), Byte(record.FadeColor.A));
             p.Vector = (fadeColor - color) * (float)(1.0 / record.ParticleLifetime);

@@ -173,7 +173,7 @@ public static class SphereCast
     {
         foreach (var t in Near(world, centre, radius + margin))
         {
-            if (t.Role != CollisionRole.Contact) continue;
+            if (t.Role != CollisionRole.Trigger) continue;
             var seam = Vector3.Dot(centre - t.A, t.Normal);
             if (seam < -radius) continue;
             if (Vector3.Distance(centre, Closest(centre, t)) <= radius + margin) into.Add((t.Part, t.Target));
@@ -181,7 +181,7 @@ public static class SphereCast
     }
 
     private static bool Blocks(in CollisionWorld.Triangle t, bool skipSeeThrough) =>
-        !t.Has(CollisionFlags.NoCollide) && !(skipSeeThrough && t.Has(CollisionFlags.SeeThrough));
+        !t.Has(CollisionFlags.Passable) && !(skipSeeThrough && t.Has(CollisionFlags.SeeThrough));
 
     private static List<CollisionWorld.Triangle> Near(CollisionWorld world, Vector3 at, float reach)
     {

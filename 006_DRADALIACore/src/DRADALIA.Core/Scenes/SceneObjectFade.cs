@@ -85,7 +85,7 @@ public static class SceneObjectFade
         Vector2 position, float distance, float radius, SceneObjectFlags flags, in SceneView view)
     {
         byte alpha = 255;
-        if (((!flags.HasFlag(SceneObjectFlags.NoAlpha) || (radius * 0.5f) < distance)
+        if (((!flags.HasFlag(SceneObjectFlags.Unknown8) || (radius * 0.5f) < distance)
                 && view.Look != Vector2.Zero))
         {
             var direction = position - view.Camera;
@@ -103,7 +103,7 @@ public static class SceneObjectFade
             }
         }
 
-        if (!flags.HasFlag(SceneObjectFlags.NoBetweenAlpha) && Between(position, in view) is { } between)
+        if (!flags.HasFlag(SceneObjectFlags.Solid) && Between(position, in view) is { } between)
         {
             alpha = between;
         }

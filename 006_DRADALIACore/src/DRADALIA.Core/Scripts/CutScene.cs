@@ -164,31 +164,31 @@ public sealed class CutScene
     {
         (CameraFlags movement, bool hides) = cue.Command switch
         {
-            DialogueCommand.ActorHoldSmall => (CameraFlags.EtherHold | CameraFlags.Itatter, false),
-            DialogueCommand.ActorHoldBig => (CameraFlags.EtherHold | CameraFlags.Itatter, true),
-            DialogueCommand.ActorWatchSmall => (CameraFlags.EtherWatch, false),
-            DialogueCommand.ActorWatchBig => (CameraFlags.EtherWatch, true),
-            DialogueCommand.ActorTransferSmall => (CameraFlags.Public, false),
-            DialogueCommand.ActorSwitchSmall => (CameraFlags.PublicSwitch, true),
-            DialogueCommand.ActorSwitchBig => (CameraFlags.PublicSwitch, false),
-            DialogueCommand.ActorTransferBig => (CameraFlags.Public, true),
-            DialogueCommand.AdmireActorSmall => (CameraFlags.Japan, false),
-            DialogueCommand.AdmireActorBig => (CameraFlags.Japan, true),
-            _ => (CameraFlags.Synchronous, false),
+            DialogueCommand.CameraCutTo => (CameraFlags.Cut | CameraFlags.Position, false),
+            DialogueCommand.CameraCutToActor => (CameraFlags.Cut | CameraFlags.Position, true),
+            DialogueCommand.CameraOn => (CameraFlags.Track, false),
+            DialogueCommand.CameraOnActor => (CameraFlags.Track, true),
+            DialogueCommand.CameraAngleTo => (CameraFlags.Pan | CameraFlags.Aim, false),
+            DialogueCommand.CameraPanToActor => (CameraFlags.Pan | CameraFlags.Position, true),
+            DialogueCommand.CameraPanTo => (CameraFlags.Pan | CameraFlags.Position, false),
+            DialogueCommand.CameraAngleToActor => (CameraFlags.Pan | CameraFlags.Aim, true),
+            DialogueCommand.CameraSineTo => (CameraFlags.Sine | CameraFlags.Position, false),
+            DialogueCommand.CameraSineToActor => (CameraFlags.Sine | CameraFlags.Position, true),
+            _ => (CameraFlags.Track, false),
         };
 
-        if (cue.Command is DialogueCommand.ActorHoldSmall or DialogueCommand.ActorHoldBig
-            or DialogueCommand.AdmireActorSmall or DialogueCommand.AdmireActorBig)
+        if (cue.Command is DialogueCommand.CameraCutTo or DialogueCommand.CameraCutToActor
+            or DialogueCommand.CameraSineTo or DialogueCommand.CameraSineToActor)
             Unhide();
         if (Speaker(hides ? cue.Actor : cue.Speaker, $"have the camera ({cue.Command})") is not { } turner) return;
 
         Vector3? to = null;
-        if (!hides && cue.Command != DialogueCommand.CameraReturn)
+        if (!hides && cue.Command != DialogueCommand.CameraTrackOn)
         {
             if (Point(cue.RefPoint.GetValueOrDefault()) is not { } at) return;
             to = at;
         }
-        if (cue.Command == DialogueCommand.ActorHoldBig) turner.Hidden = true;
+        if (cue.Command == DialogueCommand.CameraCutToActor) turner.Hidden = true;
         Vector3 from = hides ? turner.Eyes : turner.Body.Sphere.Position;
         if (!Cameras.Start(movement, to, from, cue.Ticks))
             Problem("starts an eighth camera move, where the original crashes (\"No Free Cameras!\").");
@@ -247,7 +247,7 @@ public sealed class CutScene
     public bool Over => _ending && !Fade.Fading;
 
     /// <summary>Whether the player's buttons reach the script just now.</summary>
-    public bool Accepts => !Fade.Fading && Runner.Status == ScriptStatus.Running && !Cameras.Busy;
+    public bool Accepts => !Fade.Fading && Runner.Status == ScriptStatus.Showing && !Cameras.Busy;
 
     /// <summary>Drive the dialogue box through a cursor move or an accepted line.</summary>
     public bool Press(MenuAction action)
@@ -282,7 +282,7 @@ public sealed class CutScene
     public bool Press(Action advance)
     {
         if (!Accepts) return false;
-        if (_talk.Press(advance) && Runner.Status == ScriptStatus.Running
+        if (_talk.Press(advance) && Runner.Status == ScriptStatus.Showing
             && Actor(Runner.Speaker) is { } paused)
         {
             paused.Body.Request = 4;

@@ -28,25 +28,25 @@ public sealed class ScriptOps(
 
     /// <summary>The commands that change the world. A condition must not change it.</summary>
     public static bool ChangesState(DialogueCommand command) => command is
-        DialogueCommand.TriggerSet or DialogueCommand.TriggerClear
-        or DialogueCommand.GoldGain or DialogueCommand.GoldPay
-        or DialogueCommand.ItemGain or DialogueCommand.ItemRemove
-        or DialogueCommand.PartyJoin or DialogueCommand.PartyLeave
-        or DialogueCommand.Experience;
+        DialogueCommand.SetFlag or DialogueCommand.ClearFlag
+        or DialogueCommand.AddGold or DialogueCommand.TakeGold
+        or DialogueCommand.AddItem or DialogueCommand.TakeItem
+        or DialogueCommand.AddMember or DialogueCommand.RemoveMember
+        or DialogueCommand.AddExp;
 
     /// <summary>One condition's number, cut to its low 16 bits.</summary>
     public int Condition(DialogueCommand command, RecordId? target, int value,
         RecordId? speaker) => (command switch
     {
-        DialogueCommand.InParty => target is { } id && world.InParty(id) ? 1 : 0,
-        DialogueCommand.TriggerIsSet => target is { } id && flags.IsSet(id) ? 1 : 0,
-        DialogueCommand.SkillCheck => SkillCheck(value),
-        DialogueCommand.HasItem => target is { } id && world.HasItem(id) ? 1 : 0,
-        DialogueCommand.BestStat => world.BestStat(value),
-        DialogueCommand.WorstStat => world.WorstStat(value),
-        DialogueCommand.MemberStat => world.MemberStat(speaker, value),
-        DialogueCommand.PartySize => world.PartySize,
-        DialogueCommand.GoldHeld => (int)world.Gold,
+        DialogueCommand.CheckMember => target is { } id && world.InParty(id) ? 1 : 0,
+        DialogueCommand.CheckFlag => target is { } id && flags.IsSet(id) ? 1 : 0,
+        DialogueCommand.CheckSkill => SkillCheck(value),
+        DialogueCommand.CheckItem => target is { } id && world.HasItem(id) ? 1 : 0,
+        DialogueCommand.CheckBestStat => world.BestStat(value),
+        DialogueCommand.CheckWorstStat => world.WorstStat(value),
+        DialogueCommand.CheckSpeakerStat => world.MemberStat(speaker, value),
+        DialogueCommand.CheckPartySize => world.PartySize,
+        DialogueCommand.CheckGold => (int)world.Gold,
         _ => 0,
     }) & 0xFFFF;
 
@@ -78,29 +78,29 @@ public sealed class ScriptOps(
     {
         switch (command)
         {
-            case DialogueCommand.TriggerSet or DialogueCommand.TriggerClear
+            case DialogueCommand.SetFlag or DialogueCommand.ClearFlag
                 when target is { } flag:
-                return flags.TrySet(flag, command == DialogueCommand.TriggerSet);
-            case DialogueCommand.GoldGain:
+                return flags.TrySet(flag, command == DialogueCommand.SetFlag);
+            case DialogueCommand.AddGold:
                 world.Gold += (uint)(value & 0xFFFF);
                 host?.Cue(new SoundCue(ScriptSound.GoldGained));
                 return true;
-            case DialogueCommand.GoldPay:
+            case DialogueCommand.TakeGold:
                 if (world.Gold < (uint)(value & 0xFFFF)) return false;
                 world.Gold -= (uint)(value & 0xFFFF);
                 host?.Cue(new SoundCue(ScriptSound.GoldPaid));
                 return true;
-            case DialogueCommand.ItemGain when target is { } id:
+            case DialogueCommand.AddItem when target is { } id:
                 world.AddItem(id);
                 return true;
-            case DialogueCommand.ItemRemove when target is { } id:
+            case DialogueCommand.TakeItem when target is { } id:
                 return world.TakeItem(id);
-            case DialogueCommand.PartyJoin when target is { } id:
+            case DialogueCommand.AddMember when target is { } id:
                 return world.AddMember(id);
-            case DialogueCommand.PartyLeave when target is { } id:
+            case DialogueCommand.RemoveMember when target is { } id:
                 world.RemoveMember(id);
                 return true;
-            case DialogueCommand.Experience when member is { } id:
+            case DialogueCommand.AddExp when member is { } id:
                 if (!world.AddExp(id, value)) return false;
                 host?.Cue(new SoundCue(ScriptSound.Experience));
                 return true;

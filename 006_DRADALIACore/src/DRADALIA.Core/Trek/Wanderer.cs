@@ -118,7 +118,7 @@ public sealed class Wanderer
         if (node is null) return;
         if ((node.Flags & WanderNodeFlags.Roaming) != 0
             && Vector2.Distance(new Vector2(Body.Sphere.Position.X, Body.Sphere.Position.Z), Goal) > node.WanderRadius)
-            Body.GoTo(Goal, node.WanderRadius, (Party.Flags & PartyFlags.Walk) != 0);
+            Body.GoTo(Goal, node.WanderRadius, (Party.Flags & PartyFlags.Walks) != 0);
         if ((node.Flags & WanderNodeFlags.TurnOnArrival) != 0) Body.Face(-Goal);
     }
 }

@@ -125,7 +125,7 @@ public sealed class Wanderers
 
     /// <summary>Whether the player stands close enough to the nearest body to meet it.</summary>
     public static bool Reaches(Wanderer nearest, float distance, CollisionSphere player)
-        => (nearest.Party.Flags & PartyFlags.NoTalk) == 0
+        => (nearest.Party.Flags & PartyFlags.Silent) == 0
            && distance <= nearest.Body.ScaledRadius + player.Radius + TalkMargin
            && MathF.Abs(player.Position.Y - nearest.Body.Sphere.Position.Y) < TalkHeight;
 

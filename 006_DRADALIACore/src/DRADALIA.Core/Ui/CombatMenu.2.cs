@@ -55,11 +55,11 @@ public sealed class CombatMenu
     {
         return school switch
         {
-            MagicSchool.Restoration => HudSprite.Id(425),
-            MagicSchool.Destruction => HudSprite.Id(421),
-            MagicSchool.Illusion => HudSprite.Id(422),
-            MagicSchool.Alteration => HudSprite.Id(423),
-            MagicSchool.Conjuration => HudSprite.Id(424),
+            MagicSchool.Chaos => HudSprite.Id(425),
+            MagicSchool.Elemental => HudSprite.Id(421),
+            MagicSchool.Naming => HudSprite.Id(422),
+            MagicSchool.Necromancy => HudSprite.Id(423),
+            MagicSchool.Star => HudSprite.Id(424),
             _ => null,
         };
     }

@@ -46,7 +46,7 @@ public sealed class CombatRadar
         var look = battle.CombatCamera?.Camera.LookXZ ?? System.Numerics.Vector2.UnitX;
         var view = anchor.Body.Sphere.Position;
         var s = state ?? battle.State;
-        var select = s is CombatState.ActorChoosing or CombatState.PlayerInput or CombatState.TargetThrown;
+        var select = s is CombatState.TargetSpell or CombatState.PlaceArea or CombatState.TargetThrown;
         foreach (var c in battle.Combatants.Where(c => !c.Freed))
         {
             var (px, py, capped) = Place(c.Body.Sphere.Position - view, look);

@@ -47,10 +47,10 @@ public sealed class Conversation
     public bool Ended => Runner.Status == ScriptStatus.Ended;
 
     /// <summary>Whether the backdrop is on.</summary>
-    public bool ShowsBackdrop => Runner.Script.Mode is DialogueMode.Talk or DialogueMode.Text;
+    public bool ShowsBackdrop => Runner.Script.Mode is DialogueMode.Sign or DialogueMode.Help;
 
     /// <summary>Whether the trek frame behind it wants rebuilding.</summary>
-    public bool RebuildsTrek => Runner.Script.Mode is DialogueMode.Graph or DialogueMode.Talk or DialogueMode.Text;
+    public bool RebuildsTrek => Runner.Script.Mode is DialogueMode.Backdrop or DialogueMode.Sign or DialogueMode.Help;
 
     /// <summary>Starts conversation on the wanderer the player ran into.</summary>
     public static Conversation? TalkTo(GameState game, Wanderer wanderer, IScriptHost host, PlayerMotion player)

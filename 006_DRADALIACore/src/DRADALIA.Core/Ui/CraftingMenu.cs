@@ -34,14 +34,14 @@ public sealed class CraftingMenu(CraftingTask task, string title,
     public PopupFade Fade { get; } = fade ?? new PopupFade();
 
     private static bool ListsMembersOf(CraftingTask task) =>
-        task == CraftingTask.GetMember || task == CraftingTask.MemberRequest || task == CraftingTask.MemberView;
+        task == CraftingTask.LayOnHands || task == CraftingTask.HealWithHerbs || task == CraftingTask.Restore;
 
     /// <summary>The list box, a little taller for the normal task, with member-sized or text-sized lines.</summary>
     private static ListLayout LayoutOf(CraftingTask task)
     {
         const int top = 81;
         ScreenRect box = new(ListLeft, top,
-            ListRight, top + (task == CraftingTask.Normal ? 122 : 117));
+            ListRight, top + (task == CraftingTask.Alchemy ? 122 : 117));
         return new ListLayout(box, ListsMembersOf(task) ? MemberRow : TextRow);
     }
 }

@@ -57,10 +57,10 @@ public static class MenuDetailsBuilder
         if (item.Armor is { } armor)
             return Armor(instance, armor, text, spells, wearer);
 
-        if (item.Kind == ItemKind.SpellBook)
+        if (item.Kind == ItemKind.Key)
             return null;
 
-        if (item.Kind is not (ItemKind.Ring or ItemKind.OilOrPotion or ItemKind.Gem))
+        if (item.Kind is not (ItemKind.Ring or ItemKind.Potion or ItemKind.Scroll))
             return Gear(instance, text, spells);
 
         if (item.Gear?.Description is not { } description)
@@ -68,7 +68,7 @@ public static class MenuDetailsBuilder
 
         var lines = new List<DetailLine>();
 
-        if (item.Kind == ItemKind.Gem && item.Bonuses.Spell?.Spell is { } spell &&
+        if (item.Kind == ItemKind.Scroll && item.Bonuses.Spell?.Spell is { } spell &&
             spells(spell) is { } record)
             lines.Add(Line(Format(text[533], record.Wizard)));
 
@@ -230,7 +230,7 @@ public static class MenuDetailsBuilder
                 lines.Add(Pair(text[551], Num(charged)));
         }
 
-        if (bonuses.Resistance is { Element: not Element.Null } resistance)
+        if (bonuses.Resistance is { Element: not Element.None } resistance)
         {
             lines.Add(Line(text[543]));
 

@@ -248,8 +248,8 @@ public sealed class Minimap
     {
         float v = bound.Axis switch
         {
-            MinimapAxis.Right => at.X,
-            MinimapAxis.Height => at.Y,
+            MinimapAxis.X => at.X,
+            MinimapAxis.Y => at.Y,
             _ => at.Z,
         };
         return (bound.Below is not float below || v < below)

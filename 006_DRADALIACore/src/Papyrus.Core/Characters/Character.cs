@@ -209,7 +209,7 @@ public sealed partial class Character
 	{
 		if (Skills.Base(Skill.Wizard) < spell.Wizard)
 			return SpellLearnability.WizardTooLow;
-		if (School != MagicSchool.None && spell.School != MagicSchool.All && School != spell.School)
+		if (School != MagicSchool.None && spell.School != MagicSchool.None && School != spell.School)
 			return SpellLearnability.WrongSchool;
 		return SpellLearnability.Learnable;
 	}
@@ -312,7 +312,7 @@ public sealed partial class Character
 	public ActiveEffect? ApplyPotionEffect(RecordId potion, int power, uint timer)
 	{
 		var effects = Rules.Magic.Potion(potion)?.Effects?.Where(EffectRules.Lasting).ToList() ?? new List<Effect>();
-		return AddEffect(potion, effects, power, MagicSchool.All, 0, timer, null, null, null);
+		return AddEffect(potion, effects, power, MagicSchool.None, 0, timer, null, null, null);
 	}
 
 	/// <summary>

@@ -326,7 +326,7 @@ public sealed partial class FlagNetwork
             }
         }
         int mask = (1 << formula.Inputs.Length) - 1;
-        int bits = formula.Kind is FlagFormulaKind.GreaterLessEqual ? count : set;
+        int bits = formula.Kind is FlagFormulaKind.Count ? count : set;
         if (formula.Kind is FlagFormulaKind.Logic)
         {
             return formula.Op switch
@@ -334,8 +334,8 @@ public sealed partial class FlagNetwork
                 FlagOperation.And => (set & mask) == mask,
                 FlagOperation.Or => (set & mask) != 0,
                 FlagOperation.Xor => BitOperations.PopCount((uint)(set & mask)) == 1,
-                FlagOperation.Nand => (set & mask) == 0,
-                FlagOperation.Nor => (set & mask) == formula.Operand,
+                FlagOperation.Not => (set & mask) == 0,
+                FlagOperation.Mask => (set & mask) == formula.Operand,
                 _ => false,
             };
         }

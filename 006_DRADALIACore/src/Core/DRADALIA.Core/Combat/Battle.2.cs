@@ -48,7 +48,7 @@ public sealed partial class Battle : IMagicHost
 		var character = caster.Sheet;
 		int level = Casting.Level(character, source);
 
-		if (spell.TargetType == SpellTargetType.Unreadable)
+		if (!Enum.IsDefined(spell.TargetType))
 		{
 			SayBoth(UnavailableLine); // text 88
 			return new(target, CastResult.NotCast, CastRefusal.Unavailable, 0, 0, false);
@@ -155,7 +155,7 @@ public sealed partial class Battle : IMagicHost
 				return CastRefusal.NoCharges;
 			}
 			// an equipped wand or rod spends one of its charges.
-			if ((item.Item.Kind is ItemKind.MagicWand or ItemKind.Rod)
+			if ((item.Item.Kind is ItemKind.Wand)
 				&& caster.Sheet.Equipment.Gear.Contains(item))
 				item.Charges -= 1;
 		}
@@ -172,8 +172,8 @@ public sealed partial class Battle : IMagicHost
 		var effects = (spell.Effects ?? Array.Empty<Effect>())
 			.Where(e => e.For switch
 			{
-				EffectFor.Friendly => sameSide,
-				EffectFor.Enemy => !sameSide,
+				EffectFor.Allies => sameSide,
+				EffectFor.Opponents => !sameSide,
 				_ => true
 			}).ToList();
 		// casting.asm:preproneffect: a disabling effect fails once too many are busy with one.
@@ -251,8 +251,8 @@ public sealed partial class Battle : IMagicHost
 		bool night = PartOfDay == PartOfDay.Night;
 		return aspect switch
 		{
-			Aspect.Day => night,
-			Aspect.Night => !night,
+			Aspect.Solar => night,
+			Aspect.Lunar => !night,
 			_ => false
 		};
 	}
@@ -394,7 +394,7 @@ public sealed partial class Battle : IMagicHost
 		var (_, _, standing) = ActiveCounts;
 		if (morale > 11 || standing <= (EnemiesOnField >> 1)) return false;
 		int have = morale;
-		if (AspectOpposed(entity.Aspect == Aspect.Day ? Aspect.Day : Aspect.Night)) have--;
+		if (AspectOpposed(entity.Aspect == Aspect.Solar ? Aspect.Solar : Aspect.Lunar)) have--;
 		if (LeaderGone || LeaderNow is not { Active: true }) have -= 4;
 		have += LeaderBonus();
 		have = Math.Clamp(have, 2, 11);

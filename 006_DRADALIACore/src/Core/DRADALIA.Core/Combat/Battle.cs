@@ -109,7 +109,7 @@ namespace DRADALIA.Core.Combat
         {
             if (Current is { Controlled: false } hinted)
             {
-                if (State is CombatState.TargetPick or CombatState.TargetSpell)
+                if (State is CombatState.PlaceArea or CombatState.TargetSpell)
                 {
                     return ConfirmSpell(hinted);
                 }
@@ -145,7 +145,7 @@ namespace DRADALIA.Core.Combat
         /// also reverts the chosen action.</summary>
         public bool Cancel()
         {
-            bool cancellable = State is CombatState.TargetAttack or CombatState.TargetPick or CombatState.TargetSpell
+            bool cancellable = State is CombatState.TargetAttack or CombatState.PlaceArea or CombatState.TargetSpell
                 or CombatState.TargetThrown or CombatState.TroubadourPrompt;
             if (!cancellable || Current is not { } actor)
             {
@@ -163,7 +163,7 @@ namespace DRADALIA.Core.Combat
         void ReturnToTurn(Combatant actor)
         {
             State = CombatState.Turn;
-            actor.Flags &= ~(CombatantFlags.HealSelected | CombatantFlags.HealWholeParty | CombatantFlags.Lift | CombatantFlags.Lifted);
+            actor.Flags &= ~(CombatantFlags.LayOnHands | CombatantFlags.HealWithHerbs);
             FocusOn(actor);
             RebuildTargets(actor);
             CameraOwner = actor;
@@ -686,7 +686,7 @@ namespace DRADALIA.Core.Combat
         /// from the rest.</summary>
         void StepMarks()
         {
-            TargetSet overlay = State is CombatState.TargetPick or CombatState.TargetSpell ? TargetsB : TargetsA;
+            TargetSet overlay = State is CombatState.PlaceArea or CombatState.TargetSpell ? TargetsB : TargetsA;
             foreach (Combatant combatant in Combatants)
             {
                 if (!combatant.Freed && overlay.IsSelected(combatant.Slot))
@@ -941,6 +941,6 @@ namespace DRADALIA.Core.Combat
         }
 
         /// <summary>Whether a combatant's current spell targets its own side.</summary>
-        bool IsFriendlySpell(Combatant c) => c.CurrentSpell(this)?.Spell.TargetType == SpellTargetType.Friend;
+        bool IsFriendlySpell(Combatant c) => c.CurrentSpell(this)?.Spell.TargetType == SpellTargetType.Party;
     }
 }

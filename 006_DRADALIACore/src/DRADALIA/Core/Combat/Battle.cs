@@ -425,7 +425,7 @@ public sealed partial class Battle : IMagicHost
         body.GiveUpTicks = SwingTicks;
         body.StaysWhenStalled = true;
 
-        var flags = CombatantFlags.PartyFormatHack |
+        var flags = CombatantFlags.Active |
                     (hostile ? CombatantFlags.Hostile | CombatantFlags.FromEnemyList : CombatantFlags.None);
         var combatant = new Combatant(slot, sheet, look, body, flags)
         {

@@ -110,11 +110,11 @@ public sealed class Party(ItemCatalog items, FlagNetwork? flags = null)
         if (skill == Skill.Merchant)
             return Merchant(random);
         if (skill == Skill.Ranger)
-            return SkillCheckStep((short)(random.RollD(1, 100) - ((byte)(MostSkilled(SkillId.Ranger)?.Skills.Modified(SkillId.Ranger) ?? 0) * 10 + 80)));
+            return SkillCheckStep((short)(random.RollD(1, 100) - ((byte)(MostSkilled(Skill.Ranger)?.Skills.Modified(Skill.Ranger) ?? 0) * 10 + 80)));
         if (skill == Skill.Loremaster)
             return Pooled(Skill.Loremaster, 6, 0, random);
         if (skill == Skill.Healer)
-            return Against(Skill.Healer, random, m => m.Stats.Modified(Stat.Intelligence) * 3 + m.Skills.Modified(SkillId.Healer) * 10);
+            return Against(Skill.Healer, random, m => m.Stats.Modified(Stat.Intelligence) * 3 + m.Skills.Modified(Skill.Healer) * 10);
         if (skill == Skill.Diplomat)
         {
             int firstRes = Pooled(Skill.Diplomat, 10, 50, random);
@@ -125,15 +125,15 @@ public sealed class Party(ItemCatalog items, FlagNetwork? flags = null)
         return skill switch
         {
             Skill.Thief => Against(Skill.Thief, random, m =>
-                (ushort)(m.Stats.Modified(Stat.Intelligence) * 4 + m.Skills.Modified(SkillId.Thief) * 10)),
+                (ushort)(m.Stats.Modified(Stat.Intelligence) * 4 + m.Skills.Modified(Skill.Thief) * 10)),
             Skill.Alchemist => Against(Skill.Alchemist, random, AlchemistBonus),
             Skill.Wizard => Against(Skill.Wizard, random, m =>
-                (ushort)((m.Skills.Modified(SkillId.Wizard) * 5 + m.Stats.Modified(Stat.Intelligence)) * 2)),
+                (ushort)((m.Skills.Modified(Skill.Wizard) * 5 + m.Stats.Modified(Stat.Intelligence)) * 2)),
             Skill.Mechanic => Against(Skill.Mechanic, random, m =>
-                (ushort)((m.Skills.Modified(SkillId.Mechanic) * 5 + m.Stats.Modified(Stat.Intelligence)
+                (ushort)((m.Skills.Modified(Skill.Mechanic) * 5 + m.Stats.Modified(Stat.Intelligence)
                     + m.Stats.Modified(Stat.Dexterity)) * 2)),
             Skill.Warrior => Against(Skill.Warrior, random, m =>
-                (ushort)(m.Stats.Modified(Stat.Intelligence) + m.Skills.Modified(SkillId.Warrior) * 7
+                (ushort)(m.Stats.Modified(Stat.Intelligence) + m.Skills.Modified(Skill.Warrior) * 7
                     + m.Stats.Modified(Stat.Stamina))),
             Skill.Stealth => 0,
             _ => 0
@@ -142,12 +142,12 @@ public sealed class Party(ItemCatalog items, FlagNetwork? flags = null)
 #pragma warning restore IDE0072
 
     public static int AlchemistBonus(Character member) =>
-        member.Stats.Modified(Stat.Intelligence) * 3 + member.Skills.Modified(SkillId.Alchemist) * 6;
+        member.Stats.Modified(Stat.Intelligence) * 3 + member.Skills.Modified(Skill.Alchemist) * 6;
 
     public int SecretSearch(IRandom random)
     {
         int mSearchRange = Members.Select(m =>
-            m.Stats.Modified(Stat.Intelligence) * 3 + m.Skills.Modified(SkillId.Ranger) * 10).DefaultIfEmpty().Max();
+            m.Stats.Modified(Stat.Intelligence) * 3 + m.Skills.Modified(Skill.Ranger) * 10).DefaultIfEmpty().Max();
 
         int rollResult = random.RollD(1, 100);
         return rollResult < mSearchRange ? SkillCheckStep((short)(mSearchRange - rollResult)) : 0;
@@ -206,16 +206,16 @@ public sealed class Party(ItemCatalog items, FlagNetwork? flags = null)
     private int Merchant(IRandom random)
     {
         byte maxIntelligence = (byte)BestStat(Stat.Intelligence);
-        byte bestSkill = (byte)(MostSkilled(SkillId.Merchant)?.Skills.Modified(SkillId.Merchant) ?? 0);
+        byte bestSkill = (byte)(MostSkilled(Skill.Merchant)?.Skills.Modified(Skill.Merchant) ?? 0);
         int target = random.RollD(1, 100) - (ushort)(maxIntelligence * 3 + bestSkill * 10);
         return SkillCheckStep((short)target);
     }
 
     private int Troubadour(IRandom random)
     {
-        Character? best = MostSkilled(SkillId.Troubadour);
-        if (best == null || best.Skills.Modified(SkillId.Troubadour) == 0) return 0;
-        ushort target = (ushort)(best.Skills.Modified(SkillId.Troubadour) + best.Stats.Modified(Stat.Dexterity) * 3);
+        Character? best = MostSkilled(Skill.Troubadour);
+        if (best == null || best.Skills.Modified(Skill.Troubadour) == 0) return 0;
+        ushort target = (ushort)(best.Skills.Modified(Skill.Troubadour) + best.Stats.Modified(Stat.Dexterity) * 3);
         int roll = random.RollD(1, 100);
         byte troubadourSong = (byte)SkillCheckStep((short)(target - roll));
         return roll < target ? troubadourSong : 0;
@@ -297,7 +297,7 @@ public sealed class Party(ItemCatalog items, FlagNetwork? flags = null)
 
     public ScrollResult ReadScroll(Character member, RecordId scroll, Func<RecordId, SpellRecord> spells)
     {
-        int wizard = member.Skills.Base(SkillId.Wizard);
+        int wizard = member.Skills.Base(Skill.Wizard);
         if (wizard < 0) return ScrollResult.NotAWizard;
         ItemSpell? spell = Inventory.Find(scroll)?.Item.Bonuses.Spell;
         if (spell == null) return ScrollResult.NoSpell;

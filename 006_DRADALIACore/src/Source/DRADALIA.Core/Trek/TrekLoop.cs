@@ -399,9 +399,9 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
         switch (action)
         {
             // Opening the menu over a cut-scene or a teleport's fade would pop free-trek UI across it.
-            case MenuAction.Start: return !faded && !Teleporting ? PressOutcome.Menu : PressOutcome.Ignored;
+            case MenuAction.Start: return !faded && !Teleporting ? PressOutcome.MenuOpened : PressOutcome.Ignored;
             case MenuAction.Accept when faded || frozen || TeleportFade.Fading: return PressOutcome.Ignored;
-            case MenuAction.Accept: return UseNearest() ? PressOutcome.UsedNearest : PressOutcome.Ignored;
+            case MenuAction.Accept: return UseNearest() ? PressOutcome.Used : PressOutcome.Ignored;
             case MenuAction.Back: return frozen || !PressB() ? PressOutcome.Ignored : PressOutcome.Taken;
             default: return PressOutcome.Ignored;
         }
@@ -410,12 +410,12 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
     private PressOutcome Converse(Conversation conversation, MenuAction action)
     {
         var runner = conversation.Runner;
-        if (runner.Status != ScriptStatus.Running || runner.Page == null)
+        if (runner.Status != ScriptStatus.Showing || runner.Page == null)
             return PressOutcome.Ignored;
         switch (action)
         {
-            case MenuAction.MoveUp:
-            case MenuAction.MoveDown:
+            case MenuAction.Up:
+            case MenuAction.Down:
                 Box.MoveCursor(Ui.MenuActions.Vertical(action));
                 _host.ConversationChanged();
                 return PressOutcome.Taken;
@@ -434,9 +434,9 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
     private PressOutcome Browse(BackdropPage page, MenuAction action)
     {
         var runner = Conversation?.Runner;
-        if (page.Closing || runner is not { Status: ScriptStatus.Running, Page: { } kept })
+        if (page.Closing || runner is not { Status: ScriptStatus.Showing, Page: { } kept })
             return PressOutcome.Ignored;
-        bool back = action == MenuAction.Back && runner.Script.Mode == DialogueMode.Scroll;
+        bool back = action == MenuAction.Back && runner.Script.Mode == DialogueMode.Help;
         if (action == MenuAction.Accept || back)
         {
             // B also takes the last option, so a scroll ends from anywhere on the page.
@@ -444,7 +444,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
             Refresh();
             return PressOutcome.Taken;
         }
-        if (action is MenuAction.MoveUp or MenuAction.MoveDown)
+        if (action is MenuAction.Up or MenuAction.Down)
         {
             page.MoveCursor(Ui.MenuActions.Vertical(action));
             _host.ConversationChanged();
@@ -723,10 +723,10 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
         {
             if (Backdrop is not { Closing: false })
                 Backdrop = new BackdropPage(_font ??= new TextLayout(Game.Plugins.Get<FontRecord>(RecordId.Decimal("font", 0))), BackdropStyle.For(runner.Script.Backdrop));
-            if (runner is { Status: ScriptStatus.Running, Page: { } page })
+            if (runner is { Status: ScriptStatus.Showing, Page: { } page })
                 Backdrop.Show(page);
         }
-        else if (runner is { Status: ScriptStatus.Running, Page: { } page })
+        else if (runner is { Status: ScriptStatus.Showing, Page: { } page })
             Box.Show(page);
         _host.ConversationChanged();
     }
@@ -780,7 +780,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
             return;
         }
         var script = Game.Plugins.TryGet<Dialogue>(dialogue.Script);
-        if (script is { Mode: DialogueMode.Bulletin or DialogueMode.Scroll })
+        if (script is { Mode: DialogueMode.Sign or DialogueMode.Help })
         {
             ShowBackdrop(script, new(dialogue.RefPointBase, voxel));
             return;

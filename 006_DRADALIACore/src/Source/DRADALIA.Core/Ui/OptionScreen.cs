@@ -20,7 +20,7 @@ public sealed record OptionRow(
     string? Heading = null)
 {
     /// <summary>How many values the control steps through — 101 for a 0–100 slider, else one per value.</summary>
-    public int Steps => Kind == OptionKind.Slider ? 101 : Values.Count;
+    public int Steps => Kind == OptionKind.Volume ? 101 : Values.Count;
 
     /// <summary>The value the row holds right now.</summary>
     public int Value => Get();

@@ -15,4 +15,5 @@ public enum CombatantFlags : ushort
     LayOnHands    = 1 << 8,
     HealWithHerbs = 1 << 9,
     Newcomer      = 1 << 10,
+    LoudSteps     = 1 << 11,
 }

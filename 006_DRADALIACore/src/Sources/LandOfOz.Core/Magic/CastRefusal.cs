@@ -14,4 +14,8 @@ public enum CastRefusal
     NoCharges,
     Failed,
     Barred,
+    TooFarAway,
+    OutOfView,
+    OutClassed,
+    Clumsy,
 }

@@ -12,4 +12,5 @@ public enum PauseExitCode
     NewGame,
     Quit,
     ToTitle,
+    PlayerPreview,
 }

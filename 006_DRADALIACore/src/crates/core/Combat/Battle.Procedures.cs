@@ -63,7 +63,7 @@ public sealed partial class Battle
                 else c.Sheet.DrainStamina(1);
             }
             c.Moves = 0;
-            c.Flags &= ~CombatantFlags.PlayedRound;
+            c.Flags &= ~CombatantFlags.Moved;
         }
 
         foreach ((Combatant c, EffectAgeing ag) in AgeEffects())
@@ -113,7 +113,7 @@ public sealed partial class Battle
             combatant.EquipVisuals(_rules);
         }
 
-        State = NextState = combatant.Controlled ? CombatState.AtBreak : CombatState.Anticipation;
+        State = NextState = combatant.Controlled ? CombatState.AI : CombatState.Turn;
         _stickCentred = true;
 
         if (!combatant.Fleeing) RebuildTargets(combatant);
@@ -123,7 +123,7 @@ public sealed partial class Battle
     {
         if (c.Spell.Source != SpellSourceKind.Gear || c.Spell.Index >= c.Sheet.Equipment.Gear.Count) return;
         ItemInstance? item = c.Sheet.Equipment.Gear[c.Spell.Index];
-        if (item is not { Charges: 0 } || item.Item.Kind is not (ItemKind.Scroll or ItemKind.Charm)) return;
+        if (item is not { Charges: 0 } || item.Item.Kind is not (ItemKind.Scroll or ItemKind.Amulet)) return;
         c.Sheet.Equipment.RemoveGear(c.Spell.Index);
         c.Spell = SpellChoice.None;
     }
@@ -191,9 +191,9 @@ public sealed partial class Battle
     }
 
     internal static bool Resists(Element resistance, Element element) => resistance == element
-        || (resistance == Element.Nullifying && element is Element.Protective or Element.WindGuard)
-        || (resistance == Element.Ethereal && element is not (Element.None or Element.Nullifying
-            or Element.Protective or Element.WindGuard or Element.EarthGuard));
+        || (resistance == Element.Physical && element is Element.Cutting or Element.Smashing)
+        || (resistance == Element.Magic && element is not (Element.None or Element.Physical
+            or Element.Cutting or Element.Smashing or Element.Holy));
 }
 
 public sealed record BattleSpoils(int Gold, int Experience, ItemPile Loot,

@@ -40,8 +40,8 @@ public sealed class Item
     public int? BatteryCapacity => Bonuses.Stat is { Stat: var s } && s == StaminaStat
         ? Bonuses.Stat.Amount : null;
 
-    public bool IsGear => Kind is ItemKind.Pauldrons or ItemKind.BraceletsLeft
-        or ItemKind.BraceletsRight or ItemKind.Boots or ItemKind.Gloves or ItemKind.Belt
+    public bool IsGear => Kind is ItemKind.Helmet
+        or ItemKind.Boots or ItemKind.Gloves or ItemKind.Belt
         or ItemKind.Cloak or ItemKind.Ring or ItemKind.Amulet;
 
     public static Item From(WeaponRecord w)
@@ -49,7 +49,7 @@ public sealed class Item
 
     public static Item From(ArmorRecord a)
         => new(a.Id, a.Name, a.Icon, a.Price,
-            a.Slot == ArmorSlot.Shield ? ItemKind.Shield : ItemKind.Helm, a.Bonuses, a.Traits)
+            a.Slot == ArmorSlot.Shield ? ItemKind.Shield : ItemKind.Armor, a.Bonuses, a.Traits)
         { Armor = a };
 
     public static Item From(ItemRecord i)

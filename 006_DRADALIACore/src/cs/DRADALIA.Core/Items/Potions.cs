@@ -15,20 +15,20 @@ public static class Potions
     public static PotionUse Use(Item item) => item.Kind == ItemKind.Potion
         ? item.Gear?.Use ?? default : default;
 
-    public static bool IsFlask(Item item) => Use(item).HasFlag(PotionUse.Flask);
+    public static bool IsFlask(Item item) => Use(item).HasFlag(PotionUse.Throw);
     public static bool IsFlask(ItemRecord potion)
-        => potion.Kind == ItemKind.Potion && (potion.Use ?? default).HasFlag(PotionUse.Flask);
+        => potion.Kind == ItemKind.Potion && (potion.Use ?? default).HasFlag(PotionUse.Throw);
 
     public static DrinkResult CanDrink(Character member, Item potion,
         bool inBattle = false)
     {
         var effects = potion.Gear?.Effects;
-        var need = inBattle ? PotionUse.Combat : PotionUse.Trek;
+        var need = inBattle ? PotionUse.DrinkInBattle : PotionUse.DrinkInTrek;
         if (potion.Gear is not { } drinkable || effects is not { Count: >= 1 }
             || IsFlask(potion) || !Use(potion).HasFlag(need)) return DrinkResult.NotInTrek;
         if (drinkable.Duration is not null && effects.Any(EffectRules.Lasting))
-            return member.HasEffect(drinkable.Id) ? DrinkResult.NoNeed : DrinkResult.Drunk;
-        return effects.Any(e => WouldDo(member, e)) ? DrinkResult.Drunk : DrinkResult.NoNeed;
+            return member.HasEffect(drinkable.Id) ? DrinkResult.NotNow : DrinkResult.Drunk;
+        return effects.Any(e => WouldDo(member, e)) ? DrinkResult.Drunk : DrinkResult.NotNow;
     }
 
     private static bool WouldDo(Character member, Effect effect) => effect switch
@@ -49,7 +49,7 @@ public static class Potions
         if (refused != DrinkResult.Drunk) return refused;
         var record = item.Gear!;
         var target = new EffectTarget(member, on, host);
-        var landing = new Landing(record.Id, MagicSchool.Conditional, 0, Margin, target,
+        var landing = new Landing(record.Id, MagicSchool.None, 0, Margin, target,
             target, random) { RecordMargin = 0 };
         var result = EffectLanding.Land(record.Effects, record.Duration, landing);
         if (result.Dice is { } dice) member.TakeDamage(random.RollD(dice & 0xFF, 6), on);

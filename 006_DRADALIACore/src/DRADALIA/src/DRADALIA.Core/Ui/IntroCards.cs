@@ -63,7 +63,7 @@ public sealed class IntroCards(bool skippable)
 
 	public bool Press(MenuAction action)
 	{
-		if (!Skippable || action is not (MenuAction.Start or MenuAction.Accept or MenuAction.Cancel)) return false;
+		if (!Skippable || action is not (MenuAction.Start or MenuAction.Accept or MenuAction.Back)) return false;
 		Skipped = Ticks - _played;
 		_index = Cards.Count;
 		Alpha = 0;

@@ -6,7 +6,7 @@ namespace DRADALIA.Core.Ui;
 // Which kinds precede which in a listing; unlisted kinds follow.
 public static class InventoryOrder
 {
-	private static readonly ItemKind[] KindOrder = [ItemKind.Weapon, ItemKind.EquippedShield, ItemKind.EquippedPack, ItemKind.Potion, ItemKind.Stat, ItemKind.Battle, ItemKind.Key, ItemKind.Junk, ItemKind.Redeemable];
+	private static readonly ItemKind[] KindOrder = [ItemKind.Weapon, ItemKind.Shield, ItemKind.Armor, ItemKind.Potion, ItemKind.Ring, ItemKind.Wand, ItemKind.Key, ItemKind.Misc, ItemKind.Scroll];
 	public static IReadOnlyList<ItemKind> Kinds => KindOrder;
 
 	// Kind rank first, then the name, compared ordinally.

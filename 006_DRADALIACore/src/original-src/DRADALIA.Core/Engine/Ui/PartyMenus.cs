@@ -223,9 +223,9 @@ public static class PartyMenuRows
 
     public static Aspect SpellAspect(SpellRecord spell) => spell.Special switch
     {
-        SpellSpecial.HealerRestore => Aspect.Cleric,
-        SpellSpecial.ClericHeal => Aspect.Wizard,
-        _ => Aspect.Fighter,
+        SpellSpecial.SolarAspect => Aspect.Solar,
+        SpellSpecial.LunarAspect => Aspect.Lunar,
+        _ => Aspect.None,
     };
 
     public static ExperienceLines Experience(Character character, MenuText text) => new(

@@ -154,7 +154,7 @@ public sealed class Combatant
 		{
 			if (weaponRecord.Range == 0)
 				Action = CombatAction.Melee;
-			else if (weaponRecord.Class is WeaponClass.Throwing or WeaponClass.Pole ||
+			else if (weaponRecord.Class is WeaponClass.Thrown or WeaponClass.Pole ||
 				rules?.CloseRange?.Contains(weaponRecord.Id) == true)
 				Action = CombatAction.MeleeOrRanged;
 			else
