@@ -267,7 +267,7 @@ public sealed class GameState : IScriptWorld
     public void EnterTerrain(int terrain)
     {
         Weather.SetTerrain(terrain);
-        Weather.Frame(Clock.Date.PartOfDay, Clock.Date.Season, Terrain(terrain), Random.World, Random.Cosmetic, announce: true);
+        Weather.Frame(Clock.Date.PartOfDay, Clock.Date.Season, Terrain(terrain), Random.World, Random.Cosmetic);
         WriteStateFlags();
         this.StateFlags.SetTerrain(terrain);
     }
@@ -291,14 +291,14 @@ public sealed class GameState : IScriptWorld
     public void Lapse(int hours)
     {
         Clock.Time = (uint)((ulong)((long)Clock.Time + hours * 216000L) % 1741824000ul);
-        Weather.Frame(Clock.Date.PartOfDay, Clock.Date.Season, Terrain(Weather.Terrain), Random.World, Random.Cosmetic, announce: true);
+        Weather.Frame(Clock.Date.PartOfDay, Clock.Date.Season, Terrain(Weather.Terrain), Random.World, Random.Cosmetic);
         WriteStateFlags();
     }
 
     public void AdvanceTurn()
     {
         Clock.Time = (uint)((Clock.Time + (ulong)TurnTime) % 1741824000ul);
-        Weather.Frame(Clock.Date.PartOfDay, Clock.Date.Season, Terrain(Weather.Terrain), Random.World, Random.Cosmetic, announce: true);
+        Weather.Frame(Clock.Date.PartOfDay, Clock.Date.Season, Terrain(Weather.Terrain), Random.World, Random.Cosmetic);
         WriteStateFlags();
     }
 
@@ -424,7 +424,7 @@ public sealed class GameState : IScriptWorld
     public void WakeNextMorning()
     {
         Clock.Time = (uint)((Clock.Time - Clock.Time % 5184000u + 5184000u + 1296000ul) % 1741824000ul);
-        Weather.Frame(Clock.Date.PartOfDay, Clock.Date.Season, Terrain(Weather.Terrain), Random.World, Random.Cosmetic, announce: true);
+        Weather.Frame(Clock.Date.PartOfDay, Clock.Date.Season, Terrain(Weather.Terrain), Random.World, Random.Cosmetic);
         WriteStateFlags();
     }
 

@@ -143,7 +143,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 		{
 			GainExperience(a, points, weapon.Class);
 		}
-		result.Damage = damage;
+		result = result with { Damage = damage };
 		return result;
 	}
 
@@ -296,7 +296,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 	{
 		AiScores aiScores = Opponents(ai);
 		ScoreByDistance(ai, aiScores, crowded: true);
-		aiScores.Sort(keepBest: true, Game.Random.Sort);
+		aiScores.Sort(ascending: true, Game.Random.Sort);
 		return aiScores;
 	}
 
@@ -304,7 +304,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 	{
 		AiScores aiScores = Opponents(ai);
 		ScoreAttackCells(ai, aiScores, ai.Combatant.Action);
-		aiScores.Sort(keepBest: false, Game.Random.Sort);
+		aiScores.Sort(ascending: false, Game.Random.Sort);
 		return aiScores;
 	}
 
@@ -325,7 +325,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 			}
 		}
 		ScoreByDistance(ai, aiScores, crowded: true);
-		aiScores.Sort(keepBest: true, Game.Random.Sort);
+		aiScores.Sort(ascending: true, Game.Random.Sort);
 		return aiScores;
 	}
 
@@ -336,7 +336,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 		{
 			AiScores meleeScores = CollectAttackCells(ai, CombatAction.Melee);
 			ScoreAttackCells(ai, meleeScores, CombatAction.Melee);
-			meleeScores.Sort(keepBest: false, Game.Random.Sort);
+			meleeScores.Sort(ascending: false, Game.Random.Sort);
 			ai.Wanted = AiKind.Melee;
 			return meleeScores;
 		}
@@ -357,7 +357,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 			reachScores = Opponents(ai);
 			FarthestCell(ai, reachScores);
 		}
-		reachScores.Sort(keepBest: true, Game.Random.Sort);
+		reachScores.Sort(ascending: true, Game.Random.Sort);
 		bool unthreatened = reachScores.Count > 0 && reachScores[0].Score == 0;
 		if (unthreatened)
 		{
@@ -382,7 +382,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 			aiScores = Opponents(ai);
 		}
 		ScoreAttackCells(ai, aiScores, action);
-		aiScores.Sort(keepBest: false, Game.Random.Sort);
+		aiScores.Sort(ascending: false, Game.Random.Sort);
 		ai.Wanted = AiKind.Melee;
 		return aiScores;
 	}

@@ -280,6 +280,15 @@ public sealed class MapSounds
         public Func<bool> There { get; }
         public bool Orphaned;
         public int Countdown;
+
+        public Bubble(LoadedMap map, Records.SoundObject sound, System.Numerics.Vector3 position, Func<bool> there)
+            : base(sound.Sound, sound.Volume, sound.Flags.HasFlag(Records.SoundFlags.Loop))
+        {
+            Map = map;
+            Sound = sound;
+            Position = position;
+            There = there;
+        }
     }
 
     private readonly List<Bubble> _bubbles = new();

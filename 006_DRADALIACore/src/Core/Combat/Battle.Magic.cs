@@ -168,7 +168,7 @@ public sealed partial class Battle : IMagicHost
             var learns = skill.IsShield ? shadow.Skills.Modified(skill) == 0 : shadow.Skills.Modified(skill) != 0;
             if (learns)
             {
-                member.Skills.Train(skill, ShadowGain(SkillRank(shadow, skill), SkillRank(member, skill), boost));
+                member.Skills.Train(skill, ShadowMargin(CappedSkill(shadow, skill), CappedSkill(member, skill), boost));
             }
         }
 
@@ -177,7 +177,7 @@ public sealed partial class Battle : IMagicHost
             var own = member.FindSpell(learned.Spell.Id);
             if (own != null)
             {
-                own.Level = Math.Min(own.Level + ShadowGain(learned.Level, own.Level, boost), boost.SpellCap);
+                own.Level = Math.Min(own.Level + ShadowMargin(learned.Level, own.Level, boost), boost.SpellCap);
             }
             else
             {

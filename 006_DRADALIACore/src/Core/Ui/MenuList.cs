@@ -44,9 +44,9 @@ public sealed class MenuList<TRow>
 	}
 
 	/// A row can go, so the cursor may not stay past the end.
-	public void Replace(IReadOnlyList<TRow> rows, bool resetPastEnd)
+	public void Replace(IReadOnlyList<TRow> rows, bool resetCursor = false)
 	{
-		if (resetPastEnd && Cursor >= rows.Count) { Cursor = 0; First = 0; }
+		if (resetCursor && Cursor >= rows.Count) { Cursor = 0; First = 0; }
 		Rows = rows;
 	}
 
@@ -109,6 +109,7 @@ public sealed class MenuOverlay
 		: Details.Showing ? MenuPopupLayer.Details
 		: null;
 	public Rgba Highlight => _pulse.Now(MenuPulse.ScrollFrom, MenuPulse.ScrollTo);
+	public bool HasPopup => Message is not null || Help is not null || Choice is not null;
 
 	public void Say(MenuMessage message) => Message = message;
 	public void Say(string text) => Message = new MenuMessage(text);

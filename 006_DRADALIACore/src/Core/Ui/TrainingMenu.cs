@@ -248,7 +248,7 @@ public sealed class TrainingMenu : IPartyWindow
         if (known is null)
             return (Discount(row.Spell.Spell.TrainingCost, rules), rules.Training.FirstLevelGold);
         var cost = known.Level < rules.Training.SpellMaxLevel
-            ? Discount((known.Level + 1) * (known.Level + 1) * row.Spell.Spell.TrainingCost, rules) : null;
+            ? (uint?)Discount((known.Level + 1) * (known.Level + 1) * row.Spell.Spell.TrainingCost, rules) : null;
         return (cost, (known.Level + 1) * rules.Training.GoldPerLevel);
     }
 

@@ -13,7 +13,7 @@ namespace DRADALIA.Core.Ui;
 public sealed class TrekHud
 {
     private readonly Dictionary<RecordId, MinimapRecord> _minimaps;
-    private readonly FrameGate _frame;
+    private readonly FrameGate _frame = new(Cadence.TicksPerFrame);
     private bool? _outdoors;
 
     public TrekHud(GameState game)

@@ -87,7 +87,7 @@ public sealed class OptionsMenu
 
     private OptionRow BindingRow(GameControl control, string? heading) => new(
         control.Label, OptionKind.Binding, () => 0, _ => { }, [],
-        Getter: () => Binding.Describe(Bindings.Get(control.Id, Device)),
+        Shown: () => Binding.Describe(Bindings.Get(control.Id, Device)),
         Control: control.Id, Heading: heading);
 
     private OptionRow SourcesRow(GameControl control, string? heading)
@@ -105,7 +105,7 @@ public sealed class OptionsMenu
             Get: () => Math.Max(0, sets.FindIndex(set => set.SequenceEqual(Bindings.Get(control.Id, device)))),
             Set: v => Report(Bindings.SetSources(control.Id, device, sets[v])),
             Values: [.. sets.Select(Binding.Describe)],
-            Link: default, GapBefore: false, Getter: null, Control: control.Id, Heading: heading);
+            Link: default, GapBefore: false, Shown: null, Control: control.Id, Heading: heading);
     }
 
     /// <summary>Starts a prompt on a binding row or runs a command row; true when it was consumed.</summary>

@@ -85,7 +85,7 @@ public sealed class AudioKeys
         var loudness = (byte)(volume * _audio.SoundVolume);
         body.Slot ^= 1;
         _audio.Stop(body.Slots[body.Slot]);
-        body.Slots[body.Slot] = loudness == 0 ? default : _audio.Start(file, loudness, pan);
+        body.Slots[body.Slot] = loudness == 0 ? default : _audio.Start(file, loudness, pan, false);
     }
 
     sealed class SoundingMotion(AudioKeys keys, IActorMotion animation, BodyAudio body, BodySounds profile,

@@ -58,9 +58,9 @@ public sealed class FollowCamera
     private int _distanceTimer;
 
     /// <summary>The leash numbers of interior levels.</summary>
-    public static readonly LeashNumbers Interior = new(
-        Rise: 2f, AimRise: 4f, Leash: 0.5f, Arrival: 2.5f, Forward: 1.5f, Height: 3f,
-        AimRate: 16f, PositionRate: 32f, OutWard: 0.25f, Lead: 0.1f);
+    public static readonly Cameras.LeashNumbers Interior = new(
+        Near: 2f, Far: 4f, OrbitLow: 0.5f, OrbitHigh: 2.5f, Rise: 1.5f, Behind: 3f,
+        AimRate: 16f, Rate: 32f, AimMost: 0.25f, Most: 0.1f);
 
     /// <summary>See <see cref="Step"/>.</summary>
     private HoldState _hold;
@@ -362,7 +362,7 @@ public sealed class FollowCamera
         float Height, float AimRate, float PositionRate, float OutWard, float Lead);
 
     /// <summary>A leashed camera step: the position goal is raised above the aim and kept between the near and far leash around him, the camera kept off walls, and a goal blocked from the aim is moved out beside him.</summary>
-    public void StepLeashed(CollisionWorld world, Vector3 target, Vector2 heading, LeashNumbers numbers, bool rise = true)
+    public void StepLeashed(CollisionWorld world, Vector3 target, Vector2 heading, Cameras.LeashNumbers numbers, bool rise = true)
     {
         var (minSpan, leash, low, high, lift, distance, aimRate, positionRate,
             aimMost, positionMost) = numbers;
@@ -420,7 +420,7 @@ public sealed class FollowCamera
         {
             //a goal hidden from the aim is moved out behind him
             _rescueWait = InteriorRescueTicks;
-            Vector2 outward = SafeNormalize.Above(back);
+            Vector2 outward = SafeNormalize.Of(back);
             Vector3 onward = new(AimGoal.X + (distance * outward.X), PositionGoal.Y, AimGoal.Z + (distance * outward.Y));
             PositionGoal = SpherePhysics.Sweep(world, Aim, onward, 0.25f, true, out Vector3 stopped, out _)
                 ? stopped : onward;

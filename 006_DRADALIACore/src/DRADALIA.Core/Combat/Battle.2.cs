@@ -182,7 +182,7 @@ public sealed partial class Battle : IMagicHost
             if (!Potions.Use(item).HasFlag(PotionUse.DrinkInBattle) || !inv.Has(item.Id))
                 continue;
             if (
-                Potions.CanDrink(c.Sheet, item, readied: true)
+                Potions.CanDrink(c.Sheet, item, inBattle: true)
                 != DrinkResult.Drunk
             )
                 continue;
@@ -200,7 +200,7 @@ public sealed partial class Battle : IMagicHost
         Equipment eq = c.Sheet.Equipment;
         void Add(ItemInstance? i, SpellChoice sk)
         {
-            if ((i?.Item.Spell) is not { } s)
+            if (i?.Item.Bonuses.Spell is not { } kept || Game.Rules.Magic.Spell(kept.Spell) is not { } s)
                 return;
             rows.Add(
                 new CombatMenuRow(
@@ -598,7 +598,7 @@ public sealed partial class Battle : IMagicHost
         Lines.Queue(line);
     }
 
-    private static string Format(string line, string[] values)
+    private static string Format(string line, params string[] values)
     {
         foreach (string value in values)
         {

@@ -37,7 +37,7 @@ public sealed partial class Battle : IMagicHost
     public const float PullBackDistance = 5f;
     public const float AimStep = 0.8f;
     public const float AimPick = 1f;
-    private static readonly int[] KeptRequests;
+    private static readonly int[] KeptRequests = [Body.Idle, Body.Walk, Body.Run, Body.Dying, Body.Sneak];
     private int _actionTimer;
     private bool _turning;
     private Vector2? _aimTurn;
@@ -83,7 +83,7 @@ public sealed partial class Battle : IMagicHost
     public const int NoAmbushRoll = 2;
     public const int MaxFleePoints = 8;
     public const int BeginsAction = 0;
-    private static readonly EntityBody NoBody;
+    private static readonly EntityBody NoBody = new(default, PlayerMotion.Radius, 1f, 1f);
     public const int VortexLine = 128;
     public const int DissipatesLine = 240;
     public const int VanishFrames = 60;
@@ -598,7 +598,7 @@ public sealed partial class Battle : IMagicHost
         var c = ai.Combatant;
         var equip = c.Sheet.Equipment;
         var lowered = equip.RemoveWeapon();
-        if (equip.EquipWeapon(spare) != WeaponEquipResult.Ok) equip.Restore(spare, -1);
+        if (equip.EquipWeapon(spare) != EquipRefusal.None) equip.Restore(spare, -1);
         ai.Spare = lowered;
         c.Drawn = _rules.Missiles?.Any(m => m.Weapon == spare.Id) ?? false;
         Write(Line(ChangesWeaponsLine, c));

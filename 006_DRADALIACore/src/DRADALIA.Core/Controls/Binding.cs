@@ -29,6 +29,9 @@ public static class Binding
         }
     }
 
+    /// <summary>Whether the binding is one of a kind this build knows.</summary>
+    public static bool IsValid(string binding) => DeviceOf(binding) is not null;
+
     public static bool IsSource(string binding) => binding.StartsWith("Source:", StringComparison.Ordinal);
 
     /// <summary>What the player sees for one binding.</summary>

@@ -65,6 +65,9 @@ public sealed class Container
 		return TrapLevel != 0 ? ContainerStep.Trap : LockLevel != 0 ? ContainerStep.Lock : ContainerStep.Open;
 	}
 
+	/// <summary>Whether there is anything left to do with it: not opened or blown open.</summary>
+	public bool Usable(FlagNetwork flags) => Next(flags) != ContainerStep.Gone;
+
 	public LockResult PickLock(Party party)
 	{
 		var result = Containers.PickLock(party, LockLevel);

@@ -120,7 +120,7 @@ public sealed class Equipment
     {
         Armor = armor;
         ApplyArmor(armor, 1);
-        _owner.PutOnEnchantment(armor, wearing: true);
+        _owner.PutOnEnchantment(armor, start: true);
     }
 
     public EquipRefusal EquipShield(ItemInstance shield)
@@ -129,7 +129,7 @@ public sealed class Equipment
             return EquipRefusal.CantUse;
         Shield = shield;
         ApplyArmor(shield, 1);
-        _owner.PutOnEnchantment(shield, wearing: true);
+        _owner.PutOnEnchantment(shield, start: true);
         return EquipRefusal.None;
     }
 
@@ -143,7 +143,7 @@ public sealed class Equipment
         Bonus(gear, 1);
         _owner.Protection = (byte)(_owner.Protection + gear.Item.Protection);
         _owner.Damage = (byte)(_owner.Damage + gear.Item.Damage);
-        _owner.PutOnEnchantment(gear, wearing: true);
+        _owner.PutOnEnchantment(gear, start: true);
         return EquipRefusal.None;
     }
 
@@ -213,7 +213,7 @@ public sealed class Equipment
     public void Restore(ItemInstance item, int gearSlot = -1)
     {
         if (item.Item.Kind != ItemKind.Weapon)
-            _owner.PutOnEnchantment(item, wearing: false);
+            _owner.PutOnEnchantment(item, start: false);
         switch (item.Item.Kind)
         {
             case ItemKind.Weapon: Weapon = item; break;

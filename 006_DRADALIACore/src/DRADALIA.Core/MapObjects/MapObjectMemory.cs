@@ -57,7 +57,7 @@ public sealed class MapObjectMemory
 	/// <remarks>
 	/// With the table full, the beaten entries go first, then the random lines, then everything.
 	/// </remarks>
-	public MemoryEntry Remember(Memory key, int value, int lifetime = Long)
+	public MemoryEntry Remember(Memory key, int value = 0, int lifetime = Long)
 	{
 		_misses++;
 		if (_entries.Count < Slots) {

@@ -171,7 +171,7 @@ public sealed class Reach
             (placed, found) = Body.SetDown(world, placed, 0.5f);
 
         return !found && sideways
-            ? Body.SetDown(world, at, 0.5f, rng: new Lcg(0))
+            ? Body.SetDown(world, at, 0.5f, random: new Lcg(0))
             : (placed, found);
     }
 
@@ -204,7 +204,7 @@ public sealed class Reach
     static Vector3? Rest(CollisionWorld world, Vector3 at, Vector2 way, Options options,
         ActorClips clips, ActorRecord actor, List<Cell>? passed)
         => Rest(Player(at, way, options), world, way, options,
-            new(actor, clips, new(0)), passed);
+            new(actor, clips, new Lcg(0)), passed);
 
     static Vector3? Rest(PlayerMotion player, CollisionWorld world, Vector2 way,
         Options options, ActorMotion animation, List<Cell>? passed)

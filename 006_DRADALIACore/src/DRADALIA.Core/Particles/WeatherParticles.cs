@@ -197,8 +197,8 @@ public sealed class WeatherParticles : IPrecipitationEmitters
     {
         if (Current is not { } p) return;
 
-        if (p.OwnsSplashes()) _head.Free(p.Splashes, keep: false);
-        if (p.Ours()) _head.Free(p.Drops, keep: false);
+        if (p.OwnsSplashes()) _head.Free(p.Splashes, wait: false);
+        if (p.Ours()) _head.Free(p.Drops, wait: false);
 
         Current = null;
     }
@@ -208,8 +208,8 @@ public sealed class WeatherParticles : IPrecipitationEmitters
     {
         foreach (var p in _pairs)
         {
-            if (p.OwnsSplashes()) _head.Free(p.Splashes, keep: false);
-            if (p.Ours()) _head.Free(p.Drops, keep: false);
+            if (p.OwnsSplashes()) _head.Free(p.Splashes, wait: false);
+            if (p.Ours()) _head.Free(p.Drops, wait: false);
         }
         _pairs.Clear();
         Current = null;
@@ -245,7 +245,7 @@ public sealed class WeatherParticles : IPrecipitationEmitters
             pair.SpawnDrops, pair.Land);
         if (emitter is null)
         {
-            _head.Free(splashes, keep: false);
+            _head.Free(splashes, wait: false);
             return null!;
         }
 

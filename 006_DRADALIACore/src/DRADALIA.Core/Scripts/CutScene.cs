@@ -120,7 +120,7 @@ public sealed class CutScene
                 turner.Body.Face(new Vector2(at.X - turnEye.X, at.Z - turnEye.Z));
                 break;
             case MoveCue move when Speaker(move.Actor, "walk") is { } walker && Point(move.RefPoint) is { } goal:
-                walker.Body.GoTo(new Vector2(goal.X, goal.Z), speed: 1f, walk: !move.Run);
+                walker.Body.GoTo(new Vector2(goal.X, goal.Z), radius: 1f, walk: !move.Run);
                 break;
             case AnimateCue { Actor: { } performer } animate:
                 _talk.Animated();
@@ -259,7 +259,7 @@ public sealed class CutScene
                 Box.MoveCursor(MenuActions.Vertical(action));
                 return true;
             case MenuAction.Accept:
-                if (Box.Accept(Runner, advance => Press(advance)) is not DialogueFlow.Wait)
+                if (Box.Accept(Runner, advance => Press(advance)) is not DialogueAccept.ShowedChoices)
                     ShowPage(force: true);
                 return true;
             default: return false;
@@ -313,7 +313,7 @@ public sealed class CutScene
 
         stage.Audio.HoldMusic = Fade.Fading;
         stage.StepSounds(Camera.Aim);
-        stage.StepWeather(skyDrawn, stage.Precipitation, rainStands: false);
+        stage.StepWeather(skyDrawn, stage.Precipitation, fogLifted: false);
     }
 
     /// <summary>Step one tick: the bodies, the cameras, the script and the fades.</summary>
@@ -384,7 +384,7 @@ public sealed class CutScene
     public void Start()
     {
         Runner.Start();
-        Fade.In(FadePerTick, start: true);
+        Fade.In(FadePerTick, fromBlack: true);
         CheckEnd();
     }
 

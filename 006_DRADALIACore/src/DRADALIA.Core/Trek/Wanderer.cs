@@ -80,7 +80,7 @@ public sealed class Wanderer
         Timer = (ushort)node.Wait;
         GoesBack = false;
         Goal = new Vector2(node.Position.X + Map.Origin.X, node.Position.Z + Map.Origin.Z);
-        if ((node.Flags & WanderNodeFlags.TurnOnArrival) != 0)
+        if ((node.Flags & WanderFlags.Rotate) != 0)
             Goal = Vector2.Normalize(new Vector2(Body.Sphere.Position.X, Body.Sphere.Position.Z) - Goal);
     }
 
@@ -101,7 +101,7 @@ public sealed class Wanderer
         };
         var chosen = next is { } id ? Map[MapRecord.IndexOf(id)] as WanderNodeObject ?? node : node;
         Take(chosen);
-        if ((chosen.Flags & WanderNodeFlags.Roaming) == 0) return;
+        if ((chosen.Flags & WanderFlags.Move) == 0) return;
         var angle = random.Float(MathF.Tau);
         var spread = random.Float(chosen.Scatter);
         Goal += new Vector2(MathF.Sin(angle), MathF.Cos(angle)) * spread;
@@ -116,9 +116,65 @@ public sealed class Wanderer
         Calmed = false;
         var node = Node;
         if (node is null) return;
-        if ((node.Flags & WanderNodeFlags.Roaming) != 0
+        if ((node.Flags & WanderFlags.Move) != 0
             && Vector2.Distance(new Vector2(Body.Sphere.Position.X, Body.Sphere.Position.Z), Goal) > node.WanderRadius)
             Body.GoTo(Goal, node.WanderRadius, (Party.Flags & PartyFlags.Walks) != 0);
-        if ((node.Flags & WanderNodeFlags.TurnOnArrival) != 0) Body.Face(-Goal);
+        if ((node.Flags & WanderFlags.Rotate) != 0) Body.Face(-Goal);
+    }
+    /// <summary>
+    /// One tick. A party that talks turns to a player who comes within <see cref="FaceDistance"/>,
+    /// and says so. One that hunts notices a player it can see inside the range their gait gives
+    /// away, and runs after them until they leave its leash; otherwise it walks its nodes, waiting
+    /// out each node's timer once it has got there.
+    /// </summary>
+    /// <returns>True when a party that talks has the player near.</returns>
+    internal bool Tick(WanderTick tick)
+    {
+        Noticed = false;
+        Vector2 here = new(Body.Sphere.Position.X, Body.Sphere.Position.Z);
+        Vector2 player = new(tick.Player.X, tick.Player.Z);
+        float distance = Vector2.Distance(here, player);
+
+        if (!Hunts)
+        {
+            if (distance > FaceDistance) { Roam(tick.Random); return false; }
+            Body.Face(player - here);
+            return true;
+        }
+
+        Ranges = new NoticeRanges(Perception, tick.Sneak);
+        if (!Calmed && !Chasing && distance <= Ranges.Value.For(tick.PlayerRequest)
+            && !SpherePhysics.Sweep(tick.World, Body.Sphere.Position, tick.Player, AmbushSweepRadius, true, out _, out _))
+        {
+            Noticed = Chasing = true;
+            GoesBack = false;
+        }
+
+        if (Chasing)
+        {
+            if (Calmed || Vector2.Distance(player, Home) > Leash)
+            {
+                Chasing = false;
+                GoesBack = true;
+                Timer = GiveUpTicks;
+                Resume();
+                return false;
+            }
+            Body.GoTo(player, Body.ScaledRadius, false);
+            return false;
+        }
+
+        Roam(tick.Random);
+        return false;
+    }
+
+    /// <summary>Once it stands at its goal, counts its timer down, then heads for the next node.</summary>
+    private void Roam(IRandom random)
+    {
+        if (Body.Moving || Body.Held) return;
+        if (Timer > 0) { Timer--; return; }
+        GoesBack = false;
+        Choose(random);
+        Resume();
     }
 }

@@ -41,9 +41,9 @@ public readonly record struct NoticeRanges(float Walking, float Sneak)
     /// <summary>Which range a sight request falls under.</summary>
     public float For(int request) => request switch
     {
-        (int)MonsterToPlayer.Running => Running,
-        (int)MonsterToPlayer.Walking => Walking,
-        (int)MonsterToPlayer.WalkingSilently => Sneaking,
+        Body.Run => Running,
+        Body.Walk => Walking,
+        Body.Sneak => Sneaking,
         _ => Other
     };
 
@@ -103,7 +103,7 @@ public sealed class Wanderers
             var id = new Memory(MapRecord.VoxelId(map.Record.Id, party.Index), MemoryKind.Beaten, 0);
             if (memory.Find(id) is not null) continue;
             if (party.Home is not { } home || map[MapRecord.IndexOf(home)] is not WanderNodeObject start) continue;
-            if ((start.Flags & WanderNodeFlags.Roaming) == 0) continue;
+            if ((start.Flags & WanderFlags.Move) == 0) continue;
             if (Plugins.TryGet<DbRecord>(party.Entity)?.Body is not { } body) continue;
 
             var at = map.Origin + party.Position;

@@ -136,7 +136,7 @@ public sealed class BarterMenu : IPartyWindow
         if (Confirm is not null || Choice is not null || DetailsPane.Showing) return true;
         if (Loot is null || Loot.Loot.Stacks.Count == 0) return false;       // emptied: nothing lost by going
         if (Loot.CanLeave) Overlay.Ask(MenuChoice.Question(Party.Text[485], [Party.Text[487], Party.Text[486]]));
-        else Overlay.Say(new MenuMessage(Party.Text[532], false, WindowAnchor: (155, 40), TextRight: 150));
+        else Overlay.Say(new MenuMessage(Party.Text[532], false, Box: (155, 40), Wrap: 150));
         return true;
     }
 

@@ -5,4 +5,4 @@ using DRADALIA.Plugins.Records;
 
 namespace DRADALIA.Core.Ui;
 
-public sealed record CombatMenuRow(CombatMenuChoice Choice, string Text, RecordId? Icon, Rgba Color, SpellChoice Spell = default, Item? Potion = null);
+public sealed record CombatMenuRow(CombatMenuChoice Choice, string Text, RecordId? Icon, Rgba Color, SpellChoice Spell = default, Item? Potion = null, int? Charges = null);

@@ -57,11 +57,11 @@ public sealed class Conversation
     {
         var map = wanderer.Map;
         var party = wanderer.Party;
-        if (party.Dialogue is not { } id || (party.Flags & ActorFlags.Dialogue) != 0
+        if (party.Dialogue is not { } id || (party.Flags & PartyFlags.Silent) != 0
                                          || game.Plugins.TryGet<DialogueRecord>(id) is not { } script) return null;
 
         var conversation = new Conversation(game, script,
-            new ScriptStart(MonsterPartyObject: MapRecord.VoxelId(map.Record.Id, party.Index)), host, player, wanderer);
+            new ScriptStart(MapObject: MapRecord.VoxelId(map.Record.Id, party.Index)), host, player, wanderer);
         conversation.Runner.Start();
         conversation.Hold();
 

@@ -26,7 +26,7 @@ public static class CaptionBox
         int left = (screenWidth - 320) / 2;
         int originY = screenHeight - 240;           // the 320x240 frame sits at the bottom of the screen
         return new CaptionBoxLayout(
-            new FeatheredPanel(new ScreenRect(left + 16, originY + top, left + 320 - 16, screenHeight), GradientHeight),
+            new FeatheredPanel(new ScreenRect(left + 16, originY + top, left + 320 - 16, screenHeight), GradientHeight, GradientHeight, GradientHeight, GradientHeight),
             new TextBlock(text, left + TextLeft, originY + top + Padding, new ScreenRect(left + TextLeft, originY + top + Padding, left + TextRight, originY + Bottom - Padding)));
     }
 }

@@ -292,7 +292,7 @@ public static class MenuDetailsBuilder
 
     /// <summary>A line of one text, wrapped to the page's width</summary>
     private static DetailLine Wrapped(string text) =>
-        new(new DetailPiece[] { new DetailText(text, TextColor) }, Array.Empty<DetailPiece>(), Wrapped: true);
+        new(new DetailPiece[] { new DetailText(text, TextColor) }, Array.Empty<DetailPiece>(), Wrap: true);
 
     /// <summary>A line of one text a column apart from another</summary>
     private static DetailLine Pair(string left, string? right) =>

@@ -77,10 +77,10 @@ public sealed class SystemMenu
 
     public void Step()
     {
-        PageAlpha = WidgetFade.In(PageAlpha, FadeStep);
+        PageAlpha = (byte)WidgetFade.In(PageAlpha, FadeStep);
         if (Outgoing is not null)
         {
-            OutgoingAlpha = WidgetFade.Out(OutgoingAlpha, FadeStep);
+            OutgoingAlpha = (byte)WidgetFade.Out(OutgoingAlpha, FadeStep);
             if (OutgoingAlpha == 0) Outgoing = null;
         }
         Pulse.Step();

@@ -17,10 +17,10 @@ public sealed class WorldMenu
     private readonly TextLayout _font;
     private readonly float _campFactor;
     private readonly string _cannotCamp;
-    private readonly MenuPulse _marker = new(startGain: 1, peakAt: 10, fallAt: 10);
+    private readonly MenuPulse _marker = new(ticksPerStep: 1, frames: 10, top: 10);
 
     /// <summary>The cursor highlight's pulse.</summary>
-    public MenuPulse Pulse { get; } = new(startGain: 1, peakAt: 20, fallAt: 20);
+    public MenuPulse Pulse { get; } = new(ticksPerStep: 1, frames: 20, top: 20);
 
     public MenuOverlay Overlay { get; } = new();
 

@@ -39,7 +39,7 @@ public sealed class PartyMenu : IPartyWindow
     public MenuOverlay Overlay { get; } = new();
 
     /// <summary>The current-member highlight's colour and counter.</summary>
-    private readonly MenuPulse _pulse = new(step: 1, limit: 20);
+    private readonly MenuPulse _pulse = new(ticksPerStep: 1, frames: 20);
 
     /// <summary>Small display ticks between steps of the slides.</summary>
     private readonly FrameGate _frame = new(1);
@@ -750,13 +750,13 @@ public sealed class PartyMenu : IPartyWindow
                 || Party.Inventory.Catalog.TryGet(recipe.Product) is not { } item)
                 return null;
             return MenuDetailsBuilder.Item(new ItemInstance(item), member, _text, _spells,
-                Catalog: Party.Inventory.Catalog);
+                items: Party.Inventory.Catalog);
         }
         return List switch
         {
             PartyList.Inventory when Inventory.Current is { } row =>
                 MenuDetailsBuilder.Item(row.Instance, member, _text, _spells,
-                    Catalog: Party.Inventory.Catalog),
+                    items: Party.Inventory.Catalog),
             PartyList.Stats when Stats.Current is { } row =>
                 MenuDetailsBuilder.Stat(member.Rules[row.Stat]),
             PartyList.Skills when Skills.Current is { } row =>
@@ -770,7 +770,7 @@ public sealed class PartyMenu : IPartyWindow
     /// <summary>The detail card for a worn or held item - null with no member shown.</summary>
     public MenuDetails? ItemDetails(ItemInstance item) =>
         Shown is { } member
-            ? MenuDetailsBuilder.Item(item, member, _text, _spells, Catalog: Party.Inventory.Catalog)
+            ? MenuDetailsBuilder.Item(item, member, _text, _spells, items: Party.Inventory.Catalog)
             : null;
 
     /// <summary>Rebuild the lists from the shown member's records and the party's gear.</summary>

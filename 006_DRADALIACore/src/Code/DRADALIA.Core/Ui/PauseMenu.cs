@@ -124,7 +124,7 @@ public sealed class PauseMenu
 
 		Open(PauseTab.System);
 		_saved = saved;
-		this.System.ShowTheatre(fromList: false);
+		this.System.ShowTheatre(fade: false);
 	}
 
 	public void OpenLoot(Items.ItemPile loot, int gold)
@@ -192,9 +192,9 @@ public sealed class PauseMenu
 		Window = Party;
 
 		System = new SystemMenu(_game.Plugins, _settings, _game.Party, _savesFolder,
-			fromList: null, hasFlag: _game.Flags.Get,
-			hasStory: _combat?.CanFlee, screen: () => _host.Screen,
-			picks: false, unsaved: () => Unsaved);
+			listSaves: null, isSet: _game.Flags.Get,
+			combat: _combat?.CanFlee, screen: () => _host.Screen,
+			title: false, unsaved: () => Unsaved);
 
 		// Where it is, and whether it is safe, asked afresh on every open.
 		var (chunk, unsafeForCamp) = _where();

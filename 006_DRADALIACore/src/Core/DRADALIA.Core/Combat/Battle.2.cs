@@ -437,7 +437,7 @@ public sealed partial class Battle : IMagicHost
 			QuickenShadow(character);
 			var look = character.Record.Body ?? NoBody;
 			var (position, letter) = ChooseSpawn(Footprint(look), slot - PartySize, look);
-			var newcomer = Make(slot, character, enemy: true, controlled: false, position, letter, largeRadius: true);
+			var newcomer = Make(slot, character, hostile: true, party: false, position, letter, nudge: true);
 			GiveAi(newcomer, inventory);
 			newcomer.Flags |= CombatantFlags.Newcomer; // MapLoadToCombat.asm: Ch2Flags set in combat on creation
 			newcomer.UpdateRadius(this);
@@ -456,7 +456,7 @@ public sealed partial class Battle : IMagicHost
 		float radius = look.Radius * look.Scale;
 
 		if (!Grid.IsOccupied((int)position.X, (int)position.Y, footprint)
-			&& EveryOtherIsClear(position, radius))
+			&& SpotIsClear(position, radius))
 			return (position, pointLetter);
 
 		bool prefix = CollisionByte != 2;
@@ -467,7 +467,7 @@ public sealed partial class Battle : IMagicHost
 					{
 						var cell = new Vector2(fallback.Position.X, fallback.Position.Z);
 						if (!Grid.IsOccupied(ArenaGrid.CellOf(cell.X), ArenaGrid.CellOf(cell.Y), footprint)
-							&& EveryOtherIsClear(cell, radius))
+							&& SpotIsClear(cell, radius))
 							return (CellOf(fallback), pointLetter);
 					}
 		return (position, pointLetter); // still overlapping something, which ought to be impossible

@@ -702,7 +702,7 @@ namespace DRADALIA.Core.Combat
                 }
                 else if (combatant.Mark is not null)
                 {
-                    combatant.Tint.Clear();
+                    combatant.Tint.Clear(1f);
                     combatant.Mark = null;
                 }
             }

@@ -249,7 +249,7 @@ public sealed partial class Battle : IMagicHost
         foreach (var combatant in Combatants)
         {
             var seek = BodyStart(Arena.Origin, combatant.Cell);
-            combatant.Body.Sphere.Position = Body.SetDown(World, seek, combatant.Look.Radius, Game.Random.Combat).Position;
+            combatant.Body.Sphere.Position = Body.SetDown(World, seek, combatant.Look.Radius, Game.Random.Combat).At;
             combatant.UpdateRadius(this);
             combatant.PlaceField(this);
         }
@@ -258,7 +258,7 @@ public sealed partial class Battle : IMagicHost
         CombatCamera = new(seat, Current?.Body.Heading ?? Vector2.UnitX);
         Gui = CombatGui.For(this);
         StartFirstTurn();
-        Fade.In();
+        Fade.In(FadePerTick);
 
         if (Rule is { } rule)
         {

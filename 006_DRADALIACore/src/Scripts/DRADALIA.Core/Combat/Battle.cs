@@ -31,7 +31,7 @@ public sealed partial class Battle : IMagicHost
 
     private readonly TargetSet _triesA = new(false);
 
-    private readonly (int, int)[] _path = new (int, int)[144];
+    private readonly (int X, int Z)[] _path = new (int, int)[144];
     private readonly TargetSet _triesB = new(true);
 
     public TargetSet TargetsA { get; } = new(false);
@@ -321,7 +321,7 @@ public sealed partial class Battle : IMagicHost
         _fading.RemoveAll(c => c.Fading == 0);
         _crowd.Clear();
         _crowd.AddRange(_fading.Concat(Combatants.Where(c => !c.Freed)).OrderBy(c => c.Slot));
-        return _crowd.Select(c => (CrowdMember?)new CrowdMember(c.Body.Sphere, c.Body.Scale)).ToList();
+        return _crowd.Select(c => (CrowdMember?)new CrowdMember(c.Body.Sphere, c.Body.Scale, null)).ToList();
     }
 
     private void Step()
@@ -580,7 +580,7 @@ public sealed partial class Battle : IMagicHost
             caster.Body.Field = null;
         var body = caster.Body;
         var target = Origin + new Vector3(point.X + body.ScaledRadius, body.Sphere.Position.Y, point.Y + body.ScaledRadius);
-        body.Sphere.Position = DRADALIA.Core.Movement.Body.SetDown(World, target, body.Sphere.Radius, Game.Random.Combat).Position;
+        body.Sphere.Position = DRADALIA.Core.Movement.Body.SetDown(World, target, body.Sphere.Radius, Game.Random.Combat).At;
         body.Sphere.Velocity = Vector3.Zero;
         body.Stop();
     }

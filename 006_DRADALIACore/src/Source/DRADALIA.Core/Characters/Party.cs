@@ -96,7 +96,7 @@ public sealed class Party(ItemCatalog items, FlagNetwork? flags = null)
         foreach (Character member in Members.Where(m => !m.IsDead))
         {
             member.CampHeal(fraction);
-            member.AgeEffects(effectTicks, inClimate: true, Calendar.PartOfDay.Midday, random);
+            member.AgeEffects(effectTicks, frame: true, Calendar.PartOfDay.Midday, random);
         }
         foreach (ItemStack stack in Inventory.Stacks)
             Equipment.Recharge(stack.Instance, fraction);

@@ -132,7 +132,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
         Zone.RequestMusic(Chunks.ChunkAt(position));
         Camera.AimAt(position);
         Camera.Snap = 1;
-        CutSceneFade.In(CutSceneFadePerTick, fading: true);
+        CutSceneFade.In(CutSceneFadePerTick, fromBlack: true);
         _resumed = true;
     }
 
@@ -214,7 +214,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
             }
         }
 
-        Zone.StepWeather(_chunk?.Terrain is not { } terrain || Game.Terrain(terrain) is not { } record || record.SkyDrawn, Zone.Precipitation, active: false);
+        Zone.StepWeather(_chunk?.Terrain is not { } terrain || Game.Terrain(terrain) is not { } record || record.SkyDrawn, Zone.Precipitation, fogLifted: false);
         if (Standing is { } standing)
             Breadcrumbs.Tick(standing);
         // Time passes with each movement tick while no popup or dialogue is up.
@@ -303,7 +303,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
     public static void StepPlayer(CollisionWorld world, PlayerMotion player, PlayerInput input, FollowCamera camera, IRootMotion animation)
     {
         if (input.Orbit)
-            camera.Orbit(player.Sphere.Position, input.OrbitStick, freeLook: input.Free && input.Pushed);
+            camera.Orbit(player.Sphere.Position, input.OrbitStick, moving: input.Free && input.Pushed);
         else
             camera.Follow();
         if (!input.Locked && !input.Pushed)
@@ -320,7 +320,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
         if (_pending is { } teleporter && !TeleportFade.Fading)
         {
             _pending = null;
-            TeleportFade.In(TeleportFadeInPerTick, fading: false);
+            TeleportFade.In(TeleportFadeInPerTick, fromBlack: false);
             GoThrough(teleporter);
         }
         if (_resumed)
@@ -364,7 +364,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
         var player = Player;
         var party = player.Sphere.Position;
         var radius = player.Sphere.Radius;
-        var (set, clear) = Body.SetDown(Chunks.World, at, radius, Game.Random.World, maximum: at.Y - radius);
+        var (set, clear) = Body.SetDown(Chunks.World, at, radius, Game.Random.World, near: at.Y - radius);
         if (!clear)
             set = Body.SetDown(Chunks.World, set, radius, Game.Random.World).Item1;
         player.Sphere.Position = set;
@@ -421,7 +421,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
                 return PressOutcome.Taken;
             case MenuAction.Accept:
                 // The box hands the choice to the runner; anything that changed the scene follows.
-                if (Box.Accept(runner, conversation.Press) != AdvanceOutcome.Advanced)
+                if (Box.Accept(runner, conversation.Press) != DialogueAccept.ShowedChoices)
                     Refresh();
                 else
                     _host.ConversationChanged(); // the cursor rearmed on the new page
@@ -569,7 +569,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
         if (Game.Plugins.TryGet<Dialogue>(dialogue) is { Mode: DialogueMode.Cutscene } script)
         {
             // A cut-scene party is calmed and held while its scene runs over the trek.
-            if (party.Flags.HasFlag(MonsterPartyFlags.NeverCaught)) return;
+            if (party.Flags.HasFlag(PartyFlags.Silent)) return;
             if (Chunks.ChunkAt(Player.Sphere.Position) is not { } chunk) return;
             partyOnScreen.Calmed = true;
             partyOnScreen.Body.Held = true;

@@ -43,7 +43,7 @@ public sealed class WeatherSounds(GameAudio audio, SoundsRecord? sounds)
             _starts = weather.RainLoopStarts;
             if (sounds is not null)
                 // Looped, so the rain stays until the weather stops it
-                _rain = audio.Start(sounds.Rain, 0, Centre, looping: true, repeats: -1);
+                _rain = audio.Start(sounds.Rain, 0, Centre, loop: true, durationMs: -1);
         }
 
         audio.Set(_rain, RainVolume(weather.RainLoopLevel, audio.SoundVolume), Centre);
@@ -53,7 +53,7 @@ public sealed class WeatherSounds(GameAudio audio, SoundsRecord? sounds)
     public void Thunder(int which)
     {
         if (sounds is not null && which >= 0 && which < sounds.Thunder.Count)
-            audio.Play(new OneShot(sounds.Thunder[which], Ticks: ThunderTicks[Math.Min(which, ThunderTicks.Length - 1)]));
+            audio.Play(new OneShot(sounds.Thunder[which], Lifetime: ThunderTicks[Math.Min(which, ThunderTicks.Length - 1)]));
     }
 
     /// <summary>Stop the rain — a crossing out of the trek, or a new save's start before it comes back.</summary>

@@ -103,5 +103,8 @@ public sealed class ItemInstance
     public ItemInstance Copy()
         => new(Item) { Price = Price, Battery = Battery, Charges = Charges };
 
+    /// <summary>Takes over another instance's state: its price, its battery and its charges.</summary>
+    public void TakeStateOf(ItemInstance other) => (Price, Battery, Charges) = (other.Price, other.Battery, other.Charges);
+
     public override string ToString() => Item.Name;
 }

@@ -137,7 +137,7 @@ public sealed class Combatant
 	internal bool Fallen { get; set; }
 
 	/// <summary>The Explode spell's damage this round, if the figure cast it – hit for exactly this much once.</summary>
-	internal (int Battle, int Amount) OneShot { get; set; }
+	internal (int Request, int Repeats) OneShot { get; set; }
 
 	/// <summary>
 	/// Restores the figure's default pre-turn readiness <i>and</i> the matching weapon visual.
@@ -376,7 +376,7 @@ public sealed class Combatant
 		};
 		if (gear?.Item.Bonuses.Spell is not { } perk ||
 			magic?.Spell(perk.Spell) is not { } definition) return null;
-		return new SpellSource(definition, Spell: null, Gear: gear, Level: perk.Level);
+		return new SpellSource(definition, Known: null, Item: gear, ItemLevel: perk.Level);
 	}
 
 	/// <summary>Draws a potion in place of the current action, remembering that action.</summary>
