@@ -208,6 +208,12 @@ public sealed class CombatMenu
 
     /// <summary>The top of the text, set off the middle of the icon.</summary>
     public int TextTop(int textHeight) => IconWidth / 2 - textHeight / 2;
+
+    /// <summary>The cursor row's colour: its own, pulsing down toward <see cref="PulseFrom"/> and back.</summary>
+    public Rgba CursorColor(Rgba color) => new(Blend(color.R, PulseFrom.R), Blend(color.G, PulseFrom.G),
+        Blend(color.B, PulseFrom.B), Blend(color.A, PulseFrom.A));
+
+    private byte Blend(byte from, byte to) => (byte)(from + (to - from) * Pulse / (PulseSteps - 1));
 }
 
 /// <summary>Where the menu's parts are for one frame.</summary>
