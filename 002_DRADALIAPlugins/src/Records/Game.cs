@@ -61,6 +61,8 @@ public enum EffectFor
     Opponents,
     /// <summary>3: the caster alone.</summary>
     Caster,
+    /// <summary>4: meant for a later turn.</summary>
+    Future,
 }
 
 /// <summary>An effect's element, as the runtime reads it: 17 names.</summary>

@@ -12,7 +12,6 @@ using DRADALIA.Core.Movement;
 using DRADALIA.Core.Trek;
 using DRADALIA.Core.Ui;
 using DRADALIA.Plugins.Records;
-using Helpers = DRADALIA.Core.Characters.Helpers;
 
 namespace DRADALIA.Core.Combat;
 
@@ -62,13 +61,13 @@ public sealed partial class Battle : IMagicHost
         Menu = items
             ? new CombatMenu(true, ItemRows(actor), text?.NoItems, cursor)
             : new CombatMenu(false, SpellRows(actor), text?.NoSpells, cursor);
-        State = items ? CombatState.ItemMenu : CombatState.SpellMenu;
+        State = items ? CombatState.MenuItems : CombatState.MenuSpells;
         return true;
     }
 
     public void MoveMenu(int by)
     {
-        if (State is CombatState.SpellMenu or CombatState.ItemMenu)
+        if (State is CombatState.MenuSpells or CombatState.MenuItems)
             Menu?.Move(by);
     }
 
@@ -180,10 +179,10 @@ public sealed partial class Battle : IMagicHost
         PartyInventory inv = Game.Party.Inventory;
         foreach (Item item in inv.Catalog.All)
         {
-            if (!Potions.Use(item).HasFlag(PotionUse.Combat) || !inv.Has(item.Id))
+            if (!Potions.Use(item).HasFlag(PotionUse.DrinkInBattle) || !inv.Has(item.Id))
                 continue;
             if (
-                Potions.CanDrink(c.Sheet, item, readied: true)
+                Potions.CanDrink(c.Sheet, item, inBattle: true)
                 != DrinkResult.Drunk
             )
                 continue;
@@ -201,7 +200,7 @@ public sealed partial class Battle : IMagicHost
         Equipment eq = c.Sheet.Equipment;
         void Add(ItemInstance? i, SpellChoice sk)
         {
-            if ((i?.Item.Spell) is not { } s)
+            if (i?.Item.Bonuses.Spell is not { } kept || Game.Rules.Magic.Spell(kept.Spell) is not { } s)
                 return;
             rows.Add(
                 new CombatMenuRow(
@@ -599,7 +598,7 @@ public sealed partial class Battle : IMagicHost
         Lines.Queue(line);
     }
 
-    private static string Format(string line, string[] values)
+    private static string Format(string line, params string[] values)
     {
         foreach (string value in values)
         {
@@ -701,7 +700,7 @@ public sealed partial class Battle : IMagicHost
         if (c.Aspect == Aspect.None)
             return chance;
         bool night = PartOfDay == PartOfDay.Night;
-        bool favoured = c.Aspect == Aspect.Night ? night : !night;
+        bool favoured = c.Aspect == Aspect.Lunar ? night : !night;
         return (short)(int)(chance * (favoured ? 1.25f : 0.75f));
     }
 

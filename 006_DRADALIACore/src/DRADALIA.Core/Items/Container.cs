@@ -57,13 +57,16 @@ public sealed class Container
 			return ContainerStep.Gone;
 		}
 
-		if (Record.Kind is ContainerKind.PlantTall or ContainerKind.PlantWide or ContainerKind.Mineral)
+		if (Record.Kind is ContainerKind.Herb or ContainerKind.Spice or ContainerKind.Gem)
 		{
 			return ContainerStep.Harvest;
 		}
 
 		return TrapLevel != 0 ? ContainerStep.Trap : LockLevel != 0 ? ContainerStep.Lock : ContainerStep.Open;
 	}
+
+	/// <summary>Whether there is anything left to do with it: not opened or blown open.</summary>
+	public bool Usable(FlagNetwork flags) => Next(flags) != ContainerStep.Gone;
 
 	public LockResult PickLock(Party party)
 	{
@@ -152,8 +155,8 @@ public sealed class Container
 	{
 		RecordId reagent = Record.Kind switch
 		{
-			ContainerKind.PlantTall => items.Rules.Herb,
-			ContainerKind.PlantWide => items.Rules.Spice,
+			ContainerKind.Herb => items.Rules.Herb,
+			ContainerKind.Spice => items.Rules.Spice,
 			_ => items.Rules.Gemstone,       // a mineral
 		};
 

@@ -120,7 +120,7 @@ public sealed class CutScene
                 turner.Body.Face(new Vector2(at.X - turnEye.X, at.Z - turnEye.Z));
                 break;
             case MoveCue move when Speaker(move.Actor, "walk") is { } walker && Point(move.RefPoint) is { } goal:
-                walker.Body.GoTo(new Vector2(goal.X, goal.Z), speed: 1f, walk: !move.Run);
+                walker.Body.GoTo(new Vector2(goal.X, goal.Z), radius: 1f, walk: !move.Run);
                 break;
             case AnimateCue { Actor: { } performer } animate:
                 _talk.Animated();
@@ -164,31 +164,31 @@ public sealed class CutScene
     {
         (CameraFlags movement, bool hides) = cue.Command switch
         {
-            DialogueCommand.ActorHoldSmall => (CameraFlags.EtherHold | CameraFlags.Itatter, false),
-            DialogueCommand.ActorHoldBig => (CameraFlags.EtherHold | CameraFlags.Itatter, true),
-            DialogueCommand.ActorWatchSmall => (CameraFlags.EtherWatch, false),
-            DialogueCommand.ActorWatchBig => (CameraFlags.EtherWatch, true),
-            DialogueCommand.ActorTransferSmall => (CameraFlags.Public, false),
-            DialogueCommand.ActorSwitchSmall => (CameraFlags.PublicSwitch, true),
-            DialogueCommand.ActorSwitchBig => (CameraFlags.PublicSwitch, false),
-            DialogueCommand.ActorTransferBig => (CameraFlags.Public, true),
-            DialogueCommand.AdmireActorSmall => (CameraFlags.Japan, false),
-            DialogueCommand.AdmireActorBig => (CameraFlags.Japan, true),
-            _ => (CameraFlags.Synchronous, false),
+            DialogueCommand.CameraCutTo => (CameraFlags.Cut | CameraFlags.Position, false),
+            DialogueCommand.CameraCutToActor => (CameraFlags.Cut | CameraFlags.Position, true),
+            DialogueCommand.CameraOn => (CameraFlags.Track, false),
+            DialogueCommand.CameraOnActor => (CameraFlags.Track, true),
+            DialogueCommand.CameraAngleTo => (CameraFlags.Pan | CameraFlags.Aim, false),
+            DialogueCommand.CameraPanToActor => (CameraFlags.Pan | CameraFlags.Position, true),
+            DialogueCommand.CameraPanTo => (CameraFlags.Pan | CameraFlags.Position, false),
+            DialogueCommand.CameraAngleToActor => (CameraFlags.Pan | CameraFlags.Aim, true),
+            DialogueCommand.CameraSineTo => (CameraFlags.Sine | CameraFlags.Position, false),
+            DialogueCommand.CameraSineToActor => (CameraFlags.Sine | CameraFlags.Position, true),
+            _ => (CameraFlags.Track, false),
         };
 
-        if (cue.Command is DialogueCommand.ActorHoldSmall or DialogueCommand.ActorHoldBig
-            or DialogueCommand.AdmireActorSmall or DialogueCommand.AdmireActorBig)
+        if (cue.Command is DialogueCommand.CameraCutTo or DialogueCommand.CameraCutToActor
+            or DialogueCommand.CameraSineTo or DialogueCommand.CameraSineToActor)
             Unhide();
         if (Speaker(hides ? cue.Actor : cue.Speaker, $"have the camera ({cue.Command})") is not { } turner) return;
 
         Vector3? to = null;
-        if (!hides && cue.Command != DialogueCommand.CameraReturn)
+        if (!hides && cue.Command != DialogueCommand.CameraTrackOn)
         {
             if (Point(cue.RefPoint.GetValueOrDefault()) is not { } at) return;
             to = at;
         }
-        if (cue.Command == DialogueCommand.ActorHoldBig) turner.Hidden = true;
+        if (cue.Command == DialogueCommand.CameraCutToActor) turner.Hidden = true;
         Vector3 from = hides ? turner.Eyes : turner.Body.Sphere.Position;
         if (!Cameras.Start(movement, to, from, cue.Ticks))
             Problem("starts an eighth camera move, where the original crashes (\"No Free Cameras!\").");
@@ -247,7 +247,7 @@ public sealed class CutScene
     public bool Over => _ending && !Fade.Fading;
 
     /// <summary>Whether the player's buttons reach the script just now.</summary>
-    public bool Accepts => !Fade.Fading && Runner.Status == ScriptStatus.Running && !Cameras.Busy;
+    public bool Accepts => !Fade.Fading && Runner.Status == ScriptStatus.Showing && !Cameras.Busy;
 
     /// <summary>Drive the dialogue box through a cursor move or an accepted line.</summary>
     public bool Press(MenuAction action)
@@ -259,7 +259,7 @@ public sealed class CutScene
                 Box.MoveCursor(MenuActions.Vertical(action));
                 return true;
             case MenuAction.Accept:
-                if (Box.Accept(Runner, advance => Press(advance)) is not DialogueFlow.Wait)
+                if (Box.Accept(Runner, advance => Press(advance)) is not DialogueAccept.ShowedChoices)
                     ShowPage(force: true);
                 return true;
             default: return false;
@@ -282,7 +282,7 @@ public sealed class CutScene
     public bool Press(Action advance)
     {
         if (!Accepts) return false;
-        if (_talk.Press(advance) && Runner.Status == ScriptStatus.Running
+        if (_talk.Press(advance) && Runner.Status == ScriptStatus.Showing
             && Actor(Runner.Speaker) is { } paused)
         {
             paused.Body.Request = 4;
@@ -313,7 +313,7 @@ public sealed class CutScene
 
         stage.Audio.HoldMusic = Fade.Fading;
         stage.StepSounds(Camera.Aim);
-        stage.StepWeather(skyDrawn, stage.Precipitation, rainStands: false);
+        stage.StepWeather(skyDrawn, stage.Precipitation, fogLifted: false);
     }
 
     /// <summary>Step one tick: the bodies, the cameras, the script and the fades.</summary>
@@ -384,7 +384,7 @@ public sealed class CutScene
     public void Start()
     {
         Runner.Start();
-        Fade.In(FadePerTick, start: true);
+        Fade.In(FadePerTick, fromBlack: true);
         CheckEnd();
     }
 

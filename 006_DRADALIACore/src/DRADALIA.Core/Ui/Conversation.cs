@@ -47,21 +47,21 @@ public sealed class Conversation
     public bool Ended => Runner.Status == ScriptStatus.Ended;
 
     /// <summary>Whether the backdrop is on.</summary>
-    public bool ShowsBackdrop => Runner.Script.Mode is DialogueMode.Talk or DialogueMode.Text;
+    public bool ShowsBackdrop => Runner.Script.Mode is DialogueMode.Sign or DialogueMode.Help;
 
     /// <summary>Whether the trek frame behind it wants rebuilding.</summary>
-    public bool RebuildsTrek => Runner.Script.Mode is DialogueMode.Graph or DialogueMode.Talk or DialogueMode.Text;
+    public bool RebuildsTrek => Runner.Script.Mode is DialogueMode.Backdrop or DialogueMode.Sign or DialogueMode.Help;
 
     /// <summary>Starts conversation on the wanderer the player ran into.</summary>
     public static Conversation? TalkTo(GameState game, Wanderer wanderer, IScriptHost host, PlayerMotion player)
     {
         var map = wanderer.Map;
         var party = wanderer.Party;
-        if (party.Dialogue is not { } id || (party.Flags & ActorFlags.Dialogue) != 0
+        if (party.Dialogue is not { } id || (party.Flags & PartyFlags.Silent) != 0
                                          || game.Plugins.TryGet<DialogueRecord>(id) is not { } script) return null;
 
         var conversation = new Conversation(game, script,
-            new ScriptStart(MonsterPartyObject: MapRecord.VoxelId(map.Record.Id, party.Index)), host, player, wanderer);
+            new ScriptStart(MapObject: MapRecord.VoxelId(map.Record.Id, party.Index)), host, player, wanderer);
         conversation.Runner.Start();
         conversation.Hold();
 

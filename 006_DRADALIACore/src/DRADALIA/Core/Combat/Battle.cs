@@ -249,7 +249,7 @@ public sealed partial class Battle : IMagicHost
         foreach (var combatant in Combatants)
         {
             var seek = BodyStart(Arena.Origin, combatant.Cell);
-            combatant.Body.Sphere.Position = Body.SetDown(World, seek, combatant.Look.Radius, Game.Random.Combat).Position;
+            combatant.Body.Sphere.Position = Body.SetDown(World, seek, combatant.Look.Radius, Game.Random.Combat).At;
             combatant.UpdateRadius(this);
             combatant.PlaceField(this);
         }
@@ -258,7 +258,7 @@ public sealed partial class Battle : IMagicHost
         CombatCamera = new(seat, Current?.Body.Heading ?? Vector2.UnitX);
         Gui = CombatGui.For(this);
         StartFirstTurn();
-        Fade.In();
+        Fade.In(FadePerTick);
 
         if (Rule is { } rule)
         {
@@ -425,7 +425,7 @@ public sealed partial class Battle : IMagicHost
         body.GiveUpTicks = SwingTicks;
         body.StaysWhenStalled = true;
 
-        var flags = CombatantFlags.PartyFormatHack |
+        var flags = CombatantFlags.Active |
                     (hostile ? CombatantFlags.Hostile | CombatantFlags.FromEnemyList : CombatantFlags.None);
         var combatant = new Combatant(slot, sheet, look, body, flags)
         {

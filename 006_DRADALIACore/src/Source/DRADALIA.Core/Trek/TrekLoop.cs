@@ -132,7 +132,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
         Zone.RequestMusic(Chunks.ChunkAt(position));
         Camera.AimAt(position);
         Camera.Snap = 1;
-        CutSceneFade.In(CutSceneFadePerTick, fading: true);
+        CutSceneFade.In(CutSceneFadePerTick, fromBlack: true);
         _resumed = true;
     }
 
@@ -214,7 +214,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
             }
         }
 
-        Zone.StepWeather(_chunk?.Terrain is not { } terrain || Game.Terrain(terrain) is not { } record || record.SkyDrawn, Zone.Precipitation, active: false);
+        Zone.StepWeather(_chunk?.Terrain is not { } terrain || Game.Terrain(terrain) is not { } record || record.SkyDrawn, Zone.Precipitation, fogLifted: false);
         if (Standing is { } standing)
             Breadcrumbs.Tick(standing);
         // Time passes with each movement tick while no popup or dialogue is up.
@@ -303,7 +303,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
     public static void StepPlayer(CollisionWorld world, PlayerMotion player, PlayerInput input, FollowCamera camera, IRootMotion animation)
     {
         if (input.Orbit)
-            camera.Orbit(player.Sphere.Position, input.OrbitStick, freeLook: input.Free && input.Pushed);
+            camera.Orbit(player.Sphere.Position, input.OrbitStick, moving: input.Free && input.Pushed);
         else
             camera.Follow();
         if (!input.Locked && !input.Pushed)
@@ -320,7 +320,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
         if (_pending is { } teleporter && !TeleportFade.Fading)
         {
             _pending = null;
-            TeleportFade.In(TeleportFadeInPerTick, fading: false);
+            TeleportFade.In(TeleportFadeInPerTick, fromBlack: false);
             GoThrough(teleporter);
         }
         if (_resumed)
@@ -364,7 +364,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
         var player = Player;
         var party = player.Sphere.Position;
         var radius = player.Sphere.Radius;
-        var (set, clear) = Body.SetDown(Chunks.World, at, radius, Game.Random.World, maximum: at.Y - radius);
+        var (set, clear) = Body.SetDown(Chunks.World, at, radius, Game.Random.World, near: at.Y - radius);
         if (!clear)
             set = Body.SetDown(Chunks.World, set, radius, Game.Random.World).Item1;
         player.Sphere.Position = set;
@@ -399,9 +399,9 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
         switch (action)
         {
             // Opening the menu over a cut-scene or a teleport's fade would pop free-trek UI across it.
-            case MenuAction.Start: return !faded && !Teleporting ? PressOutcome.Menu : PressOutcome.Ignored;
+            case MenuAction.Start: return !faded && !Teleporting ? PressOutcome.MenuOpened : PressOutcome.Ignored;
             case MenuAction.Accept when faded || frozen || TeleportFade.Fading: return PressOutcome.Ignored;
-            case MenuAction.Accept: return UseNearest() ? PressOutcome.UsedNearest : PressOutcome.Ignored;
+            case MenuAction.Accept: return UseNearest() ? PressOutcome.Used : PressOutcome.Ignored;
             case MenuAction.Back: return frozen || !PressB() ? PressOutcome.Ignored : PressOutcome.Taken;
             default: return PressOutcome.Ignored;
         }
@@ -410,18 +410,18 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
     private PressOutcome Converse(Conversation conversation, MenuAction action)
     {
         var runner = conversation.Runner;
-        if (runner.Status != ScriptStatus.Running || runner.Page == null)
+        if (runner.Status != ScriptStatus.Showing || runner.Page == null)
             return PressOutcome.Ignored;
         switch (action)
         {
-            case MenuAction.MoveUp:
-            case MenuAction.MoveDown:
+            case MenuAction.Up:
+            case MenuAction.Down:
                 Box.MoveCursor(Ui.MenuActions.Vertical(action));
                 _host.ConversationChanged();
                 return PressOutcome.Taken;
             case MenuAction.Accept:
                 // The box hands the choice to the runner; anything that changed the scene follows.
-                if (Box.Accept(runner, conversation.Press) != AdvanceOutcome.Advanced)
+                if (Box.Accept(runner, conversation.Press) != DialogueAccept.ShowedChoices)
                     Refresh();
                 else
                     _host.ConversationChanged(); // the cursor rearmed on the new page
@@ -434,9 +434,9 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
     private PressOutcome Browse(BackdropPage page, MenuAction action)
     {
         var runner = Conversation?.Runner;
-        if (page.Closing || runner is not { Status: ScriptStatus.Running, Page: { } kept })
+        if (page.Closing || runner is not { Status: ScriptStatus.Showing, Page: { } kept })
             return PressOutcome.Ignored;
-        bool back = action == MenuAction.Back && runner.Script.Mode == DialogueMode.Scroll;
+        bool back = action == MenuAction.Back && runner.Script.Mode == DialogueMode.Help;
         if (action == MenuAction.Accept || back)
         {
             // B also takes the last option, so a scroll ends from anywhere on the page.
@@ -444,7 +444,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
             Refresh();
             return PressOutcome.Taken;
         }
-        if (action is MenuAction.MoveUp or MenuAction.MoveDown)
+        if (action is MenuAction.Up or MenuAction.Down)
         {
             page.MoveCursor(Ui.MenuActions.Vertical(action));
             _host.ConversationChanged();
@@ -569,7 +569,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
         if (Game.Plugins.TryGet<Dialogue>(dialogue) is { Mode: DialogueMode.Cutscene } script)
         {
             // A cut-scene party is calmed and held while its scene runs over the trek.
-            if (party.Flags.HasFlag(MonsterPartyFlags.NeverCaught)) return;
+            if (party.Flags.HasFlag(PartyFlags.Silent)) return;
             if (Chunks.ChunkAt(Player.Sphere.Position) is not { } chunk) return;
             partyOnScreen.Calmed = true;
             partyOnScreen.Body.Held = true;
@@ -723,10 +723,10 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
         {
             if (Backdrop is not { Closing: false })
                 Backdrop = new BackdropPage(_font ??= new TextLayout(Game.Plugins.Get<FontRecord>(RecordId.Decimal("font", 0))), BackdropStyle.For(runner.Script.Backdrop));
-            if (runner is { Status: ScriptStatus.Running, Page: { } page })
+            if (runner is { Status: ScriptStatus.Showing, Page: { } page })
                 Backdrop.Show(page);
         }
-        else if (runner is { Status: ScriptStatus.Running, Page: { } page })
+        else if (runner is { Status: ScriptStatus.Showing, Page: { } page })
             Box.Show(page);
         _host.ConversationChanged();
     }
@@ -780,7 +780,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
             return;
         }
         var script = Game.Plugins.TryGet<Dialogue>(dialogue.Script);
-        if (script is { Mode: DialogueMode.Bulletin or DialogueMode.Scroll })
+        if (script is { Mode: DialogueMode.Sign or DialogueMode.Help })
         {
             ShowBackdrop(script, new(dialogue.RefPointBase, voxel));
             return;
