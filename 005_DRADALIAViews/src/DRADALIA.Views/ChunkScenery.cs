@@ -74,7 +74,7 @@ public sealed class ChunkScenery
             var entry = l == 0 && first < o.Models.Count ? o.Models[first] : o.Models[l];
             var instance = Instantiate(plugins, models, entry.Model, o.Flags, particles);
             if (instance is not (Node3D content, var animator)) continue;
-            if (o.Flags.HasFlag(SceneObjectFlags.Tinted) && o.Tint != default)
+            if (o.Flags.HasFlag(SceneObjectFlags.Tint) && o.Tint != default)
             {
                 // the map's tint; actors keep their model's own colours
                 if (entry.Model.Type != "actor")
@@ -102,8 +102,8 @@ public sealed class ChunkScenery
             return (plain, null);
         }
         // The matte flag lights the actor uniformly; otherwise it is shaded.
-        var lighting = flags.HasFlag(SceneObjectFlags.MatteMode) ? N64Material.Lighting.Uniform
-            : N64Material.Lighting.Shaded;
+        var lighting = flags.HasFlag(SceneObjectFlags.Fullbright) ? N64Material.Lighting.Scenery
+            : N64Material.Lighting.SceneObject;
         return models.InstantiateActor(plugins.Get<ActorRecord>(model), lighting, particles: particles);
     }
 

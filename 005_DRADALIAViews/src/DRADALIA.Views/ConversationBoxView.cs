@@ -58,7 +58,7 @@ public partial class ConversationBoxView : Control
     public DialogueAccept Accept(Core.Scripts.ScriptRunner runner, Action<Action>? press = null)
     {
         var result = Box.Accept(runner, press);
-        if (result == DialogueAccept.None) QueueRedraw();   // the highlight moved; the caller closes a resolution
+        if (result == DialogueAccept.ShowedChoices) QueueRedraw();   // the highlight moved; the caller closes a resolution
         return result;
     }
 

@@ -75,7 +75,7 @@ public partial class UiScreen : Control
         Canvas.AddChild(_backdrop);
         _viewport.AddChild(Canvas);
         AddChild(_viewport);
-        Filter = UiFilter.Bob;
+        Filter = UiFilter.VideoOut;
     }
 
     public Control Canvas { get; }

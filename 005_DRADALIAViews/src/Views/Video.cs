@@ -83,7 +83,7 @@ public sealed class TextureScrolls
         Texture[] textures = scrollings.Select(s => new Texture(
             new TextureScroll(s.Width, s.Move), s.Loads)).ToArray();
         var cloned = new Dictionary<Material, ShaderMaterial>();
-        foreach (MeshInstance3D mesh in instance.FindAll<MeshInstance3D>())
+        foreach (MeshInstance3D mesh in Nodes.FindAll<MeshInstance3D>(instance))
         {
             for (int i = 0; i < mesh.GetSurfaceOverrideMaterialCount(); i++)
             {
@@ -294,7 +294,7 @@ public static class TransformTracks
             {
                 // A driven node without a track of its own: resolve it by its own
                 // name under the root, the first shortest holder.
-                if (root.FindAll<Node3D>().Where(n => n.Name == pose.Node).MinBy(n => root.GetPathTo(n).GetNameCount()) is not { } node)
+                if (Nodes.FindAll<Node3D>(root).Where(n => n.Name == pose.Node).MinBy(n => root.GetPathTo(n).GetNameCount()) is not { } node)
                 {
                     continue;
                 }

@@ -112,7 +112,7 @@ public partial class ParticlesView : Node3D
     }
 
     /// <summary>Plugin-free: no plugins loaded.</summary>
-    public ParticlesView() : this(PluginSet.Load()) { }
+    public ParticlesView() : this(PluginSet.Load([])) { }
 
     /// <summary>Move the particles; ticked by the loop with everything else. Their screen catches up in the drawing one.</summary>
     public void Step() => Head.Step();
@@ -251,7 +251,7 @@ public partial class ParticlesView : Node3D
             int number = 0;
             foreach (var node in Nodes.FindAll<Node3D>(root))
             {
-                if (SceneNames.TryLocator(node.Name.ToString(), ref number) && number is >= 0 and < 8)
+                if (SceneNames.TryLocator(node.Name.ToString(), out number) && number is >= 0 and < 8)
                 {
                     locators[number] ??= node;
                 }
