@@ -38,7 +38,7 @@ namespace DRADALIA.Game
         public IParticleAnchor Anchor => _anchor ??= Model is { } m ? ParticlesView.Anchor(m) : null;
 
         // One of the rig's own locators wherever this combatant's pose has it
-        public Vector3? Locator(int index) => Anchor is { } a && a.TryLocator(new ParticleLocator(index), out Matrix4x4 m) ? m.Translation : null;
+        public Vector3? Locator(int index) => Anchor is { } a && a.TryLocator(new ParticleLocator(index, 0), out Matrix4x4 m) ? m.Translation : null;
 
         // This tick's light tint and fog gate, straight off the combatant's own state: no tint
         // is the asset's own colours

@@ -40,7 +40,7 @@ public partial class Player : Node3D
     public void Sync()
     {
         var feet = Motion.Feet;
-        var display = Motion.Movement == MovementMode.Glide
+        var display = Motion.Movement == MovementMode.Modern
             ? feet
             : ((_last ?? feet) + feet) / 2.0f;
         Position = display.ToGodot();

@@ -15,7 +15,7 @@ public static class InputBindings
   public static readonly string[] Menu = ["menu_up", "menu_down", "menu_left", "menu_right"];
   public static readonly string[] Target = ["target_up", "target_down", "target_left", "target_right"];
   public static readonly string[] Actions = [
-    ..GameControls.All.Where(c => c.Kind == ControlKind.Action).Select(c => c.Id),
+    ..GameControls.All.Where(c => c.Kind == ControlKind.Button).Select(c => c.Id),
     ..Move, ..Steer, ..Look, ..Menu, ..Target];
 
   public static bool MouseLook(ControlBindings bindings) => bindings.Get("camera").Contains("Source:Mouse");
@@ -27,7 +27,7 @@ public static class InputBindings
       if (!InputMap.HasAction(action)) InputMap.AddAction(action, Deadzone);
       InputMap.ActionEraseEvents(action);
     }
-    foreach (var control in GameControls.All.Where(c => c.Kind == ControlKind.Action))
+    foreach (var control in GameControls.All.Where(c => c.Kind == ControlKind.Button))
       foreach (var event_ in bindings.Get(control.Id))
         Add(control.Id, event_);
     var move = bindings.Get("move");

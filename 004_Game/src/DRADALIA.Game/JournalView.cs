@@ -40,7 +40,7 @@ public partial class JournalView : Control
     /// The frame is drawn centred in the view.
     DrawSetTransform((p - new Godot.Vector2I(FrameWidth, FrameHeight)) / 2);
     var faded = j.Alpha / 255f;
-    _ui.Image(this, MenuImages.Book, 0, 0, tint: new Rgba(255, 255, 255, (byte)j.Alpha));
+    _ui.Image(this, MenuImages.Book, 0, 0, color: new Rgba(255, 255, 255, (byte)j.Alpha));
     var wall = new ScreenRect(FadeLeft + 2, 30, FadeRight, 220);
     foreach (var item in j.Items)
     {
@@ -51,10 +51,10 @@ public partial class JournalView : Control
     }
     foreach (var (from, to, alpha) in EdgeFades)
       _ui.Cut(this, MenuImages.Book, new Rect2I(FadeLeft, from, FadeRight - FadeLeft, to - from),
-        FadeLeft, from, tint: new Rgba(255, 255, 255, (byte)(j.Alpha * alpha)));
+        FadeLeft, from, color: new Rgba(255, 255, 255, (byte)(j.Alpha * alpha)));
     if (j.Alpha < 255) return;
     var arrow = WorldMenu.TextColor;
-    _ui.Image(this, MenuImages.BookUp, BookUp.X, BookUp.Y, tint: arrow with { A = (byte)j.UpArrow });
-    _ui.Image(this, MenuImages.BookDown, BookDown.X, BookDown.Y, tint: arrow with { A = (byte)j.DownArrow });
+    _ui.Image(this, MenuImages.BookUp, BookUp.X, BookUp.Y, color: arrow with { A = (byte)j.UpArrow });
+    _ui.Image(this, MenuImages.BookDown, BookDown.X, BookDown.Y, color: arrow with { A = (byte)j.DownArrow });
   }
 }

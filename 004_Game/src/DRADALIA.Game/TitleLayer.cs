@@ -60,11 +60,11 @@ public partial class TitleLayer : CanvasLayer
 	{
 		_view.Title = title;
 		// Black behind the boot cards.
-		_black.Visible = title.Phase == TitlePhase.Waiting;
+		_black.Visible = title.Phase == TitlePhase.Cards;
 		// The 3D logo is drawn in its own SubViewport, which draws before this whole Control
 		// tree, so it sits under the sprites besides.
 		var card = title.Cards;
-		_logo.Visible = card is { Ended: false, Card: IntroCard.Licensed };
+		_logo.Visible = card is { Ended: false, Card: IntroCard.Nintendo };
 		if (_logo.Visible) _logo.Pose(card!.LogoAngle, card.Alpha, _view.Origin);
 		if (title.Menu is { } menu)
 		{
@@ -141,13 +141,13 @@ public partial class TitleLayer : CanvasLayer
 				case IntroCard.ExpansionPak:
 					Centred(IntroCards.ExpansionPakImage, new(255, 255, 255, shade));
 					break;
-				case IntroCard.ThqPresents:
+				case IntroCard.Thq:
 					Centred(IntroCards.ThqImage, new(255, 255, 255, shade));
 					break;
-				case IntroCard.H2oStudios:
+				case IntroCard.H2o:
 					Centred(IntroCards.H2oImage, new(255, 255, 255, shade));
 					break;
-				case IntroCard.Licensed:
+				case IntroCard.Nintendo:
 					var gem = _ui.Size(IntroCards.LicensedImage);
 					_ui.Image(this, IntroCards.LicensedImage, 160 - gem.X / 2, 190, null, new Rgba(shade, shade, shade, shade));
 					break;

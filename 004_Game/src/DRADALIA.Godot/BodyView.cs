@@ -106,7 +106,7 @@ public abstract partial class BodyView : Node3D
         {
             var glb = builder is null ? null : models.Glb(actor.Scene);
             if (glb is not null) Build(actor, glb, models, builder);
-            else if (models.InstantiateActor(actor, N64Material.Lighting.Bright, models.BodyRolls) is (var node, var animator))
+            else if (models.InstantiateActor(actor, N64Material.Lighting.Body, models.BodyRolls) is (var node, var animator))
             {
                 Attach(node, animator);
                 if (animator is not null) Motion = animator;
@@ -164,7 +164,7 @@ public abstract partial class BodyView : Node3D
         builder.Build(() =>
         {
             (Node3D, ActorAnimator?)? built = null;
-            try { built = models.InstantiateActor(actor, N64Material.Lighting.Bright, null, false, motion); }
+            try { built = models.InstantiateActor(actor, N64Material.Lighting.Body, null, false, motion); }
             finally { pending.Finish(built); }
         });
     }
@@ -176,7 +176,7 @@ public abstract partial class BodyView : Node3D
         _turn.AddChild(node);
         AddChild(_turn);
         ShadowDecal.MarkBody(node);
-        _model = new Level(node) { Animator = animator };
+        _model = new Level(node, null) { Animator = animator };
         _meshes = null;
         if (animator is not null) animator.Driven = true;
     }
@@ -186,7 +186,7 @@ public abstract partial class BodyView : Node3D
     {
         // Halfway to a short step, straight to a long one - so a jump in place doesn't glide.
         var at = Body!.Sphere.Position - new Vector3(0, Body.Sphere.Radius, 0);
-        Position = (_last is { } before && Body.Movement != MovementMode.Noclip
+        Position = (_last is { } before && Body.Movement != MovementMode.Modern
             && Vector3.DistanceSquared(before, at) <= 1f ? (before + at) / 2 : at).ToGodot();
         _last = at;
         if (_turn is not null) _turn.Rotation = new Godot.Vector3(0, Mathf.Atan2(Body.Heading.X, Body.Heading.Y), 0);
@@ -221,7 +221,7 @@ public abstract partial class BodyView : Node3D
                 if (wanted is { } model && Attachment(model.Locator) is { } hand &&
                     _models.Instantiate(model.Scene) is { } prop)
                 {
-                    Mat.SetLighting(prop, N64Material.Lighting.Bright);
+                    Mat.SetLighting(prop, N64Material.Lighting.Body);
                     ShadowDecal.MarkBody(prop);
                     hand.AddChild(prop);
                     var view = new Level(prop, _models.Scrolls.Attach(model.Scene, prop));

@@ -44,7 +44,7 @@ public partial class AimMarkerView : Godot.Node3D
     var end = default(Vector3);
     var normal = default(Vector3);
     if (SpherePhysics.Sweep(battle.World, point with { Y = battle.Origin.Y + 50 },
-      point with { Y = battle.Origin.Y - 10 }, 1, false, ref end, ref normal))
+      point with { Y = battle.Origin.Y - 10 }, 1, false, out end, out normal))
       _floor = end.Y;
     var at = point;
     at.Y = _floor;

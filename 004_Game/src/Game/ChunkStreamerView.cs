@@ -114,7 +114,7 @@ public partial class ChunkStreamerView : Node3D
     {
         foreach (var (map, scenery) in _loaded)
             foreach (var placed in scenery.Objects)
-                if (!placed.Object.Flags.HasFlag(SceneObjectFlags.Twinkle))
+                if (!placed.Object.Flags.HasFlag(SceneObjectFlags.Fullbright))
                     foreach (var level in placed.Levels)
                         if (level is { Animator: not null } && level.Node?.Visible == true)
                             N64Material.SetLights(level.Meshes, lights.ForActor(map.Origin + placed.Object.Position, map));
@@ -354,7 +354,7 @@ public partial class ChunkStreamerView : Node3D
         var plugins = _plugins;
         var models = _models;
         var set = Chunks.MapSet;
-        _builder!.Build(() => { try { building.Scenery = ChunkScenery.Load(plugins, models, set, chunk, o => shown[o.Index].Item1, o => shown[o.Index].Item2, build: !ring); } finally { _built.Enqueue(building); } });
+        _builder!.Build(() => { try { building.Scenery = ChunkScenery.Load(plugins, models, set, chunk, o => shown[o.Index].Item1, o => shown[o.Index].Item2, particles: !ring); } finally { _built.Enqueue(building); } });
     }
 
     void Show(LoadedMap map, ChunkScenery scenery, bool ring)
@@ -376,5 +376,5 @@ public partial class ChunkStreamerView : Node3D
     }
 
     ChunkScenery Scenery(ChunkEntry chunk, LoadedMap map, bool ring) =>
-        ChunkScenery.Load(_plugins, _models, Chunks.MapSet, chunk, o => map.IsActive(o.Index), o => (int)map.Look(o.Index), build: !ring);
+        ChunkScenery.Load(_plugins, _models, Chunks.MapSet, chunk, o => map.IsActive(o.Index), o => (int)map.Look(o.Index), particles: !ring);
 }

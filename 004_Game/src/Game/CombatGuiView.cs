@@ -18,7 +18,7 @@ public partial class CombatGuiView : Godot.Control
   readonly UiPainter _ui;
 
   /// <summary>Which screen corner the radar sits in.</summary>
-  public RadarAnchor Radar { get; set; } = RadarAnchor.TopRight;
+  public RadarAnchor Radar { get; set; } = RadarAnchor.Corner;
 
   public CombatGuiView(PluginSet plugins)
   {
@@ -93,10 +93,10 @@ public partial class CombatGuiView : Godot.Control
     }
     if (layout.UpArrow > 0)
       _ui.Image(this, CombatMenu.UpArrow, list.Left - 8, list.Top - 2
-        - IconSize(CombatMenu.UpArrow).Y, modulate: new Rgba(255, 255, 255, (byte)layout.UpArrow));
+        - IconSize(CombatMenu.UpArrow).Y, color: new Rgba(255, 255, 255, (byte)layout.UpArrow));
     if (layout.DownArrow > 0)
       _ui.Image(this, CombatMenu.DownArrow, list.Left - 8, list.Bottom + 2,
-        modulate: new Rgba(255, 255, 255, (byte)layout.DownArrow));
+        color: new Rgba(255, 255, 255, (byte)layout.DownArrow));
   }
 
   static ScreenRect Offset(ScreenRect r, int x, int y) =>

@@ -22,8 +22,8 @@ public partial class PauseScrollView : Control
 
     public static PauseScrollView? Create(PluginSet plugins, Models models)
     {
-        var record = plugins.TryGet<Records.ActorRecord>(Actor);
-        var staged = record is null ? null : models.InstantiateActor(record, N64Material.Lighting.Keep);
+        var record = plugins.TryGet<Plugins.Records.ActorRecord>(Actor);
+        var staged = record is null ? null : models.InstantiateActor(record, N64Material.Lighting.Own);
         if (staged is not ({ } model, { } animator)) { GD.PushWarning($"No {Actor} for the pause menu's scroll."); return null; }
         Light(model, models.Glb(record!.Scene).Extras);
         return new(model, animator, record.InitialState);
@@ -47,7 +47,7 @@ public partial class PauseScrollView : Control
         animator.Driven = true;
         var environment = new Godot.Environment { BackgroundMode = Godot.Environment.BGMode.ClearColor, BackgroundColor = Colors.Transparent };
         OnScreenOutput.Apply(environment);
-        foreach (var camera in scroll.FindAll<Camera3D>()) camera.Free();
+        foreach (var camera in Nodes.FindAll<Camera3D>(scroll)) camera.Free();
         var world = new World3D();
         _system = new(world, environment, 0);
         _world = new(world, environment, 2);
@@ -134,7 +134,7 @@ public partial class PauseScrollView : Control
     {
         float held = X;
         X = 0;
-        foreach (var instance in _scroll.FindAll<MeshInstance3D>())
+        foreach (var instance in Nodes.FindAll<MeshInstance3D>(_scroll))
         {
             float d = (instance.GlobalTransform * instance.GetAabb().GetCenter()).X;
             var end = d < 0 ? _system : _world;
@@ -149,7 +149,7 @@ public partial class PauseScrollView : Control
     private static void Light(Node3D scroll, SceneExtras extras)
     {
         var colors = extras.LightColors.Select(c => new Color(c.X, c.Y, c.Z)).ToList();
-        var lights = scroll.FindAll<Light3D>();
+        var lights = Nodes.FindAll<Light3D>(scroll);
         Vector3 direction(string name) => lights.Where(l => l.Name == name)
             .Select(l => l.Transform.Basis.Z).FirstOrDefault();
         var own = direction(SceneNames.Light(0)); var gouraud = direction(SceneNames.Light(1));

@@ -184,7 +184,7 @@ public partial class SpellFxView : Node3D, ISpellFxHost
             if (actor is null) return null;
 
             var instantiated = _models.InstantiateActor(
-                actor, N64Material.Lighting.Flat, null, true, null);
+                actor, N64Material.Lighting.Own, null, true, null);
 
             if (instantiated is null) return null;
 

@@ -301,7 +301,7 @@ public partial class SystemTabView : Control, IPauseTab<SystemMenu>
         {
             OptionsPage.Controls => (ChoiceLabel, ControlsRight),
             // the bars' column plus the volume bar
-            OptionsPage.Display or OptionsPage.Audio => (OptionsLeft, OptionsLeft + _ui.Size(MenuImages.VolumeBar).X),
+            OptionsPage.Audio => (OptionsLeft, OptionsLeft + _ui.Size(MenuImages.VolumeBar).X),
             // the widest value, or the arrows a scrolling column shows
             _ => (ChoiceLabel, Math.Max(ChoicesScroll(options) ? ControlsRight : 0,
                 ChoiceValue + options.Rows.Rows.SelectMany(r => r.Values).Select(_ui.Main.Width).DefaultIfEmpty(0).Max())),
@@ -340,7 +340,7 @@ public partial class SystemTabView : Control, IPauseTab<SystemMenu>
         }
     }
 
-    private static bool HasChoices(OptionsMenu options) => options.Page is OptionsPage.Language or OptionsPage.Theme;
+    private static bool HasChoices(OptionsMenu options) => options.Page is OptionsPage.Video or OptionsPage.Enhancements;
 
     private static int FirstChoice(OptionsMenu options) =>
         Math.Clamp(options.Rows.Cursor - 4, 0, Math.Max(0, options.Rows.Rows.Count - ChoiceLines));
@@ -363,7 +363,7 @@ public partial class SystemTabView : Control, IPauseTab<SystemMenu>
                 continue;
             }
             if (row.GapBefore) top += 8;
-            bool bar = row.Kind == OptionKind.Slider;
+            bool bar = row.Kind == OptionKind.Volume;
             places.Add((top, top + _ui.Main.LineHeight + (bar ? _ui.Size(MenuImages.VolumeBar).Y : 0)));
             top += bar ? 32 : ListPitch;
         }
@@ -404,7 +404,7 @@ public partial class SystemTabView : Control, IPauseTab<SystemMenu>
                 _ui.Text(this, _ui.Main, row.ValueName ?? "", ChoiceValue, top, colour);
                 continue;
             }
-            if (row.Kind != OptionKind.Slider)
+            if (row.Kind != OptionKind.Volume)
             {
                 CentredText(row.Label, centre, top, colour);
                 continue;
@@ -437,6 +437,34 @@ public partial class SystemTabView : Control, IPauseTab<SystemMenu>
             Rgba colour = i == saves.Actions.Cursor && saves.Choice == null ? cursor : Style.Text;
             _ui.Text(this, _ui.Main, saves.Actions.Rows[i], SaveActions.X, SaveActions.Y + i * 11, colour);
         }
+    }
+
+    /// <summary>The save page title's centre: its image's middle, from the left edge it stands at.</summary>
+    private int SavesTitleCentre(SaveMenu saves) =>
+        SavesTitle.X + _ui.Size(saves.Saving ? MenuImages.SaveTitle : MenuImages.LoadTitle).X / 2;
+
+    /// <summary>The page left and the page come to, side by side through the slot panel: a later save
+    /// comes in from the right, where its arrow points.</summary>
+    private void SlidingPages(SaveMenu saves, MenuSlide<int> slide)
+    {
+        int shift = slide.Direction * SlotPanel.Size.X;
+        SlotPage(saves, slide.From, MenuTween.Value(0, -shift, slide.Change), SlotPanel);
+        SlotPage(saves, saves.Slot, MenuTween.Value(shift, 0, slide.Change), SlotPanel);
+    }
+
+    /// <summary>The title style's dark box behind a page, at the page's alpha.</summary>
+    private void Box(SystemScreen screen, byte alpha)
+    {
+        ScreenRect? box = screen.Page switch
+        {
+            SystemPage.List => TitleListBox,
+            SystemPage.Options => Shifted(OptionsBox(screen.Options), OptionsShift(screen.Options)),
+            SystemPage.Saves => new ScreenRect(SlotPanel.Position.X, SlotPanel.Position.Y, SlotPanel.End.X, SlotPanel.End.Y),
+            SystemPage.Rename => NameBox,
+            SystemPage.Theatre => new ScreenRect(94, TheatreTitleTop - 8, 226, TheatreTop + screen.Theatre.Items.Rows.Count * ListPitch + 8),
+            _ => null,
+        };
+        if (box is { } band) _ui.Images.DrawPanel(this, _ui.Images.Around(band), alpha / 255f);
     }
 
     /// <summary>One save slot's ink at an offset, through a clip when the page slides: the arrow

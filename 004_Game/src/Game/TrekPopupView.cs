@@ -70,7 +70,7 @@ public partial class TrekPopupView : Control
         var lines = popup.Text.Split('\n');
         var main = _ui.Main;
         int width = lines.Max(main.Width) + 16;
-        int height = (main.Layout.Height(lines[0]) + 2) * lines.Length;
+        int height = (main.Layout.Height(lines[0], 0, width) + 2) * lines.Length;
         _ui.MessageBox(this, screen, popup.Text, width, height, popup.Color);
     }
 

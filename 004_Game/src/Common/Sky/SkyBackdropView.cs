@@ -90,7 +90,7 @@ public partial class SkyBackdropView : Control
         _dome.Visible = state is { Current: not null, Drawn: true }
             && camera != null
             && !_sky.Sky.Flash
-            && _sky.Sky.Placement == SkyPlacement.Backdrop;
+            && _sky.Sky.Placement == SkyPlacement.Projected;
         if (_dome.Visible)
         {
             SkyBackdrop.Dome(

@@ -31,18 +31,18 @@ public partial class CreditsLayer : CanvasLayer
 		{
 			Name = "Backdrop",
 			Color = GColors.Black,
-			MouseFilter = MouseFilterEnum.Ignore
+			MouseFilter = Control.MouseFilterEnum.Ignore
 		};
 
-		backdrop.SetAnchorsPreset(LayoutPreset.FullRect);
+		backdrop.SetAnchorsPreset(Control.LayoutPreset.FullRect);
 		AddChild(backdrop);
 
-		_screen.SetAnchorsPreset(LayoutPreset.FullRect);
+		_screen.SetAnchorsPreset(Control.LayoutPreset.FullRect);
 		AddChild(_screen);
 
 		_view = new CreditsView(new UiPainter(plugins));
 
-		_view.SetAnchorsPreset(LayoutPreset.FullRect);
+		_view.SetAnchorsPreset(Control.LayoutPreset.FullRect);
 		_screen.Canvas.AddChild(_view);
 	}
 

@@ -50,7 +50,7 @@ public sealed class OwnLights
         if (_lights.Count > 4)
             _lights.RemoveRange(4, _lights.Count - 4);
 
-        N64Material.SetLighting(scene, N64Material.Lighting.Both);
+        N64Material.SetLighting(scene, N64Material.Lighting.Own);
     }
 
     private readonly Node3D _scene;

@@ -172,7 +172,7 @@ public sealed class LaunchOptions
         {
             var text = Text("movement");
 
-            return text != null ? text.Equals("smoother", StringComparison.OrdinalIgnoreCase) ? MovementMode.Smoothed : Enum.Parse<MovementMode>(text, true) : null;
+            return text != null ? text.Equals("smoother", StringComparison.OrdinalIgnoreCase) ? MovementMode.Modern : Enum.Parse<MovementMode>(text, true) : null;
         }
     }
     public float? Time
@@ -221,7 +221,7 @@ public sealed class LaunchOptions
             {
                 null => null,
                 "original" => DRADALIA.Core.Sky.SkyPlacement.Original,
-                _ => DRADALIA.Core.Sky.SkyPlacement.Flat,
+                _ => DRADALIA.Core.Sky.SkyPlacement.Projected,
             };
         }
     }
@@ -277,8 +277,8 @@ public sealed class LaunchOptions
             return Text("spell-auras") switch 
             {
                 null => null,
-                "each" => AuraTurns.EachCast,
-                _ => AuraTurns.Four,
+                "each" => AuraTurns.EachCharacter,
+                _ => AuraTurns.Battle,
             };
         }
     }
@@ -388,10 +388,10 @@ public sealed class LaunchOptions
         switch (parts[0])
         {
             case "rain":
-                weather.Force(WeatherKind.Precipitating, Precipitation.Rain, Part(1, 0.5f), Part(2, 0.2f));
+                weather.Force(WeatherKind.Precipitation, Precipitation.Rain, Part(1, 0.5f), Part(2, 0.2f));
                 return;
             case "snow":
-                weather.Force(WeatherKind.Precipitating, Precipitation.Snow, Part(1, 0.5f), Part(2, 0.2f));
+                weather.Force(WeatherKind.Precipitation, Precipitation.Snow, Part(1, 0.5f), Part(2, 0.2f));
                 return;
             case "fog":
                 weather.Force(WeatherKind.Fog, Precipitation.Rain, 0.5f, Part(1, 0.5f));

@@ -28,12 +28,12 @@ public sealed class MenuStick
     {
         get;
         set;
-    } = Situation.AdvanceText;
+    } = Situation.Talking;
     public string[] Directions
     {
         get
         {
-            var menu = (this.Situation == Situation.Title || this.Situation == Situation.Menu) ? InputBindings.Menu : this.Situation.HasFlag(Situation.Combat) ? InputBindings.Target : [];
+            var menu = (this.Situation == Situation.Menus) ? InputBindings.Menu : this.Situation.HasFlag(Situation.Combat) ? InputBindings.Target : [];
             return menu;
         }
     }
@@ -107,7 +107,7 @@ public sealed class MenuStick
                 if (Press.HasValue)
                 {
                     // Previous and next repeat while held; the rest count once.
-                    var pressed = (Press is MenuAction.Previous or MenuAction.Next) ? Pressed(e, control.Id) : PressedOnce(e, control.Id);
+                    var pressed = (Press is MenuAction.TabPrevious or MenuAction.TabNext) ? Pressed(e, control.Id) : PressedOnce(e, control.Id);
                     if (pressed)
                         return Press.Value;
                     if (Release is {} off && Released(e, control.Id))

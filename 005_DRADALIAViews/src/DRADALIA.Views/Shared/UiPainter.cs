@@ -146,7 +146,7 @@ public sealed class UiPainter
 
     /// <param name="mirror">The same picture facing the other way: a negative
     /// width starting at `x`.</param>
-    public void Image(CanvasItem canvas, RecordId image, int x, int y, Vector2I? size = null, Rgba? color = null,
+    public void Image(CanvasItem canvas, RecordId image, int x = 0, int y = 0, Vector2I? size = null, Rgba? color = null,
         bool mirror = false, Rect2I? clip = null)
     {
         if (Images.Get(image) is not { } texture) return;
