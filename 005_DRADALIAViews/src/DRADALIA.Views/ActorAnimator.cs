@@ -11,7 +11,7 @@ namespace DRADALIA.Views;
 
 /// <summary>
 /// A body's animation on screen: its state machine's motion, with the scene posed at the machine's state and clock after
-/// every tick. Driven, its owner ticks it; otherwise it ticks itself at the game's rate, each frame.
+/// every tick, so never before the first. Driven, its owner ticks it; otherwise it ticks itself at the game's rate, each frame.
 /// </summary>
 public sealed class ActorAnimator : IActorMotion
 {
@@ -34,7 +34,6 @@ public sealed class ActorAnimator : IActorMotion
         var rootName = SceneNames.Transform(motion.Machine.Actor.RootTransform);
         _root = Nodes.FindAll<Node3D>(scene).FirstOrDefault(n => n.Name == rootName);
         _pivot = motion.Clips.Pivot.ToGodot();
-        Pose();
     }
 
     /// <summary>The actor's animator over one copy of its scene; null when the scene has nothing to play.</summary>

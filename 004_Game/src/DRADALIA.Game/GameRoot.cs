@@ -1,0 +1,465 @@
+using System;
+using System.IO;
+using System.Linq;
+using Godot;
+using DRADALIA.Core;
+using DRADALIA.Core.Audio;
+using DRADALIA.Core.Cinematics;
+using DRADALIA.Core.Controls;
+using DRADALIA.Core.MapObjects;
+using DRADALIA.Core.Movement;
+using DRADALIA.Core.Scenes;
+using DRADALIA.Core.Scripts;
+using DRADALIA.Core.Trek;
+using DRADALIA.Core.Ui;
+using DRADALIA.Plugins;
+using DRADALIA.Plugins.Records;
+using DRADALIA.Plugins.Saves;
+using DRADALIA.Views;
+using Numerics = System.Numerics;
+
+namespace DRADALIA.Game;
+
+/// <summary>
+/// The game's root: reads the command line, loads the installed plugins, opens the game's session and
+/// builds the views over it, then steps the session and its views once a tick.
+/// </summary>
+public partial class GameRoot : Node, ITrekHost, IPauseMenuHost
+{
+    /// <summary>The editor's program, beside the game's; the editor's AppLauncher.LaunchGame starts "DRADALIA" beside itself.</summary>
+    public const string EditorProgram = "DRADALIA Editor";
+
+    /// <summary>What the editor is started with from here; the editor's AppLauncher.StartedFromGame reads it.</summary>
+    public static readonly string[] FromGame = ["--from", "game"];
+
+    /// <summary>A mouse's drag, in pixels, as a stick's push.</summary>
+    private const float DragPerPixel = 0.02f;
+
+    private LaunchOptions _options = null!;
+    private PluginSet _plugins = null!;
+    private Settings _player = null!;
+    private LaunchSettings _launch = null!;
+    private Settings _settings = null!;
+    private GameAudio _audio = null!;
+    private Models _models = null!;
+    private readonly ChunkBuilder _builder = new();
+    private readonly StickRepeat _repeat = new();
+    private readonly MenuStick _stick = new();
+    private readonly FrameLimiter _limiter = new();
+    private readonly AudioStreamPlayer _speaker = new() { Name = "Speaker" };
+    private TitleLayer _titleLayer = null!;
+    private CinematicLayer _cinematicLayer = null!;
+    private CreditsLayer _creditsLayer = null!;
+    private int _frames;
+
+    // What is showing: the title, a cinematic or the credits over whatever else, or the trek.
+    private TitleScreen? _title;
+    private CinematicPlayer? _cinematic;
+    private CreditsRoll? _roll;
+
+    // The game being played, and the views over it.
+    private GameSession? _session;
+    private TrekLoop? _trek;
+    private PauseMenu? _pause;
+    private Node? _world;
+    private CanvasLayer? _trekUi;
+    private CameraRig _camera = null!;
+    private SkyView _sky = null!;
+    private ChunkStreamerView _chunks = null!;
+    private Player _hero = null!;
+    private UiScreen _screen = null!;
+    private HudView _hud = null!;
+    private TrekPopupView _popup = null!;
+    private ConversationBoxView _conversation = null!;
+    private CombatGuiView _combatGui = null!;
+    private PauseMenuView _pauseView = null!;
+
+    public override void _Ready()
+    {
+        Name = "DRADALIA";
+        _options = LaunchOptions.Parse(OS.GetCmdlineUserArgs());
+        DataPaths.UseAppFolder(Path.GetDirectoryName(OS.GetExecutablePath())!);
+        if (BasePlugin.Diagnose(DataPaths.Plugins) is { } missing)
+        {
+            GD.PrintErr(missing);
+            HandOver();
+            return;
+        }
+        _plugins = PluginSet.LoadInstalled(DataPaths.Plugins);
+        _player = Settings.Load(DataPaths.Settings);
+        _launch = new LaunchSettings(_options, _player);
+        _player.Changed += _ =>
+        {
+            _player.Save(DataPaths.Settings);
+            _launch.Changed(_player);
+            Apply();
+        };
+        _audio = GameAudio.Silent(_plugins);
+        _models = new Models(_plugins);
+        _stick.Repeat = _repeat;
+        _speaker.Stream = new AudioStreamGenerator { MixRate = 44095 };
+        AddChild(_speaker);
+        _speaker.Play();
+        AddChild(_limiter);
+        AddChild(_titleLayer = new TitleLayer(_plugins, _models));
+        AddChild(_cinematicLayer = new CinematicLayer(_plugins, _models, _audio));
+        AddChild(_creditsLayer = new CreditsLayer(_plugins));
+        foreach (var fly in new[] { "fly_up", "fly_down" })
+            if (!InputMap.HasAction(fly)) InputMap.AddAction(fly);
+
+        var game = _options.Save is { } save ? GameState.Load(_plugins, SaveFile.Read(save)) : GameState.NewGame(_plugins);
+        _options.SetTimeOfDay(game);
+        _options.SetFlags(game);
+        if (_options.Weather is { } weather) LaunchOptions.ForceWeather(game, weather);
+        if (_options.PlacesPlayer)
+        {
+            var (set, chunk, local) = GameSession.Arrival(_plugins, GameSession.NewGame(_plugins));
+            if (_options.Set is { } number) set = _plugins.Get<MapSetRecord>(RecordId.Decimal("mapset", number));
+            var at = _options.At is [var x, var y, var z] ? new Numerics.Vector3(x, y, z) : local;
+            game.Place = new SavePlace(set.Id, _options.Chunk ?? chunk, at, GameStart.Facing(_options.Yaw ?? 0));
+        }
+        if (_options.ShowsTitle) ShowTitle(game, _options.TitleCards);
+        else Begin(game);
+        if (_options.Menu is { } tab) _pause?.Open(Enum.Parse<PauseTab>(tab, true));
+        if (_options.Cinematic is { } cinematic) Play(_plugins.Get<CinematicRecord>(RecordId.Parse(cinematic)));
+        Apply();
+    }
+
+    public override void _ExitTree()
+    {
+        _chunks?.Discard();
+        _builder.Dispose();
+        _models?.Dispose();
+    }
+
+    /// <summary>The import is missing: the editor beside the game opens on its import page, and the game ends.</summary>
+    private void HandOver()
+    {
+        string editor = Path.Combine(Path.GetDirectoryName(OS.GetExecutablePath())!,
+            OS.GetName() == "Windows" ? EditorProgram + ".exe" : EditorProgram);
+        if (OS.CreateProcess(editor, ["--", .. FromGame]) < 0) GD.PrintErr($"Couldn't start {editor}.");
+        ProcessMode = ProcessModeEnum.Disabled;
+        GetTree().Quit(1);
+    }
+
+    /// <summary>The player's settings with the run's own switches over them, put into the engine and the views.</summary>
+    private void Apply()
+    {
+        _settings = _launch.Over(_player);
+        _audio.Settings = _launch.Session(_player);
+        _limiter.Limit = Math.Max(_settings.FrameRateLimit, 0);
+        DisplayServer.WindowSetVsyncMode(_settings.VSync ? DisplayServer.VSyncMode.Enabled : DisplayServer.VSyncMode.Disabled);
+        DisplayServer.WindowSetMode(_settings.Fullscreen ? DisplayServer.WindowMode.Fullscreen
+            : _settings.Maximized ? DisplayServer.WindowMode.Maximized : DisplayServer.WindowMode.Windowed);
+        InputBindings.Apply(_settings.Controls);
+        foreach (var screen in new[] { _titleLayer.Screen, _cinematicLayer.Screen, _creditsLayer.Screen, _trek is null ? null : _screen, _trek is null ? null : _pauseView.Screen })
+            if (screen is not null) (screen.Lines, screen.Filter) = (_settings.UiLines, _settings.UiFilter);
+        if (_trek is not { } trek) return;
+        _camera.MouseLook = InputBindings.MouseLook(_settings.Controls);
+        trek.Player.Movement = _settings.Movement;
+        trek.Zone.Sky.Placement = _settings.SkyPlacement;
+        _sky.Radial = _sky.Further = _settings.ExtendedDrawDistance;
+    }
+
+    /// <summary>Opens the trek over a game, with its views, in place of any game before it.</summary>
+    private void Begin(GameState game)
+    {
+        End();
+        _session = new GameSession(game);
+        var trek = _trek = _session.BeginTrek(this, _audio);
+        _world = new Node { Name = "World" };
+        AddChild(_world);
+        var environment = new Godot.Environment { BackgroundMode = Godot.Environment.BGMode.Canvas, BackgroundCanvasMaxLayer = SkyBackdropView.Layer };
+        OnScreenOutput.Apply(environment);
+        _world.AddChild(new WorldEnvironment { Environment = environment });
+        _world.AddChild(_sky = new SkyView(_plugins, trek.Zone.Sky));
+        _world.AddChild(SkyBackdropView.Create(_sky));
+        _world.AddChild(LensFlareView.Create(_sky));
+        _world.AddChild(_camera = new CameraRig { Follow = trek.Camera });
+        _world.AddChild(_chunks = new ChunkStreamerView(_plugins, _models, trek.Chunks, trek.Wanderers, Shadow(), null, _builder));
+        _world.AddChild(_hero = new Player(trek.Player));
+        if (game.Party.Members.FirstOrDefault()?.Record.Body is { } body && _plugins.TryGet<ActorRecord>(body.Actor) is { } actor
+            && _models.InstantiateActor(actor, N64Material.Lighting.Body, _models.BodyRolls) is var (model, animator))
+        {
+            _hero.SetModel(model);
+            if (animator is not null) { animator.Driven = true; trek.PlayerAnimation = animator; }
+        }
+        // The session cues battles but runs none yet: the battle's views wait for one.
+        _world.AddChild(new SpellFxView(_plugins, _models, null!, _ => null!));
+        _world.AddChild(new CombatNumbersView(_plugins));
+        _world.AddChild(new MissileView(_models));
+        if (_options.Camera is { } mode) trek.Camera.Mode = mode;
+        if (_options.Distance is { } distance) trek.Camera.Distance = distance;
+        if (_options.Fly is [var x, var y, var z])
+        {
+            _camera.ShowFrom(new Transform3D(Basis.FromEuler(new Vector3(Mathf.DegToRad(_options.Pitch), _options.Yaw ?? 0, 0)), new Vector3(x, y, z)));
+            _camera.ToggleFly();
+        }
+
+        _screen = new UiScreen();
+        _screen.Canvas.AddChild(_hud = new HudView(_plugins) { Trek = trek });
+        _screen.Canvas.AddChild(_popup = new TrekPopupView(_plugins));
+        _screen.Canvas.AddChild(_conversation = new ConversationBoxView(_plugins) { Box = trek.Box, StepsBox = false, Visible = false });
+        _screen.Canvas.AddChild(_combatGui = new CombatGuiView(_plugins));
+        if (_options.Radar is { } radar) _combatGui.Radar = Enum.Parse<RadarAnchor>(radar, true);
+        _screen.SetAnchorsPreset(Control.LayoutPreset.FullRect);
+        _trekUi = new CanvasLayer { Name = "Trek", Layer = 5 };
+        _trekUi.AddChild(_screen);
+        AddChild(_trekUi);
+        _pause = new PauseMenu(game, _player, DataPaths.Saves, () => (trek.Here().Item1, Outdoors), this, _repeat);
+        AddChild(_pauseView = new PauseMenuView(_plugins, _pause));
+        Apply();
+    }
+
+    /// <summary>Takes the game and its views down.</summary>
+    private void End()
+    {
+        if (_trek is null) return;
+        _chunks.Discard();
+        _trek.Free();
+        _pause!.CloseNow();
+        foreach (var node in new Node?[] { _world, _trekUi, _pauseView }) node?.QueueFree();
+        (_session, _trek, _pause, _world, _trekUi) = (null, null, null, null, null);
+    }
+
+    private void ShowTitle(GameState game, bool cards)
+    {
+        End();
+        _title = new TitleScreen(game, () => new SystemMenu(_plugins, _player, game.Party, DataPaths.Saves, title: true),
+            _audio.Play, cards, skippable: true, place: 0);
+        _titleLayer.Show(_title);
+    }
+
+    private void Play(CinematicRecord record)
+    {
+        _cinematic = new CinematicPlayer(record, _trek?.Game.Party.Members.FirstOrDefault()?.Name ?? "");
+        _cinematicLayer.Play(record);
+    }
+
+    private void Roll(bool ending)
+    {
+        if (_plugins.All<CreditsRecord>().FirstOrDefault() is not { } credits) return;
+        var font = new TextLayout(_plugins.Get<FontRecord>(RecordId.Decimal("font", 0)));
+        _roll = new CreditsRoll(credits, font.LineHeight(), UiScreen.Height, ending);
+        _creditsLayer.Play();
+    }
+
+    /// <summary>Where the title or the pause menu left to.</summary>
+    private void Leave(PauseExit exit)
+    {
+        switch (exit.Code)
+        {
+            case PauseExitCode.Load when exit.SavePath is { } path: Begin(GameState.Load(_plugins, SaveFile.Read(path))); break;
+            case PauseExitCode.NewGame:
+                var game = GameState.NewGame(_plugins);
+                if (exit.Name is { } name && game.Party.Members.FirstOrDefault() is { } leader) leader.Name = name;
+                Begin(game);
+                break;
+            case PauseExitCode.Theatre when exit.Cinematic is { } cinematic: Play(cinematic); break;
+            case PauseExitCode.Credits: Roll(ending: false); break;
+            case PauseExitCode.ToTitle: ShowTitle(GameState.NewGame(_plugins), cards: false); break;
+            case PauseExitCode.Quit: GetTree().Quit(); break;
+            case PauseExitCode.Close: break;
+            default: GD.Print($"The game doesn't show {exit.Code} yet."); break;
+        }
+    }
+
+    public override void _PhysicsProcess(double delta)
+    {
+        _stick.Situation = _title is not null || _pause?.IsOpen == true || _trek?.Conversation is not null
+            ? Situation.Menus : Situation.Trek;
+        if (_cinematic is { } cinematic)
+        {
+            cinematic.Step();
+            _cinematicLayer.Draw(cinematic);
+            if (cinematic.Ended) { _cinematicLayer.End(); _cinematic = null; if (_trek is null && _title is null) ShowTitle(GameState.NewGame(_plugins), false); }
+        }
+        else if (_roll is { } roll)
+        {
+            roll.Step();
+            _creditsLayer.Draw(roll);
+            if (roll.Ended) { _creditsLayer.End(); _roll = null; if (_trek is null && _title is null) ShowTitle(GameState.NewGame(_plugins), false); }
+        }
+        else if (_title is { } title)
+        {
+            title.Step(_repeat.Held);
+            _titleLayer.Draw(title);
+            if (title.TakeExit() is { } exit) { _titleLayer.End(); _title = null; Leave(exit); }
+        }
+        else if (_pause is { IsOpen: true } pause)
+        {
+            var exit = pause.Step(_pauseView.ScrollFrame, _pauseView.ScrollLength);
+            _pauseView.Sync();
+            if (exit is not null) Leave(exit);
+        }
+        else if (_session is { } session && _trek is { } trek)
+        {
+            switch (session.Step(ReadInput))
+            {
+                // The trek cues cut-scenes and battles; the session plays neither yet, so the trek goes on.
+                case SessionStep.CutSceneCued:
+                    GD.Print($"The cut-scene {trek.BeginCutScene()} isn't played yet.");
+                    trek.Resume();
+                    break;
+                case SessionStep.BattleCued:
+                    GD.Print($"The battle {trek.BeginBattle()} isn't fought yet.");
+                    trek.Resume(fled: true);
+                    break;
+            }
+            trek.StepBackdrop();
+            trek.StepSounds();
+            Sync(trek);
+        }
+        _audio.Step();
+        Shoot();
+    }
+
+    /// <summary>The trek's views, in step with it.</summary>
+    private void Sync(TrekLoop trek)
+    {
+        _camera.Sync();
+        _camera.Far = _sky.CameraFar;
+        _hero.Sync();
+        _chunks.Flush();
+        _chunks.Settle();
+        _chunks.ReadAhead();
+        _chunks.SyncWanderers();
+        var range = new ObjectDistance(_settings.ObjectDistance, _settings.NearestDetail);
+        _chunks.Fade(SceneView.Aimed(trek.Player.Sphere.Position, trek.Camera.Position, trek.Camera.Aim, ViewCone.Original), range);
+        foreach (var wanderer in _chunks.Wanderers)
+        {
+            wanderer.Sync();
+            wanderer.Draw(trek.Chunks.World, trek.Camera.Aim, trek.Camera.Aim, range.Bodies);
+        }
+        var eye = _camera.Current.GlobalPosition;
+        Billboards.Face(_chunks.BillboardFacings, eye);
+        foreach (var scene in _chunks.DrawnScenes(eye, -_camera.Current.GlobalBasis.Z))
+            scene.Draw();
+        _hud.Outdoors = Outdoors;
+        _hud.QueueRedraw();
+        _popup.Popup = trek.Use.Popup;
+        _popup.Step();
+    }
+
+    /// <summary>The overworld is the only map set under the open sky.</summary>
+    private bool Outdoors => _trek?.Chunks.MapSet.Id == TitleScreen.Overworld;
+
+    private PlayerInput ReadInput()
+    {
+        Vector2 Stick(string[] actions) => Input.GetVector(actions[2], actions[3], actions[1], actions[0]);
+        var move = Stick(InputBindings.Move) + Stick(InputBindings.Steer);
+        var look = Stick(InputBindings.Look) + new Vector2(Input.GetAxis(GameControls.CameraLeft, GameControls.CameraRight), 0)
+            + _camera.TakeDrag() * new Vector2(DragPerPixel, -DragPerPixel) * _settings.MouseSensitivity;
+        bool hold = Input.IsActionPressed(GameControls.CameraHold);
+        return new PlayerInput(new(move.X, move.Y), Input.IsActionPressed(GameControls.Sneak), hold || look != Vector2.Zero,
+            new(look.X, look.Y), look != Vector2.Zero);
+    }
+
+    public override void _UnhandledInput(InputEvent e)
+    {
+        _stick.Track(e);
+        if (_stick.Translate(e) is not (var action and not MenuAction.None)) return;
+        bool keyboard = e is InputEventKey;
+        if (_cinematic is { } cinematic) { if (action is MenuAction.Accept or MenuAction.Start) cinematic.Skip(); }
+        else if (_roll is { } roll) { if (action is MenuAction.Accept or MenuAction.Start) roll.Skip(); }
+        else if (_title is { } title) title.Press(action, keyboard);
+        else if (_pause is { IsOpen: true } pause) pause.Press(action, keyboard);
+        else if (_trek?.Press(action) == PressOutcome.MenuOpened) _pause!.Open();
+    }
+
+    /// <summary>After <c>--frames</c> ticks (one, for a screenshot alone), the screenshots asked for are written and the game quits.</summary>
+    private void Shoot()
+    {
+        int due = Math.Max(_options.Frames, (_options.Screenshot ?? _options.UiScreenshot) is null ? 0 : 1);
+        if (due == 0 || ++_frames < due) return;
+        if (_options.Screenshot is { } shot) CommandLine.Save(GetViewport().GetTexture().GetImage(), shot);
+        var screen = _title is not null ? _titleLayer.Screen : _pause?.IsOpen == true ? _pauseView.Screen : _trek is null ? null : _screen;
+        if (_options.UiScreenshot is { } ui && screen?.Capture() is { } image) CommandLine.Save(image, ui);
+        GetTree().Quit();
+    }
+
+    /// <summary>A body's shadow: a soft dark round.</summary>
+    private static Texture2D Shadow() => new GradientTexture2D
+    {
+        Fill = GradientTexture2D.FillEnum.Radial,
+        FillFrom = new Vector2(0.5f, 0.5f),
+        FillTo = new Vector2(1f, 0.5f),
+        Gradient = new Gradient { Colors = [new Color(0, 0, 0, 0.6f), new Color(0, 0, 0, 0)] },
+    };
+
+    public override void _Process(double delta)
+    {
+        if (_speaker.GetStreamPlayback() is not AudioStreamGeneratorPlayback playback) return;
+        int frames = playback.GetFramesAvailable();
+        if (frames == 0) return;
+        var stereo = new short[frames * 2];
+        _audio.Render(stereo);
+        var buffer = new Vector2[frames];
+        for (int i = 0; i < frames; i++) buffer[i] = new Vector2(stereo[2 * i], stereo[2 * i + 1]) / 32768f;
+        playback.PushBuffer(buffer);
+    }
+
+    // ITrekHost: what the trek asks its views for.
+    public void Arrived() => _hero.Snap();
+
+    public void ConversationChanged()
+    {
+        _conversation.Visible = _trek?.Conversation is not null;
+        _conversation.QueueRedraw();
+    }
+
+    public IRootMotion Motion(Wanderer wanderer) => _chunks.View(wanderer)?.Motion ?? Core.Actors.IActorMotion.Still;
+
+    public void Animate(LoadedMap map, SceneObject actor, int request)
+    {
+        if (_chunks.Animator(map, actor) is { } animator) animator.Request = request;
+    }
+
+    public void Changed(LoadedMap map, SceneObject scene) => _chunks.Rebuild(map);
+
+    public void PutOut(LoadedMap map, SceneObject scene) => _chunks.PutOut(map, scene);
+
+    public void Log(string text) => GD.Print(text);
+
+    public void Warn(string text) => GD.PushWarning(text);
+
+    public void Cue(ScriptCue cue) => GD.Print($"{cue} isn't staged by the game yet.");
+
+    public void Transition(Transition next)
+    {
+        switch (next)
+        {
+            case Core.Transition.Say say: _trek?.Use.Tell(say.Text); break;
+            case Core.Transition.OpenLoot loot: _pause?.OpenLoot(loot.Loot, loot.Gold); break;
+            case Core.Transition.OpenShop shop: _pause?.OpenShop(shop.Shop); break;
+            case Core.Transition.OpenTraining training: _pause?.OpenTraining(training.Trainer); break;
+            case Core.Transition.OpenMenu menu: _pause?.Open(menu.Tab); break;
+            case Core.Transition.PlayCinematic play: Play(play.Cinematic); break;
+            case Core.Transition.PlayCredits credits: Roll(credits.Ending); break;
+            case Core.Transition.LoadGame load: Leave(PauseExit.LoadFrom(load.Path)); break;
+            case Core.Transition.ToTitle: Leave(PauseExit.ToTitle); break;
+            case Core.Transition.Quit: GetTree().Quit(); break;
+            default: GD.Print($"The game doesn't show {next.GetType().Name} yet."); break;
+        }
+    }
+
+    // IPauseMenuHost: the scroll's cues and the menu's sounds, and its saves.
+    public void Cue(PauseMenuCue cue)
+    {
+        if (cue is ScrollPlayCue scroll) _pauseView.PlayScroll(scroll.Cue);
+        else if (cue is MenuSoundCue sound) _audio.Play(sound.Sound);
+    }
+
+    public string? Save(string path)
+    {
+        try
+        {
+            SaveFile.Write(path, _trek!.Game.Save());
+            return null;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return e.Message;
+        }
+    }
+}
