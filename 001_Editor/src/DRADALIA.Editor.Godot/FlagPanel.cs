@@ -118,6 +118,36 @@ public partial class FlagPanel : VBoxContainer
         };
     }
 
+    /// <summary>Redraws the body over the game as it stands: its name, the checkpoint's report, the last save, and the record.</summary>
+    private void Refresh()
+    {
+        foreach (var child in _body.GetChildren())
+        {
+            _body.RemoveChild(child);
+            child.QueueFree();
+        }
+
+        Line($"The game: {_state.Name}.", Dim);
+        if (_state.Check is { } check)
+        {
+            Line(check);
+        }
+
+        if (_saved is { } saved)
+        {
+            Line(saved, Dim);
+        }
+
+        if (_id.Type == "journal")
+        {
+            ShowJournal();
+        }
+        else
+        {
+            ShowFlag();
+        }
+    }
+
     private void ShowFlag()
     {
         var network = _state.Network;
@@ -155,9 +185,9 @@ public partial class FlagPanel : VBoxContainer
             }
 
             var on = formula.Inputs.Count(network.Get);
-            var count = formula.Kind == FlagFormulaKind.Product
+            var count = formula.Kind == FlagFormulaKind.Count
                 ? $"{on} set"
-                : formula.Op == FlagOperation.Xor || formula.Kind == FlagFormulaKind.Indexed
+                : formula.Op == FlagOperation.Xor || formula.Kind == FlagFormulaKind.Value
                     ? $"{value} (0b{Convert.ToString(value, 2).PadLeft(formula.Inputs.Count, '0')})"
                     : $"{on} of {formula.Inputs.Count} set";
             Line($"Derived: {formula.Describe()}. Now {count}. Inputs, the first the lowest bit:");

@@ -196,7 +196,7 @@ public partial class MapSetView : VBoxContainer
         bar.AddChild(terrain);
         bar.AddChild(scenery);
         bar.AddChild(new Label { Text = "Collision" });
-        _collision.AddItem("off", (int)CollisionLayer.Colouring.None);
+        _collision.AddItem("off", (int)CollisionLayer.Colouring.Off);
         _collision.AddItem("by surface", (int)CollisionLayer.Colouring.Surface);
         _collision.AddItem("by role", (int)CollisionLayer.Colouring.Role);
         bar.AddChild(_collision);
@@ -321,7 +321,7 @@ public partial class MapSetView : VBoxContainer
     /// <summary><param name="mode">off, surface, role.</param></summary>
     public void SetCollision(string mode)
     {
-        _collision.Select(mode switch { "surface" => (int)CollisionLayer.Colouring.Surface, "role" => (int)CollisionLayer.Colouring.Role, _ => (int)CollisionLayer.Colouring.None });
+        _collision.Select(mode switch { "surface" => (int)CollisionLayer.Colouring.Surface, "role" => (int)CollisionLayer.Colouring.Role, _ => (int)CollisionLayer.Colouring.Off });
         Recolour();
     }
 
@@ -425,7 +425,7 @@ public partial class MapSetView : VBoxContainer
                 focus.Set,
                 chunk,
                 _ => true,
-                breakable: true);
+                particles: true);
             _world.AddChild(chunkScenery.Root);
             foreach (PlacedObject p in chunkScenery.Objects)
             {
@@ -452,7 +452,7 @@ public partial class MapSetView : VBoxContainer
             }
         }
 
-        _collisionLayer.Node.Visible = Colouring != CollisionLayer.Colouring.None;
+        _collisionLayer.Node.Visible = Colouring != CollisionLayer.Colouring.Off;
         ApplyFilters();
         _all.Visible = _chunks.Count < focus.Set.Chunks.Count;
         SetStatus(Summary());
@@ -534,7 +534,7 @@ public partial class MapSetView : VBoxContainer
 
     private bool Shown(MapObject o)
     {
-        if (o.Pak == (_pak.ButtonPressed ? Pak.No : Pak.Only))
+        if (o.Pak == (_pak.ButtonPressed ? PakVariant.Without : PakVariant.With))
         {
             return false;
         }
@@ -855,7 +855,7 @@ public partial class MapSetView : VBoxContainer
 
         CollisionTriangle triangle = hit.Triangle;
         Vector3 local = hit.Point - _set!.Origin(hit.Chunk.Row, hit.Chunk.Column).ToGodot();
-        CollisionFlags flags = triangle.Flags & (CollisionFlags.NotLoaded | CollisionFlags.Protrusion);
+        CollisionFlags flags = triangle.Flags & (CollisionFlags.Passable | CollisionFlags.SeeThrough);
         SetStatus(hover: $"{hit.Chunk.Name} · {SurfaceNames.Of(triangle.Surface)} · {CollisionLayer.RoleName((int)triangle.Role)}"
             + (flags != CollisionFlags.None ? $" · {flags}" : "")
             + $" · ({hit.Point.X:F1}, {hit.Point.Y:F1}, {hit.Point.Z:F1}), in the chunk "
@@ -933,7 +933,7 @@ public partial class MapSetView : VBoxContainer
         }
 
         _open.Visible = o is ContainerObject && _game is not null;
-        _lookThrough.Visible = o is CameraObject { RefPoint: not null } camera && (camera.Flags & CameraFlags.Scripted) != 0;
+        _lookThrough.Visible = o is CameraObject { RefPoint: not null } camera && (camera.Flags & CameraFlags.Position) != 0;
         _opened.Text = "";
         string out_of_view = Shown(o) ? "" : " It isn't there with these switches.";
         _title.Text = $"{catalog.Describe(o)}\nObject {o.Index} of {marked.Chunk.Map}, in {_set!.Label} {marked.Chunk.Name}.{out_of_view}";
@@ -1006,7 +1006,7 @@ public partial class MapSetView : VBoxContainer
         DRADALIA.Core.Items.Container box = new(container);
         (ItemPile loot, int gold) = container.Kind switch
         {
-            ContainerKind.Harvestable or ContainerKind.Picking or ContainerKind.WaterFlour =>
+            ContainerKind.Herb or ContainerKind.Spice or ContainerKind.Gem =>
                 (box.Reagent(Containers.HarvestShare(_game.Game.Party, _random), _game.Game.Items), 0),
             _ => box.Contents(_game.Game.Items, id => _catalog.Plugins.Get<LootRecord>(id), _random),
         };

@@ -69,7 +69,7 @@ public partial class PagePanel : ScrollContainer
     }
 
     /// <summary>A grid of <paramref name="headings"/>'s columns, with a heading row unless every heading is empty.</summary>
-    protected static GridContainer Grid(string[] headings)
+    protected static GridContainer Grid(params string[] headings)
     {
         var grid = new GridContainer { Columns = headings.Length };
         grid.AddThemeConstantOverride("h_separation", 16);

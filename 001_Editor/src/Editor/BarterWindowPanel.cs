@@ -42,10 +42,10 @@ public partial class BarterWindowPanel : MenuWindowPanel
         }
         if (shop)
         {
-            AddButton("C-up", "Appraise the stock's row: how the party judges its price.", () => Press(MenuAction.C));
+            AddButton("C-up", "Appraise the stock's row: how the party judges its price.", () => Press(MenuAction.Appraise));
         }
         AddDetails("Show what C-down shows for the active row, as it does while held.");
-        Presses(("a", Accept), ("b", Back), ("cup", () => Press(MenuAction.C)), ("up", () => Press(MenuAction.Up)),
+        Presses(("a", Accept), ("b", Back), ("cup", () => Press(MenuAction.Appraise)), ("up", () => Press(MenuAction.Up)),
             ("down", () => Press(MenuAction.Down)), ("left", () => Press(MenuAction.Left)), ("right", () => Press(MenuAction.Right)), ("details", ToggleDetails));
         Finish("with room, the pile goes right of the party's list.", true);
     }
@@ -75,7 +75,7 @@ public partial class BarterWindowPanel : MenuWindowPanel
 
     private void Accept()
     {
-        Press(MenuAction.A);
+        Press(MenuAction.Accept);
         if (_barter.Closed)
         {
             Leave(Closed("The party left the rest."));

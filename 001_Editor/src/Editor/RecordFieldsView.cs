@@ -42,7 +42,7 @@ public partial class RecordFieldsView : Tree
         {
             var text = GetSelected()?.GetMetadata(1).AsString();
             RecordId id = default;
-            if (!string.IsNullOrEmpty(text) && RecordId.TryParse(text, ref id)) Opened?.Invoke(id);
+            if (!string.IsNullOrEmpty(text) && RecordId.TryParse(text, out id)) Opened?.Invoke(id);
         };
     }
 
@@ -84,7 +84,7 @@ public partial class RecordFieldsView : Tree
             case JsonArray arr when arr.Count > 0 && !IsInline(arr):
                 Defer(item, i => AddItems(i, arr, 0, arr.Count));
                 break;
-            case JsonValue value when value.TryGetValue<string>(out var text) && RecordId.TryParse(text, ref id):
+            case JsonValue value when value.TryGetValue<string>(out var text) && RecordId.TryParse(text, out id):
                 // A reference is a link: blue, and a double-click goes to the
                 // record. One that nothing answers for yet is dimmed.
                 item.SetMetadata(1, text);

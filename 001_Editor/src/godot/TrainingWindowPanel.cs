@@ -28,15 +28,15 @@ public partial class TrainingWindowPanel : MenuWindowPanel
         AddButton("◀ ▶", "The stick left or right: skills or spells.", () => Press(MenuAction.Left));
         AddButton("▲", "The stick up.", () => Press(MenuAction.Up));
         AddButton("▼", "The stick down.", () => Press(MenuAction.Down));
-        AddButton("C-left", "The next member.", () => Press(MenuAction.ShiftLeft));
-        AddButton("C-right", "The member before.", () => Press(MenuAction.ShiftRight));
-        AddButton("A", "Ask to train the trainer's row, choose Yes or No, or close a message.", () => Press(MenuAction.Yes));
+        AddButton("C-left", "The next member.", () => Press(MenuAction.MemberLeft));
+        AddButton("C-right", "The member before.", () => Press(MenuAction.MemberRight));
+        AddButton("A", "Ask to train the trainer's row, choose Yes or No, or close a message.", () => Press(MenuAction.Accept));
         AddButton("B", "Close a message, or leave.", Back);
         AddDetails("Show what C-down shows for the trainer's row, as it does while held.");
-        Presses(("a", () => Press(MenuAction.Yes)), ("b", Back),
+        Presses(("a", () => Press(MenuAction.Accept)), ("b", Back),
             ("up", () => Press(MenuAction.Up)), ("down", () => Press(MenuAction.Down)), ("left", () => Press(MenuAction.Left)), ("right", () => Press(MenuAction.Right)),
-            ("cleft", () => Press(MenuAction.ShiftLeft)), ("cright", () => Press(MenuAction.ShiftRight)), ("details", ToggleDetails));
-        Finish("with room, the trainer's list goes right of the member's.", showWorld: true);
+            ("cleft", () => Press(MenuAction.MemberLeft)), ("cright", () => Press(MenuAction.MemberRight)), ("details", ToggleDetails));
+        Finish("with room, the trainer's list goes right of the member's.", closes: true);
     }
 
     /// <summary>

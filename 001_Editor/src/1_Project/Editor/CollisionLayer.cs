@@ -240,7 +240,7 @@ public sealed class CollisionLayer
             var colour = colouring == Colouring.Role
                 ? RoleColours[Math.Clamp((int)triangle.Role, 0, RoleColours.Length - 1)]
                 : SurfaceColour(triangle.Surface);
-            if (triangle.Role == CollisionRole.Expansion && !pak)
+            if (triangle.Role == CollisionRole.ExpansionPak && !pak)
             {
                 colour = colour.Darkened(0.8f);
             }

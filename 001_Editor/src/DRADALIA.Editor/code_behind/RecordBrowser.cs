@@ -275,7 +275,7 @@ public partial class RecordBrowser : Control
         var split = new HSplitContainer
         {
             SizeFlagsVertical = SizeFlags.ExpandFill,
-            SplitOffsets = new[] { 520 },
+            SplitOffset = 520,
         };
         page.AddChild(split);
 
@@ -688,7 +688,7 @@ public partial class RecordBrowser : Control
         AssetFile png = entry?.Asset("png");
         if (png is not null)
             return await LoadPngAsync(png.Path) is { } picture
-                ? ImageGallery.Create(new ImageGallery.Item($"{picture.GetWidth()}×{picture.GetHeight()}", picture))
+                ? ImageGallery.Create([new ImageGallery.Item($"{picture.GetWidth()}×{picture.GetHeight()}", picture)])
                 : Message("Godot couldn't read the PNG.");
 
         if (json is not null && await ImagesNamedAsync(catalog, json) is { Count: > 0 } named)

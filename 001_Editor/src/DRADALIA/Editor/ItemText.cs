@@ -16,7 +16,7 @@ public static class ItemText
     public static IEnumerable<string> Does(System.Func<RecordId, string> name, Item item)
     {
         var gift = item.Bonuses;
-        if (gift.Aspect != Aspect.Any) yield return $"only for the {gift.Aspect} aspect";
+        if (gift.Aspect != Aspect.None) yield return $"only for the {gift.Aspect} aspect";
         if (item.Armor is { } armor)
         {
             if (armor.Protection != 0) yield return $"{armor.Protection:+0;-0} protection";
@@ -57,17 +57,17 @@ public static class ItemText
     /// <summary>Equipping's refusals, in the words the status line shows.</summary>
     public static string Refusal(EquipRefusal refusal, Item item) => refusal switch
     {
-        EquipRefusal.NotEquippable => item.Kind switch
+        EquipRefusal.CantUse => item.Kind switch
         {
             ItemKind.Armor => "they have no shield skill",
             ItemKind.Weapon => $"they can't wield {item.Weapon!.Class} weapons",
             _ => "it isn't worn"
         },
         EquipRefusal.WrongAspect => $"it's only for the {item.Bonuses.Aspect} aspect",
-        EquipRefusal.TooWeak => $"their base Strength is below {item.RequiredStrength}",
-        EquipRefusal.TooDull => $"their base Intelligence is below {item.RequiredIntelligence}",
+        EquipRefusal.NeedsStrength => $"their base Strength is below {item.RequiredStrength}",
+        EquipRefusal.NeedsIntelligence => $"their base Intelligence is below {item.RequiredIntelligence}",
         EquipRefusal.NoRoom => "they've no room for it",
-        EquipRefusal.Cursed => "what it would replace can't be taken off",
+        EquipRefusal.Fixed => "what it would replace can't be taken off",
         _ => ""
     };
 
@@ -75,9 +75,9 @@ public static class ItemText
     public static string Trade(TradeResult result) => result switch
     {
         TradeResult.CantAfford => "The party can't afford it.",
-        TradeResult.Full => "The party's stack of it is full.",
-        TradeResult.NoRoom => "The inventory has no slot for it.",
-        TradeResult.Worthless => "The shopkeeper won't buy it: it would sell for 1 gold or less.",
+        TradeResult.StackFull => "The party's stack of it is full.",
+        TradeResult.InventoryFull => "The inventory has no slot for it.",
+        TradeResult.Refused => "The shopkeeper won't buy it: it would sell for 1 gold or less.",
         TradeResult.NoneLeft => "There's none of it.",
         _ => ""
     };

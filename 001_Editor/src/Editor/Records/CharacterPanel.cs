@@ -48,7 +48,7 @@ public partial class CharacterPanel : PagePanel
         _items = items;
         _trainers = catalog.Plugins
             .All<EntityRecord>("entity")
-            .Where(e => e.Category is EntityCategory.Humanoid or EntityCategory.Player
+            .Where(e => e.Category is EntityCategory.Humanoid or EntityCategory.Party
                         || rules.Training.FreeTrainers.Contains(e.Id))
             .OrderBy(e => e.Name, StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -118,9 +118,9 @@ public partial class CharacterPanel : PagePanel
                 Num(c.Stats.Base(stat)),
                 Modified(c.Stats.Modified(stat), c.Stats.Base(stat)),
                 Num(_rules[stat].BaseCap),
-                stat is Stat.Vitality ? "levels by experience" : Price(quote));
+                stat is Stat.Level ? "levels by experience" : Price(quote));
             // An empty cell keeps the grid's shape.
-            Control button = stat is Stat.Vitality || _trainer is not null
+            Control button = stat is Stat.Level || _trainer is not null
                 ? new Control()
                 : TrainButton(quote, () => Training.TrainStat(c, stat),
                     $"{_rules[stat].Name} raised to {c.Stats.Trained(stat) + 1}");
@@ -283,7 +283,7 @@ public partial class CharacterPanel : PagePanel
         // carried items ahead of the not-carried.
         List<Item> wearable = _items!.All
             .Where(i => i.Kind is ItemKind.Weapon or ItemKind.Armor or ItemKind.Shield
-                || i.IsGear && i.Kind is not ItemKind.LampOil)
+                || i.IsGear)
             .OrderBy(i => party.Inventory.Has(i.Id) ? 0 : 1).ThenBy(i => i.Kind)
             .ThenBy(i => i.Name, StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -444,19 +444,19 @@ public partial class CharacterPanel : PagePanel
     private static string Refusal(TrainingRefusal refusal) => refusal switch
     {
         TrainingRefusal.CantLearn => "It can't learn that.",
-        TrainingRefusal.NotTaughtHere => "The trainer knows it no better.",
-        TrainingRefusal.AtMaximum => "It's at its most.",
+        TrainingRefusal.TrainerKnowsNoMore => "The trainer knows it no better.",
+        TrainingRefusal.AtMost => "It's at its most.",
         TrainingRefusal.WizardTooLow => "Its Wizard skill is too low for that spell.",
         TrainingRefusal.WrongSchool => "That spell is of another school.",
-        TrainingRefusal.CannotAfford => "It can't afford that.",
+        TrainingRefusal.CantAfford => "It can't afford that.",
         _ => "",
     };
 
     private static string Price(TrainingQuote quote) => quote.Refusal switch
     {
         TrainingRefusal.CantLearn when quote.Exp == 0 => "—",
-        TrainingRefusal.AtMaximum => "at its most",
-        TrainingRefusal.NotTaughtHere => "the trainer knows no more",
+        TrainingRefusal.AtMost => "at its most",
+        TrainingRefusal.TrainerKnowsNoMore => "the trainer knows no more",
         TrainingRefusal.WizardTooLow => "Wizard too low",
         TrainingRefusal.WrongSchool => "another school",
         _ => quote.Gold > 0 ? $"{quote.Exp:N0} experience and {quote.Gold:N0} gold" : $"{quote.Exp:N0} experience",

@@ -86,12 +86,12 @@ public partial class ScriptPanel : VBoxContainer
     public void Play(int moves)
     {
         Restart();
-        for (var i = 0; i < moves && _runner is { Status: not ScriptStatus.Finished }; i++)
+        for (var i = 0; i < moves && _runner is { Status: not ScriptStatus.Ended }; i++)
         {
             var runner = _runner;
             if (runner.Status == ScriptStatus.Waiting)
             {
-                Act(runner.Wait == ScriptWait.HoldEnd ? () => runner.Step(int.MaxValue) : runner.Resume);
+                Act(runner.Wait == ScriptWait.Timer ? () => runner.Step(int.MaxValue) : runner.Resume);
                 continue;
             }
 
@@ -250,9 +250,9 @@ public partial class ScriptPanel : VBoxContainer
             cards.Add(chain);
         }
 
-        static bool Plain(DialogueNode node) => node is { Kind: DialogueNodeKind.Narration, Links.Count: 1 };
+        static bool Plain(DialogueNode node) => node is { Kind: DialogueNodeKind.Line, Links.Count: 1 };
 
-        bool Continues(int index) => index != 0 && nodes[index].Kind == DialogueNodeKind.Narration
+        bool Continues(int index) => index != 0 && nodes[index].Kind == DialogueNodeKind.Line
             && into[index] == 1 && nodes.Any(n => Plain(n) && n.Links![0] == index);
 
         int? Next(int index) => Plain(nodes[index]) && Continues(nodes[index].Links![0]) ? nodes[index].Links![0] : null;
@@ -318,9 +318,9 @@ public partial class ScriptPanel : VBoxContainer
         var leads = !withLinks ? ""
             : node.Kind switch
             {
-                DialogueNodeKind.Branch when links.Count == 2 => $"1 → {links[0]}, else → {links[1]}",
+                DialogueNodeKind.If when links.Count == 2 => $"1 → {links[0]}, else → {links[1]}",
                 _ when links.Count > 0 => "→ " + string.Join(", ", links),
-                DialogueNodeKind.Narration => "No link: back to the last menu.",
+                DialogueNodeKind.Line => "No link: back to the last menu.",
                 _ => "",
             };
         return offered.Length + leads.Length > 0 ? (offered + leads).TrimEnd() : null;
@@ -328,9 +328,9 @@ public partial class ScriptPanel : VBoxContainer
 
     private static Color KindColor(DialogueNodeKind kind) => kind switch
     {
-        DialogueNodeKind.Branch => new Color(0.88f, 0.69f, 0.29f),
-        DialogueNodeKind.Choice => new Color(0.93f, 0.5f, 0.25f),
-        DialogueNodeKind.Quit => new Color(0.42f, 0.66f, 1f),
+        DialogueNodeKind.If => new Color(0.88f, 0.69f, 0.29f),
+        DialogueNodeKind.Case => new Color(0.93f, 0.5f, 0.25f),
+        DialogueNodeKind.Menu => new Color(0.42f, 0.66f, 1f),
         _ => new Color(0.6f, 0.62f, 0.67f),
     };
 
@@ -567,7 +567,7 @@ public partial class ScriptPanel : VBoxContainer
     {
         var ops = _script.Nodes.SelectMany(n => n.Ops ?? []).ToList();
         var conditions = ops.Where(o => DialogueCommands.IsCondition(o.Command)).ToList();
-        foreach (var member in conditions.Where(o => o.Command == DialogueCommand.CheckPartyMember).Select(o => o.Target).OfType<RecordId>().Distinct())
+        foreach (var member in conditions.Where(o => o.Command == DialogueCommand.CheckMember).Select(o => o.Target).OfType<RecordId>().Distinct())
         {
             var box = new CheckBox { Text = $"{NameOf(member)} is in the party" };
             box.Toggled += on =>
@@ -597,7 +597,7 @@ public partial class ScriptPanel : VBoxContainer
             _answers.AddChild(box);
         }
 
-        foreach (var held in conditions.Where(o => o.Command == DialogueCommand.CheckItemHeld).Select(o => o.Target).OfType<RecordId>().Distinct())
+        foreach (var held in conditions.Where(o => o.Command == DialogueCommand.CheckItem).Select(o => o.Target).OfType<RecordId>().Distinct())
         {
             _answers.AddChild(_held[held] = HeldItem(held));
         }
@@ -680,7 +680,7 @@ public partial class ScriptPanel : VBoxContainer
         // The best and worst of each stat the script's checks read.
         var text = $"The game's party, by level and hit points: {(sheets.Count == 0 ? "no one" : string.Join(", ", sheets))}. {party.Gold:N0} gold.";
         foreach (var skillStat in _script.Nodes.SelectMany(n => n.Ops ?? [])
-                     .Where(o => o.Command is DialogueCommand.CheckSkillBest or DialogueCommand.CheckSkillWorst or DialogueCommand.CheckMemberStat).Select(o => o.Value ?? 0)
+                     .Where(o => o.Command is DialogueCommand.CheckBestStat or DialogueCommand.CheckWorstStat or DialogueCommand.CheckSpeakerStat).Select(o => o.Value ?? 0)
                      .Where(v => v is >= 0 and <= 6).Distinct().Order())
         {
             text += $" {(Stat)skillStat}: best {party.BestStat((Stat)skillStat)}, worst {party.WorstStat((Stat)skillStat)}.";
@@ -793,7 +793,7 @@ public partial class ScriptPanel : VBoxContainer
             return;
         }
 
-        if (runner.Status != ScriptStatus.AtChoice && _conversation is not null)
+        if (runner.Status != ScriptStatus.Showing && _conversation is not null)
         {
             _conversation.Visible = false;
             _shown = null;
@@ -803,18 +803,18 @@ public partial class ScriptPanel : VBoxContainer
         {
             case ScriptStatus.Waiting:
                 _status.Text = $"Waiting: {runner.Wait}.";
-                var wait = new Button { Text = runner.Wait == ScriptWait.HoldEnd ? "Let the time pass" : $"{runner.Wait} done" };
-                wait.Pressed += () => Act(runner.Wait == ScriptWait.HoldEnd ? () => runner.Step(int.MaxValue) : runner.Resume);
+                var wait = new Button { Text = runner.Wait == ScriptWait.Timer ? "Let the time pass" : $"{runner.Wait} done" };
+                wait.Pressed += () => Act(runner.Wait == ScriptWait.Timer ? () => runner.Step(int.MaxValue) : runner.Resume);
                 _page.AddChild(wait);
                 break;
-            case ScriptStatus.Finished:
+            case ScriptStatus.Ended:
                 var ending = runner.Ending!;
                 _status.Text = (ending.Kind switch
                 {
-                    ScriptEndKind.OpenShop => "Ended, opening the speaker's shop",
-                    ScriptEndKind.OpenTraining => "Ended, opening the speaker's training",
-                    ScriptEndKind.StartBattle => "Ended, starting a battle",
-                    ScriptEndKind.Heal => "Ended with the party healed",
+                    ScriptEndKind.Shop => "Ended, opening the speaker's shop",
+                    ScriptEndKind.Train => "Ended, opening the speaker's training",
+                    ScriptEndKind.Battle => "Ended, starting a battle",
+                    ScriptEndKind.Camp => "Ended with the party healed",
                     _ => "Ended",
                 }) + (ending.RestHours > 0 ? $"; {ending.RestHours} hours pass" : "") + (ending.PartnerJoined ? ", and the one talking leaves to join" : "")
                   + (ending.Fault is { } fault ? ". " + fault : ".");
@@ -843,7 +843,7 @@ public partial class ScriptPanel : VBoxContainer
                 // Where the box draws the choices itself, a Continue button stands in for them.
                 var drawn = _conversation?.Box.ShowsLineBeforeChoices == true;
                 Focus(page.Line.Node);
-                _status.Text = runner.Wait == ScriptWait.AnyAction
+                _status.Text = runner.Wait == ScriptWait.Player
                     ? "Waiting for A."
                     : $"At node {page.Line.Node}.";
                 _page.AddChild(Dimmed(page.Line.Speaker is { } s ? NameOf(s) : "No speaker"));
@@ -898,7 +898,7 @@ public partial class ScriptPanel : VBoxContainer
         HoldCue { Item: null } c => Who(c.Actor) + " puts it away",
         HoldCue { Item: { } item } c => Who(c.Actor) + " holds " + NameOf(item),
         // A sound with no name prints its index.
-        SoundCue c => c.Sound == ScriptSound.None ? $"Sound {c.Index}" : $"Sound: {c.Sound}",
+        SoundCue c => c.Sound == ScriptSound.Table ? $"Sound {c.Index}" : $"Sound: {c.Sound}",
         FadeOutCue => "Fade out",
         _ => cue.ToString()!,
     };

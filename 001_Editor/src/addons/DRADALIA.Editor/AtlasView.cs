@@ -180,39 +180,39 @@ public partial class AtlasView : VBoxContainer
 
     private static string Does(FlagUse use, bool flagFirst)
     {
-        var verb = use.Access == FlagAccess.Write ? flagFirst ? "set by" : "sets"
+        var verb = use.Access == FlagAccess.Set ? flagFirst ? "set by" : "sets"
             : use.Access == FlagAccess.Clear ? flagFirst ? "cleared by" : "clears"
             : flagFirst ? "read by" : "reads";
         var noun = use.Role switch
         {
-            FlagRole.Condition => use.Access == FlagAccess.Read ? "a check" : "an op",
-            FlagRole.QuestEnd => "the end",
-            FlagRole.GameOver => "winning the battle",
+            FlagRole.ScriptOp => use.Access == FlagAccess.Read ? "a check" : "an op",
+            FlagRole.ScriptDone => "the end",
+            FlagRole.ScriptBattle => "winning the battle",
             FlagRole.ItemGiven => "giving a key item",
             FlagRole.ItemTaken => "taking a key item",
-            FlagRole.ItemObtained => "the key item, gained",
-            FlagRole.MemberJoins => "a member joining",
-            FlagRole.MemberLeaves => "a member leaving",
-            FlagRole.MemberState => "the member, joining, leaving or dying",
-            FlagRole.Formula => "a formula",
-            FlagRole.FormulaEntry => "the entry it adds",
-            FlagRole.Journal => "the journal's list",
-            FlagRole.Gate => use.Inverted ? "a gate, while clear" : "a gate",
-            FlagRole.Broken => use.Inverted ? "whether it works, while clear" : "whether it works",
-            FlagRole.Used => "using it",
-            FlagRole.HostileGone => use.Access == FlagAccess.Read ? "the party's gone while set" : "beating the party",
-            FlagRole.SaidTo => "talking to it",
-            FlagRole.Battled => "winning its dialogue's battle",
-            FlagRole.ChestEmpty => use.Access == FlagAccess.Read ? "empty while set" : "opening it",
-            FlagRole.Trapped => use.Access == FlagAccess.Read ? "destroyed while set" : "its trap going off",
-            FlagRole.Unlocked => "unlocked while set",
-            FlagRole.LockPicked => "picking its lock",
-            FlagRole.Disarmed => "disarmed while set",
+            FlagRole.KeyItem => "the key item, gained",
+            FlagRole.MemberAdded => "a member joining",
+            FlagRole.MemberRemoved => "a member leaving",
+            FlagRole.Member => "the member, joining, leaving or dying",
+            FlagRole.DerivedInput => "a formula",
+            FlagRole.JournalAdds => "the entry it adds",
+            FlagRole.JournalListed => "the journal's list",
+            FlagRole.ObjectVisible => use.Inverted ? "a gate, while clear" : "a gate",
+            FlagRole.ObjectEnabled => use.Inverted ? "whether it works, while clear" : "whether it works",
+            FlagRole.ObjectUsed => "using it",
+            FlagRole.PartyBeaten => use.Access == FlagAccess.Read ? "the party's gone while set" : "beating the party",
+            FlagRole.PartyTalkedTo => "talking to it",
+            FlagRole.PartyFought => "winning its dialogue's battle",
+            FlagRole.ContainerOpened => use.Access == FlagAccess.Read ? "empty while set" : "opening it",
+            FlagRole.ContainerExploded => use.Access == FlagAccess.Read ? "destroyed while set" : "its trap going off",
+            FlagRole.DoorLocked => "unlocked while set",
+            FlagRole.DoorUnlocked => "picking its lock",
+            FlagRole.TrapArmed => "disarmed while set",
             FlagRole.TrapDisarmed => "disarming it",
-            FlagRole.Revealed => use.Access == FlagAccess.Read ? "a secret door, found while set" : "finding the secret door",
-            FlagRole.Trigger => "a trigger",
+            FlagRole.SecretFound => use.Access == FlagAccess.Read ? "a secret door, found while set" : "finding the secret door",
+            FlagRole.TriggerSets => "a trigger",
             FlagRole.Engine => "the engine",
-            FlagRole.MapChunkRegion => "entering a chunk in the region",
+            FlagRole.ChunkEntered => "entering a chunk in the region",
             _ => use.Role.ToString()
         };
         return verb + " (" + noun + ")";

@@ -174,7 +174,7 @@ public partial class ModelView : VBoxContainer
         catch (Exception e) when (e is System.IO.InvalidDataException or System.Text.Json.JsonException)
         { _note.Text = $"Not a glTF binary ({e.Message})."; return; }
         Error err = default;
-        var scene = GlbFile.Load(parsed, ref err);
+        var scene = GlbFile.Load(parsed, out err);
         if (scene == null) { parsed.Dispose(); _note.Text = $"Godot couldn't load the glTF ({err})."; return; }
 
         _content = scene;
@@ -434,7 +434,7 @@ public partial class ModelView : VBoxContainer
         // The spheres sit on the locators themselves.
         var index = 0;
         foreach (var anchor in Nodes.FindAll<Node3D>(scene).ToList())
-            if (SceneNames.TryEmitter(anchor.Name.ToString(), ref index) && index < colors.Count)
+            if (SceneNames.TryEmitter(anchor.Name.ToString(), out index) && index < colors.Count)
             {
                 var c = colors[index];
                 var sphere = new MeshInstance3D

@@ -85,7 +85,7 @@ namespace DRADALIA.Editor
                     foreach (var ingredient in _recipe.Ingredients) party.Inventory.Add(ingredient.Item, ingredient.Count);
                     if (!Crafting.Offered(party, maker, new[] { _recipe }).Any())
                         reason = $"not offered; their {NameOf(_recipe.Skill)} is below {_recipe.Level}";
-                    else if (Crafting.Make(party, maker, _recipe, new Roll(r)) == CraftResult.Success)
+                    else if (Crafting.Make(party, maker, _recipe, new Roll(r)) == CraftResult.Made)
                         made++;
                 }
                 grid.AddChild(new Label { Text = who });

@@ -61,7 +61,7 @@ public abstract partial class MenuWindowPanel : VBoxContainer
         var box = DetailsBox = new CheckBox { Text = "Details (C-down)", TooltipText = tooltip };
         box.Toggled += on =>
         {
-            Press(on ? MenuAction.DetailsOpen : MenuAction.DetailsClose);
+            Press(on ? MenuAction.Details : MenuAction.DetailsRelease);
             box.SetPressedNoSignal(View.DetailsOpen);
         };
         _bar.AddChild(box);

@@ -47,7 +47,7 @@ public partial class ItemPanel : PagePanel
             Body.AddChild(LinkButton(RecordId.Decimal("weaponskill", (int)weapon.Class),
                 $"{weapon.Class} skill, which must be above 0"));
             Line($"Damage {weapon.Damage}, hit {weapon.Hit}, range {weapon.Range}{
-                (weapon.DamageType != Element.MagicNone ? $", {weapon.DamageType} damage" : "")}.");
+                (weapon.DamageType != Element.None ? $", {weapon.DamageType} damage" : "")}.");
         }
         if (item.Armor is { Slot: ArmorSlot.Shield } armor)
             Line($"Defense {armor.Defense}. Carrying it needs the shield skill.");
@@ -81,13 +81,13 @@ public partial class ItemPanel : PagePanel
             }
         }
 
-        if (_rules is { } rules && (item.Kind is ItemKind.BodyArmor or ItemKind.Shield or ItemKind.Weapon || item.IsGear))
+        if (_rules is { } rules && (item.Kind is ItemKind.Armor or ItemKind.Shield or ItemKind.Weapon || item.IsGear))
             ShowOnParty(rules);
     }
 
     private static string Kind(Item item) => item.Kind switch
     {
-        ItemKind.BodyArmor => "body armor",
+        ItemKind.Armor => "body armor",
         ItemKind.Misc => "item",
         ItemKind.Weapon => $"{item.Weapon!.Class} weapon",
         _ => item.Kind.ToString().ToLowerInvariant(),
@@ -112,12 +112,12 @@ public partial class ItemPanel : PagePanel
             {
                 effect = copy.ReadScroll(member, _item.Id, this.Plugins.Get<SpellRecord>) switch
                 {
-                    ScrollResult.Casts => $"learns {NameOf(_item.Bonuses.Spell!.Spell)}",
-                    ScrollResult.NotWizard => "can't; they can't learn Wizard",
+                    ScrollResult.Learned => $"learns {NameOf(_item.Bonuses.Spell!.Spell)}",
+                    ScrollResult.NotAWizard => "can't; they can't learn Wizard",
                     ScrollResult.NoSpell => "can't; it holds no spell",
                     ScrollResult.AlreadyKnown => "knows its spell already",
-                    ScrollResult.TooLow => $"can't; their base Wizard is below {this.Plugins.Get<SpellRecord>(_item.Bonuses.Spell!.Spell!).Wizard}",
-                    ScrollResult.OtherSchool => "can't; the spell is of another school",
+                    ScrollResult.NeedsWizard => $"can't; their base Wizard is below {this.Plugins.Get<SpellRecord>(_item.Bonuses.Spell!.Spell!).Wizard}",
+                    ScrollResult.WrongSchool => "can't; the spell is of another school",
                     _ => "",
                 };
             }
