@@ -4,7 +4,10 @@ using System.Linq;
 using Godot;
 using DRADALIA.Core;
 using DRADALIA.Core.Audio;
+using DRADALIA.Core.Cameras;
+using DRADALIA.Core.Chunks;
 using DRADALIA.Core.Cinematics;
+using DRADALIA.Core.Combat;
 using DRADALIA.Core.Controls;
 using DRADALIA.Core.MapObjects;
 using DRADALIA.Core.Movement;
@@ -24,7 +27,7 @@ namespace DRADALIA.Game;
 /// The game's root: reads the command line, loads the installed plugins, opens the game's session and
 /// builds the views over it, then steps the session and its views once a tick.
 /// </summary>
-public partial class GameRoot : Node, ITrekHost, IPauseMenuHost
+public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
 {
     /// <summary>The editor's program, beside the game's; the editor's AppLauncher.LaunchGame starts "DRADALIA" beside itself.</summary>
     public const string EditorProgram = "DRADALIA Editor";
@@ -73,6 +76,17 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost
     private ConversationBoxView _conversation = null!;
     private CombatGuiView _combatGui = null!;
     private PauseMenuView _pauseView = null!;
+
+    // The views over the session's battle or cut-scene, on its stage; freed when it ends.
+    private Node3D? _stage;
+    private ChunkStreamerView? _stageChunks;
+    private SpellFxView? _fx;
+    private CombatNumbersView? _numbers;
+    private MissileView? _missile;
+    private CombatRingView? _ring;
+    private AimMarkerView? _aim;
+    private readonly Dictionary<Combatant, CombatantView> _combatants = [];
+    private readonly Dictionary<CutSceneActor, CutSceneActorView> _actors = [];
 
     public override void _Ready()
     {
@@ -184,10 +198,6 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost
             _hero.SetModel(model);
             if (animator is not null) { animator.Driven = true; trek.PlayerAnimation = animator; }
         }
-        // The session cues battles but runs none yet: the battle's views wait for one.
-        _world.AddChild(new SpellFxView(_plugins, _models, null!, _ => null!));
-        _world.AddChild(new CombatNumbersView(_plugins));
-        _world.AddChild(new MissileView(_models));
         if (_options.Camera is { } mode) trek.Camera.Mode = mode;
         if (_options.Distance is { } distance) trek.Camera.Distance = distance;
         if (_options.Fly is [var x, var y, var z])
@@ -215,6 +225,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost
     private void End()
     {
         if (_trek is null) return;
+        if (_stage is not null) Unstage();
         _chunks.Discard();
         _trek.Free();
         _pause!.CloseNow();
@@ -259,15 +270,15 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost
             case PauseExitCode.Credits: Roll(ending: false); break;
             case PauseExitCode.ToTitle: ShowTitle(GameState.NewGame(_plugins), cards: false); break;
             case PauseExitCode.Quit: GetTree().Quit(); break;
-            case PauseExitCode.Close: break;
+            case PauseExitCode.Close or PauseExitCode.Flee: _session?.MenuClosed(exit); break;
             default: GD.Print($"The game doesn't show {exit.Code} yet."); break;
         }
     }
 
     public override void _PhysicsProcess(double delta)
     {
-        _stick.Situation = _title is not null || _pause?.IsOpen == true || _trek?.Conversation is not null
-            ? Situation.Menus : Situation.Trek;
+        _stick.Situation = _title is not null || _pause?.IsOpen == true || _trek?.Conversation is not null || _session?.CutScene is not null
+            ? Situation.Menus : _session?.Battle is not null ? Situations.Of(GameMode.Combat) : Situation.Trek;
         if (_cinematic is { } cinematic)
         {
             cinematic.Step();
@@ -294,21 +305,20 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost
         }
         else if (_session is { } session && _trek is { } trek)
         {
-            switch (session.Step(ReadInput))
+            switch (session.Step(ReadInput, c => _combatants.GetValueOrDefault(c)?.Motion!,
+                a => _actors.GetValueOrDefault(a)?.Motion!, _fx))
             {
-                // The trek cues cut-scenes and battles; the session plays neither yet, so the trek goes on.
-                case SessionStep.CutSceneCued:
-                    GD.Print($"The cut-scene {trek.BeginCutScene()} isn't played yet.");
-                    trek.Resume();
-                    break;
-                case SessionStep.BattleCued:
-                    GD.Print($"The battle {trek.BeginBattle()} isn't fought yet.");
-                    trek.Resume(fled: true);
+                case SessionStep.BattleCued: Show(session.Battle!, session.Stage!); break;
+                case SessionStep.Combat: Sync(session.Battle!); break;
+                case SessionStep.CutSceneCued: Show(session.CutScene!, session.Stage!); break;
+                case SessionStep.CutScene: Sync(session.CutScene!); break;
+                case var step:
+                    if (step is SessionStep.CombatOver or SessionStep.CutSceneOver) Unstage();
+                    trek.StepBackdrop();
+                    trek.StepSounds();
+                    Sync(trek);
                     break;
             }
-            trek.StepBackdrop();
-            trek.StepSounds();
-            Sync(trek);
         }
         _audio.Step();
         Shoot();
@@ -341,6 +351,114 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost
         _popup.Step();
     }
 
+    /// <summary>A battle just begun: its arena, its bodies, its marks and its screen, in place of the trek's.</summary>
+    private void Show(Battle battle, ZoneEngine arena)
+    {
+        Stage(arena);
+        battle.Host = this;
+        _stage!.AddChild(_fx = new SpellFxView(_plugins, _models, _models.Particles, c => _combatants.GetValueOrDefault(c)!));
+        _stage.AddChild(_numbers = new CombatNumbersView(_plugins));
+        _stage.AddChild(_missile = new MissileView(_models));
+        _stage.AddChild(_ring = new CombatRingView(_models));
+        _stage.AddChild(_aim = new AimMarkerView(_models));
+        _camera.Follow = battle.Camera;
+        _combatGui.Battle = battle;
+        Sync(battle);
+    }
+
+    /// <summary>A cut-scene just begun: its stage and its box, in place of the trek's.</summary>
+    private void Show(CutScene scene, ZoneEngine stage)
+    {
+        Stage(stage);
+        _camera.Follow = scene.Camera;
+        _conversation.Box = scene.Box;
+        _conversation.Visible = true;
+        Sync(scene);
+    }
+
+    /// <summary>The stage's scenery, with the trek's world and its player hidden.</summary>
+    private void Stage(ZoneEngine zone)
+    {
+        _world!.AddChild(_stage = new Node3D { Name = "Stage" });
+        _stage.AddChild(_stageChunks = new ChunkStreamerView(_plugins, _models, zone.Chunks, null, Shadow()));
+        _chunks.Visible = _hero.Visible = _hud.Visible = false;
+    }
+
+    /// <summary>Takes the battle's or the cut-scene's views down, and shows the trek's again.</summary>
+    private void Unstage()
+    {
+        _fx?.Clear();
+        _stage?.QueueFree();
+        (_stage, _stageChunks, _fx, _numbers, _missile, _ring, _aim) = (null, null, null, null, null, null, null);
+        _combatants.Clear();
+        _actors.Clear();
+        _combatGui.Battle = null;
+        _combatGui.QueueRedraw();
+        _conversation.Box = _trek!.Box;
+        _conversation.Visible = _trek.Conversation is not null;
+        _camera.Follow = _trek.Camera;
+        _chunks.Visible = _hero.Visible = _hud.Visible = true;
+    }
+
+    /// <summary>The battle's views, in step with it: a view for each body on the field, until it has faded.</summary>
+    private void Sync(Battle battle)
+    {
+        static bool Gone(Combatant c) => c.Freed && c.Fading == 0;
+        foreach (var left in _combatants.Keys.Where(c => Gone(c) || !battle.Combatants.Contains(c)).ToList())
+        {
+            _combatants[left].QueueFree();
+            _combatants.Remove(left);
+        }
+        foreach (var joined in battle.Combatants.Where(c => !Gone(c) && !_combatants.ContainsKey(c)).ToList())
+            _stage!.AddChild(_combatants[joined] = new CombatantView(joined, _plugins, _models, Shadow()));
+        var eye = StageSync(battle.Camera, battle.Camera.Aim);
+        foreach (var body in _combatants.Values)
+        {
+            body.Sync();
+            body.Tinted(_sky.Sky.BodyAmbient, battle.Fade.Brightness);
+            body.Draw(battle.World, battle.Camera.Aim, battle.Camera.Position, Numerics.Vector3.One);
+        }
+        _ring!.Sync(battle);
+        _ring.Face(eye);
+        _ring.Draw();
+        _aim!.Sync(battle);
+        _aim.Draw();
+        _fx!.Sync(battle.Fade.Brightness, eye);
+        _fx.Draw();
+        _numbers!.Sync(battle.Camera.Position);
+        _missile!.Sync();
+        _combatGui.QueueRedraw();
+    }
+
+    /// <summary>The cut-scene's views, in step with it: a view for each actor it has spawned.</summary>
+    private void Sync(CutScene scene)
+    {
+        foreach (var spawned in scene.Actors.Where(a => !_actors.ContainsKey(a)))
+            _stage!.AddChild(_actors[spawned] = new CutSceneActorView(spawned, _plugins, _models, Shadow()));
+        StageSync(scene.Camera, scene.Camera.Aim);
+        float reach = new ObjectDistance(_settings.ObjectDistance, _settings.NearestDetail).Bodies;
+        foreach (var actor in _actors.Values)
+        {
+            actor.Sync();
+            actor.Draw(scene.Stage.World, scene.Camera.Aim, reach);
+        }
+        _conversation.QueueRedraw();
+    }
+
+    /// <summary>The camera on the stage and the stage's scenery, drawn around <paramref name="focus"/>; returns the eye.</summary>
+    private Vector3 StageSync(FollowCamera camera, Numerics.Vector3 focus)
+    {
+        _camera.Sync();
+        _camera.Far = _sky.CameraFar;
+        var range = new ObjectDistance(_settings.ObjectDistance, _settings.NearestDetail);
+        _stageChunks!.Fade(SceneView.Aimed(focus, camera.Position, camera.Aim, ViewCone.Original), range);
+        var eye = _camera.Current.GlobalPosition;
+        Billboards.Face(_stageChunks.BillboardFacings, eye);
+        foreach (var scene in _stageChunks.DrawnScenes(eye, -_camera.Current.GlobalBasis.Z))
+            scene.Draw();
+        return eye;
+    }
+
     /// <summary>The overworld is the only map set under the open sky.</summary>
     private bool Outdoors => _trek?.Chunks.MapSet.Id == TitleScreen.Overworld;
 
@@ -364,7 +482,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost
         else if (_roll is { } roll) { if (action is MenuAction.Accept or MenuAction.Start) roll.Skip(); }
         else if (_title is { } title) title.Press(action, keyboard);
         else if (_pause is { IsOpen: true } pause) pause.Press(action, keyboard);
-        else if (_trek?.Press(action) == PressOutcome.MenuOpened) _pause!.Open();
+        else if (_session?.Press(action) == PressOutcome.MenuOpened) _pause!.Open();
     }
 
     /// <summary>After <c>--frames</c> ticks (one, for a screenshot alone), the screenshots asked for are written and the game quits.</summary>
@@ -423,7 +541,12 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost
 
     public void Warn(string text) => GD.PushWarning(text);
 
-    public void Cue(ScriptCue cue) => GD.Print($"{cue} isn't staged by the game yet.");
+    /// <summary>A script's sound plays; the cut-scene stages the rest of its cues itself, and its views show them.</summary>
+    public void Cue(ScriptCue cue)
+    {
+        if (cue is SoundCue sound && _session is { } session && ScriptSounds.For(session.Game.Sounds, sound) is { } shot)
+            _audio.Play(shot);
+    }
 
     public void Transition(Transition next)
     {
@@ -434,12 +557,30 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost
             case Core.Transition.OpenShop shop: _pause?.OpenShop(shop.Shop); break;
             case Core.Transition.OpenTraining training: _pause?.OpenTraining(training.Trainer); break;
             case Core.Transition.OpenMenu menu: _pause?.Open(menu.Tab); break;
+            case Core.Transition.PauseBattle paused when _session?.Battle is { } battle:
+                _pause?.OpenCombat(paused.PartyTab, paused.CanFlee, CombatPause.For(battle));
+                break;
+            case Core.Transition.PostBattle won: _pause?.OpenPostBattle(won.Spoils); break;
             case Core.Transition.PlayCinematic play: Play(play.Cinematic); break;
             case Core.Transition.PlayCredits credits: Roll(credits.Ending); break;
             case Core.Transition.LoadGame load: Leave(PauseExit.LoadFrom(load.Path)); break;
             case Core.Transition.ToTitle: Leave(PauseExit.ToTitle); break;
             case Core.Transition.Quit: GetTree().Quit(); break;
             default: GD.Print($"The game doesn't show {next.GetType().Name} yet."); break;
+        }
+    }
+
+    // ICombatHost: the battle's numbers, missiles and spells, to their views.
+    public void Cue(CombatCue cue)
+    {
+        switch (cue)
+        {
+            case NumberShown shown: _numbers?.Show(shown.Number); break;
+            case NumberGone gone: _numbers?.Remove(gone.Number); break;
+            case MissileLaunched launched: _missile?.Launch(launched.Flight); break;
+            case MissileLanded: _missile?.Land(); break;
+            case SpellVisualStarted started: _fx?.Started(started.Visual); break;
+            case SpellVisualEnded ended: _fx?.Ended(ended.Visual); break;
         }
     }
 
