@@ -1,5 +1,8 @@
+using System.Numerics;
+using System.Text.Json.Nodes;
 using DRADALIA.Core;
 using DRADALIA.Plugins;
+using DRADALIA.Rom.Graphics;
 
 namespace DRADALIA.Tests.Core;
 
@@ -11,6 +14,11 @@ public sealed class SmallGame : IDisposable
     public SmallGame()
     {
         Folder = _folders.Write("aidyn", "[" + string.Join(",\n", Records()) + "]");
+        WriteAsset("map/0x0001.glb", Collision(
+            // the floor of chunk A01, facing up, and a wall across it at z = 2, facing +z
+            [new(0, 0, 0), new(64, 0, 64), new(64, 0, 0)], [new(0, 0, 0), new(0, 0, 64), new(64, 0, 64)],
+            [new(0, 0, 2), new(64, 0, 2), new(64, 8, 2)], [new(0, 0, 2), new(64, 8, 2), new(0, 8, 2)]));
+        WriteAsset("map/0x0002.glb", Collision([new(0, 0, 0), new(64, 0, 64), new(64, 0, 0)], [new(0, 0, 0), new(0, 0, 64), new(64, 0, 64)]));
         Plugins = PluginSet.Load([Folder]);
     }
 
@@ -20,6 +28,32 @@ public sealed class SmallGame : IDisposable
     public GameState NewGame() => GameState.NewGame(Plugins);
 
     public void Dispose() => _folders.Dispose();
+
+    private void WriteAsset(string path, byte[] bytes)
+    {
+        var file = Path.Combine(Folder, "assets", "aidyn", path);
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllBytes(file, bytes);
+    }
+
+    /// <summary>A map's collision GLB as the importer writes it: plain triangles of surface 0.</summary>
+    private static byte[] Collision(params Vector3[][] triangles)
+    {
+        var gltf = new GltfBuilder();
+        var zeros = new float[triangles.Length * 3];
+        var mesh = gltf.AddMesh(new JsonObject
+        {
+            ["primitives"] = new JsonArray(new JsonObject
+            {
+                ["attributes"] = new JsonObject
+                {
+                    ["POSITION"] = gltf.AddPositions([.. triangles.SelectMany(t => t)]),
+                    ["_SURFACE"] = gltf.AddScalars(zeros), ["_ROLE"] = gltf.AddScalars(zeros), ["_FLAGS"] = gltf.AddScalars(zeros),
+                },
+            }),
+        });
+        return gltf.ToGlb([gltf.AddNode(new JsonObject { ["mesh"] = mesh })]);
+    }
 
     private static IEnumerable<string> Records()
     {
@@ -36,9 +70,24 @@ public sealed class SmallGame : IDisposable
         yield return """{ "id": "aidyn:inventory/0", "stackLimit": 99, "generalSlots": 40, "spice": "aidyn:item/0x0001", "herb": "aidyn:item/0x0002", "gemstone": "aidyn:item/0x0003", "defaultIcon": "aidyn:image/0x0001", "merchantStep": 0.1, "sellShare": 0.5, "refused": [], "replaced": [], "firstPotionFlag": "aidyn:flag/3" }""";
         yield return """{ "id": "aidyn:stateflags/0", "moonPhase": [], "timeOfDay": [], "dayOfSeason": [], "season": [], "dayOfWeek": [], "week": [], "rain": [], "terrain": [], "newJournalEntry": "aidyn:flag/2" }""";
         yield return """{ "id": "aidyn:weather/0", "seasons": [0, 0, 0, 0], "keepAtMost": 1, "fallBelow": 0, "intensitySpread": 0, "fallFog": { }, "fog": { }, "windChance": 0, "windTurn": 0, "windRise": { }, "windGust": 0, "windMaxSpeed": 0, "fallRate": 0, "fogRate": 0, "lightningEvery": 0, "lightningShare": 0 }""";
+        yield return """{ "id": "aidyn:sounds/0", "menu": { }, "script": [], "containers": [], "explosions": [], "thunder": [], "kinds": [] }""";
+        yield return """{ "id": "aidyn:sky/0", "sun": { "color": [255, 255, 255, 255] }, "moon": { "color": [255, 255, 255, 255] }, "moonPhases": { }, "stars": [], "cloudImages": [], "clouds": [], "flareImages": [], "lensFlare": [] }""";
+        yield return """{ "id": "aidyn:font/0", "image": "aidyn:image/0x0002", "rows": 1, "columns": 1, "cellWidth": 8, "cellHeight": 8, "widths": [8], "glyphs": { } }""";
         yield return """{ "id": "aidyn:newgame/0", "chunk": { "mapSet": "aidyn:mapset/0", "row": 1, "column": 1 }, "position": [8, 8], "height": 0, "leader": "aidyn:entity/0x023F", "gold": 100 }""";
-        yield return """{ "id": "aidyn:mapset/0", "label": "Field", "cellSize": 64, "chunks": [ { "row": 1, "column": 1, "map": "aidyn:map/0x0001", "terrain": 0 } ] }""";
-        yield return """{ "id": "aidyn:map/0x0001", "objects": [] }""";
-        yield return """{ "id": "aidyn:entity/0x023F", "name": "Alaron", "level": 1, "attributes": { "intelligence": 10, "willpower": 10, "dexterity": 10, "endurance": 10, "strength": 10, "stamina": 10 }, "skills": { }, "weaponSkills": { }, "spells": [], "weapons": [], "resistances": [] }""";
+        yield return """{ "id": "aidyn:mapset/0", "label": "Field", "cellSize": 64, "chunks": [ { "row": 1, "column": 1, "map": "aidyn:map/0x0001", "terrain": 0 }, { "row": 1, "column": 2, "map": "aidyn:map/0x0002", "terrain": 0 } ] }""";
+        // A01's objects: an open chest, a locked one, and a gate to A02
+        yield return """
+            { "id": "aidyn:map/0x0001", "objects": [
+              { "type": "container", "index": 0, "position": [8, 0, 6], "radius": 1, "kind": "chest", "gold": 25, "item": "aidyn:item/0x0004" },
+              { "type": "container", "index": 1, "position": [20, 0, 8], "radius": 1, "kind": "chest", "lockLevel": 1, "gold": 5 },
+              { "type": "teleporter", "index": 2, "position": [40, 0, 8], "radius": 1, "tangible": true, "name": "Gate",
+                "destination": { "mapSet": "aidyn:mapset/0", "row": 1, "column": 2 } } ] }
+            """;
+        yield return """{ "id": "aidyn:map/0x0002", "objects": [] }""";
+        yield return """{ "id": "aidyn:entity/0x023F", "name": "Alaron", "level": 1, "attributes": { "intelligence": 10, "willpower": 10, "dexterity": 10, "endurance": 10, "strength": 10, "stamina": 10 }, "skills": { "thief": 3 }, "weaponSkills": { }, "spells": [], "weapons": [], "resistances": [] }""";
+        yield return """{ "id": "aidyn:item/0x0001", "name": "Spice", "kind": "misc", "price": 2 }""";
+        yield return """{ "id": "aidyn:item/0x0002", "name": "Herb", "kind": "misc", "price": 2 }""";
+        yield return """{ "id": "aidyn:item/0x0003", "name": "Gemstone", "kind": "misc", "price": 5 }""";
+        yield return """{ "id": "aidyn:item/0x0004", "name": "Old key", "kind": "key", "price": 1 }""";
     }
 }

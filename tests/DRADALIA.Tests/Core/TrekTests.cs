@@ -1,0 +1,91 @@
+using System.Numerics;
+using DRADALIA.Core;
+using DRADALIA.Core.Movement;
+using DRADALIA.Core.Trek;
+using DRADALIA.Core.Ui;
+
+namespace DRADALIA.Tests.Core;
+
+public sealed class TrekTests : IDisposable
+{
+    private readonly SmallGame _small = new();
+    private readonly TrekHost _host = new();
+    private readonly GameSession _session;
+    private readonly TrekLoop _trek;
+
+    public TrekTests()
+    {
+        _session = new GameSession(_small.NewGame());
+        _trek = _session.BeginTrek(_host);
+        _trek.PlayerAnimation = new Stride();
+    }
+
+    public void Dispose() => _small.Dispose();
+
+    /// <summary>The walk's root motion: a stride a tick while the body is asked to move.</summary>
+    private sealed class Stride : IRootMotion
+    {
+        public float Tick(int request) => request == 0 ? 0 : 0.1f;
+    }
+
+    private Vector3 Player => _trek.Player.Sphere.Position;
+    private static readonly Vector3 A01 = new(64, 0, 64);
+
+    private void Walk(int ticks, Vector2 stick = default)
+    {
+        for (var i = 0; i < ticks; i++)
+            Assert.Equal(SessionStep.Trek, _session.Step(() => new PlayerInput(stick)));
+    }
+
+    [Fact]
+    public void A_session_begun_on_the_plugin_steps_the_trek()
+    {
+        var clock = _session.Game.Clock.Time;
+        Walk(30);
+        Assert.Equal(30u, _session.Game.PlayTime);
+        Assert.True(_session.Game.Clock.Time > clock);
+        Assert.Equal("A01", _trek.Chunks.ChunkAt(Player)!.Name);
+    }
+
+    [Fact]
+    public void Walking_ahead_stops_at_the_wall()
+    {
+        Walk(200, new Vector2(0, 1));
+        Assert.InRange(Player.Z, 66f, 67f); // the wall stands at z = 64 + 2
+        Assert.Equal(72f, Player.X, 0.01f);
+    }
+
+    private void StandAt(float x, float z) => _trek.Player.Sphere.Position = A01 + new Vector3(x, 0.5f, z);
+
+    [Fact]
+    public void A_chest_used_opens_and_hands_over_its_gold_and_item()
+    {
+        StandAt(8, 7);
+        Assert.Equal(PressOutcome.Used, _trek.Press(MenuAction.Accept));
+        var loot = Assert.IsType<Transition.OpenLoot>(Assert.Single(_host.Transitions));
+        Assert.Equal((25, "Old key"), (loot.Gold, loot.Loot.Stacks.Single().Item.Name));
+        Assert.Equal(125u, _session.Game.Party.Gold);
+        Assert.Equal(PressOutcome.Ignored, _trek.Press(MenuAction.Accept)); // it is empty now
+    }
+
+    [Fact]
+    public void A_locked_chest_is_picked_then_opened()
+    {
+        StandAt(20, 9);
+        Assert.Equal(PressOutcome.Used, _trek.Press(MenuAction.Accept));
+        Assert.NotNull(_trek.Use.Popup); // "picked"
+        Assert.Equal(100u, _session.Game.Party.Gold);
+        Assert.Equal(PressOutcome.Taken, _trek.Press(MenuAction.Accept));
+        Assert.Equal(105u, _session.Game.Party.Gold);
+    }
+
+    [Fact]
+    public void Stepping_on_the_gate_takes_the_party_to_the_next_chunk()
+    {
+        StandAt(40, 8);
+        Walk(20);
+        Assert.Equal(1, _host.Arrivals);
+        Assert.Equal("A02", _trek.Chunks.ChunkAt(Player)!.Name);
+        Assert.Equal(new Vector2(64 + 40, 128 + 8), new Vector2(Player.X, Player.Z));
+    }
+}
