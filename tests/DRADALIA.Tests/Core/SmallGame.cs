@@ -18,6 +18,7 @@ public sealed class SmallGame : IDisposable
             // the floor of chunk A01, facing up, and a wall across it at z = 2, facing +z
             [new(0, 0, 0), new(64, 0, 64), new(64, 0, 0)], [new(0, 0, 0), new(0, 0, 64), new(64, 0, 64)],
             [new(0, 0, 2), new(64, 0, 2), new(64, 8, 2)], [new(0, 0, 2), new(64, 8, 2), new(0, 8, 2)]));
+        WriteAsset("map/0x0010.glb", Collision([new(0, 0, 0), new(64, 0, 64), new(64, 0, 0)], [new(0, 0, 0), new(0, 0, 64), new(64, 0, 64)]));
         WriteAsset("map/0x0002.glb", Collision([new(0, 0, 0), new(64, 0, 64), new(64, 0, 0)], [new(0, 0, 0), new(0, 0, 64), new(64, 0, 64)]));
         Plugins = PluginSet.Load([Folder]);
     }
@@ -66,7 +67,14 @@ public sealed class SmallGame : IDisposable
         for (var f = 0; f < 4; f++)
             yield return $$"""{ "id": "aidyn:flag/{{f}}" }""";
         yield return """{ "id": "aidyn:progression/0", "levels": [0, 100, 300], "expAward": 1, "training": { "firstLevelGold": 10, "goldPerLevel": 20, "trainerExp": 1, "freeTrainers": [], "spellMaxLevel": 5 } }""";
-        yield return """{ "id": "aidyn:magic/0", "roundTicks": 60, "mostDisabled": 3, "improvement": 1, "maxLevel": 15, "keptAfterBattle": [] }""";
+        yield return """
+            { "id": "aidyn:magic/0", "roundTicks": 60, "mostDisabled": 3, "improvement": 1, "maxLevel": 15, "keptAfterBattle": [],
+              "chance": { "intelligence": 10, "level": 10, "characterLevel": 0, "minimum": 5, "byPartOfDay": [1, 1, 1, 1], "byMoon": [1, 1, 1, 1, 1, 1, 1, 1] },
+              "resist": { "willpower": 0, "endurance": 0, "level": 0, "sameAspect": 1, "otherAspect": 1 } }
+            """;
+        // a bolt any foe takes, and a lance only the sun's own take
+        yield return """{ "id": "aidyn:spell/0x0300", "name": "Fire bolt", "school": "elemental", "stamina": 1, "targetCount": "one", "targetType": "enemy", "range": 10, "effects": [ { "type": "damage", "dice": { "flat": 2 }, "elements": [ "fire" ] } ] }""";
+        yield return """{ "id": "aidyn:spell/0x0301", "name": "Sun lance", "school": "elemental", "stamina": 1, "targetCount": "one", "targetType": "enemy", "special": "solarAspect", "range": 10, "effects": [ { "type": "damage", "dice": { "flat": 2 }, "elements": [ "solar" ] } ] }""";
         yield return """{ "id": "aidyn:inventory/0", "stackLimit": 99, "generalSlots": 40, "spice": "aidyn:item/0x0001", "herb": "aidyn:item/0x0002", "gemstone": "aidyn:item/0x0003", "defaultIcon": "aidyn:image/0x0001", "merchantStep": 0.1, "sellShare": 0.5, "refused": [], "replaced": [], "firstPotionFlag": "aidyn:flag/3" }""";
         yield return """{ "id": "aidyn:stateflags/0", "moonPhase": [], "timeOfDay": [], "dayOfSeason": [], "season": [], "dayOfWeek": [], "week": [], "rain": [], "terrain": [], "newJournalEntry": "aidyn:flag/2" }""";
         yield return """{ "id": "aidyn:weather/0", "seasons": [0, 0, 0, 0], "keepAtMost": 1, "fallBelow": 0, "intensitySpread": 0, "fallFog": { }, "fog": { }, "windChance": 0, "windTurn": 0, "windRise": { }, "windGust": 0, "windMaxSpeed": 0, "fallRate": 0, "fogRate": 0, "lightningEvery": 0, "lightningShare": 0 }""";
@@ -83,8 +91,23 @@ public sealed class SmallGame : IDisposable
               { "type": "teleporter", "index": 2, "position": [40, 0, 8], "radius": 1, "tangible": true, "name": "Gate",
                 "destination": { "mapSet": "aidyn:mapset/0", "row": 1, "column": 2 } } ] }
             """;
-        yield return """{ "id": "aidyn:map/0x0002", "objects": [] }""";
-        yield return """{ "id": "aidyn:entity/0x023F", "name": "Alaron", "level": 1, "attributes": { "intelligence": 10, "willpower": 10, "dexterity": 10, "endurance": 10, "strength": 10, "stamina": 10 }, "skills": { "thief": 3 }, "weaponSkills": { }, "spells": [], "weapons": [], "resistances": [] }""";
+        yield return """
+            { "id": "aidyn:map/0x0002", "objects": [
+              { "type": "monsterParty", "index": 0, "position": [30, 0, 30], "radius": 1, "entity": "aidyn:entity/0x0100", "loot": "aidyn:loot/0x0001",
+                "minSize": 1, "maxSize": 1, "enemies": [ { "entity": "aidyn:entity/0x0100", "min": 1, "max": 1 } ] } ] }
+            """;
+        // the arena: one chunk with a spawn for each side
+        yield return """{ "id": "aidyn:mapset/16", "label": "Arenas", "cellSize": 64, "chunks": [ { "row": 1, "column": 1, "map": "aidyn:map/0x0010", "terrain": 0 } ] }""";
+        yield return """
+            { "id": "aidyn:map/0x0010", "objects": [
+              { "type": "refPoint", "index": 0, "position": [10, 0, 10], "radius": 1, "name": "good4a" },
+              { "type": "refPoint", "index": 1, "position": [10, 0, 11], "radius": 1, "name": "bad4a" } ] }
+            """;
+        yield return """{ "id": "aidyn:combat/0", "ally": "aidyn:entity/0x0101", "bystanders": [], "fallback": "aidyn:entity/0x0100", "noFlee": [], "flee": [], "fleeByEncounter": [] }""";
+        yield return """{ "id": "aidyn:entity/0x0100", "name": "Goblin", "level": 0, "attributes": { "intelligence": 1, "willpower": 1, "dexterity": 1, "endurance": 1, "strength": 1, "stamina": 0 }, "skills": { }, "weaponSkills": { }, "spells": [], "weapons": [], "resistances": [], "experience": 50 }""";
+        yield return """{ "id": "aidyn:loot/0x0001", "name": "Goblin's purse", "goldMin": 7, "goldMax": 7, "weaponChances": [], "drops": [ { "item": "aidyn:item/0x0003", "chance": 100, "min": 2, "max": 2 } ] }""";
+        yield return """{ "id": "aidyn:entity/0x023F", "name": "Alaron", "level": 1, "attributes": { "intelligence": 10, "willpower": 10, "dexterity": 10, "endurance": 10, "strength": 10, "stamina": 10 }, "skills": { "thief": 3, "wizard": 2 }, "weaponSkills": { "sword": 3 }, "spells": [ { "spell": "aidyn:spell/0x0300", "level": 1 }, { "spell": "aidyn:spell/0x0301", "level": 1 } ], "weapons": [ "aidyn:weapon/0x0200" ], "resistances": [] }""";
+        yield return """{ "id": "aidyn:weapon/0x0200", "name": "Short sword", "price": 20, "class": "sword", "hit": 50, "damage": 2, "range": 0 }""";
         yield return """{ "id": "aidyn:item/0x0001", "name": "Spice", "kind": "misc", "price": 2 }""";
         yield return """{ "id": "aidyn:item/0x0002", "name": "Herb", "kind": "misc", "price": 2 }""";
         yield return """{ "id": "aidyn:item/0x0003", "name": "Gemstone", "kind": "misc", "price": 5 }""";

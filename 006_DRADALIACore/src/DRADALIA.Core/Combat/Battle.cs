@@ -37,7 +37,7 @@ public sealed partial class Battle : IMagicHost
     public const float PullBackDistance = 5f;
     public const float AimStep = 0.8f;
     public const float AimPick = 1f;
-    private static readonly int[] KeptRequests = [Body.Idle, Body.Walk, Body.Run, Body.Dying, Body.Sneak];
+    private static readonly int[] KeptRequests = [Body.Idle, Body.Walk, Body.Run, Body.Sneak];
     private int _actionTimer;
     private bool _turning;
     private Vector2? _aimTurn;
@@ -78,7 +78,7 @@ public sealed partial class Battle : IMagicHost
     public static readonly Vector3 ZonePoint;
     public const float FadePerTick = 0.016666668f;
     private const float BodyHeight = 1f;
-    public static readonly IReadOnlyList<Vector2> Directions;
+    public static readonly IReadOnlyList<Vector2> Directions = [new(0, -1), Vector2.Normalize(new(1, -1)), new(1, 0), Vector2.Normalize(new(1, 1)), new(0, 1), Vector2.Normalize(new(-1, 1)), new(-1, 0), Vector2.Normalize(new(-1, -1))];
     public const int AmbushByte = 2;
     public const int NoAmbushRoll = 2;
     public const int MaxFleePoints = 8;

@@ -1,0 +1,86 @@
+using DRADALIA.Core;
+using DRADALIA.Core.Actors;
+using DRADALIA.Core.Characters;
+using DRADALIA.Core.Chunks;
+using DRADALIA.Core.Combat;
+using DRADALIA.Core.Physics;
+using DRADALIA.Core.Ui;
+using DRADALIA.Plugins;
+using DRADALIA.Plugins.Records;
+
+namespace DRADALIA.Tests.Core;
+
+public sealed class BattleTests : IDisposable
+{
+    private readonly SmallGame _small = new();
+    private readonly GameState _game;
+    private readonly ZoneEngine _zone;
+    private readonly Battle _battle;
+
+    /// <summary>The goblin party of A02 met on the field, and the fight raised on arena 0.</summary>
+    public BattleTests()
+    {
+        _game = _small.NewGame();
+        var map = _small.Plugins.Get<MapRecord>(RecordId.Hex("map", 2));
+        var party = map.Objects.OfType<MonsterPartyObject>().Single();
+        var setup = BattleSetup.WithParty(BattleSource.MonsterParty, MapRecord.VoxelId(map.Id, party.Index), party,
+            new ChunkRef(RecordId.Decimal("mapset", 0), 1, 2), 0, ambush: false);
+        var arena = Arena.For(_small.Plugins, 0)!;
+        var world = new CollisionWorld();
+        _zone = new ZoneEngine(_game, new ChunkStreamer(_small.Plugins, _game, world, arena.Set));
+        _zone.Chunks.Update(arena.Origin);
+        _battle = Battle.Begin(_game, setup, arena, world);
+        _zone.Camera = _battle.Camera;
+    }
+
+    public void Dispose() => _small.Dispose();
+
+    private Combatant Goblin => _battle.Combatants.Single(c => c.Hostile);
+
+    /// <summary>Ticks until Alaron's turn, or the end.</summary>
+    private void Tick(Func<bool> until)
+    {
+        for (var i = 0; i < 3000 && !until(); i++)
+            _battle.Tick(_zone, true, _ => IActorMotion.Still);
+        Assert.True(until());
+    }
+
+    private bool AlaronsTurn => _battle.State == CombatState.Turn && _battle.Current?.Sheet.Name == "Alaron";
+
+    /// <summary>Alaron's spell, picked from the menu (Fire bolt, Sun lance) and aimed at the goblin.</summary>
+    private void Cast(params MenuAction[] moves)
+    {
+        Tick(() => AlaronsTurn);
+        Assert.True(_battle.Press(MenuAction.Details));
+        foreach (var move in moves) _battle.Press(move);
+        Assert.True(_battle.Press(MenuAction.DetailsRelease));
+        Assert.Equal(CombatState.TargetSpell, _battle.State);
+        Assert.True(_battle.Press(MenuAction.Accept));
+    }
+
+    [Fact]
+    public void A_battle_against_a_monster_party_is_won_and_looted()
+    {
+        Assert.Empty(_battle.Problems);
+        Cast(); // Fire bolt
+        Tick(() => _battle.Over);
+        Assert.Equal(BattleOutcome.Won, _battle.Outcome);
+        Assert.Equal((14, 50), (_battle.Spoils.Gold, _battle.Spoils.Experience)); // the purse's 7 doubled, the goblin's worth
+        Assert.Equal("Gemstone × 2", Assert.Single(_battle.Spoils.Loot.Stacks).ToString());
+        Assert.Equal(114u, _game.Party.Gold);
+    }
+
+    [Fact]
+    public void A_spell_is_cast_and_one_the_target_cannot_take_is_refused()
+    {
+        var alaron = _game.Party.Members.Single();
+        int Stamina() => alaron.Stats.Modified(Stat.Stamina);
+        Cast(MenuAction.Down); // Sun lance, at a goblin not of the sun
+        Tick(() => AlaronsTurn);
+        Assert.Equal((1, 10), (Goblin.Sheet.Hp, Stamina()));
+
+        Cast(MenuAction.Up); // Fire bolt, the menu kept on the lance
+        Tick(() => Goblin.Sheet.IsDead);
+        Assert.Equal(9, Stamina());
+    }
+}
