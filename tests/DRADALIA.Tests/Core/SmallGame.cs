@@ -20,6 +20,7 @@ public sealed class SmallGame : IDisposable
             [new(0, 0, 2), new(64, 0, 2), new(64, 8, 2)], [new(0, 0, 2), new(64, 8, 2), new(0, 8, 2)]));
         WriteAsset("map/0x0010.glb", Collision([new(0, 0, 0), new(64, 0, 64), new(64, 0, 0)], [new(0, 0, 0), new(0, 0, 64), new(64, 0, 64)]));
         WriteAsset("map/0x0002.glb", Collision([new(0, 0, 0), new(64, 0, 64), new(64, 0, 0)], [new(0, 0, 0), new(0, 0, 64), new(64, 0, 64)]));
+        WriteAsset("image/0x0010.png", SkyGradient());
         Plugins = PluginSet.Load([Folder]);
     }
 
@@ -56,6 +57,16 @@ public sealed class SmallGame : IDisposable
         return gltf.ToGlb([gltf.AddNode(new JsonObject { ["mesh"] = mesh })]);
     }
 
+    /// <summary>A terrain's sky: 12 columns of the day by 37 rows, each column its own colour.</summary>
+    private static byte[] SkyGradient()
+    {
+        var png = BigGustave.PngBuilder.Create(12, 37, true);
+        for (var x = 0; x < 12; x++)
+            for (var y = 0; y < 37; y++)
+                png.SetPixel(new BigGustave.Pixel((byte)(x * 20), (byte)(y * 6), 128, 255, false), x, y);
+        return png.Save();
+    }
+
     private static IEnumerable<string> Records()
     {
         for (var s = 0; s < 7; s++)
@@ -81,6 +92,9 @@ public sealed class SmallGame : IDisposable
         yield return """{ "id": "aidyn:sounds/0", "menu": { }, "script": [], "containers": [], "explosions": [], "thunder": [], "kinds": [] }""";
         yield return """{ "id": "aidyn:sky/0", "sun": { "color": [255, 255, 255, 255] }, "moon": { "color": [255, 255, 255, 255] }, "moonPhases": { }, "stars": [], "cloudImages": [], "clouds": [], "flareImages": [], "lensFlare": [] }""";
         yield return """{ "id": "aidyn:font/0", "image": "aidyn:image/0x0002", "rows": 1, "columns": 1, "cellWidth": 8, "cellHeight": 8, "widths": [8], "glyphs": { } }""";
+        yield return """{ "id": "aidyn:terrain/0", "sky": "aidyn:image/0x0010", "skyDrawn": true, "camp": 0.5 }""";
+        yield return """{ "id": "aidyn:camping/0", "cannotCamp": "Not here.", "heal": 1, "effectTicks": 60, "scenes": [] }""";
+        yield return """{ "id": "aidyn:worldmap/0", "pieces": [], "towns": [], "mapSet": "aidyn:mapset/0", "origin": [10, 10], "firstColumn": 1, "step": [4, 4] }""";
         yield return """{ "id": "aidyn:newgame/0", "chunk": { "mapSet": "aidyn:mapset/0", "row": 1, "column": 1 }, "position": [8, 8], "height": 0, "leader": "aidyn:entity/0x023F", "gold": 100 }""";
         yield return """{ "id": "aidyn:mapset/0", "label": "Field", "cellSize": 64, "chunks": [ { "row": 1, "column": 1, "map": "aidyn:map/0x0001", "terrain": 0 }, { "row": 1, "column": 2, "map": "aidyn:map/0x0002", "terrain": 0 } ] }""";
         // A01's objects: an open chest, a locked one, and a gate to A02
@@ -106,8 +120,17 @@ public sealed class SmallGame : IDisposable
         yield return """{ "id": "aidyn:combat/0", "ally": "aidyn:entity/0x0101", "bystanders": [], "fallback": "aidyn:entity/0x0100", "noFlee": [], "flee": [], "fleeByEncounter": [] }""";
         yield return """{ "id": "aidyn:entity/0x0100", "name": "Goblin", "level": 0, "attributes": { "intelligence": 1, "willpower": 1, "dexterity": 1, "endurance": 1, "strength": 1, "stamina": 0 }, "skills": { }, "weaponSkills": { }, "spells": [], "weapons": [], "resistances": [], "experience": 50 }""";
         yield return """{ "id": "aidyn:loot/0x0001", "name": "Goblin's purse", "goldMin": 7, "goldMax": 7, "weaponChances": [], "drops": [ { "item": "aidyn:item/0x0003", "chance": 100, "min": 2, "max": 2 } ] }""";
-        yield return """{ "id": "aidyn:entity/0x023F", "name": "Alaron", "level": 1, "attributes": { "intelligence": 10, "willpower": 10, "dexterity": 10, "endurance": 10, "strength": 10, "stamina": 10 }, "skills": { "thief": 3, "wizard": 2 }, "weaponSkills": { "sword": 3 }, "spells": [ { "spell": "aidyn:spell/0x0300", "level": 1 }, { "spell": "aidyn:spell/0x0301", "level": 1 } ], "weapons": [ "aidyn:weapon/0x0200" ], "resistances": [] }""";
+        yield return """{ "id": "aidyn:entity/0x023F", "name": "Alaron", "level": 1, "attributes": { "intelligence": 30, "willpower": 10, "dexterity": 10, "endurance": 10, "strength": 10, "stamina": 10 }, "skills": { "alchemist": 2, "thief": 3, "warrior": 1, "wizard": 2 }, "weaponSkills": { "sword": 3 }, "spells": [ { "spell": "aidyn:spell/0x0300", "level": 1 }, { "spell": "aidyn:spell/0x0301", "level": 1 } ], "weapons": [ "aidyn:weapon/0x0200" ], "resistances": [] }""";
         yield return """{ "id": "aidyn:weapon/0x0200", "name": "Short sword", "price": 20, "class": "sword", "hit": 50, "damage": 2, "range": 0 }""";
+        yield return """{ "id": "aidyn:weapon/0x0202", "name": "War axe", "price": 40, "class": "hafted", "requiredStrength": 20, "damage": 4, "range": 0 }""";
+        yield return """{ "id": "aidyn:armor/0x0201", "name": "Leather armor", "price": 30, "slot": "body", "protection": 2 }""";
+        yield return """{ "id": "aidyn:item/0x0006", "name": "Healing potion", "kind": "potion", "price": 15 }""";
+        yield return """{ "id": "aidyn:recipe/0", "skill": "aidyn:skill/0", "product": "aidyn:item/0x0006", "ingredients": [ { "item": "aidyn:item/0x0002", "count": 2 } ], "level": 1, "step": 0 }""";
+        // a merchant with a shop, and a soldier who teaches
+        yield return """{ "id": "aidyn:entity/0x0400", "name": "Merchant", "level": 1, "attributes": { }, "skills": { "merchant": 2 }, "weaponSkills": { }, "spells": [], "weapons": [], "resistances": [] }""";
+        yield return """{ "id": "aidyn:entity/0x0401", "name": "Old soldier", "level": 3, "attributes": { }, "skills": { "warrior": 5 }, "weaponSkills": { }, "spells": [], "weapons": [], "resistances": [] }""";
+        yield return """{ "id": "aidyn:shop/0", "shopkeeper": "aidyn:entity/0x0400", "stock": [ { "item": "aidyn:item/0x0005" } ] }""";
+        yield return """{ "id": "aidyn:item/0x0005", "name": "Rope", "kind": "misc", "price": 10 }""";
         yield return """{ "id": "aidyn:item/0x0001", "name": "Spice", "kind": "misc", "price": 2 }""";
         yield return """{ "id": "aidyn:item/0x0002", "name": "Herb", "kind": "misc", "price": 2 }""";
         yield return """{ "id": "aidyn:item/0x0003", "name": "Gemstone", "kind": "misc", "price": 5 }""";

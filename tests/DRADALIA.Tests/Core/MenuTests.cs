@@ -1,0 +1,122 @@
+using DRADALIA.Core;
+using DRADALIA.Core.Characters;
+using DRADALIA.Core.Scripts;
+using DRADALIA.Core.Ui;
+using DRADALIA.Plugins;
+using DRADALIA.Plugins.Records;
+
+namespace DRADALIA.Tests.Core;
+
+public sealed class MenuTests : IDisposable, IPauseMenuHost
+{
+    private readonly SmallGame _small = new();
+    private readonly GameState _game;
+    private readonly PauseMenu _menu;
+    private readonly List<string> _saved = [];
+
+    public MenuTests()
+    {
+        _game = _small.NewGame();
+        _menu = new PauseMenu(_game, new Settings(), Path.Combine(_small.Folder, "saves"),
+            () => (new ChunkRef(RecordId.Decimal("mapset", 0), 1, 1), false), this, new StickRepeat());
+    }
+
+    public void Dispose() => _small.Dispose();
+
+    void IPauseMenuHost.Cue(PauseMenuCue cue) { }
+    string? IPauseMenuHost.Save(string path) { _saved.Add(path); return null; }
+
+    /// <summary>Steps the menu's scroll until the window takes input.</summary>
+    private void Opened()
+    {
+        for (var frame = 0; frame < 600 && !_menu.Taking; frame++) _menu.Step(frame, 60);
+        Assert.True(_menu.Taking);
+    }
+
+    private PartyMenu PartyWindow => Assert.IsType<PartyMenu>(_menu.Window);
+
+    private void Frames(int count)
+    {
+        for (var i = 0; i < count; i++) _menu.Step(60, 60);
+    }
+
+    /// <summary>Moves the party window's cursor down to a row and presses Accept on it.</summary>
+    private void Accept(int row)
+    {
+        while (PartyWindow.Cursor < row) _menu.Press(MenuAction.Down);
+        Assert.True(_menu.Press(MenuAction.Accept));
+    }
+
+    private void Use(string item) => Accept(PartyWindow.Inventory.Rows.ToList().FindIndex(r => r.Item.Name == item));
+
+    [Fact]
+    public void The_party_tab_equips_armor_and_refuses_an_axe_too_heavy()
+    {
+        _game.Party.Inventory.Add(RecordId.Hex("armor", 0x201));
+        _game.Party.Inventory.Add(RecordId.Hex("weapon", 0x202));
+        _menu.Open(PauseTab.Party);
+        Opened();
+        var alaron = _game.Party.Members.Single();
+
+        Use("Leather armor");
+        Assert.Equal("Leather armor", alaron.Equipment.Armor?.Item.Name);
+        Assert.Null(PartyWindow.Message);
+
+        Use("War axe");
+        Assert.NotNull(PartyWindow.Message);
+        Assert.Equal("Short sword", alaron.Equipment.Weapon?.Item.Name);
+        Assert.True(_game.Party.Inventory.Has(RecordId.Hex("weapon", 0x202)));
+    }
+
+    [Fact]
+    public void The_party_tab_brews_a_potion_from_herbs()
+    {
+        var herb = RecordId.Hex("item", 2);
+        _game.Party.Inventory.Add(herb, 2);
+        _menu.Open(PauseTab.Party);
+        Opened();
+        for (var i = 0; i < 2; i++, Frames(60)) _menu.Press(MenuAction.Left); // Inventory, Spells, Skills
+        Assert.Equal(PartyList.Skills, PartyWindow.List);
+        Accept(PartyWindow.Skills.Rows.ToList().FindIndex(r => r.Skill.Slot == 0)); // Alchemist
+        Frames(10);
+        Assert.Equal("Healing potion", Assert.Single(PartyWindow.Crafting!.Rows.Rows).Text);
+        Assert.True(_menu.Press(MenuAction.Accept));
+        Assert.False(_game.Party.Inventory.Has(herb));
+        Assert.True(_game.Party.Inventory.Has(RecordId.Hex("item", 6)));
+    }
+
+    /// <summary>What a keeper's script ending in a shop or a lesson hands the host.</summary>
+    private Transition After(ScriptEndKind kind, int keeper) =>
+        Assert.Single(Transition.AfterScript(_game, new ScriptEnding(kind, null, null, 0, false), RecordId.Hex("entity", keeper)));
+
+    [Fact]
+    public void A_shop_sells_its_stock_and_buys_it_back_at_its_prices()
+    {
+        _menu.OpenShop(Assert.IsType<Transition.OpenShop>(After(ScriptEndKind.Shop, 0x400)).Shop);
+        Opened();
+        var shop = Assert.IsType<BarterMenu>(_menu.Window);
+        _menu.Press(MenuAction.Accept); // buy the rope: 10 and the merchant's 2 × 10 %
+        Assert.Equal(88u, _game.Party.Gold);
+
+        _menu.Press(MenuAction.Right); // to the party's side
+        while (shop.Party.Inventory.Current?.Item.Name != "Rope") _menu.Press(MenuAction.Down);
+        _menu.Press(MenuAction.Accept);
+        _menu.Press(MenuAction.Down); // sell one
+        _menu.Press(MenuAction.Accept);
+        Assert.Equal(92u, _game.Party.Gold); // 10, less 20 %, half of it
+        Assert.False(_game.Party.Inventory.Has(RecordId.Hex("item", 5)));
+    }
+
+    [Fact]
+    public void A_trainer_raises_a_skill_for_experience_and_gold()
+    {
+        var alaron = _game.Party.Members.Single();
+        alaron.AddExp(50);
+        _menu.OpenTraining(Assert.IsType<Transition.OpenTraining>(After(ScriptEndKind.Train, 0x401)).Trainer);
+        Opened();
+        _menu.Press(MenuAction.Accept); // asks the price
+        _menu.Press(MenuAction.Accept); // yes
+        Assert.Equal(2, alaron.Skills.Base(Skill.Warrior));
+        Assert.Equal((60u, 46u), (_game.Party.Gold, alaron.SpendableExp)); // (1 + 1) × 20 gold, (1 + 1)² experience
+    }
+}
