@@ -20,7 +20,8 @@ public sealed class SmallGame : IDisposable
             [new(0, 0, 2), new(64, 0, 2), new(64, 8, 2)], [new(0, 0, 2), new(64, 8, 2), new(0, 8, 2)]));
         WriteAsset("map/0x0010.glb", Collision([new(0, 0, 0), new(64, 0, 64), new(64, 0, 0)], [new(0, 0, 0), new(0, 0, 64), new(64, 0, 64)]));
         WriteAsset("map/0x0002.glb", Collision([new(0, 0, 0), new(64, 0, 64), new(64, 0, 0)], [new(0, 0, 0), new(0, 0, 64), new(64, 0, 64)]));
-        WriteAsset("image/0x0010.png", SkyGradient());
+        WriteAsset("image/0x0010.png", SkyGradient(255));
+        WriteAsset("image/0x0011.png", SkyGradient(60)); // the rain's
         Plugins = PluginSet.Load([Folder]);
     }
 
@@ -57,13 +58,13 @@ public sealed class SmallGame : IDisposable
         return gltf.ToGlb([gltf.AddNode(new JsonObject { ["mesh"] = mesh })]);
     }
 
-    /// <summary>A terrain's sky: 12 columns of the day by 37 rows, each column its own colour.</summary>
-    private static byte[] SkyGradient()
+    /// <summary>A sky: 12 columns of the day by 37 rows, each column its own colour.</summary>
+    private static byte[] SkyGradient(byte blue)
     {
         var png = BigGustave.PngBuilder.Create(12, 37, true);
         for (var x = 0; x < 12; x++)
             for (var y = 0; y < 37; y++)
-                png.SetPixel(new BigGustave.Pixel((byte)(x * 20), (byte)(y * 6), 128, 255, false), x, y);
+                png.SetPixel(new BigGustave.Pixel((byte)(x * 20), (byte)(y * 6), blue, 255, false), x, y);
         return png.Save();
     }
 
@@ -75,8 +76,13 @@ public sealed class SmallGame : IDisposable
             yield return $$"""{ "id": "aidyn:skill/{{s}}", "name": "Skill {{s}}", "trainingCost": 1, "baseCap": 10, "cap": 10 }""";
         for (var s = 0; s < 12; s++)
             yield return $$"""{ "id": "aidyn:weaponskill/{{s}}", "name": "Weapon {{s}}", "trainingCost": 1, "baseCap": 10, "cap": 10 }""";
-        for (var f = 0; f < 4; f++)
-            yield return $$"""{ "id": "aidyn:flag/{{f}}" }""";
+        for (var f = 0; f < 6; f++)
+            yield return $$"""{ "id": "aidyn:flag/{{f}}"{{(f == 4 ? ", \"journal\": \"aidyn:journal/0\"" : "")}} }""";
+        // derived: both 4 and 5; not 4; more than one of 3, 4 and 5
+        yield return """{ "id": "aidyn:flag/6", "formula": { "kind": "logic", "op": "and", "operand": 0, "inputs": [ "aidyn:flag/4", "aidyn:flag/5" ] } }""";
+        yield return """{ "id": "aidyn:flag/7", "formula": { "kind": "logic", "op": "not", "operand": 0, "inputs": [ "aidyn:flag/4" ] } }""";
+        yield return """{ "id": "aidyn:flag/8", "formula": { "kind": "count", "op": "greater", "operand": 1, "inputs": [ "aidyn:flag/3", "aidyn:flag/4", "aidyn:flag/5" ] } }""";
+        yield return """{ "id": "aidyn:journal/0", "flag": "aidyn:flag/4", "text": "The gate stands open." }""";
         yield return """{ "id": "aidyn:progression/0", "levels": [0, 100, 300], "expAward": 1, "training": { "firstLevelGold": 10, "goldPerLevel": 20, "trainerExp": 1, "freeTrainers": [], "spellMaxLevel": 5 } }""";
         yield return """
             { "id": "aidyn:magic/0", "roundTicks": 60, "mostDisabled": 3, "improvement": 1, "maxLevel": 15, "keptAfterBattle": [],
@@ -88,22 +94,37 @@ public sealed class SmallGame : IDisposable
         yield return """{ "id": "aidyn:spell/0x0301", "name": "Sun lance", "school": "elemental", "stamina": 1, "targetCount": "one", "targetType": "enemy", "special": "solarAspect", "range": 10, "effects": [ { "type": "damage", "dice": { "flat": 2 }, "elements": [ "solar" ] } ] }""";
         yield return """{ "id": "aidyn:inventory/0", "stackLimit": 99, "generalSlots": 40, "spice": "aidyn:item/0x0001", "herb": "aidyn:item/0x0002", "gemstone": "aidyn:item/0x0003", "defaultIcon": "aidyn:image/0x0001", "merchantStep": 0.1, "sellShare": 0.5, "refused": [], "replaced": [], "firstPotionFlag": "aidyn:flag/3" }""";
         yield return """{ "id": "aidyn:stateflags/0", "moonPhase": [], "timeOfDay": [], "dayOfSeason": [], "season": [], "dayOfWeek": [], "week": [], "rain": [], "terrain": [], "newJournalEntry": "aidyn:flag/2" }""";
-        yield return """{ "id": "aidyn:weather/0", "seasons": [0, 0, 0, 0], "keepAtMost": 1, "fallBelow": 0, "intensitySpread": 0, "fallFog": { }, "fog": { }, "windChance": 0, "windTurn": 0, "windRise": { }, "windGust": 0, "windMaxSpeed": 0, "fallRate": 0, "fogRate": 0, "lightningEvery": 0, "lightningShare": 0 }""";
-        yield return """{ "id": "aidyn:sounds/0", "menu": { }, "script": [], "containers": [], "explosions": [], "thunder": [], "kinds": [] }""";
+        // weather rolled afresh at each part of day: rain wherever the terrain's chance is 100, else clear
+        yield return """
+            { "id": "aidyn:weather/0", "seasons": [0, 0, 0, 0, 0, 0], "keepAtMost": 0, "fallBelow": 101, "intensitySpread": 0,
+              "fallFog": { "min": 0.2, "max": 0.2 }, "fog": { "min": 0.1, "max": 0.1 }, "windChance": 0, "windTurn": 0, "windRise": { "min": 0, "max": 0 },
+              "windGust": 0, "windMaxSpeed": 0, "fallRate": 0.05, "fogRate": 0.01, "lightningEvery": 0, "lightningShare": 0, "rainSky": "aidyn:image/0x0011" }
+            """;
+        yield return """{ "id": "aidyn:sounds/0", "menu": { }, "script": [], "containers": [], "explosions": [], "rain": "aidyn:sequence/0x0001", "thunder": [], "kinds": [] }""";
         yield return """{ "id": "aidyn:sky/0", "sun": { "color": [255, 255, 255, 255] }, "moon": { "color": [255, 255, 255, 255] }, "moonPhases": { }, "stars": [], "cloudImages": [], "clouds": [], "flareImages": [], "lensFlare": [] }""";
         yield return """{ "id": "aidyn:font/0", "image": "aidyn:image/0x0002", "rows": 1, "columns": 1, "cellWidth": 8, "cellHeight": 8, "widths": [8], "glyphs": { } }""";
         yield return """{ "id": "aidyn:terrain/0", "sky": "aidyn:image/0x0010", "skyDrawn": true, "camp": 0.5 }""";
+        yield return """{ "id": "aidyn:terrain/1", "sky": "aidyn:image/0x0010", "skyDrawn": true, "precipitation": 100, "precipitationScale": 0.5 }""";
         yield return """{ "id": "aidyn:camping/0", "cannotCamp": "Not here.", "heal": 1, "effectTicks": 60, "scenes": [] }""";
         yield return """{ "id": "aidyn:worldmap/0", "pieces": [], "towns": [], "mapSet": "aidyn:mapset/0", "origin": [10, 10], "firstColumn": 1, "step": [4, 4] }""";
         yield return """{ "id": "aidyn:newgame/0", "chunk": { "mapSet": "aidyn:mapset/0", "row": 1, "column": 1 }, "position": [8, 8], "height": 0, "leader": "aidyn:entity/0x023F", "gold": 100 }""";
-        yield return """{ "id": "aidyn:mapset/0", "label": "Field", "cellSize": 64, "chunks": [ { "row": 1, "column": 1, "map": "aidyn:map/0x0001", "terrain": 0 }, { "row": 1, "column": 2, "map": "aidyn:map/0x0002", "terrain": 0 } ] }""";
+        yield return """{ "id": "aidyn:mapset/0", "label": "Field", "cellSize": 64, "chunks": [ { "row": 1, "column": 1, "map": "aidyn:map/0x0001", "terrain": 0 }, { "row": 1, "column": 2, "map": "aidyn:map/0x0002", "terrain": 1 } ] }""";
         // A01's objects: an open chest, a locked one, and a gate to A02
         yield return """
             { "id": "aidyn:map/0x0001", "objects": [
               { "type": "container", "index": 0, "position": [8, 0, 6], "radius": 1, "kind": "chest", "gold": 25, "item": "aidyn:item/0x0004" },
               { "type": "container", "index": 1, "position": [20, 0, 8], "radius": 1, "kind": "chest", "lockLevel": 1, "gold": 5 },
               { "type": "teleporter", "index": 2, "position": [40, 0, 8], "radius": 1, "tangible": true, "name": "Gate",
-                "destination": { "mapSet": "aidyn:mapset/0", "row": 1, "column": 2 } } ] }
+                "destination": { "mapSet": "aidyn:mapset/0", "row": 1, "column": 2 } },
+              { "type": "dialogue", "index": 3, "position": [30, 0, 8], "radius": 2, "script": "aidyn:dialogue/0x0500", "name": "Merchant" } ] }
+            """;
+        // the merchant's greeting: a line, then a choice between leaving and the shop
+        yield return """
+            { "id": "aidyn:dialogue/0x0500", "number": 0, "mode": "conversation", "nodes": [
+              { "index": 0, "kind": "line", "text": "Welcome.", "ops": [ { "command": "setSpeaker", "target": "aidyn:entity/0x0400" } ], "links": [1] },
+              { "index": 1, "kind": "menu", "text": "What will it be?", "links": [2, 3] },
+              { "index": 2, "kind": "line", "text": "Farewell.", "ops": [ { "command": "setFlag", "target": "aidyn:flag/3" }, { "command": "endDialogue" } ] },
+              { "index": 3, "kind": "line", "text": "Your wares?", "ops": [ { "command": "shop" } ] } ] }
             """;
         yield return """
             { "id": "aidyn:map/0x0002", "objects": [

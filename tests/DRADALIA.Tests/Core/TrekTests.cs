@@ -1,8 +1,10 @@
 using System.Numerics;
 using DRADALIA.Core;
+using DRADALIA.Core.Calendar;
 using DRADALIA.Core.Movement;
 using DRADALIA.Core.Trek;
 using DRADALIA.Core.Ui;
+using DRADALIA.Plugins;
 
 namespace DRADALIA.Tests.Core;
 
@@ -87,5 +89,44 @@ public sealed class TrekTests : IDisposable
         Assert.Equal(1, _host.Arrivals);
         Assert.Equal("A02", _trek.Chunks.ChunkAt(Player)!.Name);
         Assert.Equal(new Vector2(64 + 40, 128 + 8), new Vector2(Player.X, Player.Z));
+    }
+
+    [Fact]
+    public void Talking_to_the_merchant_walks_his_script_to_the_chosen_shop()
+    {
+        StandAt(30, 9);
+        Assert.Equal(PressOutcome.Used, _trek.Press(MenuAction.Accept));
+        Assert.Equal("Welcome.", _trek.Conversation!.Runner.Page!.Line.Text);
+        _trek.Press(MenuAction.Accept);
+        Assert.Equal(["Farewell.", "Your wares?"], _trek.Conversation.Runner.Page!.Choices.Select(c => c.Text));
+        _trek.Press(MenuAction.Down);
+        _trek.Press(MenuAction.Accept);
+
+        Assert.Null(_trek.Conversation);
+        var shop = Assert.IsType<Transition.OpenShop>(Assert.Single(_host.Transitions)).Shop;
+        Assert.Equal("Rope", shop.Stock.Stacks.Single().Item.Name);
+        Assert.False(_session.Game.Flags.IsSet(RecordId.Decimal("flag", 3)));
+    }
+
+    [Fact]
+    public void The_clock_weather_and_sky_move_on()
+    {
+        var game = _session.Game;
+        var sky = _trek.Zone.Sky;
+        Walk(1);
+        sky.Step();
+        var noon = sky.Colors;
+        Assert.Equal((PartOfDay.Afternoon, WeatherKind.Clear), (game.Clock.Date.PartOfDay, game.Weather.Kind));
+
+        game.Lapse(6);
+        sky.Step();
+        Assert.Equal(PartOfDay.Evening, game.Clock.Date.PartOfDay);
+        Assert.NotEqual(noon, sky.Colors);
+
+        StandAt(40, 8); // through the gate, onto A02's wet ground
+        Walk(30);
+        Assert.Equal((Precipitation.Rain, 0.5f), (game.Weather.Precipitation, game.Weather.Intensity));
+        Assert.InRange(game.Weather.FallIntensity, 0.1f, 0.5f);
+        Assert.True(sky.State.Changing); // to the rain's sky
     }
 }
