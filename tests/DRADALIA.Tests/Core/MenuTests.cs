@@ -4,6 +4,7 @@ using DRADALIA.Core.Scripts;
 using DRADALIA.Core.Ui;
 using DRADALIA.Plugins;
 using DRADALIA.Plugins.Records;
+using DRADALIA.Plugins.Saves;
 
 namespace DRADALIA.Tests.Core;
 
@@ -24,7 +25,12 @@ public sealed class MenuTests : IDisposable, IPauseMenuHost
     public void Dispose() => _small.Dispose();
 
     void IPauseMenuHost.Cue(PauseMenuCue cue) { }
-    string? IPauseMenuHost.Save(string path) { _saved.Add(path); return null; }
+    string? IPauseMenuHost.Save(string path)
+    {
+        SaveFile.Write(path, _game.Save());
+        _saved.Add(path);
+        return null;
+    }
 
     /// <summary>Steps the menu's scroll until the window takes input.</summary>
     private void Opened()
@@ -118,5 +124,72 @@ public sealed class MenuTests : IDisposable, IPauseMenuHost
         _menu.Press(MenuAction.Accept); // yes
         Assert.Equal(2, alaron.Skills.Base(Skill.Warrior));
         Assert.Equal((60u, 46u), (_game.Party.Gold, alaron.SpendableExp)); // (1 + 1) × 20 gold, (1 + 1)² experience
+    }
+
+    /// <summary>Steps the menu until it has closed, and the way it was left.</summary>
+    private PauseExit Closed()
+    {
+        PauseExit? exit = null;
+        for (var frame = 0; frame < 600 && exit is null; frame++) exit = _menu.Step(60, 60);
+        Assert.False(_menu.IsOpen);
+        return exit!;
+    }
+
+    [Fact]
+    public void The_world_tab_shows_the_journal_and_camps_where_the_ground_allows()
+    {
+        _game.Flags.Set(RecordId.Decimal("flag", 4), true); // its journal entry
+        _menu.Open(PauseTab.World);
+        Opened();
+        _menu.Press(MenuAction.Down);
+        _menu.Press(MenuAction.Accept);
+        var entry = _menu.World.Journal!.Items.Single(i => i.Newest);
+        Assert.Equal("The gate stands open.", entry.Text);
+
+        _menu.Press(MenuAction.Back);
+        Frames(60);
+        _menu.Press(MenuAction.Up);
+        _menu.Press(MenuAction.Accept); // camp: terrain 0 allows it
+        Assert.Equal(PauseExitCode.Camp, Closed().Code);
+    }
+
+    [Fact]
+    public void The_system_tab_saves_the_game_to_a_new_file()
+    {
+        _menu.Open(PauseTab.System);
+        Opened();
+        _menu.Press(MenuAction.Accept); // Save Game
+        Frames(10);
+        _menu.Press(MenuAction.Accept); // Save, on the blank page
+        Frames(10);
+        var path = Assert.Single(_saved);
+        Assert.Equal("save001.json", Path.GetFileName(path));
+        Assert.Equal(GameState.Alaron, SaveFile.Read(path).Party.Members.Single().Entity);
+        Assert.Equal(SystemPage.List, _menu.System.Page);
+        Assert.False(_menu.Unsaved);
+    }
+
+    [Fact]
+    public void The_title_opens_its_menu_and_a_new_game_takes_the_name_typed()
+    {
+        var title = new TitleScreen(_game, () => new SystemMenu(_small.Plugins, new Settings(), _game.Party,
+            Path.Combine(_small.Folder, "saves"), title: true), _ => { }, cards: false, skippable: true, place: 0);
+        void Steps(int count) { for (var i = 0; i < count; i++) title.Step(_ => false); }
+        Steps(20);
+        Assert.Equal(255, title.LogoAlpha);
+        title.Press(MenuAction.Start);
+        Steps(20);
+        title.Press(MenuAction.Accept); // New Game
+        Steps(10);
+        var entry = title.Menu!.Rename!;
+        Assert.Equal("Alaron", entry.Name);
+
+        for (var i = 0; i < 6; i++) title.Menu.RubOutName();
+        foreach (var c in "kai") title.Menu.TypeName(c);
+        Assert.Equal("Kai", entry.Name);
+        title.Menu.ConfirmName();
+        PauseExit? exit = null;
+        for (var i = 0; i < 30 && exit is null; i++, exit = title.TakeExit()) title.Step(_ => false);
+        Assert.Equal(PauseExit.NewGame("Kai"), exit);
     }
 }

@@ -363,6 +363,7 @@ public sealed class PauseMenu
 
 		// Saved, so there is nothing left to write.
 		saves.Saved();
+		System.Settle();
 		_saved = Fingerprint();
 	}
 
