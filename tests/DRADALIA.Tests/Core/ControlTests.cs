@@ -34,4 +34,16 @@ public sealed class ControlTests
         Assert.Equal("Menu Needs a Binding", controls.Clear(GameControls.Pause, ControlDevice.Keyboard).Refusal);
         Assert.True(controls.IsDefault);
     }
+
+    [Fact]
+    public void A_profile_loses_what_cannot_be_bound_and_an_essential_control_left_bare_gets_its_defaults()
+    {
+        var controls = new ControlBindings();
+        controls.Load(GameControls.Use, ["Key:F5", "Nonsense", "Source:WASD", "Key:U", "Key:U"]);
+        Assert.Equal(["Key:U"], controls.Get(GameControls.Use));
+        controls.Load(GameControls.Pause, ["Joy:View"]);
+        Assert.Equal(["Joy:View", "Key:Enter", "Key:Escape"], controls.Get(GameControls.Pause));
+        controls.Load("no_such_control", ["Key:U"]);
+        Assert.Equal(2, controls.Changed().Count);
+    }
 }

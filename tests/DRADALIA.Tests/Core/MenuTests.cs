@@ -1,5 +1,6 @@
 using DRADALIA.Core;
 using DRADALIA.Core.Characters;
+using DRADALIA.Core.Items;
 using DRADALIA.Core.Scripts;
 using DRADALIA.Core.Ui;
 using DRADALIA.Plugins;
@@ -191,5 +192,78 @@ public sealed class MenuTests : IDisposable, IPauseMenuHost
         PauseExit? exit = null;
         for (var i = 0; i < 30 && exit is null; i++, exit = title.TakeExit()) title.Step(_ => false);
         Assert.Equal(PauseExit.NewGame("Kai"), exit);
+    }
+
+    [Fact]
+    public void Gear_is_refused_to_one_without_its_skill()
+    {
+        var alaron = _game.Party.Members.Single();
+        foreach (var gear in new[] { RecordId.Hex("armor", 0x203), RecordId.Hex("weapon", 0x204) })
+        {
+            _game.Party.Inventory.Add(gear);
+            Assert.Equal(EquipRefusal.CantUse, _game.Party.Equip(alaron, gear));
+        }
+        Assert.Equal(("Short sword", null), (alaron.Equipment.Weapon?.Item.Name, alaron.Equipment.Shield));
+    }
+
+    [Fact]
+    public void A_shop_refuses_what_the_party_cannot_pay_or_does_not_hold_or_what_is_worth_nothing()
+    {
+        var shop = Assert.IsType<Transition.OpenShop>(After(ScriptEndKind.Shop, 0x400)).Shop;
+        var (rope, spice) = (RecordId.Hex("item", 5), RecordId.Hex("item", 1));
+        _game.Party.Gold = 11;
+        Assert.Equal(TradeResult.CantAfford, shop.Buy(rope)); // 12 asked
+        Assert.Equal(TradeResult.NoneLeft, shop.Sell(rope, 1));
+        _game.Party.Inventory.Add(spice);
+        Assert.Equal(TradeResult.Refused, shop.Sell(spice, 1)); // 2, less 20 %, halved: under 1
+        Assert.Equal(11u, _game.Party.Gold);
+        Assert.IsType<Transition.Say>(After(ScriptEndKind.Shop, 0x401)); // the soldier keeps none
+    }
+
+    [Fact]
+    public void Brewing_is_refused_without_the_herbs_and_below_the_recipe_the_herbs_are_lost()
+    {
+        var alaron = _game.Party.Members.Single();
+        var recipe = _small.Plugins.Get<RecipeRecord>(RecordId.Decimal("recipe", 0));
+        var herb = RecordId.Hex("item", 2);
+        _game.Party.Inventory.Add(herb);
+        Assert.Equal(CraftResult.MissingIngredients, Crafting.Brew(_game.Party, alaron, recipe, _game.Random.World));
+        Assert.Equal(1, _game.Party.Inventory.Count(herb));
+
+        _game.Party.Inventory.Add(herb);
+        Assert.Equal(CraftResult.TooLow, Crafting.Brew(_game.Party, alaron, recipe with { Level = 3 }, _game.Random.World));
+        Assert.False(_game.Party.Inventory.Has(herb));
+    }
+
+    [Fact]
+    public void A_lesson_is_refused_without_the_experience_or_gold_a_skill_the_trainer_lacks_or_one_the_student_cannot_learn()
+    {
+        var alaron = _game.Party.Members.Single();
+        var trainer = Assert.IsType<Transition.OpenTraining>(After(ScriptEndKind.Train, 0x401)).Trainer;
+        TrainingRefusal Quote(Skill skill, uint gold) => Training.QuoteSkill(alaron, skill, trainer, gold).Refusal;
+
+        Assert.Equal(TrainingRefusal.CantAfford, Quote(Skill.Warrior, 100)); // no experience yet
+        alaron.AddExp(50);
+        Assert.Equal(TrainingRefusal.CantAfford, Quote(Skill.Warrior, 39));
+        Assert.Equal(TrainingRefusal.None, Quote(Skill.Warrior, 40));
+        Assert.Equal(TrainingRefusal.TrainerKnowsNoMore, Quote(Skill.Thief, 100));
+        Assert.Equal(TrainingRefusal.CantLearn, Quote(Skill.Healer, 100));
+    }
+
+    [Fact]
+    public void A_name_keeps_to_ten_letters_and_an_empty_one_is_no_name()
+    {
+        var entry = new NameEntry("");
+        foreach (var c in "abcdefghijkl") entry.Type(c);
+        Assert.Equal("Abcdefghil", entry.Name); // the last slot takes each letter past the tenth
+        Assert.False(entry.Type('~'));
+        entry.Confirm();
+        Assert.Equal("Abcdefghil", entry.Chosen);
+
+        var blank = new NameEntry("Al");
+        blank.RubOut();
+        blank.RubOut();
+        blank.Confirm();
+        Assert.Equal((true, null), (blank.Cancelled, blank.Chosen));
     }
 }

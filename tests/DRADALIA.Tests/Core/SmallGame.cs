@@ -109,14 +109,16 @@ public sealed class SmallGame : IDisposable
         yield return """{ "id": "aidyn:worldmap/0", "pieces": [], "towns": [], "mapSet": "aidyn:mapset/0", "origin": [10, 10], "firstColumn": 1, "step": [4, 4] }""";
         yield return """{ "id": "aidyn:newgame/0", "chunk": { "mapSet": "aidyn:mapset/0", "row": 1, "column": 1 }, "position": [8, 8], "height": 0, "leader": "aidyn:entity/0x023F", "gold": 100 }""";
         yield return """{ "id": "aidyn:mapset/0", "label": "Field", "cellSize": 64, "chunks": [ { "row": 1, "column": 1, "map": "aidyn:map/0x0001", "terrain": 0 }, { "row": 1, "column": 2, "map": "aidyn:map/0x0002", "terrain": 1 } ] }""";
-        // A01's objects: an open chest, a locked one, and a gate to A02
+        // A01's objects: an open chest, a locked one, a gate to A02, the merchant, and a gate to nowhere
         yield return """
             { "id": "aidyn:map/0x0001", "objects": [
               { "type": "container", "index": 0, "position": [8, 0, 6], "radius": 1, "kind": "chest", "gold": 25, "item": "aidyn:item/0x0004" },
               { "type": "container", "index": 1, "position": [20, 0, 8], "radius": 1, "kind": "chest", "lockLevel": 1, "gold": 5 },
               { "type": "teleporter", "index": 2, "position": [40, 0, 8], "radius": 1, "tangible": true, "name": "Gate",
                 "destination": { "mapSet": "aidyn:mapset/0", "row": 1, "column": 2 } },
-              { "type": "dialogue", "index": 3, "position": [30, 0, 8], "radius": 2, "script": "aidyn:dialogue/0x0500", "name": "Merchant" } ] }
+              { "type": "dialogue", "index": 3, "position": [30, 0, 8], "radius": 2, "script": "aidyn:dialogue/0x0500", "name": "Merchant" },
+              { "type": "teleporter", "index": 4, "position": [50, 0, 8], "radius": 1, "tangible": true, "name": "Broken gate",
+                "destination": { "mapSet": "aidyn:mapset/0", "row": 9, "column": 9 } } ] }
             """;
         // the merchant's greeting: a line, then a choice between leaving and the shop
         yield return """
@@ -145,6 +147,8 @@ public sealed class SmallGame : IDisposable
         yield return """{ "id": "aidyn:weapon/0x0200", "name": "Short sword", "price": 20, "class": "sword", "hit": 50, "damage": 2, "range": 0 }""";
         yield return """{ "id": "aidyn:weapon/0x0202", "name": "War axe", "price": 40, "class": "hafted", "requiredStrength": 20, "damage": 4, "range": 0 }""";
         yield return """{ "id": "aidyn:armor/0x0201", "name": "Leather armor", "price": 30, "slot": "body", "protection": 2 }""";
+        yield return """{ "id": "aidyn:armor/0x0203", "name": "Buckler", "price": 15, "slot": "shield", "protection": 1 }""";
+        yield return """{ "id": "aidyn:weapon/0x0204", "name": "Short bow", "price": 25, "class": "missile", "damage": 2, "range": 8 }""";
         yield return """{ "id": "aidyn:item/0x0006", "name": "Healing potion", "kind": "potion", "price": 15 }""";
         yield return """{ "id": "aidyn:recipe/0", "skill": "aidyn:skill/0", "product": "aidyn:item/0x0006", "ingredients": [ { "item": "aidyn:item/0x0002", "count": 2 } ], "level": 1, "step": 0 }""";
         // a merchant with a shop, and a soldier who teaches

@@ -1,10 +1,13 @@
 using System.Numerics;
 using DRADALIA.Core;
 using DRADALIA.Core.Calendar;
+using DRADALIA.Core.Characters;
+using DRADALIA.Core.Items;
 using DRADALIA.Core.Movement;
 using DRADALIA.Core.Trek;
 using DRADALIA.Core.Ui;
 using DRADALIA.Plugins;
+using DRADALIA.Plugins.Saves;
 
 namespace DRADALIA.Tests.Core;
 
@@ -128,5 +131,40 @@ public sealed class TrekTests : IDisposable
         Assert.Equal((Precipitation.Rain, 0.5f), (game.Weather.Precipitation, game.Weather.Intensity));
         Assert.InRange(game.Weather.FallIntensity, 0.1f, 0.5f);
         Assert.True(sky.State.Changing); // to the rain's sky
+    }
+
+    [Fact]
+    public void A_lock_beyond_the_thief_stays_shut_by_how_far_and_a_tired_or_missing_thief_picks_none()
+    {
+        var party = _session.Game.Party; // Alaron, a thief of 3
+        Assert.Equal([LockResult.Try, LockResult.Pick, LockResult.Open, LockResult.FarBeyond],
+            new[] { 3, 6, 9, 10 }.Select(level => Containers.PickLock(party, level)));
+        Assert.Equal(LockResult.Picked, Containers.PickLock(party, 1)); // 7 of his 10 stamina
+        Assert.Equal(LockResult.TooTired, Containers.PickLock(party, 1));
+        Assert.Equal(LockResult.NoOne, Containers.PickLock(new Party(_session.Game.Items, null), 1));
+    }
+
+    [Fact]
+    public void A_gate_to_a_chunk_no_plugin_has_says_so_and_leaves_the_party()
+    {
+        StandAt(50, 8);
+        Walk(20);
+        Assert.Contains("Broken gate", Assert.IsType<Transition.Say>(Assert.Single(_host.Transitions)).Text);
+        Assert.Equal("A01", _trek.Chunks.ChunkAt(Player)!.Name);
+        Assert.Equal(0, _host.Arrivals);
+    }
+
+    [Fact]
+    public void A_chest_opened_stays_empty_once_the_game_is_saved_and_loaded()
+    {
+        StandAt(8, 7);
+        _trek.Press(MenuAction.Accept);
+        var game = _session.Game;
+        game.Place = new SavePlace(RecordId.Decimal("mapset", 0), "A01", new(8, 0.5f, 7), new(0, -1));
+
+        var session = new GameSession(GameState.Load(game.Plugins, SaveFile.Parse(SaveFile.Serialize(game.Save()))));
+        var trek = session.BeginTrek(new TrekHost());
+        Assert.Equal(PressOutcome.Ignored, trek.Press(MenuAction.Accept));
+        Assert.Equal(125u, session.Game.Party.Gold);
     }
 }
