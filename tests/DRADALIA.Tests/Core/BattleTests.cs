@@ -45,7 +45,7 @@ public sealed class BattleTests : IDisposable
 
     private Combatant Goblin => _battle.Combatants.Single(c => c.Hostile);
 
-    /// <summary>Ticks until Alaron's turn, or the end.</summary>
+    /// <summary>Ticks the battle until <paramref name="until"/> holds.</summary>
     private void Tick(Func<bool> until)
     {
         for (var i = 0; i < 3000 && !until(); i++)

@@ -14,12 +14,11 @@ public sealed class SmallGame : IDisposable
     public SmallGame()
     {
         Folder = _folders.Write("aidyn", "[" + string.Join(",\n", Records()) + "]");
-        WriteAsset("map/0x0001.glb", Collision(
-            // the floor of chunk A01, facing up, and a wall across it at z = 2, facing +z
-            [new(0, 0, 0), new(64, 0, 64), new(64, 0, 0)], [new(0, 0, 0), new(0, 0, 64), new(64, 0, 64)],
-            [new(0, 0, 2), new(64, 0, 2), new(64, 8, 2)], [new(0, 0, 2), new(64, 8, 2), new(0, 8, 2)]));
-        WriteAsset("map/0x0010.glb", Collision([new(0, 0, 0), new(64, 0, 64), new(64, 0, 0)], [new(0, 0, 0), new(0, 0, 64), new(64, 0, 64)]));
-        WriteAsset("map/0x0002.glb", Collision([new(0, 0, 0), new(64, 0, 64), new(64, 0, 0)], [new(0, 0, 0), new(0, 0, 64), new(64, 0, 64)]));
+        // a chunk's floor, facing up; A01 has a wall across it at z = 2, facing +z
+        Vector3[][] floor = [[new(0, 0, 0), new(64, 0, 64), new(64, 0, 0)], [new(0, 0, 0), new(0, 0, 64), new(64, 0, 64)]];
+        WriteAsset("map/0x0001.glb", Collision([.. floor, [new(0, 0, 2), new(64, 0, 2), new(64, 8, 2)], [new(0, 0, 2), new(64, 8, 2), new(0, 8, 2)]]));
+        WriteAsset("map/0x0002.glb", Collision(floor));
+        WriteAsset("map/0x0010.glb", Collision(floor));
         WriteAsset("image/0x0010.png", SkyGradient(255));
         WriteAsset("image/0x0011.png", SkyGradient(60)); // the rain's
         Plugins = PluginSet.Load([Folder]);
@@ -40,7 +39,7 @@ public sealed class SmallGame : IDisposable
     }
 
     /// <summary>A map's collision GLB as the importer writes it: plain triangles of surface 0.</summary>
-    private static byte[] Collision(params Vector3[][] triangles)
+    private static byte[] Collision(Vector3[][] triangles)
     {
         var gltf = new GltfBuilder();
         var zeros = new float[triangles.Length * 3];

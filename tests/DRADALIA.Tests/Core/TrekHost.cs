@@ -12,7 +12,6 @@ namespace DRADALIA.Tests.Core;
 public sealed class TrekHost : ITrekHost
 {
     public List<Transition> Transitions { get; } = [];
-    public List<string> Said { get; } = [];
     public int Arrivals { get; private set; }
 
     public void Cue(ScriptCue cue) { }
@@ -22,6 +21,6 @@ public sealed class TrekHost : ITrekHost
     public IRootMotion Motion(Wanderer wanderer) => IActorMotion.Still;
     public void Animate(LoadedMap map, SceneObject actor, int request) { }
     public void Changed(LoadedMap map, SceneObject scene) { }
-    public void Log(string text) => Said.Add(text);
-    public void Warn(string text) => Said.Add(text);
+    public void Log(string text) { }
+    public void Warn(string text) { }
 }
