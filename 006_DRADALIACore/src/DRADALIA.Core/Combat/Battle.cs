@@ -126,8 +126,8 @@ public sealed partial class Battle : IMagicHost
     private const int CriticalLine = 44;
     private const int MissesLine = 56;
     public const int LeastChance = 5;
-    public static readonly IReadOnlyList<byte> StrengthTiers;
-    public static readonly IReadOnlyList<int> AttackRequests;
+    public static readonly IReadOnlyList<byte> StrengthTiers = []; // the ROM's table isn't known: no tier adds dice
+    public static readonly IReadOnlyList<int> AttackRequests = [.. Enumerable.Range(FirstAttackRequest, LastAttackRequest - FirstAttackRequest + 1)];
     public const int OtherAttackRequest = 18;
     public const int JoinsTheBattle = 124;
     public const int KeepsPerforming = 208;
