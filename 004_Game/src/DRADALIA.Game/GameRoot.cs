@@ -54,16 +54,16 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
     private CinematicLayer _cinematicLayer = null!;
     private CreditsLayer _creditsLayer = null!;
     private int _frames;
+    private readonly Queue<MenuAction> _presses = [];
 
-    // What is showing: the title, a cinematic or the credits over whatever else, or the trek.
-    private TitleScreen? _title;
-    private CinematicPlayer? _cinematic;
-    private CreditsRoll? _roll;
-
-    // The game being played, and the views over it.
+    // The session, and what its layers show: the title, a cinematic or the credits over whatever else.
     private GameSession? _session;
+    private TitleScreen? _title;
+    private CinematicShowing? _cinematic;
+    private CreditsShowing? _credits;
+
+    // The trek the views are over, and the views.
     private TrekLoop? _trek;
-    private PauseMenu? _pause;
     private Node? _world;
     private CanvasLayer? _trekUi;
     private CameraRig _camera = null!;
@@ -75,7 +75,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
     private TrekPopupView _popup = null!;
     private ConversationBoxView _conversation = null!;
     private CombatGuiView _combatGui = null!;
-    private PauseMenuView _pauseView = null!;
+    private PauseMenuView? _pauseView;
 
     // The views over the session's battle or cut-scene, on its stage; freed when it ends.
     private Node3D? _stage;
@@ -132,10 +132,18 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
             var at = _options.At is [var x, var y, var z] ? new Numerics.Vector3(x, y, z) : local;
             game.Place = new SavePlace(set.Id, _options.Chunk ?? chunk, at, GameStart.Facing(_options.Yaw ?? 0));
         }
-        if (_options.ShowsTitle) ShowTitle(game, _options.TitleCards);
-        else Begin(game);
-        if (_options.Menu is { } tab) _pause?.Open(Enum.Parse<PauseTab>(tab, true));
-        if (_options.Cinematic is { } cinematic) Play(_plugins.Get<CinematicRecord>(RecordId.Parse(cinematic)));
+        var session = _session = new GameSession(game, new SessionShell(this, this, _player, DataPaths.Saves, _repeat, _audio))
+            { Opening = _options.PlaysOpening };
+        if (_options.ShowsTitle) session.ShowTitle(_options.TitleCards);
+        else
+        {
+            Begin(session.BeginTrek(this, _audio));
+            if (_options.CutScene is { } scene) session.CueCutScene(scene);
+            if (_options.Battle is { } foe) session.CueBattle(RecordId.TryParse(foe, out var id) ? id : RecordId.Hex("entity", Convert.ToInt32(foe, 16)));
+        }
+        if (_options.Menu is { } tab) session.Pause?.Open(Enum.Parse<PauseTab>(tab, true));
+        if (_options.Cinematic is { } cinematic) session.Play(_plugins.Get<CinematicRecord>(RecordId.Parse(cinematic)));
+        foreach (var press in _options.Press?.Split(',') ?? []) _presses.Enqueue(Enum.Parse<MenuAction>(press.Trim(), true));
         Apply();
     }
 
@@ -166,7 +174,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         DisplayServer.WindowSetMode(_settings.Fullscreen ? DisplayServer.WindowMode.Fullscreen
             : _settings.Maximized ? DisplayServer.WindowMode.Maximized : DisplayServer.WindowMode.Windowed);
         InputBindings.Apply(_settings.Controls);
-        foreach (var screen in new[] { _titleLayer.Screen, _cinematicLayer.Screen, _creditsLayer.Screen, _trek is null ? null : _screen, _trek is null ? null : _pauseView.Screen })
+        foreach (var screen in new[] { _titleLayer.Screen, _cinematicLayer.Screen, _creditsLayer.Screen, _trek is null ? null : _screen, _pauseView?.Screen })
             if (screen is not null) (screen.Lines, screen.Filter) = (_settings.UiLines, _settings.UiFilter);
         if (_trek is not { } trek) return;
         _camera.MouseLook = InputBindings.MouseLook(_settings.Controls);
@@ -175,12 +183,10 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         _sky.Radial = _sky.Further = _settings.ExtendedDrawDistance;
     }
 
-    /// <summary>Opens the trek over a game, with its views, in place of any game before it.</summary>
-    private void Begin(GameState game)
+    /// <summary>The views over a trek the session has opened.</summary>
+    private void Begin(TrekLoop trek)
     {
-        End();
-        _session = new GameSession(game);
-        var trek = _trek = _session.BeginTrek(this, _audio);
+        var game = (_trek = trek).Game;
         _world = new Node { Name = "World" };
         AddChild(_world);
         var environment = new Godot.Environment { BackgroundMode = Godot.Environment.BGMode.Canvas, BackgroundCanvasMaxLayer = SkyBackdropView.Layer };
@@ -216,112 +222,63 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         _trekUi = new CanvasLayer { Name = "Trek", Layer = 5 };
         _trekUi.AddChild(_screen);
         AddChild(_trekUi);
-        _pause = new PauseMenu(game, _player, DataPaths.Saves, () => (trek.Here().Item1, Outdoors), this, _repeat);
-        AddChild(_pauseView = new PauseMenuView(_plugins, _pause));
+        AddChild(_pauseView = new PauseMenuView(_plugins, _session!.Pause!));
         Apply();
     }
 
-    /// <summary>Takes the game and its views down.</summary>
+    /// <summary>Takes the views over the trek down.</summary>
     private void End()
     {
         if (_trek is null) return;
         if (_stage is not null) Unstage();
         _chunks.Discard();
-        _trek.Free();
-        _pause!.CloseNow();
         foreach (var node in new Node?[] { _world, _trekUi, _pauseView }) node?.QueueFree();
-        (_session, _trek, _pause, _world, _trekUi) = (null, null, null, null, null);
-    }
-
-    private void ShowTitle(GameState game, bool cards)
-    {
-        End();
-        _title = new TitleScreen(game, () => new SystemMenu(_plugins, _player, game.Party, DataPaths.Saves, title: true),
-            _audio.Play, cards, skippable: true, place: 0);
-        _titleLayer.Show(_title);
-    }
-
-    private void Play(CinematicRecord record)
-    {
-        _cinematic = new CinematicPlayer(record, _trek?.Game.Party.Members.FirstOrDefault()?.Name ?? "");
-        _cinematicLayer.Play(record);
-    }
-
-    private void Roll(bool ending)
-    {
-        if (_plugins.All<CreditsRecord>().FirstOrDefault() is not { } credits) return;
-        var font = new TextLayout(_plugins.Get<FontRecord>(RecordId.Decimal("font", 0)));
-        _roll = new CreditsRoll(credits, font.LineHeight(), UiScreen.Height, ending);
-        _creditsLayer.Play();
-    }
-
-    /// <summary>Where the title or the pause menu left to.</summary>
-    private void Leave(PauseExit exit)
-    {
-        switch (exit.Code)
-        {
-            case PauseExitCode.Load when exit.SavePath is { } path: Begin(GameState.Load(_plugins, SaveFile.Read(path))); break;
-            case PauseExitCode.NewGame:
-                var game = GameState.NewGame(_plugins);
-                if (exit.Name is { } name && game.Party.Members.FirstOrDefault() is { } leader) leader.Name = name;
-                Begin(game);
-                break;
-            case PauseExitCode.Theatre when exit.Cinematic is { } cinematic: Play(cinematic); break;
-            case PauseExitCode.Credits: Roll(ending: false); break;
-            case PauseExitCode.ToTitle: ShowTitle(GameState.NewGame(_plugins), cards: false); break;
-            case PauseExitCode.Quit: GetTree().Quit(); break;
-            case PauseExitCode.Close or PauseExitCode.Flee: _session?.MenuClosed(exit); break;
-            default: GD.Print($"The game doesn't show {exit.Code} yet."); break;
-        }
+        (_trek, _world, _trekUi, _pauseView) = (null, null, null, null);
     }
 
     public override void _PhysicsProcess(double delta)
     {
-        _stick.Situation = _title is not null || _pause?.IsOpen == true || _trek?.Conversation is not null || _session?.CutScene is not null
-            ? Situation.Menus : _session?.Battle is not null ? Situations.Of(GameMode.Combat) : Situation.Trek;
-        if (_cinematic is { } cinematic)
+        var session = _session!;
+        _stick.Situation = session.Title is not null || session.Pause?.IsOpen == true || _trek?.Conversation is not null || session.CutScene is not null
+            ? Situation.Menus : session.Battle is not null ? Situations.Of(GameMode.Combat) : Situation.Trek;
+        if (_presses.TryDequeue(out var press)) session.Press(press);
+        var step = session.Step(ReadInput, c => _combatants.GetValueOrDefault(c)?.Motion!, a => _actors.GetValueOrDefault(a)?.Motion!, _fx,
+            _pauseView is null ? default : (_pauseView.ScrollFrame, _pauseView.ScrollLength));
+        Layers(session);
+        if (session.Trek != _trek)
         {
-            cinematic.Step();
-            _cinematicLayer.Draw(cinematic);
-            if (cinematic.Ended) { _cinematicLayer.End(); _cinematic = null; if (_trek is null && _title is null) ShowTitle(GameState.NewGame(_plugins), false); }
+            End();
+            if (session.Trek is { } begun) Begin(begun);
         }
-        else if (_roll is { } roll)
-        {
-            roll.Step();
-            _creditsLayer.Draw(roll);
-            if (roll.Ended) { _creditsLayer.End(); _roll = null; if (_trek is null && _title is null) ShowTitle(GameState.NewGame(_plugins), false); }
-        }
-        else if (_title is { } title)
-        {
-            title.Step(_repeat.Held);
-            _titleLayer.Draw(title);
-            if (title.TakeExit() is { } exit) { _titleLayer.End(); _title = null; Leave(exit); }
-        }
-        else if (_pause is { IsOpen: true } pause)
-        {
-            var exit = pause.Step(_pauseView.ScrollFrame, _pauseView.ScrollLength);
-            _pauseView.Sync();
-            if (exit is not null) Leave(exit);
-        }
-        else if (_session is { } session && _trek is { } trek)
-        {
-            switch (session.Step(ReadInput, c => _combatants.GetValueOrDefault(c)?.Motion!,
-                a => _actors.GetValueOrDefault(a)?.Motion!, _fx))
+        else if (_trek is { } trek)
+            switch (step)
             {
                 case SessionStep.BattleCued: Show(session.Battle!, session.Stage!); break;
                 case SessionStep.Combat: Sync(session.Battle!); break;
                 case SessionStep.CutSceneCued: Show(session.CutScene!, session.Stage!); break;
                 case SessionStep.CutScene: Sync(session.CutScene!); break;
-                case var step:
+                case SessionStep.Held or SessionStep.MenuClosed: _pauseView!.Sync(); break;
+                case SessionStep.Trek or SessionStep.Frozen or SessionStep.CombatOver or SessionStep.CutSceneOver:
                     if (step is SessionStep.CombatOver or SessionStep.CutSceneOver) Unstage();
                     trek.StepBackdrop();
                     trek.StepSounds();
                     Sync(trek);
                     break;
             }
-        }
         _audio.Step();
         Shoot();
+    }
+
+    /// <summary>The title's, the cinematics' and the credits' layers, showing what the session shows.</summary>
+    private void Layers(GameSession session)
+    {
+        if (session.Title != _title) _titleLayer.End();
+        if (session.Title is { } title) { if (title != _title) _titleLayer.Show(title); else _titleLayer.Draw(title); }
+        if (session.Cinematic != _cinematic) { _cinematicLayer.End(); if (session.Cinematic is { } started) _cinematicLayer.Play(started.Record); }
+        if (session.Cinematic is { } playing) _cinematicLayer.Draw(playing.Player);
+        if (session.Credits != _credits) { _creditsLayer.End(); if (session.Credits is not null) _creditsLayer.Play(); }
+        if (session.Credits is { } rolling) _creditsLayer.Draw(rolling.Roll);
+        (_title, _cinematic, _credits) = (session.Title, session.Cinematic, session.Credits);
     }
 
     /// <summary>The trek's views, in step with it.</summary>
@@ -345,7 +302,15 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         Billboards.Face(_chunks.BillboardFacings, eye);
         foreach (var scene in _chunks.DrawnScenes(eye, -_camera.Current.GlobalBasis.Z))
             scene.Draw();
-        _hud.Outdoors = Outdoors;
+        if (_options.PointLights)
+        {
+            trek.Zone.BeginLightFrame(trek.Brightness);
+            _chunks.LightActors(trek.Zone.Lights);
+            _chunks.LightWanderers(trek.Zone.Lights, trek.Chunks);
+            var at = trek.Player.Sphere.Position;
+            N64Material.SetLights(_hero.Meshes, trek.Zone.Lights.ForBody(at, trek.Chunks.MapAt(at), party: true));
+        }
+        _hud.Outdoors = _session!.Outdoors;
         _hud.QueueRedraw();
         _popup.Popup = trek.Use.Popup;
         _popup.Step();
@@ -356,8 +321,8 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
     {
         Stage(arena);
         battle.Host = this;
-        _stage!.AddChild(_fx = new SpellFxView(_plugins, _models, _models.Particles, c => _combatants.GetValueOrDefault(c)!));
-        _stage.AddChild(_numbers = new CombatNumbersView(_plugins));
+        if (_options.SpellFx) _stage!.AddChild(_fx = new SpellFxView(_plugins, _models, _models.Particles, c => _combatants.GetValueOrDefault(c)!));
+        _stage!.AddChild(_numbers = new CombatNumbersView(_plugins));
         _stage.AddChild(_missile = new MissileView(_models));
         _stage.AddChild(_ring = new CombatRingView(_models));
         _stage.AddChild(_aim = new AimMarkerView(_models));
@@ -423,8 +388,8 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         _ring.Draw();
         _aim!.Sync(battle);
         _aim.Draw();
-        _fx!.Sync(battle.Fade.Brightness, eye);
-        _fx.Draw();
+        _fx?.Sync(battle.Fade.Brightness, eye);
+        _fx?.Draw();
         _numbers!.Sync(battle.Camera.Position);
         _missile!.Sync();
         _combatGui.QueueRedraw();
@@ -459,9 +424,6 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         return eye;
     }
 
-    /// <summary>The overworld is the only map set under the open sky.</summary>
-    private bool Outdoors => _trek?.Chunks.MapSet.Id == TitleScreen.Overworld;
-
     private PlayerInput ReadInput()
     {
         Vector2 Stick(string[] actions) => Input.GetVector(actions[2], actions[3], actions[1], actions[0]);
@@ -477,12 +439,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
     {
         _stick.Track(e);
         if (_stick.Translate(e) is not (var action and not MenuAction.None)) return;
-        bool keyboard = e is InputEventKey;
-        if (_cinematic is { } cinematic) { if (action is MenuAction.Accept or MenuAction.Start) cinematic.Skip(); }
-        else if (_roll is { } roll) { if (action is MenuAction.Accept or MenuAction.Start) roll.Skip(); }
-        else if (_title is { } title) title.Press(action, keyboard);
-        else if (_pause is { IsOpen: true } pause) pause.Press(action, keyboard);
-        else if (_session?.Press(action) == PressOutcome.MenuOpened) _pause!.Open();
+        _session?.Press(action, e is InputEventKey);
     }
 
     /// <summary>After <c>--frames</c> ticks (one, for a screenshot alone), the screenshots asked for are written and the game quits.</summary>
@@ -491,7 +448,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         int due = Math.Max(_options.Frames, (_options.Screenshot ?? _options.UiScreenshot) is null ? 0 : 1);
         if (due == 0 || ++_frames < due) return;
         if (_options.Screenshot is { } shot) CommandLine.Save(GetViewport().GetTexture().GetImage(), shot);
-        var screen = _title is not null ? _titleLayer.Screen : _pause?.IsOpen == true ? _pauseView.Screen : _trek is null ? null : _screen;
+        var screen = _title is not null ? _titleLayer.Screen : _session?.Pause?.IsOpen == true ? _pauseView?.Screen : _trek is null ? null : _screen;
         if (_options.UiScreenshot is { } ui && screen?.Capture() is { } image) CommandLine.Save(image, ui);
         GetTree().Quit();
     }
@@ -550,21 +507,10 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
 
     public void Transition(Transition next)
     {
+        if (_session?.Take(next) == true) return;
         switch (next)
         {
             case Core.Transition.Say say: _trek?.Use.Tell(say.Text); break;
-            case Core.Transition.OpenLoot loot: _pause?.OpenLoot(loot.Loot, loot.Gold); break;
-            case Core.Transition.OpenShop shop: _pause?.OpenShop(shop.Shop); break;
-            case Core.Transition.OpenTraining training: _pause?.OpenTraining(training.Trainer); break;
-            case Core.Transition.OpenMenu menu: _pause?.Open(menu.Tab); break;
-            case Core.Transition.PauseBattle paused when _session?.Battle is { } battle:
-                _pause?.OpenCombat(paused.PartyTab, paused.CanFlee, CombatPause.For(battle));
-                break;
-            case Core.Transition.PostBattle won: _pause?.OpenPostBattle(won.Spoils); break;
-            case Core.Transition.PlayCinematic play: Play(play.Cinematic); break;
-            case Core.Transition.PlayCredits credits: Roll(credits.Ending); break;
-            case Core.Transition.LoadGame load: Leave(PauseExit.LoadFrom(load.Path)); break;
-            case Core.Transition.ToTitle: Leave(PauseExit.ToTitle); break;
             case Core.Transition.Quit: GetTree().Quit(); break;
             default: GD.Print($"The game doesn't show {next.GetType().Name} yet."); break;
         }
@@ -587,7 +533,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
     // IPauseMenuHost: the scroll's cues and the menu's sounds, and its saves.
     public void Cue(PauseMenuCue cue)
     {
-        if (cue is ScrollPlayCue scroll) _pauseView.PlayScroll(scroll.Cue);
+        if (cue is ScrollPlayCue scroll) _pauseView?.PlayScroll(scroll.Cue);
         else if (cue is MenuSoundCue sound) _audio.Play(sound.Sound);
     }
 

@@ -102,7 +102,7 @@ public sealed class SmallGame : IDisposable
         yield return """{ "id": "aidyn:sounds/0", "menu": { }, "script": [], "containers": [], "explosions": [], "rain": "aidyn:sequence/0x0001", "thunder": [], "kinds": [] }""";
         yield return """{ "id": "aidyn:sky/0", "sun": { "color": [255, 255, 255, 255] }, "moon": { "color": [255, 255, 255, 255] }, "moonPhases": { }, "stars": [], "cloudImages": [], "clouds": [], "flareImages": [], "lensFlare": [] }""";
         yield return """{ "id": "aidyn:font/0", "image": "aidyn:image/0x0002", "rows": 1, "columns": 1, "cellWidth": 8, "cellHeight": 8, "widths": [8], "glyphs": { } }""";
-        yield return """{ "id": "aidyn:terrain/0", "sky": "aidyn:image/0x0010", "skyDrawn": true, "camp": 0.5 }""";
+        yield return """{ "id": "aidyn:terrain/0", "sky": "aidyn:image/0x0010", "skyDrawn": true, "camp": 0.5, "arenas": [ { "min": 0, "max": 0 } ] }""";
         yield return """{ "id": "aidyn:terrain/1", "sky": "aidyn:image/0x0010", "skyDrawn": true, "precipitation": 100, "precipitationScale": 0.5 }""";
         yield return """{ "id": "aidyn:camping/0", "cannotCamp": "Not here.", "heal": 1, "effectTicks": 60, "scenes": [] }""";
         yield return """{ "id": "aidyn:worldmap/0", "pieces": [], "towns": [], "mapSet": "aidyn:mapset/0", "origin": [10, 10], "firstColumn": 1, "step": [4, 4] }""";
@@ -130,8 +130,21 @@ public sealed class SmallGame : IDisposable
         yield return """
             { "id": "aidyn:map/0x0002", "objects": [
               { "type": "monsterParty", "index": 0, "position": [30, 0, 30], "radius": 1, "entity": "aidyn:entity/0x0100", "loot": "aidyn:loot/0x0001",
-                "minSize": 1, "maxSize": 1, "enemies": [ { "entity": "aidyn:entity/0x0100", "min": 1, "max": 1 } ] } ] }
+                "minSize": 1, "maxSize": 1, "enemies": [ { "entity": "aidyn:entity/0x0100", "min": 1, "max": 1 } ] },
+              { "type": "dialogue", "index": 1, "position": [60, 0, 60], "radius": 1, "script": "aidyn:dialogue/0x0501", "name": "Elder",
+                "stage": { "mapSet": "aidyn:mapset/0", "row": 1, "column": 1 } } ] }
             """;
+        // the elder's cut-scene, and the one a lost battle plays, each one line
+        yield return """{ "id": "aidyn:dialogue/0x0501", "number": 1, "mode": "cutscene", "nodes": [ { "index": 0, "kind": "line", "text": "Long ago." } ] }""";
+        yield return """{ "id": "aidyn:dialogue/0x0502", "number": 2, "mode": "cutscene", "nodes": [ { "index": 0, "kind": "line", "text": "All is lost." } ] }""";
+        // the opening: a one-shot cinematic as the game starts, then the elder's scene; the lost battle's scene ends the game
+        yield return """
+            { "id": "aidyn:cinematic/0", "title": "Opening", "doneFlag": "aidyn:flag/5", "shots": [ { "scene": "aidyn:scene/0x0001",
+              "animation": "aidyn:animation/0x0001", "length": 5, "music": "aidyn:sequence/0x0001", "near": 1, "far": 100, "captions": [], "fades": [] } ] }
+            """;
+        yield return """{ "id": "aidyn:trigger/0", "on": "game.started", "if": [], "do": [ { "type": "cinematic", "play": "aidyn:cinematic/0" } ] }""";
+        yield return """{ "id": "aidyn:trigger/1", "on": "cinematic.ended", "subject": "aidyn:cinematic/0", "if": [], "do": [ { "type": "script", "from": "aidyn:voxel/0x0002/1" } ] }""";
+        yield return """{ "id": "aidyn:trigger/2", "on": "script.ended", "subject": "aidyn:dialogue/0x0502", "if": [], "do": [ { "type": "gameOver" } ] }""";
         // the arena: one chunk with a spawn for each side
         yield return """{ "id": "aidyn:mapset/16", "label": "Arenas", "cellSize": 64, "chunks": [ { "row": 1, "column": 1, "map": "aidyn:map/0x0010", "terrain": 0 } ] }""";
         yield return """
@@ -139,8 +152,12 @@ public sealed class SmallGame : IDisposable
               { "type": "refPoint", "index": 0, "position": [10, 0, 10], "radius": 1, "name": "good4a" },
               { "type": "refPoint", "index": 1, "position": [10, 0, 11], "radius": 1, "name": "bad4a" } ] }
             """;
-        yield return """{ "id": "aidyn:combat/0", "ally": "aidyn:entity/0x0101", "bystanders": [], "fallback": "aidyn:entity/0x0100", "noFlee": [], "flee": [], "fleeByEncounter": [] }""";
+        yield return """
+            { "id": "aidyn:combat/0", "ally": "aidyn:entity/0x0101", "bystanders": [], "fallback": "aidyn:entity/0x0100", "noFlee": [], "flee": [], "fleeByEncounter": [],
+              "gameOver": { "map": "aidyn:map/0x0002", "script": "aidyn:dialogue/0x0502" } }
+            """;
         yield return """{ "id": "aidyn:entity/0x0100", "name": "Goblin", "level": 0, "attributes": { "intelligence": 1, "willpower": 1, "dexterity": 1, "endurance": 1, "strength": 1, "stamina": 0 }, "skills": { }, "weaponSkills": { }, "spells": [], "weapons": [], "resistances": [], "experience": 50 }""";
+        yield return """{ "id": "aidyn:entity/0x0102", "name": "Brigand", "level": 5, "attributes": { "intelligence": 5, "willpower": 5, "dexterity": 20, "endurance": 20, "strength": 20, "stamina": 10 }, "skills": { "warrior": 5 }, "weaponSkills": { "sword": 10 }, "spells": [], "weapons": [ "aidyn:weapon/0x0200" ], "resistances": [], "experience": 50 }""";
         yield return """{ "id": "aidyn:loot/0x0001", "name": "Goblin's purse", "goldMin": 7, "goldMax": 7, "weaponChances": [], "drops": [ { "item": "aidyn:item/0x0003", "chance": 100, "min": 2, "max": 2 } ] }""";
         yield return """{ "id": "aidyn:entity/0x023F", "name": "Alaron", "level": 1, "attributes": { "intelligence": 30, "willpower": 10, "dexterity": 10, "endurance": 10, "strength": 10, "stamina": 10 }, "skills": { "alchemist": 2, "thief": 3, "warrior": 1, "wizard": 2 }, "weaponSkills": { "sword": 3 }, "spells": [ { "spell": "aidyn:spell/0x0300", "level": 1 }, { "spell": "aidyn:spell/0x0301", "level": 1 } ], "weapons": [ "aidyn:weapon/0x0200" ], "resistances": [] }""";
         yield return """{ "id": "aidyn:weapon/0x0200", "name": "Short sword", "price": 20, "class": "sword", "hit": 50, "damage": 2, "range": 0 }""";

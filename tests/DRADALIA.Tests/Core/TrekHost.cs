@@ -4,12 +4,13 @@ using DRADALIA.Core.MapObjects;
 using DRADALIA.Core.Movement;
 using DRADALIA.Core.Scripts;
 using DRADALIA.Core.Trek;
+using DRADALIA.Core.Ui;
 using DRADALIA.Plugins.Records;
 
 namespace DRADALIA.Tests.Core;
 
-/// <summary>A trek's host that keeps what the trek hands it.</summary>
-public sealed class TrekHost : ITrekHost
+/// <summary>A trek's and pause menu's host that keeps what the trek hands it.</summary>
+public sealed class TrekHost : ITrekHost, IPauseMenuHost
 {
     public List<Transition> Transitions { get; } = [];
     public int Arrivals { get; private set; }
@@ -23,4 +24,6 @@ public sealed class TrekHost : ITrekHost
     public void Changed(LoadedMap map, SceneObject scene) { }
     public void Log(string text) { }
     public void Warn(string text) { }
+    public void Cue(PauseMenuCue cue) { }
+    public string? Save(string path) => null;
 }

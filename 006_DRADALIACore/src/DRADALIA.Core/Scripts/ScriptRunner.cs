@@ -111,7 +111,7 @@ public sealed class ScriptRunner
         if (Page.Choices.Count > 0) { Choose(0); return; }
         Page = null;
         Wait = null;
-        if (!_midNode && _nodes.TryGetValue(_node, out var node)) Follow(node);
+        if (!_midNode && _nodes.TryGetValue(_node, out var node) && !Follow(node)) return;
         Run();
     }
 
