@@ -153,6 +153,7 @@ public partial class ImportPage : VBoxContainer
         }
         catch (Exception e) { Say(e.Message, true); return; }
         finally { SetBusy(false); }
+        if (_fromGame) { Say("The import is done."); _play.Visible = true; return; }
         Imported?.Invoke();
     }
 

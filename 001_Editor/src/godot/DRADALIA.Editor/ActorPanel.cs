@@ -13,7 +13,6 @@ public partial class ActorPanel : VBoxContainer
 {
     private readonly CheckBox _drive = new() { Text = "Drive", TooltipText = "Run the game's state machine on the request" };
     private readonly SpinBox _request = new() { MinValue = 0, MaxValue = ActorStateMachine.AnyRequest, Prefix = "Request", TooltipText = "The request the state machine hears" };
-    private readonly HBoxContainer _requests = new();
     private readonly CheckBox _inPlace = new() { Text = "In place", TooltipText = "Hold the root over its pivot" };
     private readonly Button _home = new() { Text = "Home", TooltipText = "The camera and the actor back where they began" };
     private readonly Label _state = new() { SizeFlagsHorizontal = SizeFlags.ExpandFill };
@@ -37,7 +36,6 @@ public partial class ActorPanel : VBoxContainer
         var head = new HBoxContainer();
         head.AddChild(_drive);
         head.AddChild(_request);
-        head.AddChild(_requests);
         head.AddChild(_inPlace);
         head.AddChild(_home);
         head.AddChild(_state);
@@ -51,8 +49,7 @@ public partial class ActorPanel : VBoxContainer
         _states.ItemClicked += (index, _, _) => StateClicked?.Invoke((int)index);
     }
 
-    /// List an actor's states, with each one's clip length in ticks, and a button for each
-    /// request its branches hear; the drive starts off.
+    /// List an actor's states, with each one's clip length in ticks; the drive starts off.
     public void Show(ActorRecord actor, Func<int, int> length)
     {
         _drive.SetPressedNoSignal(false);
@@ -63,15 +60,6 @@ public partial class ActorPanel : VBoxContainer
             var branches = string.Join(", ", state.Branches.Select(b =>
                 $"{(b.Request == ActorStateMachine.AnyRequest ? "any" : b.Request.ToString())} → {b.State} ({b.Chance}{(b.Interrupts ? ", interrupts" : "")})"));
             _states.AddItem($"{i}: {ActorAnimator.AnimationName(state)}, {length(i)} ticks{(i == actor.InitialState ? ", initial" : "")}   {branches}");
-        }
-
-        foreach (var child in _requests.GetChildren()) child.QueueFree();
-        foreach (var request in actor.States.SelectMany(s => s.Branches).Select(b => b.Request)
-                     .Where(r => r != ActorStateMachine.AnyRequest).Distinct().Order())
-        {
-            var button = new Button { Text = request.ToString(), TooltipText = $"Drive on request {request}" };
-            button.Pressed += () => Drive(request);
-            _requests.AddChild(button);
         }
         _state.Text = "";
     }
