@@ -111,7 +111,7 @@ public sealed class SessionTests : IDisposable
     }
 
     [Fact]
-    public void A_lost_battle_plays_the_game_over_scene_whose_end_is_the_game_over()
+    public void A_lost_battle_plays_the_game_over_scene_whose_end_returns_to_the_title()
     {
         _session.BeginTrek(_host);
         var alaron = _session.Game.Party.Members.Single();
@@ -120,6 +120,46 @@ public sealed class SessionTests : IDisposable
         Step(() => _session.CutScene is not null, () => { if (AlaronsTurn) _session.Press(MenuAction.TabPrevious); }); // he waits
         Assert.Equal(RecordId.Hex("dialogue", 0x502), _session.CutScene!.Runner.Script.Id);
         Step(() => _session.CutScene is null, () => _session.Press(MenuAction.Accept));
-        Assert.IsType<Transition.GameOver>(_host.Transitions.Last());
+        Assert.Null(_session.Trek);
+        Assert.NotNull(_session.Title);
+    }
+
+    private void Open(PauseTab tab)
+    {
+        _session.Pause!.Open(tab);
+        Step(() => _session.Pause.Taking);
+    }
+
+    [Fact]
+    public void Camping_heals_the_party_and_is_refused_where_the_ground_allows_none()
+    {
+        _session.BeginTrek(_host);
+        var alaron = _session.Game.Party.Members.Single();
+        alaron.TakeDamage(5);
+        Open(PauseTab.World);
+        _session.Press(MenuAction.Accept); // Camp
+        Assert.Contains(SessionStep.MenuClosed, Step(() => !_session.Pause!.IsOpen));
+        Assert.Equal(alaron.MaxHp, alaron.Hp);
+        Step(() => _session.CutScene is not null); // the campsite's scene
+        Step(() => _session.CutScene is null, () => _session.Press(MenuAction.Accept));
+
+        _session.Trek!.Player.Sphere.Position = new(64 + 8, 0.5f, 128 + 8); // A02, whose terrain allows no camp
+        alaron.TakeDamage(5);
+        Open(PauseTab.World);
+        _session.Press(MenuAction.Accept);
+        Assert.Equal("Not here.", _session.Pause!.World.Message!.Text);
+        Assert.True(_session.Pause.IsOpen);
+        Assert.NotEqual(alaron.MaxHp, alaron.Hp);
+    }
+
+    [Fact]
+    public void Help_on_the_system_tab_shows_the_help_script()
+    {
+        _session.BeginTrek(_host);
+        Open(PauseTab.System);
+        while (_session.Pause!.System.Items.Current != SystemItem.Help) _session.Press(MenuAction.Down);
+        _session.Press(MenuAction.Accept);
+        Step(() => _session.CutScene?.Page is not null);
+        Assert.Equal("Start opens the menu.", _session.CutScene!.Page!.Line.Text);
     }
 }

@@ -104,7 +104,7 @@ public sealed class SmallGame : IDisposable
         yield return """{ "id": "aidyn:font/0", "image": "aidyn:image/0x0002", "rows": 1, "columns": 1, "cellWidth": 8, "cellHeight": 8, "widths": [8], "glyphs": { } }""";
         yield return """{ "id": "aidyn:terrain/0", "sky": "aidyn:image/0x0010", "skyDrawn": true, "camp": 0.5, "arenas": [ { "min": 0, "max": 0 } ] }""";
         yield return """{ "id": "aidyn:terrain/1", "sky": "aidyn:image/0x0010", "skyDrawn": true, "precipitation": 100, "precipitationScale": 0.5 }""";
-        yield return """{ "id": "aidyn:camping/0", "cannotCamp": "Not here.", "heal": 1, "effectTicks": 60, "scenes": [] }""";
+        yield return """{ "id": "aidyn:camping/0", "cannotCamp": "Not here.", "heal": 1, "effectTicks": 60, "scenes": [], "campsite": "aidyn:map/0x0002" }""";
         yield return """{ "id": "aidyn:worldmap/0", "pieces": [], "towns": [], "mapSet": "aidyn:mapset/0", "origin": [10, 10], "firstColumn": 1, "step": [4, 4] }""";
         yield return """{ "id": "aidyn:newgame/0", "chunk": { "mapSet": "aidyn:mapset/0", "row": 1, "column": 1 }, "position": [8, 8], "height": 0, "leader": "aidyn:entity/0x023F", "gold": 100 }""";
         yield return """{ "id": "aidyn:mapset/0", "label": "Field", "cellSize": 64, "chunks": [ { "row": 1, "column": 1, "map": "aidyn:map/0x0001", "terrain": 0 }, { "row": 1, "column": 2, "map": "aidyn:map/0x0002", "terrain": 1 } ] }""";
@@ -137,6 +137,7 @@ public sealed class SmallGame : IDisposable
         // the elder's cut-scene, and the one a lost battle plays, each one line
         yield return """{ "id": "aidyn:dialogue/0x0501", "number": 1, "mode": "cutscene", "nodes": [ { "index": 0, "kind": "line", "text": "Long ago." } ] }""";
         yield return """{ "id": "aidyn:dialogue/0x0502", "number": 2, "mode": "cutscene", "nodes": [ { "index": 0, "kind": "line", "text": "All is lost." } ] }""";
+        yield return """{ "id": "aidyn:dialogue/0x054B", "number": 1355, "mode": "help", "nodes": [ { "index": 0, "kind": "line", "text": "Start opens the menu." } ] }""";
         // the opening: a one-shot cinematic as the game starts, then the elder's scene; the lost battle's scene ends the game
         yield return """
             { "id": "aidyn:cinematic/0", "title": "Opening", "doneFlag": "aidyn:flag/5", "shots": [ { "scene": "aidyn:scene/0x0001",

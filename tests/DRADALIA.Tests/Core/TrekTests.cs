@@ -117,12 +117,12 @@ public sealed class TrekTests : IDisposable
         var game = _session.Game;
         var sky = _trek.Zone.Sky;
         Walk(1);
-        sky.Step();
         var noon = sky.Colors;
+        Assert.True(sky.Applied);
         Assert.Equal((PartOfDay.Afternoon, WeatherKind.Clear), (game.Clock.Date.PartOfDay, game.Weather.Kind));
 
         game.Lapse(6);
-        sky.Step();
+        Walk(1);
         Assert.Equal(PartOfDay.Evening, game.Clock.Date.PartOfDay);
         Assert.NotEqual(noon, sky.Colors);
 
@@ -130,7 +130,7 @@ public sealed class TrekTests : IDisposable
         Walk(30);
         Assert.Equal((Precipitation.Rain, 0.5f), (game.Weather.Precipitation, game.Weather.Intensity));
         Assert.InRange(game.Weather.FallIntensity, 0.1f, 0.5f);
-        Assert.True(sky.State.Changing); // to the rain's sky
+        Assert.True(sky.State is { Changing: true, Change: > 0 }); // fading to the rain's sky
     }
 
     [Fact]
@@ -155,15 +155,20 @@ public sealed class TrekTests : IDisposable
     }
 
     [Fact]
-    public void A_chest_opened_stays_empty_once_the_game_is_saved_and_loaded()
+    public void A_game_saved_in_another_chunk_loads_back_there_without_the_opening_and_its_chest_stays_empty()
     {
         StandAt(8, 7);
         _trek.Press(MenuAction.Accept);
-        var game = _session.Game;
-        game.Place = new SavePlace(RecordId.Decimal("mapset", 0), "A01", new(8, 0.5f, 7), new(0, -1));
+        StandAt(40, 8); // through the gate to A02
+        Walk(20);
+        var place = Player;
 
-        var session = new GameSession(GameState.Load(game.Plugins, SaveFile.Parse(SaveFile.Serialize(game.Save()))));
+        var session = new GameSession(GameState.Load(_small.Plugins, SaveFile.Parse(SaveFile.Serialize(_session.Game.Save())))) { Opening = true };
         var trek = session.BeginTrek(new TrekHost());
+        Assert.Equal(place, trek.Player.Sphere.Position);
+        Assert.Equal("A02", trek.Chunks.ChunkAt(place)!.Name);
+        Assert.Null(session.Cinematic); // game.started is a new game's
+        trek.Player.Sphere.Position = A01 + new Vector3(8, 0.5f, 7);
         Assert.Equal(PressOutcome.Ignored, trek.Press(MenuAction.Accept));
         Assert.Equal(125u, session.Game.Party.Gold);
     }

@@ -268,6 +268,8 @@ public sealed class GameSession(GameState game, SessionShell? shell = null)
             case PauseExitCode.ToTitle: ToTitle(); break;
             case PauseExitCode.Quit: _host.Transition(new Transition.Quit()); break;
             case PauseExitCode.Close or PauseExitCode.Flee: Battle?.Unpause(exit.Code == PauseExitCode.Flee); break;
+            case PauseExitCode.Camp: Trek?.Camp(); break;
+            case PauseExitCode.Help: CueCutScene(SystemMenu.HelpScript); break;
             default: _host.Log($"The game doesn't show {exit.Code} yet."); break;
         }
     }
@@ -302,7 +304,7 @@ public sealed class GameSession(GameState game, SessionShell? shell = null)
     }
 
     /// <summary>Fires the plugins' triggers on <paramref name="name"/> and takes over as the first that asks to: a cinematic,
-    /// a map object's cut-scene or the credits; the game's end goes to the host.</summary>
+    /// a map object's cut-scene or the credits; the game over goes back to the title.</summary>
     private void Fire(string name, RecordId? subject)
     {
         switch ((_triggers ??= new Triggers(Plugins)).Fire(Game, name, subject, _host.Warn, _host))
@@ -312,7 +314,7 @@ public sealed class GameSession(GameState game, SessionShell? shell = null)
                 if (CutSceneLaunch.Of(Plugins, o, from) is { } launch) Trek?.Cue(launch);
                 break;
             case TriggerEffect.Credits credits: Roll(credits.Ending); break;
-            case TriggerEffect.GameOver: _host.Transition(new Transition.GameOver()); break;
+            case TriggerEffect.GameOver: Leave(PauseExit.ToTitle); break;
         }
     }
 

@@ -87,7 +87,7 @@ public sealed class ZoneEngine
     }
 
     /// Advances the weather: the sky frame and any thunder on the frames the
-    /// gate lets through, then the weather draw and its sounds.
+    /// gate lets through, then the weather draw and its sounds, and the sky.
     public void StepWeather(bool skyDrawn, IPrecipitationEmitters? emitters, bool fogLifted = false)
     {
         Weather weather = Game.Weather;
@@ -99,6 +99,8 @@ public sealed class ZoneEngine
         }
         weather.Draw(skyDrawn, 1, emitters, fogLifted);
         WeatherSounds.Step(weather);
+        Sky.Step();
+        Sky.StepTwinkle();
     }
 
     /// Feeds the camera's eye and aim to the audio listener.

@@ -253,6 +253,9 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
             Rescue();
             view = player.Sphere.Position;
         }
+        // Where the party stands is where a save puts it back.
+        if (Chunks.ChunkAt(player.Sphere.Position) is { } stoodOn)
+            Game.Place = new(Chunks.MapSet.Id, stoodOn.Name, player.Sphere.Position - Chunks.Origin(stoodOn), player.Heading);
         if (free && Use.Popup == null && !conversing)
         {
             foreach (var wanderer in Wanderers.Tick(world, player.Sphere.Position, player.Request, Game.Party, Game.Random.Wander, Game.Weather.FogTime))
