@@ -43,6 +43,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
     private Settings _player = null!;
     private LaunchSettings _launch = null!;
     private Settings _settings = null!;
+    private ObjectDistance _range = null!;
     private GameAudio _audio = null!;
     private Models _models = null!;
     private readonly ChunkBuilder _builder = new();
@@ -168,6 +169,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
     private void Apply()
     {
         _settings = _launch.Over(_player);
+        _range = new ObjectDistance(_settings.ObjectDistance, _settings.NearestDetail);
         _audio.Settings = _launch.Session(_player);
         _limiter.Limit = Math.Max(_settings.FrameRateLimit, 0);
         DisplayServer.WindowSetVsyncMode(_settings.VSync ? DisplayServer.VSyncMode.Enabled : DisplayServer.VSyncMode.Disabled);
@@ -196,7 +198,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         _world.AddChild(SkyBackdropView.Create(_sky));
         _world.AddChild(LensFlareView.Create(_sky));
         _world.AddChild(_camera = new CameraRig { Follow = trek.Camera });
-        _world.AddChild(_chunks = new ChunkStreamerView(_plugins, _models, trek.Chunks, trek.Wanderers, Shadow(), null, _builder));
+        _world.AddChild(_chunks = new ChunkStreamerView(_plugins, _models, trek.Chunks, trek.Wanderers, _shadow, null, _builder));
         _world.AddChild(_hero = new Player(trek.Player));
         if (game.Party.Members.FirstOrDefault()?.Record.Body is { } body && _plugins.TryGet<ActorRecord>(body.Actor) is { } actor
             && _models.InstantiateActor(actor, N64Material.Lighting.Body, _models.BodyRolls) is var (model, animator))
@@ -291,12 +293,11 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         _chunks.Settle();
         _chunks.ReadAhead();
         _chunks.SyncWanderers();
-        var range = new ObjectDistance(_settings.ObjectDistance, _settings.NearestDetail);
-        _chunks.Fade(SceneView.Aimed(trek.Player.Sphere.Position, trek.Camera.Position, trek.Camera.Aim, ViewCone.Original), range);
+        _chunks.Fade(SceneView.Aimed(trek.Player.Sphere.Position, trek.Camera.Position, trek.Camera.Aim, ViewCone.Original), _range);
         foreach (var wanderer in _chunks.Wanderers)
         {
             wanderer.Sync();
-            wanderer.Draw(trek.Chunks.World, trek.Camera.Aim, trek.Camera.Aim, range.Bodies);
+            wanderer.Draw(trek.Chunks.World, trek.Camera.Aim, trek.Camera.Aim, _range.Bodies);
         }
         var eye = _camera.Current.GlobalPosition;
         Billboards.Face(_chunks.BillboardFacings, eye);
@@ -345,7 +346,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
     private void Stage(ZoneEngine zone)
     {
         _world!.AddChild(_stage = new Node3D { Name = "Stage" });
-        _stage.AddChild(_stageChunks = new ChunkStreamerView(_plugins, _models, zone.Chunks, null, Shadow()));
+        _stage.AddChild(_stageChunks = new ChunkStreamerView(_plugins, _models, zone.Chunks, null, _shadow));
         _chunks.Visible = _hero.Visible = _hud.Visible = false;
     }
 
@@ -375,7 +376,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
             _combatants.Remove(left);
         }
         foreach (var joined in battle.Combatants.Where(c => !Gone(c) && !_combatants.ContainsKey(c)).ToList())
-            _stage!.AddChild(_combatants[joined] = new CombatantView(joined, _plugins, _models, Shadow()));
+            _stage!.AddChild(_combatants[joined] = new CombatantView(joined, _plugins, _models, _shadow));
         var eye = StageSync(battle.Camera, battle.Camera.Aim);
         foreach (var body in _combatants.Values)
         {
@@ -399,13 +400,12 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
     private void Sync(CutScene scene)
     {
         foreach (var spawned in scene.Actors.Where(a => !_actors.ContainsKey(a)))
-            _stage!.AddChild(_actors[spawned] = new CutSceneActorView(spawned, _plugins, _models, Shadow()));
+            _stage!.AddChild(_actors[spawned] = new CutSceneActorView(spawned, _plugins, _models, _shadow));
         StageSync(scene.Camera, scene.Camera.Aim);
-        float reach = new ObjectDistance(_settings.ObjectDistance, _settings.NearestDetail).Bodies;
         foreach (var actor in _actors.Values)
         {
             actor.Sync();
-            actor.Draw(scene.Stage.World, scene.Camera.Aim, reach);
+            actor.Draw(scene.Stage.World, scene.Camera.Aim, _range.Bodies);
         }
         _conversation.QueueRedraw();
     }
@@ -415,8 +415,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
     {
         _camera.Sync();
         _camera.Far = _sky.CameraFar;
-        var range = new ObjectDistance(_settings.ObjectDistance, _settings.NearestDetail);
-        _stageChunks!.Fade(SceneView.Aimed(focus, camera.Position, camera.Aim, ViewCone.Original), range);
+        _stageChunks!.Fade(SceneView.Aimed(focus, camera.Position, camera.Aim, ViewCone.Original), _range);
         var eye = _camera.Current.GlobalPosition;
         Billboards.Face(_stageChunks.BillboardFacings, eye);
         foreach (var scene in _stageChunks.DrawnScenes(eye, -_camera.Current.GlobalBasis.Z))
@@ -453,8 +452,8 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         GetTree().Quit();
     }
 
-    /// <summary>A body's shadow: a soft dark round.</summary>
-    private static Texture2D Shadow() => new GradientTexture2D
+    /// <summary>The bodies' shadow, one for all: a soft dark round.</summary>
+    private readonly Texture2D _shadow = new GradientTexture2D
     {
         Fill = GradientTexture2D.FillEnum.Radial,
         FillFrom = new Vector2(0.5f, 0.5f),

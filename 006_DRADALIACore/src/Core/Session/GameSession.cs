@@ -314,7 +314,7 @@ public sealed class GameSession(GameState game, SessionShell? shell = null)
                 if (CutSceneLaunch.Of(Plugins, o, from) is { } launch) Trek?.Cue(launch);
                 break;
             case TriggerEffect.Credits credits: Roll(credits.Ending); break;
-            case TriggerEffect.GameOver: Leave(PauseExit.ToTitle); break;
+            case TriggerEffect.GameOver: ToTitle(); break;
         }
     }
 
