@@ -10,6 +10,7 @@ using DRADALIA.Core.Cinematics;
 using DRADALIA.Core.Combat;
 using DRADALIA.Core.Controls;
 using DRADALIA.Core.MapObjects;
+using DRADALIA.Core.Particles;
 using DRADALIA.Core.Movement;
 using DRADALIA.Core.Scenes;
 using DRADALIA.Core.Scripts;
@@ -46,6 +47,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
     private ObjectDistance _range = null!;
     private GameAudio _audio = null!;
     private Models _models = null!;
+    private ParticlesView _particles = null!;
     private readonly ChunkBuilder _builder = new();
     private readonly StickRepeat _repeat = new();
     private readonly MenuStick _stick = new();
@@ -67,6 +69,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
     private TrekLoop? _trek;
     private Node? _world;
     private CanvasLayer? _trekUi;
+    private ColorRect _fade = null!;
     private CameraRig _camera = null!;
     private SkyView _sky = null!;
     private ChunkStreamerView _chunks = null!;
@@ -111,6 +114,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         };
         _audio = GameAudio.Silent(_plugins);
         _models = new Models(_plugins);
+        AddChild(_models.Particles = _particles = new ParticlesView(_plugins, new ParticleHead(capacity: WeatherParticles.PoolCapacity)));
         _stick.Repeat = _repeat;
         _speaker.Stream = new AudioStreamGenerator { MixRate = 44095 };
         AddChild(_speaker);
@@ -133,7 +137,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
             var at = _options.At is [var x, var y, var z] ? new Numerics.Vector3(x, y, z) : local;
             game.Place = new SavePlace(set.Id, _options.Chunk ?? chunk, at, GameStart.Facing(_options.Yaw ?? 0));
         }
-        var session = _session = new GameSession(game, new SessionShell(this, this, _player, DataPaths.Saves, _repeat, _audio))
+        var session = _session = new GameSession(game, new SessionShell(this, this, _player, DataPaths.Saves, _repeat, _audio, _particles.Head))
             { Opening = _options.PlaysOpening };
         if (_options.ShowsTitle) session.ShowTitle(_options.TitleCards);
         else
@@ -146,6 +150,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         if (_options.Cinematic is { } cinematic) session.Play(_plugins.Get<CinematicRecord>(RecordId.Parse(cinematic)));
         foreach (var press in _options.Press?.Split(',') ?? []) _presses.Enqueue(Enum.Parse<MenuAction>(press.Trim(), true));
         Apply();
+        GetViewport().SizeChanged += Render;
     }
 
     public override void _ExitTree()
@@ -175,14 +180,36 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         DisplayServer.WindowSetVsyncMode(_settings.VSync ? DisplayServer.VSyncMode.Enabled : DisplayServer.VSyncMode.Disabled);
         DisplayServer.WindowSetMode(_settings.Fullscreen ? DisplayServer.WindowMode.Fullscreen
             : _settings.Maximized ? DisplayServer.WindowMode.Maximized : DisplayServer.WindowMode.Windowed);
+        if (!_settings.Fullscreen && !_settings.Maximized && _settings.WindowWidth > 0 && _settings.WindowHeight > 0)
+            DisplayServer.WindowSetSize(new Vector2I(_settings.WindowWidth, _settings.WindowHeight));
+        Render();
         InputBindings.Apply(_settings.Controls);
         foreach (var screen in new[] { _titleLayer.Screen, _cinematicLayer.Screen, _creditsLayer.Screen, _trek is null ? null : _screen, _pauseView?.Screen })
             if (screen is not null) (screen.Lines, screen.Filter) = (_settings.UiLines, _settings.UiFilter);
+        Settle();
         if (_trek is not { } trek) return;
         _camera.MouseLook = InputBindings.MouseLook(_settings.Controls);
         trek.Player.Movement = _settings.Movement;
         trek.Zone.Sky.Placement = _settings.SkyPlacement;
         _sky.Radial = _sky.Further = _settings.ExtendedDrawDistance;
+    }
+
+    /// <summary>The world drawn at its lines, or at its scale of the window, and with its multisamples.</summary>
+    private void Render()
+    {
+        var viewport = GetViewport();
+        viewport.Scaling3DScale = _settings.WorldLines > 0 ? _settings.WorldLines / viewport.GetVisibleRect().Size.Y : _settings.RenderScale;
+        viewport.Msaa3D = _settings.Antialiasing switch { 2 => Viewport.Msaa.Msaa2X, 4 => Viewport.Msaa.Msaa4X, 8 => Viewport.Msaa.Msaa8X, _ => Viewport.Msaa.Disabled };
+    }
+
+    /// <summary>The rain's and snow's density in the trek's zone and the stage's, and the battle's pace and aura turns, as set.</summary>
+    private void Settle()
+    {
+        foreach (var zone in new[] { _trek?.Zone, _session?.Stage })
+            if (zone?.Precipitation is { } precipitation) precipitation.Density = _settings.PrecipitationDensity;
+        if (_session?.Battle is not { } battle) return;
+        battle.Pace = _audio.Settings.Pace;
+        battle.Fx.Turns = _settings.SpellAuras;
     }
 
     /// <summary>The views over a trek the session has opened.</summary>
@@ -223,6 +250,8 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         _screen.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         _trekUi = new CanvasLayer { Name = "Trek", Layer = 5 };
         _trekUi.AddChild(_screen);
+        _trekUi.AddChild(_fade = new ColorRect { Name = "Fade", Color = Colors.Transparent, MouseFilter = Control.MouseFilterEnum.Ignore });
+        _fade.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         AddChild(_trekUi);
         AddChild(_pauseView = new PauseMenuView(_plugins, _session!.Pause!));
         Apply();
@@ -267,6 +296,8 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
                     Sync(trek);
                     break;
             }
+        if (step is SessionStep.Trek or SessionStep.Combat or SessionStep.CutScene) _particles.Step();
+        if (_trek is { } shown) _fade.Color = new Color(0, 0, 0, 1 - (session.CutScene?.Fade.Brightness ?? session.Battle?.Fade.Brightness ?? shown.Brightness));
         _audio.Step();
         Shoot();
     }
@@ -348,6 +379,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         _world!.AddChild(_stage = new Node3D { Name = "Stage" });
         _stage.AddChild(_stageChunks = new ChunkStreamerView(_plugins, _models, zone.Chunks, null, _shadow));
         _chunks.Visible = _hero.Visible = _hud.Visible = false;
+        Settle();
     }
 
     /// <summary>Takes the battle's or the cut-scene's views down, and shows the trek's again.</summary>
@@ -433,6 +465,26 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         return new PlayerInput(new(move.X, move.Y), Input.IsActionPressed(GameControls.Sneak), hold || look != Vector2.Zero,
             new(look.X, look.Y), look != Vector2.Zero);
     }
+
+    /// <summary>Before any view: while the options wait for a key, the key, mouse button or pad button pressed is bound;
+    /// while a name is being entered, at the title or on the System tab, typed letters, Backspace, Enter and Escape spell it.</summary>
+    public override void _Input(InputEvent e)
+    {
+        var menu = _session?.Title?.Menu ?? (_session?.Pause is { IsOpen: true } open ? open.System : null);
+        if (menu?.Options is { Prompt: not null } options && InputBindings.Of(e) is { } binding && options.Bind(binding)
+            || e is InputEventKey { Pressed: true } key && (_session?.Title is { NameEntryOpen: true, Menu: { } named }
+                ? Spell(key, named.TypeName, named.RubOutName, named.ConfirmName, named.CancelName)
+                : _session?.Pause is { NameEntryOpen: true } pause && Spell(key, pause.TypeName, pause.RubOutName, pause.ConfirmName, pause.CancelName)))
+            GetViewport().SetInputAsHandled();
+    }
+
+    private static bool Spell(InputEventKey key, Func<char, bool> type, Func<bool> rubOut, Func<bool> confirm, Func<bool> cancel) => key.Keycode switch
+    {
+        Key.Backspace => rubOut(),
+        Key.Enter or Key.KpEnter => confirm(),
+        Key.Escape => cancel(),
+        _ => key.Unicode >= ' ' && type((char)key.Unicode),
+    };
 
     public override void _UnhandledInput(InputEvent e)
     {
@@ -529,11 +581,22 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         }
     }
 
-    // IPauseMenuHost: the scroll's cues and the menu's sounds, and its saves.
+    // IPauseMenuHost: the scroll's cues and the menu's sounds, the screen, and its saves.
     public void Cue(PauseMenuCue cue)
     {
         if (cue is ScrollPlayCue scroll) _pauseView?.PlayScroll(scroll.Cue);
         else if (cue is MenuSoundCue sound) _audio.Play(sound.Sound);
+    }
+
+    /// <summary>The display the window is on, and the window, for the options' video page.</summary>
+    public ScreenInfo Screen
+    {
+        get
+        {
+            int screen = DisplayServer.WindowGetCurrentScreen();
+            Vector2I size = DisplayServer.ScreenGetSize(screen), usable = DisplayServer.ScreenGetUsableRect(screen).Size, window = DisplayServer.WindowGetSize();
+            return new(size.X, size.Y, usable.X, usable.Y, window.X, window.Y, Math.Max(0, (int)DisplayServer.ScreenGetRefreshRate(screen)));
+        }
     }
 
     public string? Save(string path)

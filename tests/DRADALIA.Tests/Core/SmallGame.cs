@@ -97,7 +97,9 @@ public sealed class SmallGame : IDisposable
         yield return """
             { "id": "aidyn:weather/0", "seasons": [0, 0, 0, 0, 0, 0], "keepAtMost": 0, "fallBelow": 101, "intensitySpread": 0,
               "fallFog": { "min": 0.2, "max": 0.2 }, "fog": { "min": 0.1, "max": 0.1 }, "windChance": 0, "windTurn": 0, "windRise": { "min": 0, "max": 0 },
-              "windGust": 0, "windMaxSpeed": 0, "fallRate": 0.05, "fogRate": 0.01, "lightningEvery": 0, "lightningShare": 0, "rainSky": "aidyn:image/0x0011" }
+              "windGust": 0, "windMaxSpeed": 0, "fallRate": 0.05, "fogRate": 0.01, "lightningEvery": 0, "lightningShare": 0, "rainSky": "aidyn:image/0x0011",
+              "rain": { "drop": "aidyn:image/0x0012", "splash": "aidyn:image/0x0013", "color": { "r": 1, "g": 1, "b": 1, "a": 1 }, "splashes": true,
+                "fall": 0.5, "fallPerIntensity": 0, "interval": 2, "intervalPerIntensity": 0, "life": 30, "lifePerIntensity": 0, "splashesSooner": 0 } }
             """;
         yield return """{ "id": "aidyn:sounds/0", "menu": { }, "script": [], "containers": [], "explosions": [], "rain": "aidyn:sequence/0x0001", "thunder": [], "kinds": [] }""";
         yield return """{ "id": "aidyn:sky/0", "sun": { "color": [255, 255, 255, 255] }, "moon": { "color": [255, 255, 255, 255] }, "moonPhases": { }, "stars": [], "cloudImages": [], "clouds": [], "flareImages": [], "lensFlare": [] }""";

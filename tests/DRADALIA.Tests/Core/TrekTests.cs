@@ -4,6 +4,7 @@ using DRADALIA.Core.Calendar;
 using DRADALIA.Core.Characters;
 using DRADALIA.Core.Items;
 using DRADALIA.Core.Movement;
+using DRADALIA.Core.Particles;
 using DRADALIA.Core.Trek;
 using DRADALIA.Core.Ui;
 using DRADALIA.Plugins;
@@ -20,7 +21,7 @@ public sealed class TrekTests : IDisposable
 
     public TrekTests()
     {
-        _session = new GameSession(_small.NewGame());
+        _session = new GameSession(_small.NewGame(), new SessionShell(_host, _host, new Settings(), _small.Folder, new StickRepeat(), Particles: new ParticleHead()));
         _trek = _session.BeginTrek(_host);
         _trek.PlayerAnimation = new Stride();
     }
@@ -131,6 +132,7 @@ public sealed class TrekTests : IDisposable
         Assert.Equal((Precipitation.Rain, 0.5f), (game.Weather.Precipitation, game.Weather.Intensity));
         Assert.InRange(game.Weather.FallIntensity, 0.1f, 0.5f);
         Assert.True(sky.State is { Changing: true, Change: > 0 }); // fading to the rain's sky
+        Assert.Equal(2, _trek.Zone.Particles!.EmittersInUse); // the rain's drops and their splashes
     }
 
     [Fact]

@@ -7,6 +7,7 @@ using DRADALIA.Core.Cinematics;
 using DRADALIA.Core.Combat;
 using DRADALIA.Core.Events;
 using DRADALIA.Core.Movement;
+using DRADALIA.Core.Particles;
 using DRADALIA.Core.Physics;
 using DRADALIA.Core.Scripts;
 using DRADALIA.Core.Sky;
@@ -19,9 +20,9 @@ using DRADALIA.Plugins.Saves;
 namespace DRADALIA.Core;
 
 /// <summary>What the session's title and pause menu need of the program: its host, the menu's host, the player's
-/// settings, where saves go, the held directions, and the sounds.</summary>
+/// settings, where saves go, the held directions, the sounds, and the particles the trek's zone makes.</summary>
 public sealed record SessionShell(ITrekHost Host, IPauseMenuHost MenuHost, Settings Player, string Saves, StickRepeat Stick,
-    GameAudio? Audio = null);
+    GameAudio? Audio = null, ParticleHead? Particles = null);
 
 /// <summary>
 /// One game being played: its state, where it starts, and the trek once it is under way, with the
@@ -97,7 +98,7 @@ public sealed class GameSession(GameState game, SessionShell? shell = null)
         if (Start.SetDown) at = Body.SetDown(world, at, PlayerMotion.Radius, Game.Random.World).At;
         var player = new PlayerMotion(at, Start.Heading);
         var camera = new FollowCamera(at, Start.Heading);
-        Trek = new TrekLoop(Game, host, new ZoneEngine(Game, chunks, audio), player, camera);
+        Trek = new TrekLoop(Game, host, new ZoneEngine(Game, chunks, audio, shell?.Particles), player, camera);
         Trek.Begin();
         if (shell is { } s) Pause = new PauseMenu(Game, s.Player, s.Saves, () => (Trek.Here().Item1, Outdoors), s.MenuHost, s.Stick);
         if (Opening && Game.StartsAsNewGame) Fire(GameEvents.GameStarted, null);
@@ -108,7 +109,7 @@ public sealed class GameSession(GameState game, SessionShell? shell = null)
     public void ShowTitle(bool cards)
     {
         EndTrek();
-        Title = new TitleScreen(Game, () => new SystemMenu(Plugins, shell!.Player, Game.Party, shell.Saves, title: true),
+        Title = new TitleScreen(Game, () => new SystemMenu(Plugins, shell!.Player, Game.Party, shell.Saves, screen: () => shell.MenuHost.Screen, title: true),
             sound => _audio?.Play(sound), cards, skippable: true, place: 0);
     }
 
