@@ -1,3 +1,4 @@
+using System.Text.Json;
 using DRADALIA.Plugins;
 using DRADALIA.Plugins.Records;
 using DRADALIA.Plugins.Saves;
@@ -86,6 +87,18 @@ public sealed class PluginsTests : IDisposable
         Assert.Equal(save.Plugins, back.Plugins);
 
         Assert.Throws<InvalidDataException>(() => SaveFile.Parse("""{ "format": 2 }"""));
+    }
+
+    [Fact]
+    public void A_font_written_as_the_importer_writes_records_reads_back_with_every_glyph()
+    {
+        var font = new FontRecord(RecordId.Decimal("font", 0), RecordId.Hex("image", 1), 1, 3, 8, 8, [8, 8, 8],
+            new Dictionary<string, int> { ["!"] = 0, ["A"] = 1, ["a"] = 2 });
+        var folder = _folders.Write("aidyn");
+        File.WriteAllBytes(Path.Combine(folder, "records", "fonts.json"), JsonSerializer.SerializeToUtf8Bytes(new[] { font }, PluginJson.Options));
+
+        var glyphs = PluginSet.Load([folder]).Get<FontRecord>(font.Id).Glyphs;
+        Assert.Equal(font.Glyphs.OrderBy(g => g.Value), glyphs.OrderBy(g => g.Value));
     }
 
     [Fact]
