@@ -36,7 +36,7 @@ public static class Program
                     output.WriteLine($"Imported into {directory}.");
                     return 0;
                 case ["conflicts"]:
-                    if (BasePlugin.IsImported(plugins) is false) { error.WriteLine(BasePlugin.Diagnose(plugins)); return 1; }
+                    if (BasePlugin.Diagnose(plugins) is { } missing) { error.WriteLine(missing); return 1; }
                     var conflicts = PluginSet.LoadInstalled(plugins).Conflicts.ToList();
                     foreach (var c in conflicts)
                         output.WriteLine($"{c.Record} {c.Path}: {string.Join(", ", c.Plugins)} ({c.Winner} wins)");

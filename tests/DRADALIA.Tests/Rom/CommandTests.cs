@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using DRADALIA.Cli;
+using DRADALIA.Plugins;
 
 namespace DRADALIA.Tests.Rom;
 
@@ -35,15 +36,22 @@ public sealed class CommandTests : IDisposable
     }
 
     [Fact]
-    public void Conflicts_lists_the_field_two_plugins_patch()
+    public void Conflicts_refuses_an_out_of_date_import_and_lists_the_field_two_plugins_patch()
     {
-        var imported = _folders.Write("aidyn", """[ { "id": "aidyn:flag/1", "label": "Gate open", "initial": true } ]""");
-        Directory.Move(imported, Path.Combine(_folders.Root, "aidyn.base"));
+        var imported = Path.Combine(_folders.Root, BasePlugin.Folder);
+        Directory.Move(_folders.Write("aidyn", """[ { "id": "aidyn:flag/1", "label": "Gate open", "initial": true } ]"""), imported);
+        void Stamp(int importer) => File.WriteAllText(Path.Combine(imported, "plugin.json"),
+            $$"""{ "id": "aidyn", "name": "aidyn", "version": "1", "import": { "importer": {{importer}}, "rom": "x", "romVersion": "1.0" } }""");
         foreach (var id in new[] { "first", "second" })
             _folders.Write(id, $$"""{ "patch": "aidyn:flag/1", "label": "{{id}}'s gate" }""", """, "dependencies": ["aidyn"]""");
 
-        var (code, output, _) = Run("conflicts", "--data", _folders.Root);
+        Stamp(BasePlugin.ImporterVersion - 1);
+        var (refused, _, error) = Run("conflicts", "--data", _folders.Root);
+        Assert.Equal(1, refused);
+        Assert.Contains("out of date", error);
 
+        Stamp(BasePlugin.ImporterVersion);
+        var (code, output, _) = Run("conflicts", "--data", _folders.Root);
         Assert.Equal(0, code);
         Assert.Equal("aidyn:flag/1 label: first, second (second wins)", output.Trim());
     }
