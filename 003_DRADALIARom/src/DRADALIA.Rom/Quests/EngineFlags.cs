@@ -44,6 +44,9 @@ public static class EngineFlags
     /// <summary>The journal triggers flag.</summary>
     public const ushort JournalTriggers = 5556;
 
+    /// <summary>Set after the Goblin Ambush, when Alaron wakes in Oriana's hut.</summary>
+    public const ushort GoblinAmbushEnded = 47;
+
     // --- Computed ranges -----------------------------------------------------
 
     /// <summary>The moon phase.</summary>
@@ -125,7 +128,7 @@ public static class EngineFlags
     /// <summary>Single flags the game writes itself.</summary>
     public static IReadOnlyList<EngineFlag> Writes { get; } =
     [
-        new EngineFlag(47, "Set after the Goblin Ambush, when Alaron wakes in Oriana's hut"),
+        new EngineFlag(GoblinAmbushEnded, "Set after the Goblin Ambush, when Alaron wakes in Oriana's hut"),
         new EngineFlag(566, "Set when the Shadow merges with Alaron in combat"),
         new EngineFlag(622, "Set when Sholeh dies in combat"),
         new EngineFlag(3611, "Set the first time a trainer teaches a spell, for the spell help"),
