@@ -13,7 +13,7 @@ public static class BasePlugin
 	/// is what tells a player their game is out of date: it makes <see cref="Diagnose"/>
 	/// report the import stale.
 	/// </summary>
-	public const int ImporterVersion = 63;
+	public const int ImporterVersion = 64;
 
 	/// <summary>
 	/// Is this game's import missing, unreadable, or out of date? The message to show the
