@@ -18,6 +18,7 @@ public sealed class SmallGame : IDisposable
         Vector3[][] floor = [[new(0, 0, 0), new(64, 0, 64), new(64, 0, 0)], [new(0, 0, 0), new(0, 0, 64), new(64, 0, 64)]];
         WriteAsset("map/0x0001.glb", Collision([.. floor, [new(0, 0, 2), new(64, 0, 2), new(64, 8, 2)], [new(0, 0, 2), new(64, 8, 2), new(0, 8, 2)]]));
         WriteAsset("map/0x0002.glb", Collision(floor));
+        WriteAsset("map/0x0003.glb", Collision(floor));
         WriteAsset("map/0x0010.glb", Collision(floor));
         WriteAsset("image/0x0010.png", SkyGradient(255));
         WriteAsset("image/0x0011.png", SkyGradient(60)); // the rain's
@@ -109,7 +110,8 @@ public sealed class SmallGame : IDisposable
         yield return """{ "id": "aidyn:camping/0", "cannotCamp": "Not here.", "heal": 1, "effectTicks": 60, "scenes": [], "campsite": "aidyn:map/0x0002" }""";
         yield return """{ "id": "aidyn:worldmap/0", "pieces": [], "towns": [], "mapSet": "aidyn:mapset/0", "origin": [10, 10], "firstColumn": 1, "step": [4, 4] }""";
         yield return """{ "id": "aidyn:newgame/0", "chunk": { "mapSet": "aidyn:mapset/0", "row": 1, "column": 1 }, "position": [8, 8], "height": 0, "leader": "aidyn:entity/0x023F", "gold": 100 }""";
-        yield return """{ "id": "aidyn:mapset/0", "label": "Field", "cellSize": 64, "chunks": [ { "row": 1, "column": 1, "map": "aidyn:map/0x0001", "terrain": 0 }, { "row": 1, "column": 2, "map": "aidyn:map/0x0002", "terrain": 1 } ] }""";
+        yield return """{ "id": "aidyn:mapset/0", "label": "Field", "cellSize": 64, "chunks": [ { "row": 1, "column": 1, "map": "aidyn:map/0x0001", "terrain": 0 }, { "row": 1, "column": 2, "map": "aidyn:map/0x0002", "terrain": 1 }, { "row": 1, "column": 3, "map": "aidyn:map/0x0003", "terrain": 1 } ] }""";
+        yield return """{ "id": "aidyn:map/0x0003", "objects": [] }""";
         // A01's objects: an open chest, a locked one, a gate to A02, the merchant, and a gate to nowhere
         yield return """
             { "id": "aidyn:map/0x0001", "objects": [

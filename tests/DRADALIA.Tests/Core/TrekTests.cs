@@ -64,6 +64,19 @@ public sealed class TrekTests : IDisposable
     private void StandAt(float x, float z) => _trek.Player.Sphere.Position = A01 + new Vector3(x, 0.5f, z);
 
     [Fact]
+    public void Walking_on_across_chunks_streams_the_chunks_about_the_party()
+    {
+        Assert.DoesNotContain("A03", _trek.Chunks.All.Select(c => c.Entry.Name));
+        StandAt(8, 63.5f); // at A01's edge with A02
+        Walk(40, new Vector2(0, 1)); // turning about, then on into A02
+        Assert.Contains("A03", _trek.Chunks.All.Select(c => c.Entry.Name));
+        StandAt(8, 127.5f); // on at A02's edge with A03
+        Walk(10, new Vector2(0, 1));
+        Assert.Equal("A03", _trek.Chunks.ChunkAt(Player)!.Name);
+        Assert.Null(_trek.LastRescue);
+    }
+
+    [Fact]
     public void A_chest_used_opens_and_hands_over_its_gold_and_item()
     {
         StandAt(8, 7);

@@ -176,6 +176,7 @@ public sealed class TrekLoop : DRADALIA.Core.MapObjects.IMapObjectHost
             if (_centre != null)
                 Game.Memory.Age();
             _centre = (chunk.Row, chunk.Column);
+            Chunks.Update(Player.Sphere.Position);
         }
         if (chunk == null || chunk == _chunk)
             return;
