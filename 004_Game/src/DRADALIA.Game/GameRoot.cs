@@ -78,6 +78,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
     private HudView _hud = null!;
     private TrekPopupView _popup = null!;
     private ConversationBoxView _conversation = null!;
+    private BackdropPageView _backdrop = null!;
     private CombatGuiView _combatGui = null!;
     private PauseMenuView? _pauseView;
 
@@ -245,6 +246,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         _screen.Canvas.AddChild(_hud = new HudView(_plugins) { Trek = trek });
         _screen.Canvas.AddChild(_popup = new TrekPopupView(_plugins));
         _screen.Canvas.AddChild(_conversation = new ConversationBoxView(_plugins) { Box = trek.Box, StepsBox = false, Visible = false });
+        _screen.Canvas.AddChild(_backdrop = new BackdropPageView(_plugins));
         _screen.Canvas.AddChild(_combatGui = new CombatGuiView(_plugins));
         if (_options.Radar is { } radar) _combatGui.Radar = Enum.Parse<RadarAnchor>(radar, true);
         _screen.SetAnchorsPreset(Control.LayoutPreset.FullRect);
@@ -292,6 +294,7 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
                 case SessionStep.Trek or SessionStep.Frozen or SessionStep.CombatOver or SessionStep.CutSceneOver:
                     if (step is SessionStep.CombatOver or SessionStep.CutSceneOver) Unstage();
                     trek.StepBackdrop();
+                    if (trek.Backdrop is not null || _backdrop.Page is not null) _backdrop.Page = trek.Backdrop;
                     trek.StepSounds();
                     Sync(trek);
                     break;
@@ -530,8 +533,9 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
 
     public void ConversationChanged()
     {
-        _conversation.Visible = _trek?.Conversation is not null;
+        _conversation.Visible = _trek?.Conversation is { ShowsBackdrop: false };
         _conversation.QueueRedraw();
+        _backdrop.Page = _trek?.Backdrop;
     }
 
     public IRootMotion Motion(Wanderer wanderer) => _chunks.View(wanderer)?.Motion ?? Core.Actors.IActorMotion.Still;

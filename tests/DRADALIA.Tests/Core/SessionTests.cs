@@ -153,13 +153,16 @@ public sealed class SessionTests : IDisposable
     }
 
     [Fact]
-    public void Help_on_the_system_tab_shows_the_help_script()
+    public void Help_on_the_system_tab_shows_the_help_script_on_the_backdrop_page()
     {
-        _session.BeginTrek(_host);
+        var trek = _session.BeginTrek(_host);
         Open(PauseTab.System);
         while (_session.Pause!.System.Items.Current != SystemItem.Help) _session.Press(MenuAction.Down);
         _session.Press(MenuAction.Accept);
-        Step(() => _session.CutScene?.Page is not null);
-        Assert.Equal("Start opens the menu.", _session.CutScene!.Page!.Line.Text);
+        Step(() => trek.Backdrop?.Layout is not null);
+        Assert.Equal("Start opens the menu.", trek.Backdrop!.Layout!.Text.Text);
+        Assert.Equal(PressOutcome.Taken, _session.Press(MenuAction.Accept));
+        Assert.True(trek.Backdrop.Closing);
+        Assert.Null(trek.Conversation);
     }
 }

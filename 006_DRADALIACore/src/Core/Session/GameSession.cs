@@ -270,7 +270,7 @@ public sealed class GameSession(GameState game, SessionShell? shell = null)
             case PauseExitCode.Quit: _host.Transition(new Transition.Quit()); break;
             case PauseExitCode.Close or PauseExitCode.Flee: Battle?.Unpause(exit.Code == PauseExitCode.Flee); break;
             case PauseExitCode.Camp: Trek?.Camp(); break;
-            case PauseExitCode.Help: CueCutScene(SystemMenu.HelpScript); break;
+            case PauseExitCode.Help: Trek?.ShowBackdrop(Plugins.Get<DialogueRecord>(SystemMenu.HelpScript)); break;
             default: _host.Log($"The game doesn't show {exit.Code} yet."); break;
         }
     }
