@@ -138,6 +138,7 @@ public partial class RecordBrowser : Control
         UpdateHistoryButtons();
         Populate();
         ShowNothing("");
+        _generation++; // a load still running must not fill the list from the old folder
 
         // Loads and checks nothing, so stating the file first costs nothing and answers
         // what a check takes seconds to say when all that's missing is the game.
