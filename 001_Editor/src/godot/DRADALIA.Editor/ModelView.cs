@@ -157,7 +157,7 @@ public partial class ModelView : VBoxContainer
         _content?.QueueFree(); _content = null; _ownCamera = null; _player = null;
         _actor = null; _animator = null; _particles?.Head.Clear(); _root = null;
         _glb?.Dispose(); _glb = null; _markers.Clear();
-        _ground?.QueueFree(); _ground = null;
+        _ground?.QueueFree(); _ground = null; _time.Editable = true;
         _animations.Clear(); _time.Visible = _tick.Visible = _play.Visible = _animations.Visible = _emitters.Visible = _sceneCamera.Visible = _actorPanel.Visible = false;
         _note.Text = "";
     }
