@@ -128,7 +128,7 @@ public partial class ItemPanel : PagePanel
                 else
                 {
                     var changed = Sheet(member, rules).Zip(before).Where(p => p.First.Value != p.Second.Value)
-                        .Select(p => $"{p.First.Name} {p.First.Value} → {p.Second.Value}").ToList();
+                        .Select(p => $"{p.First.Name} {p.Second.Value} → {p.First.Value}").ToList();
                     var unequipped = worn.Where(w => !member.Equipment.All.Contains(w)).Select(w => w.Item.Name).ToList();
                     effect = (unequipped.Count > 0 ? $"replacing {string.Join(", ", unequipped)}: " : "") +
                         (changed.Count > 0 ? string.Join(", ", changed) : "no change to the sheet");
