@@ -47,7 +47,7 @@ public static class MergePatch
                 && property is not null)
             {
                 Apply(existingNested, nested, RecordSchema.Concrete(property.Type, existingNested),
-                    path + ".", _ => { }, null);
+                    path + ".", touched, null);
             }
             else
             {
