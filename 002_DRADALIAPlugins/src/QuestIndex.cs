@@ -192,7 +192,7 @@ public sealed class QuestIndex
                     if (op.Target is RecordId target && target.Type == "flag"
                         && ScriptAccess(op.Command) is { } access)
                     {
-                        uses.Add(new FlagUse(target, d.Id, access, FlagRole.ScriptOp, node.Index));
+                        Use(target, d.Id, access, FlagRole.ScriptOp, at: node.Index);
                     }
                     else if (op is { Command: DialogueCommand.RandomLine, Target: RecordId dispatched })
                     {
@@ -240,19 +240,19 @@ public sealed class QuestIndex
         {
             foreach (RecordId input in f.Formula?.Inputs ?? [])
             {
-                uses.Add(new FlagUse(input, f.Id, FlagAccess.Read, FlagRole.DerivedInput));
+                Use(input, f.Id, FlagAccess.Read, FlagRole.DerivedInput);
             }
 
             if (f.Journal is RecordId journal)
             {
-                uses.Add(new FlagUse(f.Id, journal, FlagAccess.Read, FlagRole.JournalAdds));
+                Use(f.Id, journal, FlagAccess.Read, FlagRole.JournalAdds);
             }
         }
 
         // A journal entry lists the flag it belongs to.
         foreach (JournalRecord j in plugins.All<JournalRecord>("journal"))
         {
-            uses.Add(new FlagUse(j.Flag, j.Id, FlagAccess.Read, FlagRole.JournalListed));
+            Use(j.Flag, j.Id, FlagAccess.Read, FlagRole.JournalListed);
         }
 
         // A map is a quest step wherever its objects read flags: the gates, the loot it
