@@ -104,7 +104,7 @@ public sealed class Borg12Sequence
                 {
                     var v = Stream[at] | (Stream[at + 1] << 8);
                     at += 2;
-                    pitch[t] = PitchBase[v >> 14] + ((v & 0x3FFF) << (v >> 14)) & 0xFFFF;
+                    pitch[t] = PitchBase[v >> 14] + ((v & 0x3FFF) << (v >> 14));
                 }
                 at += (tag >> 5 & 1) + (tag >> 4 & 1);
                 if ((tag & 0x08) != 0) instrument[t] = Stream[at++];
