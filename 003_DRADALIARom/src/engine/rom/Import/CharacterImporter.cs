@@ -80,7 +80,7 @@ internal static partial class CharacterImporter
         ItemId alaron = db.Entities[AlaronDbPosition].Id;
         return db.Entities
             .Where(e => _characters.Contains(e.Category))
-            .Select(e => Entity(e, portraits.GetValueOrDefault(e.Id), e.Id == alaron)
+            .Select(e => Entity(e, portraits.TryGetValue(e.Id, out RecordId portrait) ? portrait : (RecordId?)null, e.Id == alaron)
                 with { Body = bodies.GetValueOrDefault(e.Id, Fallback(EntityRadius)) })
             .DistinctBy(e => e.Id)
             .OrderBy(e => e.Id.Key, StringComparer.Ordinal)
