@@ -331,7 +331,8 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         foreach (var wanderer in _chunks.Wanderers)
         {
             wanderer.Sync();
-            wanderer.Draw(trek.Chunks.World, trek.Camera.Aim, trek.Camera.Aim, _range.Bodies);
+            wanderer.Draw(trek.Chunks.World, trek.Camera.Aim,
+                BodyShadow.ChunkAim(trek.Camera.Aim, trek.Chunks.MapAt(trek.Player.Sphere.Position)?.Origin), _range.Bodies);
         }
         var eye = _camera.Current.GlobalPosition;
         Billboards.Face(_chunks.BillboardFacings, eye);
