@@ -25,7 +25,7 @@ public static class Billboards
             if (look.IsZeroApprox()) continue;
             var up = Mathf.Abs(look.Normalized().Y) > 0.99f ? Vector3.Right : Vector3.Up;
             facing.GlobalTransform = new Transform3D(
-                Basis.LookingAt(look, up, useModelFront: true).Scaled(scale ?? at.Basis.Scale), at.Origin);
+                Basis.LookingAt(look, up, useModelFront: true) * Basis.FromScale(scale ?? at.Basis.Scale), at.Origin);
         }
     }
 }

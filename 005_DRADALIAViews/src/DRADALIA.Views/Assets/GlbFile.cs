@@ -78,7 +78,7 @@ public static class GlbFile
             if (json.TryGetProperty("scale", out _))
             {
                 float[] s = Floats("scale");
-                basis = basis.Scaled(new(s[0], s[1], s[2]));
+                basis = basis * Basis.FromScale(new(s[0], s[1], s[2]));
             }
             var origin = json.TryGetProperty("translation", out _) ? Floats("translation") : [0f, 0f, 0f];
             node.Transform = new(basis, new(origin[0], origin[1], origin[2]));
