@@ -277,7 +277,7 @@ public sealed partial class FlagNetwork
         Process();
 
         List<RecordId> order = [.. Enumerable.Range(0, _ids.Length)
-            .Where(h => _journal[h] is not null)
+            .Where(h => _journal[h] is not null && _values[h] != 0)
             .Select(h => _journal[h]!.Value).Distinct()];
         List<RecordId> saved = [.. (journal ?? []).Where(_entries.Contains).Distinct()];
         _journalOrder.Clear();
