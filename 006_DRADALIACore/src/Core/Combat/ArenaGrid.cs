@@ -324,6 +324,8 @@ public sealed class ArenaGrid
                 }
 
                 length--;
+                cx = length > 0 ? (sbyte)path[length - 1].x : (sbyte)sx;
+                cz = length > 0 ? (sbyte)path[length - 1].z : (sbyte)sz;
                 continue;
             }
 
