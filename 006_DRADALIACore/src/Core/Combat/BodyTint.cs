@@ -48,7 +48,7 @@ public sealed class BodyTint
     }
 
     /// <summary>The day's sky a frame's lighting is worked from, dyed and faded with the body (r13 443-448).</summary>
-    public Vector3 Ambient(Vector3 sky, float fade) => Rate == 0 && Level == 0 ? sky :
+    public Vector3 Ambient(Vector3 sky, float fade) => Rate == 0 && Level == 0 ? sky * fade :
         Vector3.Clamp((sky + (Colour - sky) * Level) * fade, Vector3.Zero, Vector3.One);
 
     /// <summary>A battle's end, so nothing leaks into the field.</summary>
