@@ -65,7 +65,7 @@ public sealed class MissileFlight
 	/// The model's orientation for this tick: <see cref="Turn"/> of rotation about its own nose, then that nose along
 	/// <see cref="Way"/>, so it rolls about its axis while it flies.
 	/// </summary>
-	public Matrix4x4 Rotation => Matrix4x4.CreateRotationX(Turn * float.Pi / 180f) * Align(Way);
+	public Matrix4x4 Rotation => Matrix4x4.CreateRotationZ(Turn * float.Pi / 180f) * Align(Way);
 
 	/// <summary>
 	/// Turns a model nosed along -Z onto <paramref name="way"/>; the identity when the way has no horizontal part.
