@@ -181,7 +181,7 @@ public sealed partial class Battle : IMagicHost
 		{
 			Say(CastsLine, caster.Sheet.Name, spell.Name);
 			SayQueued(ResistsLine, target.Sheet.Name);
-			return 0;
+			return -1;
 		}
 		var landing = new Landing(spell.Id, spell.School, level, margin,
 			new(caster.Sheet, caster, this), new(target.Sheet, target, this), Game.Random.Combat);
@@ -392,7 +392,7 @@ public sealed partial class Battle : IMagicHost
 		if (!HasFleePoints) return false;
 		int morale = (sbyte)entity.Morale;
 		var (_, _, standing) = ActiveCounts;
-		if (morale > 11 || standing <= (EnemiesOnField >> 1)) return false;
+		if (morale > 11 || standing > (EnemiesOnField >> 1)) return false;
 		int have = morale;
 		if (AspectOpposed(entity.Aspect == Aspect.Solar ? Aspect.Solar : Aspect.Lunar)) have--;
 		if (LeaderGone || LeaderNow is not { Active: true }) have -= 4;
