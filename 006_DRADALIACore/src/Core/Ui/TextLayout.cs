@@ -96,18 +96,20 @@ public sealed class TextLayout
     {
         int width = Font.Widths[glyph];
         int height = Font.CellHeight;
-        if (y + height <= bounds.Top || bounds.Bottom <= y) { return null; }
+        var scaledWidth = (int)(width * scaleX);
+        var scaledHeight = (int)(height * scaleY);
+        if (y + scaledHeight <= bounds.Top || bounds.Bottom <= y) { return null; }
 
         var cutLeft = x < bounds.Left ? (int)((bounds.Left - x) / scaleX) : 0;
-        var cutRight = bounds.Right < x + width ? (int)((x + width - bounds.Right) / scaleX) : 0;
+        var cutRight = bounds.Right < x + scaledWidth ? (int)((x + scaledWidth - bounds.Right) / scaleX) : 0;
         var cutTop = y < bounds.Top ? (int)((bounds.Top - y) / scaleY) : 0;
-        var cutBottom = bounds.Bottom < y + height ? (int)((y + height - bounds.Bottom) / scaleY) : 0;
+        var cutBottom = bounds.Bottom < y + scaledHeight ? (int)((y + scaledHeight - bounds.Bottom) / scaleY) : 0;
         if (cutLeft >= width - cutRight || cutTop >= height - cutBottom) { return null; }
 
         var sourceX = glyph / Font.Rows * Font.CellWidth;
         var sourceY = glyph % Font.Rows * Font.CellHeight;
         return new PlacedGlyph(
-            x + cutLeft, y + cutTop, sourceX + cutLeft, sourceY + cutTop,
+            x + (int)(cutLeft * scaleX), y + (int)(cutTop * scaleY), sourceX + cutLeft, sourceY + cutTop,
             width - cutRight - cutLeft, height - cutBottom - cutTop, default);
     }
 
