@@ -30,7 +30,8 @@ public sealed class AudioKeys
 
     /// <summary>Hear an actor's animation at the position it steps on.</summary>
     public IActorMotion Sounding(IActorMotion animation, BodyAudio? body, BodySounds? profile,
-        CollisionSphere? sphere) => new SoundingMotion(this, animation, body, profile, sphere);
+        CollisionSphere? sphere)
+        => body is null || sphere is null ? animation : new SoundingMotion(this, animation, body, profile, sphere);
 
     public void Process(BodyAudio body, BodySounds? profile, int request, int frame, int length,
         Vector3 position, int surface, Vector3 eye, Vector3 aim)
