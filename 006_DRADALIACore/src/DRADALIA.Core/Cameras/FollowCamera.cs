@@ -321,7 +321,7 @@ public sealed class FollowCamera
         //held off the walls
         if (SpherePhysics.Sweep(world, Aim, Position, 0.25f, true, out Vector3 hit, out Vector3 normal))
         {
-            hit -= normal * 0.25f;
+            hit += normal * 0.25f;
             float span1 = new Vector2(hit.X - Aim.X, hit.Z - Aim.Z).Length();
             span -= (span - span1) * Cadence.CompoundPerTick(0.125f);
             dir = Vector2.Normalize(dir) * span;
