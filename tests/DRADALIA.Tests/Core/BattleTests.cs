@@ -79,6 +79,13 @@ public sealed class BattleTests : IDisposable
     }
 
     [Fact]
+    public void The_first_turn_after_the_intro_goes_to_whoever_drives_it()
+    {
+        Tick(() => _battle.State != CombatState.Intro);
+        Assert.Equal(_battle.Current!.Controlled ? CombatState.AI : CombatState.Turn, _battle.State);
+    }
+
+    [Fact]
     public void A_spell_is_cast_and_one_the_target_cannot_take_is_refused()
     {
         var alaron = _game.Party.Members.Single();

@@ -337,7 +337,7 @@ public sealed partial class Battle : IMagicHost
                 x = px; z = pz;
             }
         }
-        return ((px & 0xFF) != x0 && (pz & 0xFF) != z0, px & 0xFF, pz & 0xFF);
+        return ((px & 0xFF) != x0 || (pz & 0xFF) != z0, px & 0xFF, pz & 0xFF);
     }
 
     /// <summary>
@@ -355,7 +355,7 @@ public sealed partial class Battle : IMagicHost
 
         var v = a - centre;
         float A = delta.X * delta.X + delta.Y * delta.Y;
-        float B = v.X * delta.X + v.Y * delta.Y;
+        float B = (v.X * delta.X + v.Y * delta.Y) * 2f;
         float C = v.X * v.X + v.Y * v.Y;
         float disc = B * B - A * (C - radius * radius) * 4f;
         if (disc < 0f) return null;
@@ -704,7 +704,7 @@ public sealed partial class Battle : IMagicHost
             if (other == null || other.Sheet.IsDead || other.Gone || other.Freed) continue;
             var at = other.Body.Sphere.Position;
             float along = Vector3.Dot(delta, at - from);
-            if (along == 0f) continue;
+            if (along <= 0f || along >= length * length) continue;
             var nearest = dir * (along / length) + from;
             if (Vector3.Distance(nearest, at) <= other.Body.Sphere.Radius) return false;
         }
