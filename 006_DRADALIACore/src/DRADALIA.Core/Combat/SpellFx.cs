@@ -229,6 +229,13 @@ public sealed class SpellFx
             return;
         }
 
+        if (!p.Cleared)
+        {
+            p.Combatant.Tint.Clear(FadeTicks);
+            p.Combatant.Unfogged = false;
+            p.Combatant.PoseHeld = false;
+        }
+
         _bodies[index] = null;
         _bodyPool.Give(index);
     }
