@@ -46,6 +46,7 @@ public sealed partial class Triggers
         IScriptHost? host = null)
     {
         var ops = new ScriptOps(game.Flags, game, game.Random.World, game.StateFlagsRecord.RandomSkillChecks, host);
+        TriggerEffect? first = null;
         foreach (TriggerRecord t in _byEvent[name])
         {
             if (t.Subject is { } s && s != subject)
@@ -55,11 +56,12 @@ public sealed partial class Triggers
             foreach (TriggerEffect d in t.Do)
             {
                 if (TakesOver(d))
-                    return d;
-                Apply(game, ops, t, d, warn);
+                    first ??= d;
+                else
+                    Apply(game, ops, t, d, warn);
             }
         }
-        return null;
+        return first;
     }
 
     public static bool TakesOver(TriggerEffect effect) => effect
