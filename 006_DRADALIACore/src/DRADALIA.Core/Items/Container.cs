@@ -43,6 +43,7 @@ public sealed class Container
 		LockLevel = 0;
 		TrapLevel = 0;
 		Gold = 0;
+		Loot = null;
 	}
 
 	/// <summary>
