@@ -207,6 +207,16 @@ public sealed class MenuTests : IDisposable, IPauseMenuHost
     }
 
     [Fact]
+    public void Gear_worn_past_an_emptied_slot_is_still_found()
+    {
+        var alaron = _game.Party.Members.Single();
+        foreach (var item in new[] { 5, 1, 2 })
+            Assert.Equal(EquipRefusal.None, alaron.Equipment.EquipGear(new ItemInstance(_game.Items[RecordId.Hex("item", item)])));
+        alaron.Equipment.RemoveGear(0);
+        Assert.True(_game.Party.HasItem(RecordId.Hex("item", 2)));
+    }
+
+    [Fact]
     public void A_shop_refuses_what_the_party_cannot_pay_or_does_not_hold_or_what_is_worth_nothing()
     {
         var shop = Assert.IsType<Transition.OpenShop>(After(ScriptEndKind.Shop, 0x400)).Shop;

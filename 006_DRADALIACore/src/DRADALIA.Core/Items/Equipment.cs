@@ -68,7 +68,7 @@ public sealed class Equipment
         };
         return id.Type is "weapon" or "armor"
             ? single is not null && single.Id == id ? single : null
-            : _gear.Take(GearCount).FirstOrDefault(g => g?.Id == id);
+            : _gear.FirstOrDefault(g => g?.Id == id);
     }
 
     /// <summary>
@@ -258,7 +258,7 @@ public sealed class Equipment
     private int Pay(int cost, bool apply)
     {
         short remaining = (short)cost;
-        foreach (var item in new[] { Weapon, Armor, Shield }.Concat(_gear.Take(GearCount)))
+        foreach (var item in new[] { Weapon, Armor, Shield }.Concat(_gear))
             remaining = DrawBattery(item, remaining, apply);
         if (remaining < 1)
             return 0;
@@ -307,7 +307,7 @@ public sealed class Equipment
     /// </summary>
     public void RechargeBatteries(float fraction)
     {
-        foreach (var item in new[] { Weapon, Armor, Shield }.Concat(_gear.Take(GearCount)))
+        foreach (var item in new[] { Weapon, Armor, Shield }.Concat(_gear))
             if (item is not null)
                 Recharge(item, fraction);
     }

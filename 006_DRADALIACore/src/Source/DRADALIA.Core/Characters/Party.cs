@@ -268,7 +268,7 @@ public sealed class Party(ItemCatalog items, FlagNetwork? flags = null)
                 if (!half.IsGear) return EquipRefusal.CantUse;
                 refusal = equipped.CanWear(half);
                 if (refusal != EquipRefusal.None) return refusal;
-                int index = Enumerable.Range(0, equipped.GearCount).FirstOrDefault(s => equipped.Gear[s]?.Item.Kind == half.Kind, -1);
+                int index = Enumerable.Range(0, equipped.Gear.Count).FirstOrDefault(s => equipped.Gear[s]?.Item.Kind == half.Kind, -1);
                 return Swap(newStack, index < 0 ? null : equipped.Gear[index],
                     () => equipped.RemoveGear(index), equipped.EquipGear);
         }
@@ -333,7 +333,7 @@ public sealed class Party(ItemCatalog items, FlagNetwork? flags = null)
     {
         EquipRefusal refusal = equipment.CanWear(stack.Item);
         if (refusal != EquipRefusal.None) return refusal;
-        else if (equipment.Gear.Take(equipment.GearCount).Count(g => g?.Item.Kind == stack.Item.Kind) >= most)
+        else if (equipment.Gear.Count(g => g?.Item.Kind == stack.Item.Kind) >= most)
             return EquipRefusal.NoRoom;
         ItemInstance instance = stack.Instance.Copy();
         Inventory.Take(instance.Id, 1);
