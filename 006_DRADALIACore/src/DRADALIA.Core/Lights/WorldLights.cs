@@ -133,7 +133,10 @@ public sealed class WorldLights
 		var scene = Begin(2);
 		var lights = Dynamic.Lit.Select(l => (l, true));
 		AddNear(scene, origin, lights);
-		AddNear(scene, origin, In(map));
+		if (map is not null)
+		{
+			AddNear(scene, origin, In(map));
+		}
 		return scene.After(scene.Kept);
 	}
 
@@ -174,14 +177,13 @@ public sealed class WorldLights
 			{
 				light.Frame = Frame;
 				light.Step(Ticks, _random);
-				light.Working = PointLight.Scale(light.Working, (light.Radius - distance) / light.Radius);
 			}
 
 			Vector3 toward = (light.FacesCamera ? Eye : light.Position) - at;
 			toward = toward.Length() < 1e-6f ? Vector3.UnitY : Vector3.Normalize(toward);
 
-			light.Working = PointLight.Scale(light.Working, Fade);
-			scene.Add(light.Working, toward);
+			var colour = PointLight.Scale(PointLight.Scale(light.Working, (light.Radius - distance) / light.Radius), Fade);
+			scene.Add(colour, toward);
 		}
 	}
 }
