@@ -123,7 +123,6 @@ internal static class EffectRules
                 sheet.Stats.ChangeBase(stat, -loss);
                 record.Amounts[index] = loss;
                 record.DrainedStat = (int)stat;
-                record.Margin = (int)stat;
                 break;
             }
         }
