@@ -388,6 +388,7 @@ public sealed class Body
         if (Field is null) return;
         var (center, radius) = Field.Value;
         Vector3 offset = Sphere.Position - center;
+        offset.Y = 0;
         float distance = offset.Length();
         if (radius > distance) return;
 
