@@ -80,7 +80,7 @@ public sealed class BodyShadow
         fromAim >= drawDistance ? null : Math.Min(Fade(drawDistance, fromAim, 255), bodyAlpha);
 
     private static byte Fade(float drawDistance, float fromAim, byte full) => drawDistance - 2 < fromAim
-        ? ColorBytes.Single((drawDistance - fromAim) * .5f * 255)
+        ? ColorBytes.Single((drawDistance - fromAim) * .5f * full)
         : full;
 
     /// <summary>
