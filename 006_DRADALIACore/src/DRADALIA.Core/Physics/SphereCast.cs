@@ -296,7 +296,7 @@ public static class SphereCast
         var sqrt = MathF.Sqrt(det);
         var e0 = (-qb - sqrt) / (2f * qa);
         var e1 = (-qb + sqrt) / (2f * qa);
-        root = MathF.Min(e0, e1);
+        root = MathF.Max(e0, e1) >= 0f ? MathF.Max(0f, MathF.Min(e0, e1)) : MathF.Min(e0, e1);
         return root >= 0f && root < below && root <= 1f;     // within the sweep and sooner than the best
     }
 
