@@ -87,7 +87,7 @@ public static class SkyBackdrop
             if (lensFlare != 0 || fogMix != 0)
             {
                 color += new Vector3(lensFlare);
-                color -= (color - fog * fogMix) * fogMix;
+                color -= (color - fog) * fogMix;
                 color = Vector3.Clamp(color, Vector3.Zero, Vector3.One);
             }
             if (brightness < 1) color *= brightness;
