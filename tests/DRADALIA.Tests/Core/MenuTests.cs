@@ -115,6 +115,22 @@ public sealed class MenuTests : IDisposable, IPauseMenuHost
     }
 
     [Fact]
+    public void What_the_party_drops_onto_a_loot_pile_lies_on_it()
+    {
+        _game.Party.Inventory.Add(RecordId.Hex("item", 5));
+        _menu.OpenLoot(new ItemPile(_game.Items), 0);
+        Opened();
+        var loot = Assert.IsType<BarterMenu>(_menu.Window);
+        _menu.Press(MenuAction.Right); // to the party's side
+        while (loot.Party.Inventory.Current?.Item.Name != "Rope") _menu.Press(MenuAction.Down);
+        _menu.Press(MenuAction.Accept);
+        _menu.Press(MenuAction.Down); // drop one
+        _menu.Press(MenuAction.Accept);
+        Assert.False(_game.Party.Inventory.Has(RecordId.Hex("item", 5)));
+        Assert.Equal("Rope", Assert.Single(loot.Pile.Rows).Item.Name);
+    }
+
+    [Fact]
     public void A_trainer_raises_a_skill_for_experience_and_gold()
     {
         var alaron = _game.Party.Members.Single();

@@ -198,6 +198,7 @@ public sealed class BarterMenu : IPartyWindow
         if (Shop is { } shop) shop.Sell(confirm.Item, choice.Quantity);
         else Loot!.Drop(confirm.Item, choice.Quantity);
         Party.Refresh();
+        Pile.Replace(PileRows());
     }
 
     private IReadOnlyList<InventoryRow> PileRows() => Shop switch

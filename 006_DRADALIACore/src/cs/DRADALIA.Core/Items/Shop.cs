@@ -183,6 +183,7 @@ public sealed class LootWindow
         if (stack is null) return TradeResult.NoneLeft;
         if (!Droppable(stack.Instance)) return TradeResult.Refused;
         _party.Inventory.Take(item, quantity);
+        Loot.Add(item, quantity);
         return TradeResult.Done;
     }
 
