@@ -35,7 +35,7 @@ public sealed class SystemMenu
         _listSaves = listSaves;
         Items = new(combat is null
             ? (title ? [SystemItem.NewGame, SystemItem.LoadGame, SystemItem.Options, SystemItem.Quit]
-                : System.Linq.Enumerable.Where(Enum.GetValues<SystemItem>(), i => i is not (SystemItem.NewGame or SystemItem.LoadGame)).ToList())
+                : System.Linq.Enumerable.Where(Enum.GetValues<SystemItem>(), i => i is not (SystemItem.NewGame or SystemItem.LoadGame or SystemItem.Flee)).ToList())
             : combat.Value ? [SystemItem.Options, SystemItem.Flee, SystemItem.Quit]
             : [SystemItem.Options, SystemItem.Quit]);
         _page = new ListPage(this);
