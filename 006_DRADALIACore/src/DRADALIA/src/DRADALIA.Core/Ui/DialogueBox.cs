@@ -141,6 +141,7 @@ public sealed class DialogueBox(TextLayout font, int borderWidth, int borderHeig
 		}
 
 		choicesTop = Math.Min(choicesTop, BaseTop);
+		if (_choicesAlone) _borderY = choicesTop;
 		var panel = new FeatheredPanel(new ScreenRect(OverscanSide, choicesTop, FrameWidth - OverscanSide, Math.Min(bottom, FrameHeight - OverscanBottom)), GradientHeight, OverscanBottom, OverscanSide, OverscanSide);
 		(var frameX, var frameY) = Frame;
 		var placed = panel.Offset(frameX, frameY);
