@@ -218,8 +218,7 @@ public sealed class AudioEngine
             if ((instr & 0x40) != 0)  // pitch: two bits of octave code, fourteen bits of mantissa
             {
                 var pitch = Next() | (Next() << 8);
-                var code = pitch >> 14;
-                track.Pitch = (ushort)(PitchBase[code] + ((pitch & 0x3FFF) << code));
+                track.Pitch = (ushort)pitch;
                 if (sound && !retrigger) SetVoicePitch(track, track.Pitch);
             }
             if ((instr & 0x20) != 0)  // volume is stored squared
@@ -305,7 +304,7 @@ public sealed class AudioEngine
     { if (VoiceOf(track) is { } v) SetGains(v, v.VolumeByte, pan); }
 
     void SetRatio(Voice v, ushort pitch)
-        => v.Ratio = Math.Clamp(pitch / 44095f, 0f, MaxRatio) * 44095f / Rate;
+        => v.Ratio = Math.Clamp((PitchBase[pitch >> 14] + ((pitch & 0x3FFF) << (pitch >> 14))) / 44095f, 0f, MaxRatio) * 44095f / Rate;
 
     void SetGains(Voice v, byte volume, byte pan)
     {
