@@ -47,7 +47,6 @@ public static class SpherePhysics
         float reach = new Vector2(s.Velocity.X, s.Velocity.Z).Length() + s.Radius + 1f;
         List<CollisionWorld.Triangle> triangles = _near ??= new();
         world.Near(s.Position.X - reach, s.Position.Z - reach, s.Position.X + reach, s.Position.Z + reach, triangles);
-        s.Touching = false;
         s.Trod.Clear();
         s.Touching = Collide(s, triangles);
         float tickDistance = ticks * 0.006f;
@@ -241,7 +240,7 @@ public static class SpherePhysics
         if (height < 0f && -height > radius) return false;
         if (depth > 0f) return false;
 
-        float distance = height + depth;
+        float distance = height - depth;
         if (distance != 0f) distance = height / distance;
         return Inside(position + velocity * distance, t);
     }
@@ -286,7 +285,7 @@ public static class SpherePhysics
         float time = (inverse + value * segment) / dot;
         if (segment < 0f || segment > 1f || time < 0f || time > 1f) return false;
 
-        direction = a + edge * time - s.Position;
+        direction = a + edge * segment - s.Position;
         distance = Normalize(ref direction);
         return distance < s.Radius;
     }

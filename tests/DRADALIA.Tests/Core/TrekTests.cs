@@ -5,9 +5,11 @@ using DRADALIA.Core.Characters;
 using DRADALIA.Core.Items;
 using DRADALIA.Core.Movement;
 using DRADALIA.Core.Particles;
+using DRADALIA.Core.Physics;
 using DRADALIA.Core.Trek;
 using DRADALIA.Core.Ui;
 using DRADALIA.Plugins;
+using DRADALIA.Plugins.Assets;
 using DRADALIA.Plugins.Saves;
 
 namespace DRADALIA.Tests.Core;
@@ -157,6 +159,16 @@ public sealed class TrekTests : IDisposable
         Assert.Equal(LockResult.Picked, Containers.PickLock(party, 1)); // 7 of his 10 stamina
         Assert.Equal(LockResult.TooTired, Containers.PickLock(party, 1));
         Assert.Equal(LockResult.NoOne, Containers.PickLock(new Party(_session.Game.Items, null), 1));
+    }
+
+    [Fact]
+    public void A_ball_against_a_flagged_edge_is_pushed_off_the_edge()
+    {
+        var world = new CollisionWorld();
+        world.Add(default, [new CollisionTriangle(Vector3.Zero, new(10, 0, 0), new(0, 0, -10), 11, CollisionRole.Normal, CollisionFlags.EdgeAB)], Vector3.Zero);
+        var ball = new CollisionSphere { Position = new(3, 0.5f, 0.6f), Velocity = new(0, -0.01f, 0), Radius = 1 };
+        SpherePhysics.Step(world, ball);
+        Assert.Equal(1f, new Vector2(ball.Position.Y, ball.Position.Z).Length(), 2); // a radius off the edge along x
     }
 
     [Fact]
