@@ -330,7 +330,7 @@ public sealed partial class Battle : IMagicHost
         {
             case CombatState.Intro:
                 if (Fade.Fading) return;
-                State = Current is { Controlled: true } ? CombatState.Turn : CombatState.AI;
+                State = Current is { Controlled: true } ? CombatState.AI : CombatState.Turn;
                 break;
             case CombatState.AI when Current is { } foe:
                 StepAI(foe);
@@ -427,10 +427,10 @@ public sealed partial class Battle : IMagicHost
     {
         if (Setup.Party is { } party)
         {
-            if (Setup.EncounterFlag is { } flag) Game.Flags.TrySet(flag, true);
             if ((Setup.PartyGate is null || Game.Flags.Holds(Setup.PartyGate))
                 && (Setup.EncounterFlag is not { } done || !Game.Flags.IsSet(done)))
                 RememberBeaten(party);
+            if (Setup.EncounterFlag is { } flag) Game.Flags.TrySet(flag, true);
         }
         SetKillFlags();
         Game.Party.Gold = (uint)(Game.Party.Gold + GoldPool);
