@@ -80,7 +80,7 @@ public sealed class BackdropPage {
 	private int _slide;
 
 	public BackdropLayout Show(ScriptPage page) {
-		_page = page; Highlight = 0;
+		_page = page; Highlight = 0; _slide = 0;
 		return Lay();
 	}
 
