@@ -1,9 +1,0 @@
-namespace DRADALIA.Core;
-
-public enum FadeMode
-{
-    None,
-    Out,
-    In,
-    Dip,
-}

@@ -1,8 +1,0 @@
-namespace DRADALIA.Core.Ui;
-
-public enum TitlePhase
-{
-    Cards,
-    Title,
-    Leaving,
-}
