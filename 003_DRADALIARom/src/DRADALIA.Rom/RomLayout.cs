@@ -1,18 +1,19 @@
+using System.Collections.Generic;
+
 namespace DRADALIA.Rom;
-using System.Runtime.CompilerServices;
 
-
-
-public enum RomByteOrder
+/// <summary>Per-ROM-version layout.</summary>
+public sealed record RomLayout
 {
-    BigEndian = 0,
-    ByteSwapped = 1,
-    LittleEndian = 2,
-}
+    public required int BorgArchive { get; init; }
+    public required int BorgList { get; init; }
+    public required int DbBlock { get; init; }
+    public required int MapChunkLists { get; init; }
 
-public enum RomVersionId
-{
-    Na10 = 0,
-    Na11 = 1,
-    Debug = 2,
+    public IReadOnlyDictionary<RomStringTable, RomRange> StringTables { get; init; }
+        = new Dictionary<RomStringTable, RomRange>();
+    public IReadOnlyDictionary<DbTable, RomRange> DbTables { get; init; }
+        = new Dictionary<DbTable, RomRange>();
+    public IReadOnlyDictionary<CodeTable, RomRange> CodeTables { get; init; }
+        = new Dictionary<CodeTable, RomRange>();
 }
