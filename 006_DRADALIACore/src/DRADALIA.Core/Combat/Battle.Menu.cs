@@ -15,7 +15,7 @@ using DRADALIA.Plugins.Records;
 
 namespace DRADALIA.Core.Combat;
 
-/// <summary>The battle session: arena, combatants, FSM, and camera (TM-022).</summary>
+/// <summary>The battle session: arena, combatants, FSM, and camera.</summary>
 public sealed partial class Battle : IMagicHost
 {
     /// <summary>Can the AI cast this chosen spell? 96-09:0x1b1de.</summary>
@@ -141,7 +141,7 @@ public sealed partial class Battle : IMagicHost
         for (int i = 0; i < sheet.Spells.Count; i++)
         {
             SpellRecord s = sheet.Spells[i].Spell;
-            // Reagents are items the party carries, not gold (TM-115).
+            // Reagents are items the party carries, not gold.
             RecordId? reagent = magic.ReagentItem(s.Reagent);
             if (reagent is { } r && !Game.Party.Inventory.Has(r))
                 continue;
@@ -412,7 +412,7 @@ public sealed partial class Battle : IMagicHost
                         AreaAim,
                         // A transport spell struck at range brings its
                         // caster to the aimed cell: the ring sits where he
-                        // lands (TM-227 / 96-09:034B).
+                        // lands (96-09:034B).
                         source.Spell.Effects?.Any(e => e is TeleportEffect)
                             == true
                             ? 1
@@ -559,7 +559,7 @@ public sealed partial class Battle : IMagicHost
         }
     }
 
-    /// <summary>Click steps through the picks, confirm faces one (TM-022).</summary>
+    /// <summary>Click steps through the picks, confirm faces one.</summary>
     private bool NextTarget(Combatant c)
     {
         int next = TargetsA.Selected > 0 ? TargetsA.SelectedSlots.First()
@@ -584,7 +584,7 @@ public sealed partial class Battle : IMagicHost
     // Both routes queue: Say is an overwrite and would erase what is
     // mid-way down the screen. A combat line takes its place in the one
     // queue, so the battle's lines and the dead's comment never trample
-    // one another (TM-228).
+    // one another.
 
     private void SayBoth(int offset, params string[] values)
     {
@@ -725,7 +725,7 @@ public sealed partial class Battle : IMagicHost
             + ct.Stats.Base(Stat.Level) + (immobilised ? 0 : ShieldDefence(ct));
 
         // Defence has no clamp of its own: the hit chance is a signed word
-        // and wraps (TM-227).
+        // and wraps.
         short hit = (short)(offence - defence);
         int chance = (short)((short)(hit + GainsLine * (behind ? 1 : 0)) + ca.Skills.Modified((SkillId)Skill.Thief) * HelpedRequest);
         if (ct.Stats.Modified(Stat.Stamina) == 0)
