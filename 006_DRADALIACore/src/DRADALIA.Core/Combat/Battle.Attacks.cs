@@ -112,7 +112,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 		Lcg combat = Game.Random.Combat;
 		bool behind = IsBehind(a, t);
 		int chance = (ranged ? RangedChance(a, t, behind) : MeleeChance(a, t, behind));
-		int roll = combat.RollD(1, FailsToCastLine);
+		int roll = combat.RollD(1, 100);
 		int over = DRADALIA.Core.Magic.Casting.AdjustRoll(roll, chance, a.Sheet.Skills.Modified((SkillId)DRADALIA.Core.Characters.Skill.Warrior), combat);
 		int skill = a.Sheet.Skills.Modified((SkillId)weapon.Class);
 		int points = ((skill >= 6) ? 5 : (byte)((8 - skill) * (8 - skill)));
@@ -196,7 +196,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 
 	private void GainExperience(Combatant a, int points, DRADALIA.Plugins.Records.WeaponClass weapon)
 	{
-		int roll = Game.Random.Combat.RollD(1, FailsToCastLine);
+		int roll = Game.Random.Combat.RollD(1, 100);
 		if (roll <= (int)((float)points * 0.1f) % 256)
 		{
 			a.Sheet.Skills.Train((SkillId)weapon, 1);

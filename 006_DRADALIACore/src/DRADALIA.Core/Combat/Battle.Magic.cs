@@ -288,7 +288,7 @@ public sealed partial class Battle : IMagicHost
 
     private void GainPerformance(Combatant c, int points)
     {
-        if (Game.Random.Combat.RollD(1, 100) <= (byte)points / HelpedRequest)
+        if (Game.Random.Combat.RollD(1, 100) <= (byte)points / 10)
         {
             c.Sheet.Skills.Train(Skill.Troubadour, 1);
         }
@@ -443,7 +443,7 @@ public sealed partial class Battle : IMagicHost
 
         if (PartOfDay == PartOfDay.Night)
         {
-            ability = (short)(ability - SwingTicks);
+            ability = (short)(ability - 30);
         }
 
         bool fog = WeatherClass is 1 or 2;

@@ -727,7 +727,7 @@ public sealed partial class Battle : IMagicHost
         // Defence has no clamp of its own: the hit chance is a signed word
         // and wraps.
         short hit = (short)(offence - defence);
-        int chance = (short)((short)(hit + GainsLine * (behind ? 1 : 0)) + ca.Skills.Modified((SkillId)Skill.Thief) * HelpedRequest);
+        int chance = (short)((short)(hit + 20 * (behind ? 1 : 0)) + ca.Skills.Modified((SkillId)Skill.Thief) * 10);
         if (ct.Stats.Modified(Stat.Stamina) == 0)
             chance = (short)(int)(chance * 1.15f);
 
