@@ -399,7 +399,7 @@ namespace DRADALIA.Core.Combat
             {
                 CameraOwner = Current;
             }
-            combatant.Fading = 120;
+            combatant.Fading = FadeTicks;
             if (!_fading.Contains(combatant))
             {
                 _fading.Add(combatant);
@@ -557,26 +557,26 @@ namespace DRADALIA.Core.Combat
                 }
                 else
                 {
-                    Animate(target, 8);
+                    Animate(target, DodgeRequest);
                 }
             }
             else
             {
                 int damage = target.Damage;
                 target.Sheet.TakeDamage(damage, target);
-                Animate(target, 7);
+                Animate(target, HitRequest);
                 if (KeelsOver(target))
                 {
-                    Animate(target, 9);
-                    body.Playing = 9;
+                    Animate(target, DeathRequest);
+                    body.Playing = DeathRequest;
                 }
                 Numbers.Add(target, damage + taken, false);
                 target.Damage = target.Healed = 0;
             }
             if (target.Sheet.IsDead)
             {
-                Animate(target, 9);
-                body.Playing = 9;
+                Animate(target, DeathRequest);
+                body.Playing = DeathRequest;
             }
             State = CombatState.Result;
             Lines.Flush();
@@ -603,7 +603,7 @@ namespace DRADALIA.Core.Combat
                 return;
             }
             bool intoShot = _cast is { Landed: true } && !fallen.Sheet.IsDead && _actionTimer >= 120;
-            if (!fallen.Freed && !intoShot && (fallen.Body.Playing != 0 || _actionTimer < 60))
+            if (!fallen.Freed && !intoShot && (fallen.Body.Playing != 0 || _actionTimer < ResultTicks))
             {
                 return;
             }
@@ -626,7 +626,7 @@ namespace DRADALIA.Core.Combat
         static bool AtStrike(Combatant combatant, IActorMotion animation)
         {
             int playing = combatant.Body.Playing;
-            if (playing < 12 || playing > 18)
+            if (playing < FirstAttackRequest || playing > LastAttackRequest)
             {
                 return false;
             }

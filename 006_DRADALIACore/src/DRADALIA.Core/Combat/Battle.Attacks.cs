@@ -84,7 +84,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 		}
 		scaled = AspectScale(attacker, scaled);
 		scaled = DRADALIA.Core.Magic.Casting.TroubadourScale((short)scaled, TroubadourBonus, a.Hostile);
-		return System.Math.Max((short)5, (short)scaled);
+		return System.Math.Max((short)LeastChance, (short)scaled);
 	}
 
 	private int HeightDifference(Combatant a, Combatant t)
@@ -128,7 +128,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 		{
 			GainExperience(a, points, weapon.Class);
 		}
-		string text = (result.Critical ? LineWith(44, a, t) : LineWith(36, a, t));
+		string text = (result.Critical ? LineWith(CriticalLine, a, t) : LineWith(AttacksLine, a, t));
 		Write(text);
 		Lines.Queue(text);
 		if (damage == 0)
@@ -205,13 +205,13 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 
 	private void LogMiss(Combatant a, Combatant t, bool ranged)
 	{
-		Write(LineWith(36, a, t));
-		Lines.Queue(ranged ? LineWith(56, a, t) : Line(32, t));
+		Write(LineWith(AttacksLine, a, t));
+		Lines.Queue(ranged ? LineWith(MissesLine, a, t) : Line(AvoidsLine, t));
 	}
 
 	private void LogHpLoss(Combatant t, int damage)
 	{
-		Lines.Queue((damage < 2) ? Line(52, t) : Line(48, t).Replace("%d", damage.ToString(System.Globalization.CultureInfo.InvariantCulture), System.StringComparison.Ordinal));
+		Lines.Queue((damage < 2) ? Line(LosesOneLine, t) : Line(LosesLine, t).Replace("%d", damage.ToString(System.Globalization.CultureInfo.InvariantCulture), System.StringComparison.Ordinal));
 	}
 
 	private string LineWith(int offset, Combatant first, Combatant second)
@@ -861,7 +861,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 		}
 	}
 
-	private bool ReserveWaits => NextReserve < System.Math.Min(Enemies.Count, 12);
+	private bool ReserveWaits => NextReserve < System.Math.Min(Enemies.Count, MaxEnemies);
 
 	private void StartFirstTurn()
 	{
@@ -871,7 +871,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 			return;
 		}
 		CameraOwner = combatant;
-		Write(Line(0, combatant));
+		Write(Line(BeginsAction, combatant));
 		Ring.Update(this, combatant);
 		combatant.PlaceField(this);
 		if (!combatant.Controlled)

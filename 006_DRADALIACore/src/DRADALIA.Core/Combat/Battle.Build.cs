@@ -162,7 +162,7 @@ public sealed partial class Battle : IMagicHost
     /// <summary>
     /// The formation: 2 on an ambush, otherwise the encounter's own.
     /// </summary>
-    private int CollisionByte => Setup.Ambush ? 2 : Setup.CollisionByte;
+    private int CollisionByte => Setup.Ambush ? AmbushByte : Setup.CollisionByte;
 
     /// <summary>
     /// Seats the party, the ally and the enemies on their spawn points, sets
@@ -178,7 +178,7 @@ public sealed partial class Battle : IMagicHost
         Grid.Fill(World, Arena.Origin, ChunkKey.Of(Arena.Set, Arena.Chunk));
 
         // only an ambushed trip rolls, and the roll ends up in the party's spawn set.
-        var surprise = CollisionByte == 2 ? AmbushRoll(Game.Party, random) : 0;
+        var surprise = CollisionByte == AmbushByte ? AmbushRoll(Game.Party, random) : 0;
 
         var partySlot = 0;
         foreach (var character in Game.Party.Slots)
@@ -382,7 +382,7 @@ public sealed partial class Battle : IMagicHost
             best = member;
         }
 
-        if (best is null) return 2; // nobody may help
+        if (best is null) return NoAmbushRoll; // nobody may help
 
         var difficulty = (ushort)(best.Stats.Modified(Stat.Intelligence) * 3 + bestScore * 10);
         var roll = random.RollD(1, 100);
@@ -559,7 +559,7 @@ public sealed partial class Battle : IMagicHost
     /// </summary>
     internal void CaughtInVortex(Combatant combatant)
     {
-        if (combatant == Current && combatant != Shadow) SayBoth(128, combatant.Sheet.Name);
+        if (combatant == Current && combatant != Shadow) SayBoth(VortexLine, combatant.Sheet.Name);
     }
 
     /// <summary>

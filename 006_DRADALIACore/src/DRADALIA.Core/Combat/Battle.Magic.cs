@@ -89,7 +89,7 @@ public sealed partial class Battle : IMagicHost
         else
         {
             State = CombatState.ShadowVanish;
-            Write(CombatText(240));
+            Write(CombatText(DissipatesLine));
             _vanishFrame.Reset();
             foreach (var c in Combatants.Where(c => !c.Freed))
             {
@@ -105,13 +105,13 @@ public sealed partial class Battle : IMagicHost
             return;
         }
 
-        if (++ShadowRounds < 60)
+        if (++ShadowRounds < VanishFrames)
         {
             return;
         }
 
         ShadowRounds = 0;
-        Fade.Out(1f / 60f);
+        Fade.Out(FadeOutPerTick);
         State = CombatState.ShadowVanishLeave;
     }
 
@@ -283,7 +283,7 @@ public sealed partial class Battle : IMagicHost
 
         Animate(performer, 5);
         State = CombatState.Perform;
-        _rest = 120; // two seconds to sit over the message
+        _rest = RestTicks; // two seconds to sit over the message
     }
 
     private void GainPerformance(Combatant c, int points)
@@ -458,7 +458,7 @@ public sealed partial class Battle : IMagicHost
 
         ability = AspectScale(attacker, ability);
         ability = Casting.TroubadourScale((short)ability, TroubadourBonus, a.Hostile);
-        return Math.Max(5, (int)(short)ability);
+        return Math.Max(LeastChance, (int)(short)ability);
     }
 
     /// <summary>Rolls the blast dice of every flask in order and keeps the roll of the one thrown.</summary>
@@ -629,7 +629,7 @@ public sealed partial class Battle : IMagicHost
                     continue;
                 }
 
-                Animate(b, 7);
+                Animate(b, HitRequest);
                 if (!ReferenceEquals(b, t))
                 {
                     Numbers.Add(b, b.Damage, false);

@@ -459,7 +459,7 @@ public sealed partial class Battle : IMagicHost
         }
         // The cast animation: overlaid until its frame count runs out, then
         // back to standing. The visual effect of the spell is up to the host.
-        Animate(a, 5);
+        Animate(a, CastRequest);
         a.Audio.Cast = source.Spell.Cast;
         // A refused or fizzled cast shows the caster's failure, not the bolt.
         SpellVisualKind kind =
@@ -623,7 +623,7 @@ public sealed partial class Battle : IMagicHost
     /// 18 (96-09:0x189a2).
     /// </summary>
     public static int AttackRequest(int animation) =>
-        animation >= 0 && animation < AttackRequests.Count ? AttackRequests[animation] : 18;
+        animation >= 0 && animation < AttackRequests.Count ? AttackRequests[animation] : OtherAttackRequest;
 
     /// <summary>
     /// The tier of a strength: the first boundary it doesn't pass.
@@ -749,6 +749,6 @@ public sealed partial class Battle : IMagicHost
         // defender when he is attacked (9-2:4E3B).
         chance = Casting.TroubadourScale((short)chance, TroubadourBonus, a.Hostile);
 
-        return Math.Max(5, (int)(short)chance);
+        return Math.Max(LeastChance, (int)(short)chance);
     }
 }

@@ -307,7 +307,7 @@ public sealed partial class Battle : IMagicHost
 	internal void CheckFlee(Combatant c, bool asked)
 	{
 		var ai = c.Ai!;
-		if (!asked || (byte)ai.Morale >= 12 || !MayCheckMorale(c)) return;
+		if (!asked || (byte)ai.Morale >= EnemyAI.Fearless || !MayCheckMorale(c)) return;
 		if (!LeaderGone && LeaderNow is { Ai: not null } leader) Morale(leader, false);
 		int morale = Morale(c, true);
 		const int DiceFaces = 6;
@@ -355,7 +355,7 @@ public sealed partial class Battle : IMagicHost
 			return ChooseGoal(ai, out x, out z);
 		}
 		var (point, distance) = nearest;
-		Write(Line(120, c)); // wholecharmore.asm:fleewalk
+		Write(Line(FleesLine, c)); // wholecharmore.asm:fleewalk
 		x = (byte)(int)point.X;
 		z = (byte)(int)point.Y;
 		if (distance >= FleePointNear) return false; // EnemyAI.asm:1029: not there yet, so it keeps walking
@@ -493,7 +493,7 @@ public sealed partial class Battle : IMagicHost
 	{
 		Loot = new(Game.Party.Inventory.Catalog);
 		GoldPool = ExperiencePool = 0;
-		foreach (var record in Enemies.Take(12))
+		foreach (var record in Enemies.Take(MaxEnemies))
 		{
 			if (Game.Plugins.TryGet<EntityRecord>(record) is not { } entity) continue;
 			ExperiencePool += entity.Experience;

@@ -44,9 +44,9 @@ public sealed partial class Battle
         SetKillFlags();
         TallyRewards();
         State = CombatState.Victory;
-        Fade.Out(1f / 60);
+        Fade.Out(FadeOutPerTick);
 
-        if (Current != null && Rule?.QuietVictory != true) Write(CombatText(8));
+        if (Current != null && Rule?.QuietVictory != true) Write(CombatText(Victorious));
     }
 
     private bool EndRound()
@@ -94,7 +94,7 @@ public sealed partial class Battle
         }
         else
         {
-            Write(Line(combatant.Performing ? KeepsPerforming : 0, combatant));
+            Write(Line(combatant.Performing ? KeepsPerforming : BeginsAction, combatant));
         }
 
         combatant.SyncFromBody(this);

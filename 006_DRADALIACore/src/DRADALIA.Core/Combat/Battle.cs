@@ -151,7 +151,7 @@ public sealed partial class Battle : IMagicHost
     public bool Over { get => State is CombatState.Leave or CombatState.LeaveFled or CombatState.LeaveToScript; }
     public bool Fled => State == CombatState.LeaveFled;
 
-    private bool PauseDue => State is CombatState.Pause or CombatState.PauseRequested && _idle >= Cadence.Frames(2);
+    private bool PauseDue => State is CombatState.Pause or CombatState.PauseRequested && _idle >= Cadence.Frames(PauseFrames);
     public bool PausedFromTurn => State == CombatState.Pause;
 
     private readonly List<string> _problems = new();
@@ -356,7 +356,7 @@ public sealed partial class Battle : IMagicHost
                 StepDefeatWait();
                 break;
             case CombatState.Pause or CombatState.PauseRequested:
-                if (++_idle == Cadence.Frames(2))
+                if (++_idle == Cadence.Frames(PauseFrames))
                     Cue(new BattlePaused(PausedFromTurn, PausedFromTurn && CanFlee));
                 break;
             case CombatState.ShadowMerge:
@@ -415,12 +415,12 @@ public sealed partial class Battle : IMagicHost
     private void EnterDefeat()
     {
         State = CombatState.Defeat;
-        Fade.Out(1 / 60f);
+        Fade.Out(FadeOutPerTick);
     }
 
     private void StepDefeatWait()
     {
-        if (++_defeatWait >= Cadence.Frames(120)) EnterDefeat();
+        if (++_defeatWait >= Cadence.Frames(SparedFrames)) EnterDefeat();
     }
 
     private void StepVictory()
