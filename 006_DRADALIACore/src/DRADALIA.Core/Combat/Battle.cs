@@ -316,8 +316,8 @@ public sealed partial class Battle : IMagicHost
     /// them and the bodies still held, in slot order.</summary>
     private List<CrowdMember?> Crowd()
     {
-        foreach (var dier in _fading)
-            if (--dier.Fading == 0) Cue(new CombatantGone(dier, dier.Gone));
+        foreach (var fading in _fading)
+            if (--fading.Fading == 0) Cue(new CombatantGone(fading, fading.Gone));
         _fading.RemoveAll(c => c.Fading == 0);
         _crowd.Clear();
         _crowd.AddRange(_fading.Concat(Combatants.Where(c => !c.Freed)).OrderBy(c => c.Slot));

@@ -69,7 +69,7 @@ public sealed class EnemyAI
 		ai.Slots[6] = WornSpell(sheet.Equipment.Shield);
 
 		// Intelligence 15 or better picks the better style.
-		bool laws = sheet.Stats.Base(Stat.Intelligence) >= 15;
+		bool clever = sheet.Stats.Base(Stat.Intelligence) >= 15;
 
 		var weapon = sheet.Equipment.Weapon?.Item.Weapon;
 		if (weapon is null)
@@ -81,8 +81,8 @@ public sealed class EnemyAI
 		{
 			ai.Slots[7] = WornSpell(sheet.Equipment.Weapon);
 			bool hasSpells = ai.HasSpells;
-			if (weapon.Range == 0) { ai.Style = hasSpells ? (boss ? 9 : 6) : (laws ? 1 : 0); ai.Kind = hasSpells ? AiKind.Caster : AiKind.Melee; }
-			else { bool close = closeRange(weapon); ai.Style = hasSpells ? (boss ? 10 : close ? 8 : 7) : (close ? 4 : laws ? 3 : 2); ai.Kind = hasSpells ? AiKind.Caster : AiKind.Ranged; }
+			if (weapon.Range == 0) { ai.Style = hasSpells ? (boss ? 9 : 6) : (clever ? 1 : 0); ai.Kind = hasSpells ? AiKind.Caster : AiKind.Melee; }
+			else { bool close = closeRange(weapon); ai.Style = hasSpells ? (boss ? 10 : close ? 8 : 7) : (close ? 4 : clever ? 3 : 2); ai.Kind = hasSpells ? AiKind.Caster : AiKind.Ranged; }
 		}
 
 		ai.Wanted = ai.Kind;
