@@ -47,8 +47,8 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 		chance = (short)(chance + attacker.Stats.Modified(Stat.Dexterity));
 		chance = (short)(chance + attacker.Stats.Base(Stat.Level));
 		chance = (short)(chance + weapon.Hit);
-		chance = (short)(chance + 6 * attacker.Skills.Modified((SkillId)weapon.Class));
-		chance = (short)(chance + 2 * attacker.Skills.Modified((SkillId)DRADALIA.Core.Characters.Skill.Warrior));
+		chance = (short)(chance + 6 * attacker.Skills.Modified(weapon.Class));
+		chance = (short)(chance + 2 * attacker.Skills.Modified(DRADALIA.Core.Characters.Skill.Warrior));
 		if (distance > 6)
 		{
 			chance = (short)(chance - (distance - 5));
@@ -113,8 +113,8 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 		bool behind = IsBehind(a, t);
 		int chance = (ranged ? RangedChance(a, t, behind) : MeleeChance(a, t, behind));
 		int roll = combat.RollD(1, 100);
-		int over = DRADALIA.Core.Magic.Casting.AdjustRoll(roll, chance, a.Sheet.Skills.Modified((SkillId)DRADALIA.Core.Characters.Skill.Warrior), combat);
-		int skill = a.Sheet.Skills.Modified((SkillId)weapon.Class);
+		int over = DRADALIA.Core.Magic.Casting.AdjustRoll(roll, chance, a.Sheet.Skills.Modified(DRADALIA.Core.Characters.Skill.Warrior), combat);
+		int skill = a.Sheet.Skills.Modified(weapon.Class);
 		int points = ((skill >= 6) ? 5 : (byte)((8 - skill) * (8 - skill)));
 		AttackOutcome result = new AttackOutcome(chance, roll, over, 0, behind);
 		if (!result.Hit)
@@ -154,7 +154,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 		ushort roll = (ushort)Game.Random.Combat.RollD(count, 6);
 		int step = Party.SkillCheckStep((short)(chance - adjusted));
 		short total = (short)(roll + (step + a.Sheet.Stats.Base(Stat.Level) - Protection(t.Sheet, behind)));
-		total = (short)(total + a.Sheet.Skills.Modified((SkillId)DRADALIA.Core.Characters.Skill.Thief) * 2 * (behind ? 1 : 0));
+		total = (short)(total + a.Sheet.Skills.Modified(DRADALIA.Core.Characters.Skill.Thief) * 2 * (behind ? 1 : 0));
 		total = System.Math.Max((short)1, total);
 		total = (short)ApplyResistance(t, total, weapon.DamageType);
 		DRADALIA.Core.Magic.CastOutcome castOutcome = Strike(a, t);
@@ -199,7 +199,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 		int roll = Game.Random.Combat.RollD(1, 100);
 		if (roll <= (int)((float)points * 0.1f) % 256)
 		{
-			a.Sheet.Skills.Train((SkillId)weapon, 1);
+			a.Sheet.Skills.Train(weapon, 1);
 		}
 	}
 

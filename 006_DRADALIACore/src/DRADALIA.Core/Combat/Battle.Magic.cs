@@ -385,7 +385,7 @@ public sealed partial class Battle : IMagicHost
         var ability = ThrowChance(a, t, distance);
         var roll = Casting.AdjustRoll(rng.RollD(1, 100), ability,
             a.Sheet.Skills.Modified(Skill.Warrior), rng);
-        var skill = a.Sheet.Skills.Modified((SkillId)WeaponClass.Thrown);
+        var skill = a.Sheet.Skills.Modified(WeaponClass.Thrown);
         byte gap = skill >= 6 ? (byte)5 : (byte)((8 - skill) * (8 - skill));
         if (ability <= roll)
         {
@@ -416,7 +416,7 @@ public sealed partial class Battle : IMagicHost
         int ability = (short)(attacker.Stats.Modified(Stat.Intelligence)
                               + attacker.Stats.Modified(Stat.Dexterity)
                               + attacker.Stats.Base(Stat.Level));
-        ability = (short)(ability + attacker.Skills.Modified((SkillId)WeaponClass.Thrown) * 6
+        ability = (short)(ability + attacker.Skills.Modified(WeaponClass.Thrown) * 6
                           + attacker.Skills.Modified(Skill.Warrior) * 2 + 40);
         ability = (short)(ability - ((ShieldDefence(defender) >> 1 & 0xFF) + defender.Stats.Modified(Stat.Dexterity)
                                      + defender.Stats.Base(Stat.Level)));

@@ -95,7 +95,7 @@ public sealed partial class Battle : IMagicHost
     {
         List<CombatMenuRow> rows = [];
         Character sheet = c.Sheet;
-        int healer = sheet.Skills.Modified((SkillId)Skill.Healer);
+        int healer = sheet.Skills.Modified(Skill.Healer);
         int stamina = sheet.Stats.Modified(Stat.Stamina);
         CombatText? text = _rules.Text;
         if (healer != 0 && stamina >= Math.Max(1, 11 - healer))
@@ -125,7 +125,7 @@ public sealed partial class Battle : IMagicHost
                     null
                 )
             );
-        if (sheet.Skills.Modified((SkillId)Skill.Troubadour) != 0)
+        if (sheet.Skills.Modified(Skill.Troubadour) != 0)
             rows.Add(
                 new CombatMenuRow(
                     CombatMenuChoice.Perform,
@@ -677,7 +677,7 @@ public sealed partial class Battle : IMagicHost
     public static int ShieldDefence(Character c) =>
         (byte)(
             c.Equipment.ShieldDefense * c.Skills.Modified(SkillId.Shield)
-            + c.Skills.Modified((SkillId)Skill.Warrior)
+            + c.Skills.Modified(Skill.Warrior)
         );
 
     /// <summary>
@@ -686,7 +686,7 @@ public sealed partial class Battle : IMagicHost
     public static int Protection(Character c, bool behind)
     {
         int p = c.Protection + (c.Equipment.Armor?.Item.Armor?.Protection ?? 0)
-            + c.Skills.Modified((SkillId)Skill.Warrior) / 5
+            + c.Skills.Modified(Skill.Warrior) / 5
             + c.PotionProtection;
         p = p < 1 ? 0 : p & 0xff; // the guard saves a zero through
         if (!behind && c.Equipment.Shield?.Item.Armor is { } shield)
@@ -718,7 +718,7 @@ public sealed partial class Battle : IMagicHost
             + ca.Stats.Modified(Stat.Endurance)
             + ca.Stats.Base(Stat.Level)
         );
-        offence = (short)(offence + w.Hit + 6 * ca.Skills.Modified((SkillId)w.Class) + 2 * ca.Skills.Modified((SkillId)Skill.Warrior));
+        offence = (short)(offence + w.Hit + 6 * ca.Skills.Modified(w.Class) + 2 * ca.Skills.Modified(Skill.Warrior));
 
         bool immobilised = t.IsImmobilised;
         int defence = 2 * (immobilised ? 0 : ct.Stats.Modified(Stat.Dexterity))
@@ -727,7 +727,7 @@ public sealed partial class Battle : IMagicHost
         // Defence has no clamp of its own: the hit chance is a signed word
         // and wraps.
         short hit = (short)(offence - defence);
-        int chance = (short)((short)(hit + 20 * (behind ? 1 : 0)) + ca.Skills.Modified((SkillId)Skill.Thief) * 10);
+        int chance = (short)((short)(hit + 20 * (behind ? 1 : 0)) + ca.Skills.Modified(Skill.Thief) * 10);
         if (ct.Stats.Modified(Stat.Stamina) == 0)
             chance = (short)(int)(chance * 1.15f);
 

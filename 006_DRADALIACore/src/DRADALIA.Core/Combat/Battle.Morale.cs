@@ -121,7 +121,7 @@ public sealed partial class Battle : IMagicHost
 		}
 
 		int chance = Casting.Chance(character, level, Magic.Record.Chance, PartOfDay, ((IMagicHost)this).MoonPhase, TroubadourBonus, caster.Hostile);
-		int dice = Casting.AdjustRoll(Rng.RandomExtensions.RollD(random, 1, 100), chance, character.Skills.Modified((SkillId)Skill.Wizard), random);
+		int dice = Casting.AdjustRoll(Rng.RandomExtensions.RollD(random, 1, 100), chance, character.Skills.Modified(Skill.Wizard), random);
 		var known = source.Known;
 		int delta = known.Level >= 4 ? 3 : (byte)((5 - known.Level) * (5 - known.Level)); // casting.asm:865
 		bool success = dice < chance;
