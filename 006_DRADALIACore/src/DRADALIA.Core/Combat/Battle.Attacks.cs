@@ -62,25 +62,25 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 		int scaled = (short)(chance + 20 * (behind ? 1 : 0));
 		if (t.Moves == 0)
 		{
-			scaled = (short)(int)((float)scaled * 1.2f);
+			scaled = (short)(int)(scaled * 1.2f);
 		}
 		if (target.Stats.Modified(Stat.Stamina) == 0)
 		{
-			scaled = (short)(int)((float)scaled * 1.15f);
+			scaled = (short)(int)(scaled * 1.15f);
 		}
-		scaled = (short)(int)((float)scaled * (HeightDifference(a, t) * 0.05f + 1f));
+		scaled = (short)(int)(scaled * (HeightDifference(a, t) * 0.05f + 1f));
 		if (attacker.Stats.Modified(Stat.Stamina) == 0)
 		{
-			scaled = (short)(int)((float)scaled * 0.9f);
+			scaled = (short)(int)(scaled * 0.9f);
 		}
-		scaled = (short)(int)((float)scaled * (1f - Game.Weather.Intensity * 0.3f));
+		scaled = (short)(int)(scaled * (1f - Game.Weather.Intensity * 0.3f));
 		if (PartOfDay == PartOfDay.Night)
 		{
-			scaled = (short)(int)((float)scaled * 0.7f);
+			scaled = (short)(int)(scaled * 0.7f);
 		}
 		if (t.Moves != 0)
 		{
-			scaled = (short)(int)((float)scaled * 0.8f);
+			scaled = (short)(int)(scaled * 0.8f);
 		}
 		scaled = AspectScale(attacker, scaled);
 		scaled = DRADALIA.Core.Magic.Casting.TroubadourScale((short)scaled, TroubadourBonus, a.Hostile);
@@ -197,7 +197,7 @@ public sealed partial class Battle : DRADALIA.Core.Magic.IMagicHost
 	private void GainExperience(Combatant a, int points, DRADALIA.Plugins.Records.WeaponClass weapon)
 	{
 		int roll = Game.Random.Combat.RollD(1, 100);
-		if (roll <= (int)((float)points * 0.1f) % 256)
+		if (roll <= (int)(points * 0.1f) % 256)
 		{
 			a.Sheet.Skills.Train(weapon, 1);
 		}
