@@ -178,7 +178,7 @@ public sealed class Party(ItemCatalog items, FlagNetwork? flags = null)
 
     private int Against(Skill skill, IRandom random, Func<Character, int> bonus)
     {
-        Character? best = MostSkilled((SkillId)skill);
+        Character? best = MostSkilled(skill);
         if (best == null) return 0;
         int target = (ushort)bonus(best);
         return SkillCheckStep((short)(random.RollD(1, 100) - target));
@@ -195,7 +195,7 @@ public sealed class Party(ItemCatalog items, FlagNetwork? flags = null)
         {
             if (member.IsDead) continue;
             maxIntelligence = Math.Max(maxIntelligence, (byte)member.Stats.Modified(Stat.Intelligence));
-            skillSum += (byte)member.Skills.Modified((SkillId)skill);
+            skillSum += (byte)member.Skills.Modified(skill);
         }
 
         ushort target = (ushort)(maxIntelligence * 3 + skillSum * perLevel + extra);

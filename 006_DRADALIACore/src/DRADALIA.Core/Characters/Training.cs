@@ -93,7 +93,7 @@ public static class Training
         CharacterRules rules = student.Rules;
 
         // a student who can never learn Wizard learns no spell
-        if (student.Skills.Base((SkillId)Skill.Wizard) == -1)
+        if (student.Skills.Base(Skill.Wizard) == -1)
             return new TrainingQuote(TrainingRefusal.CantLearn, 0, 0);
 
         uint exp, gpPrice;

@@ -56,9 +56,9 @@ public static class Containers
 	/// <summary>The harvest share: the best Ranger's Intelligence plus seven times his Ranger skill, times a D100 percentage, held between 0 and 1.</summary>
 	public static float HarvestShare(Party party, IRandom random)
 	{
-		var farmer = party.MostSkilled((SkillId)Skill.Ranger);
+		var farmer = party.MostSkilled(Skill.Ranger);
 		if (farmer is null) return 0;
-		float share = farmer.Stats.Modified(Stat.Intelligence) + (farmer.Skills.Modified((SkillId)Skill.Ranger) * 7);
+		float share = farmer.Stats.Modified(Stat.Intelligence) + (farmer.Skills.Modified(Skill.Ranger) * 7);
 		float roll = random.RollD(1, 100);
 		share *= roll / 100;
 		return share < 1 ? share < 0 ? 0 : share : 1;
@@ -81,11 +81,11 @@ public static class Containers
 	/// </summary>
 	public static LockResult PickLock(Party party, int level)
 	{
-		var thief = party.MostSkilled((SkillId)Skill.Thief);
+		var thief = party.MostSkilled(Skill.Thief);
 		if (thief is null) return LockResult.NoOne;
 		if (level >= 10) return LockResult.FarBeyond;
 
-		int rating = Math.Min(thief.Skills.Modified((SkillId)Skill.Thief), 10);
+		int rating = Math.Min(thief.Skills.Modified(Skill.Thief), 10);
 
 		// the lock beyond his rating: how far beyond
 		if (rating - 1 < level)
@@ -114,7 +114,7 @@ public static class Containers
 		int graded = 0;
 		foreach (var bearer in party.Members)
 		{
-			int rating = bearer.Skills.Modified((SkillId)Skill.Mechanic);
+			int rating = bearer.Skills.Modified(Skill.Mechanic);
 			int sore = Math.Max(10 - rating, 1);     // the fatigue fee
 			if (graded >= rating || sore > bearer.Stats.Modified(Stat.Stamina)) continue;
 

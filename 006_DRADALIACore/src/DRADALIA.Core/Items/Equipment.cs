@@ -84,7 +84,7 @@ public sealed class Equipment
             return EquipRefusal.CantUse;
         if (_owner.Stats.Base(Stat.Strength) < armament.RequiredStrength)
             return EquipRefusal.NeedsStrength;
-        if (_owner.Skills.Modified((SkillId)armament.Class) == 0)
+        if (_owner.Skills.Modified(armament.Class) == 0)
             return EquipRefusal.CantUse;
         return _owner.SoleWeapon is { } essential && essential != weapon.Id
             ? EquipRefusal.Fixed : EquipRefusal.None;

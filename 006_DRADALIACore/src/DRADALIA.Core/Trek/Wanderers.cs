@@ -50,9 +50,9 @@ public readonly record struct NoticeRanges(float Walking, float Sneak)
     /// <summary>The factor the player's stealth puts on the sneaking ranges; 0 when no one in the party is found.</summary>
     public static float SneakFor(Party? party)
     {
-        var skilled = party?.MostSkilled((SkillId)Skill.Stealth);
+        var skilled = party?.MostSkilled(Skill.Stealth);
         return skilled is null ? 0f
-            : 1f - MathF.Min(skilled.Skills.Modified((SkillId)Skill.Stealth) / 10f, 1f) * 0.8f;
+            : 1f - MathF.Min(skilled.Skills.Modified(Skill.Stealth) / 10f, 1f) * 0.8f;
     }
 }
 
