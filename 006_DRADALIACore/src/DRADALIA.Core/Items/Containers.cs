@@ -70,8 +70,7 @@ public static class Containers
 		float grown = count;
 		grown *= share;
 		byte whole = (byte)(uint)grown;
-		int amount = whole != 0 ? whole : 1;
-		return amount;
+		return whole != 0 ? whole : 1;
 	}
 
 	/// <summary>

@@ -69,8 +69,7 @@ public sealed class ScriptOps(
             if (keptChecks is not null) keptChecks[skill] = number;
         }
         // When the flag is set, the check is rolled at random instead.
-        int used = _randomSkillChecks is { } handle && flags.Get(handle) ? random.Range(0, 21) : number;
-        return used;
+        return _randomSkillChecks is { } handle && flags.Get(handle) ? random.Range(0, 21) : number;
     }
 
     /// <summary>One effect. False when it could not happen, which ends the conversation.</summary>
