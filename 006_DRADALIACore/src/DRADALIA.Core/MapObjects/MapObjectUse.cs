@@ -575,7 +575,7 @@ public sealed class MapObjectUse
 
 	private void PickLock(LoadedMap map, MapObject o, int level)
 	{
-		Character lock_ = Party.MostSkilled(Skill.Thief);
+		Character thief = Party.MostSkilled(Skill.Thief);
 
 		LockResult tried = o is ContainerObject
 			? map.Container(o.Index).PickLock(Party)
@@ -586,22 +586,22 @@ public sealed class MapObjectUse
 		switch (tried)
 		{
 			case LockResult.Picked:
-				message = _text.Format(453, lock_.Name);
+				message = _text.Format(453, thief.Name);
 				break;
 			case LockResult.NoOne:
 				message = _text[447];
 				break;
 			case LockResult.TooTired:
-				message = _text.Format(452, lock_.Name);
+				message = _text.Format(452, thief.Name);
 				break;
 			case LockResult.Try:
-				message = _text.Format(451, _text[449], lock_.Name);
+				message = _text.Format(451, _text[449], thief.Name);
 				break;
 			case LockResult.Pick:
-				message = _text.Format(451, _text[450], lock_.Name);
+				message = _text.Format(451, _text[450], thief.Name);
 				break;
 			default:
-				message = _text.Format(451, _text[448], lock_.Name);
+				message = _text.Format(451, _text[448], thief.Name);
 				break;
 		}
 
