@@ -49,7 +49,7 @@ public sealed class ActiveEffect
     /// <summary>How much each effect is currently doing, in its own type's unit.</summary>
     internal int[] Amounts { get; }
 
-    /// <summary>How much a stat drain last took out.</summary>
+    /// <summary>Which stat a stat drain last took from; how much it took is in <see cref="Amounts"/>.</summary>
     internal int DrainedStat { get; set; }
 
     /// <summary>Move a timer towards expiry. True when the timer was already used up; `Never` does not
