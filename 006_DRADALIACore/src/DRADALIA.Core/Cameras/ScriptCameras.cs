@@ -21,14 +21,14 @@ public sealed class ScriptCameras
     private readonly Running?[] _slots = new Running[Most + 1];
     private readonly int[] _free = [0, 1, 2, 3, 4, 5, 6, 7];
     private int _count;
-    private int _counter0;
-    private int _counter1;
+    private int _weight;
+    private int _lastWeight;
 
     /// <summary>Current moves, 0-7.</summary>
     public int Count => _count;
 
     /// <summary>True while the previous step ran a move or one was started since.</summary>
-    public bool Busy => _counter1 != 0;
+    public bool Busy => _lastWeight != 0;
 
     public ScriptCameras()
     {
@@ -41,21 +41,21 @@ public sealed class ScriptCameras
         if (_count == Most) return false;
         int slot = _free[_count++];
         _slots[slot] = new Running(new(flags, point, new(0, 0, ticks)), focus, ticks);
-        _counter0++;
-        _counter1++;
+        _weight++;
+        _lastWeight++;
         return true;
     }
 
     /// <summary>Steps every running move and frees the slots whose ticks have run out.</summary>
     public void Step(FollowCamera camera, long tick)
     {
-        _counter1 = _counter0;
-        _counter0 = 0;
+        _lastWeight = _weight;
+        _weight = 0;
         for (int i = 0; i < _slots.Length; i++)
         {
             Running? slot = _slots[i];
             if (slot is null) continue;
-            _counter0 += ((int)slot.Move.Flags & (int)Moves) != 0 ? 2 : 1;
+            _weight += ((int)slot.Move.Flags & (int)Moves) != 0 ? 2 : 1;
             slot.Move.Step(camera, slot.Focus, 0.5f, tick, true);
             if (--slot.Ticks < 1) Free(i);
         }
@@ -66,7 +66,7 @@ public sealed class ScriptCameras
     {
         for (int i = 0; i < _slots.Length; i++)
             if (_slots[i] is not null) Free(i);
-        _counter0 = _counter1 = 0;
+        _weight = _lastWeight = 0;
     }
 
     private void Free(int slot)
