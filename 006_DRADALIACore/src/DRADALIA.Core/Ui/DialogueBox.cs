@@ -150,13 +150,13 @@ public sealed class DialogueBox(TextLayout font, int borderWidth, int borderHeig
 		var window = _choicesAlone ? player : page.Line.Speaker;
 
 		// Content moves to the same frame.
-		var portraitX = BorderX + frameX;
+		var borderX = BorderX + frameX;
 		var borderY = _borderY + frameY;
-		var textX = Margin + frameX;
-		var textTopY = _borderY + 6 + frameY;
+		var portraitX = Margin + frameX;
+		var portraitY = _borderY + 6 + frameY;
 		var shiftedLine = lineBlock is null ? null : Shift(lineBlock, frameX, frameY);
 		IReadOnlyList<TextBlock> shiftedChoices = [.. choiceBlocks.Select(c => Shift(c, frameX, frameY))];
-		return Layout = new DialogueBoxLayout(placed, window, portraitX, borderY, textX, textTopY, shiftedLine, shiftedChoices, Highlight);
+		return Layout = new DialogueBoxLayout(placed, window, borderX, borderY, portraitX, portraitY, shiftedLine, shiftedChoices, Highlight);
 	}
 
 	// Moves a block and its bounds by the frame origin.
