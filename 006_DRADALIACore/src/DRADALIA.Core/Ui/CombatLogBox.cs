@@ -30,7 +30,7 @@ public static class CombatLogBox
     {
         var left = (screenWidth - 320) / 2;
         var top = screenHeight - 240;
-        var panel = new ScreenRect(left + 16, top + 180, left + 320 - 16, top + 240 - 12);
+        var panel = new ScreenRect(left + 16, top + Top, left + 320 - 16, top + 240 - 12);
         return new CombatLogBoxLayout(
             new FeatheredPanel(panel, 10, 12, 16, 16),
             new TextBlock(text, left + TextLeft, top + TextTop,

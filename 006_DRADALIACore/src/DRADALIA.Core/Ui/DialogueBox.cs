@@ -153,7 +153,7 @@ public sealed class DialogueBox(TextLayout font, int borderWidth, int borderHeig
 		var borderX = BorderX + frameX;
 		var borderY = _borderY + frameY;
 		var portraitX = Margin + frameX;
-		var portraitY = _borderY + 6 + frameY;
+		var portraitY = _borderY + PortraitInset + frameY;
 		var shiftedLine = lineBlock is null ? null : Shift(lineBlock, frameX, frameY);
 		IReadOnlyList<TextBlock> shiftedChoices = [.. choiceBlocks.Select(c => Shift(c, frameX, frameY))];
 		return Layout = new DialogueBoxLayout(placed, window, borderX, borderY, portraitX, portraitY, shiftedLine, shiftedChoices, Highlight);
