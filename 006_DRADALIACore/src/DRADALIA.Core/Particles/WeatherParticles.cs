@@ -362,7 +362,7 @@ public sealed class WeatherParticles : IPrecipitationEmitters
 
             // The ray that finds the surface from the drop's own position, along the fall.
             if (_owner._world() is not { } world
-                || !world.Raycast(p.Position - falling * 5, p.Position + falling * 5,
+                || !world.Raycast(p.Position - falling * LandingReach, p.Position + falling * LandingReach,
                     out var ground, out var under, out var inWater, _owner._part()) || Splashes is not { } splashes)
                 return;
 

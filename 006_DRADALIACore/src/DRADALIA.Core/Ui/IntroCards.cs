@@ -23,7 +23,7 @@ public sealed class IntroCards(bool skippable)
 	public static readonly RecordId NintendoLogo = RecordId.Hex("scene", 0x25A8);
 	public static readonly IReadOnlyList<int> LegalBreaks = [1, 3, 7];
 	public static readonly IReadOnlyList<(IntroCard Card, int Ticks)> Cards = [(IntroCard.ExpansionPak, 30), (IntroCard.Legal, 120), (IntroCard.Nintendo, 120), (IntroCard.Thq, 120), (IntroCard.H2o, 120)];
-	public static readonly int Ticks = Cards.Sum(c => 17 + c.Ticks + 36);
+	public static readonly int Ticks = Cards.Sum(c => 17 + c.Ticks + DarkTicks);
 	private int _index;
 	private Phase _phase;
 	private int _ticks;
