@@ -14,7 +14,7 @@ public readonly record struct BorgListing(int Index, BorgType Type, BorgCompress
 public enum BorgCompression : short
 {
     None = 0,
-    Lz01x = 1,
+    Lzo1x = 1,
     Lzb = 2,
 }
 
