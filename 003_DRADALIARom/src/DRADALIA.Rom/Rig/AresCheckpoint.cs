@@ -248,42 +248,42 @@ public sealed class AresCheckpoint
 
    CheckpointCharacter ReadSheet(uint sheet)
    {
-      var placacities = ReadWord(sheet + 20);
-      var equipped = ReadWord(sheet + 24);
-      var pending = ReadWord(sheet + 28);
-      var attacks = ReadWord(sheet + 44);
+      var exp = ReadWord(sheet + 20);
+      var stats = ReadWord(sheet + 24);
+      var skills = ReadWord(sheet + 28);
+      var spellBook = ReadWord(sheet + 44);
 
-      var targets = new List<(ushort Id, int Frame)>();
-      uint terrainPointer = default;
+      var spells = new List<(ushort Id, int Level)>();
+      uint spellArray = default;
 
-      if (InRam(attacks) && InRam(terrainPointer = ReadWord(attacks)))
+      if (InRam(spellBook) && InRam(spellArray = ReadWord(spellBook)))
       {
-         for (uint i = 0; i < ReadByte(attacks + 4); i++)
+         for (uint i = 0; i < ReadByte(spellBook + 4); i++)
          {
-            var pointer = ReadWord(terrainPointer + (i * 4));
+            var pointer = ReadWord(spellArray + (i * 4));
 
             if (InRam(pointer))
-               targets.Add(((ushort)((ReadByte(pointer) << 8) | ReadByte(pointer + 1)), ReadByte(pointer + 20)));
+               spells.Add(((ushort)((ReadByte(pointer) << 8) | ReadByte(pointer + 1)), ReadByte(pointer + 20)));
          }
       }
 
-      var write = ReadWord(sheet + 32);
+      var worn = ReadWord(sheet + 32);
       var gear = ReadWord(sheet + 40);
       var slots = InRam(gear) ? ReadWord(gear) : 0;
 
       var character = new CheckpointCharacter(
          (ushort)((ReadByte(sheet) << 8) | ReadByte(sheet + 1)),
-         Bytes(equipped, 7), Signed(equipped + 7, 7), Bytes(equipped + 14, 7), Signed(equipped + 21, 7),
-         Signed(pending, 24), Signed(pending + 24, 24),
-         ReadWord(placacities + 4), ReadWord(placacities + 8), ReadByte(placacities + 1),
-         ReadByte(placacities + 2), ReadByte(placacities + 3), ReadByte(placacities + 12),
-         targets)
+         Bytes(stats, 7), Signed(stats + 7, 7), Bytes(stats + 14, 7), Signed(stats + 21, 7),
+         Signed(skills, 24), Signed(skills + 24, 24),
+         ReadWord(exp + 4), ReadWord(exp + 8), ReadByte(exp + 1),
+         ReadByte(exp + 2), ReadByte(exp + 3), ReadByte(exp + 12),
+         spells)
       {
          Weapon = OptionalItem(ReadWord(sheet + 36))
       };
 
-      character.Armor = InRam(write) ? OptionalItem(ReadWord(write)) : null;
-      character.Shield = InRam(write) ? OptionalItem(ReadWord(write + 4)) : null;
+      character.Armor = InRam(worn) ? OptionalItem(ReadWord(worn)) : null;
+      character.Shield = InRam(worn) ? OptionalItem(ReadWord(worn + 4)) : null;
 
       character.Gear = InRam(slots) ? [.. Enumerable.Range(0, 12).Select(i => OptionalItem(ReadWord(slots + (uint)(i * 4)))!)] : [];
       character.GearCount = InRam(gear) ? ReadByte(gear + 4) : 0;
