@@ -155,9 +155,9 @@ public sealed class AresCheckpoint
       var chart = WhichBuild().VoxelChart;
       var memories = new List<CheckpointMemory>();
 
-      for (uint i = 0; i < 19; i++)
+      for (uint i = 0; i < ChartEntries; i++)
       {
-         var at = chart + (i * 12);
+         var at = chart + (i * ChartEntrySize);
 
          if (ReadByte(at + 2) != 0)
             memories.Add(new((short)Half(at), ReadByte(at + 3), ReadByte(at + 4), ReadByte(at + 5), ReadByte(at + 6), ReadByte(at + 7), ReadWord(at + 8)));
@@ -181,9 +181,9 @@ public sealed class AresCheckpoint
          var array = ReadWord(FindParty() + 16);
          var kept = new List<CheckpointStack>();
 
-         for (uint slot = 0; slot < 252; slot++)
+         for (uint slot = 0; slot < InventorySlots; slot++)
          {
-            var at = array + 4 + (slot * 24);
+            var at = array + 4 + (slot * InventoryEntrySize);
             var tally = ReadWord(at + 20);
 
             if (tally is > 0 and < 0x8000_0000)
