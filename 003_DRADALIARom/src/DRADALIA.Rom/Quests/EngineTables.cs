@@ -63,12 +63,12 @@ public sealed record EngineTables(
         }
 
         var endings = new Dictionary<int, ScriptEnding>();
-        var data3 = rom.Table(CodeTable.ScriptEndings);
+        var endingData = rom.Table(CodeTable.ScriptEndings);
         for (int p = 0; ; p += 8)
         {
-            var script = (int)Be.U32(data3, p);
+            var script = (int)Be.U32(endingData, p);
             if (script == -1) break;
-            var ending = Be.U16(data3, p + 6);
+            var ending = Be.U16(endingData, p + 6);
             endings.Add(script, Enum.IsDefined((ScriptEnding)ending)
                 ? (ScriptEnding)ending
                 : throw new InvalidDataException($"Script {script} has an unknown ending, {ending}."));
