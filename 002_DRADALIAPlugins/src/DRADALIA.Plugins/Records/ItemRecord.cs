@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Spells = DRADALIA.Plugins.Records;
 
 namespace DRADALIA.Plugins.Records;
 
@@ -27,10 +26,10 @@ public sealed record ItemRecord
         KeyItemFlags? KeyItem = null,
         string?       Description = null,
         RecordId?     Model = null,
-        IReadOnlyList<Spells.Effect>? Effects = null,
-        Spells.EffectDuration?        Duration = null,
-        Spells.MagicVisuals?          Visuals = null,
-        Spells.PotionUse?             Use = null)
+        IReadOnlyList<Effect>? Effects = null,
+        EffectDuration?        Duration = null,
+        MagicVisuals?          Visuals = null,
+        PotionUse?             Use = null)
     {
         this.Id = Id;
         this.Name = Name;
@@ -70,13 +69,13 @@ public sealed record ItemRecord
     /// <summary>Optional world device id; null when absent.</summary>
     public RecordId?     Model                { get; init; }
     /// <summary>Parsed spell effects; null when absent.</summary>
-    public IReadOnlyList<Spells.Effect>? Effects { get; init; }
+    public IReadOnlyList<Effect>? Effects { get; init; }
     /// <summary>Effect timing; null when absent.</summary>
-    public Spells.EffectDuration?        Duration { get; init; }
+    public EffectDuration?        Duration { get; init; }
     /// <summary>VFX references; null when absent.</summary>
-    public Spells.MagicVisuals?          Visuals  { get; init; }
+    public MagicVisuals?          Visuals  { get; init; }
     /// <summary>Potion magnitude; null when absent.</summary>
-    public Spells.PotionUse?             Use      { get; init; }
+    public PotionUse?             Use      { get; init; }
 
     public void Deconstruct(
         out RecordId  Id,
@@ -94,10 +93,10 @@ public sealed record ItemRecord
         out KeyItemFlags? KeyItem,
         out string?       Description,
         out RecordId?     Model,
-        out IReadOnlyList<Spells.Effect>? Effects,
-        out Spells.EffectDuration?        Duration,
-        out Spells.MagicVisuals?          Visuals,
-        out Spells.PotionUse?             Use)
+        out IReadOnlyList<Effect>? Effects,
+        out EffectDuration?        Duration,
+        out MagicVisuals?          Visuals,
+        out PotionUse?             Use)
     {
         Id = this.Id;
         Name = this.Name;
