@@ -24,8 +24,8 @@ public sealed record Minimaps(IReadOnlyList<IReadOnlyList<RomMinimapSection>> Se
             var list = CodeSegment.At(rom, p);
             var secs = new List<RomMinimapSection>();
             for (int j = 0; Be.U16(list, j + 4) != 0; j += SectionSize)
-                secs.Add(new((int)Be.U16(list, j), (int)Be.U16(list, j + 2), (int)Be.U16(list, j + 4), Be.U16(list, j + 6) != 0,
-                    (int)Be.U16(list, j + 8), (int)Be.U16(list, j + 10), (int)Be.U16(list, j + 12)));
+                secs.Add(new(Be.U16(list, j), Be.U16(list, j + 2), Be.U16(list, j + 4), Be.U16(list, j + 6) != 0,
+                    Be.U16(list, j + 8), Be.U16(list, j + 10), Be.U16(list, j + 12)));
             sections.Add(secs);
         }
 
@@ -49,7 +49,7 @@ public static class ParticleTextures
     public static IReadOnlyList<int?> Read(RomImage rom)
     {
         var list = new List<int?>();
-        list.AddRange(Be.S32s(rom.Table(CodeTable.ParticleTextures)).Select(i => i < 0 ? (int?)null : (int)i));
+        list.AddRange(Be.S32s(rom.Table(CodeTable.ParticleTextures)).Select(i => i < 0 ? (int?)null : i));
         return [.. list];
     }
 }
