@@ -12,13 +12,10 @@ using DRADALIA.Plugins.Assets;
 
 namespace DRADALIA.Views;
 
-/// @docs
 /// Godot-bound renderers, one per display domain: viewports and asset folders built
 /// from the headless domain's data participate in the live tree as Godot nodes.
 
-/// @docs
 /// Decodes the game's PNG assets into Godot textures.
-/// @slice godot
 public static class Png
 {
     /// A decoded game PNG as a Godot image, or null when the file is no valid PNG.
@@ -41,7 +38,6 @@ public static class Png
     }
 }
 
-/// @docs
 /// The running set's texture scrolls, per scene: the UV offsets a scene's own animations
 /// move its materials through, re-captured per instance so concurrent copies of one scene
 /// scroll independently and reproduce the recording from a fresh start.
@@ -147,7 +143,6 @@ public sealed class TextureScrolls
     }
 }
 
-/// @docs
 /// One running scene instance's texture scrolls, driven with its animation player.
 public sealed class ScrollingScene
 {
@@ -173,7 +168,6 @@ public sealed class ScrollingScene
     }
 }
 
-/// @docs
 /// The running set's animation tracks, per scene: a scene's own animations read with its
 /// animation player rather than the bright-rate retiming the cutscene pipeline applies.
 /// Translation/rotation/scale tracks come from the scene resource when it carries any;
@@ -192,7 +186,6 @@ public static class TransformTracks
     private static readonly ConditionalWeakTable<Animation, List<Posed>> Posing =
         new ConditionalWeakTable<Animation, List<Posed>>();
 
-    /// @docs
     /// Node3D rotations the scene gave up on because they were never anything but
     /// degenerate: the base keeps the node's last good rotation, as N64 graphics
     /// microcodes skip degenerate rotation writes and keep the current loaded matrix,
@@ -324,7 +317,6 @@ public static class TransformTracks
     }
 }
 
-/// @docs
 /// The framework's UI images as Godot textures, decoded once per image for the whole
 /// running set.
 public sealed class UiImages
