@@ -33,8 +33,7 @@ public sealed class MenuStick
     {
         get
         {
-            var menu = (this.Situation == Situation.Menus) ? InputBindings.Menu : this.Situation.HasFlag(Situation.Combat) ? InputBindings.Target : [];
-            return menu;
+            return (this.Situation == Situation.Menus) ? InputBindings.Menu : this.Situation.HasFlag(Situation.Combat) ? InputBindings.Target : [];
         }
     }
     public void Track(InputEvent e)
