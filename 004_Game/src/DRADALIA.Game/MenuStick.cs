@@ -64,7 +64,7 @@ public sealed class MenuStick
         if (!motion.IsAction(action))
             return;
 
-        var release = _held.Contains(action) ? 0.50f : Press;
+        var release = _held.Contains(action) ? Release : Press;
         if (!motion.IsActionPressed(action) || Math.Abs(motion.AxisValue) < release)
         {
             if (!_held.Remove(action))
