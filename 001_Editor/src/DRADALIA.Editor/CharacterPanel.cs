@@ -161,7 +161,7 @@ public partial class CharacterPanel : PagePanel
             .Distinct().ToList();
         if (spells.Count == 0)
         {
-            Line(c.Skills.CanLearn((SkillId)Skill.Wizard) ? "None." : "None, and it can't learn Wizard, so it can learn no spells.", Dim);
+            Line(c.Skills.CanLearn(Skill.Wizard) ? "None." : "None, and it can't learn Wizard, so it can learn no spells.", Dim);
         }
         else
         {
