@@ -8,7 +8,7 @@ using System.Numerics;
 
 namespace DRADALIA.Rom.Import;
 
-// 16. scene & 22. texture & 23. image — Models, materials, maps, and images
+// scene & texture & image — Models, materials, maps, and images
 internal static class GraphicsImporter
 {
     internal const int ExplosionSlot = 2;
@@ -56,9 +56,9 @@ internal static class GraphicsImporter
     {
         var archive = ctx.Archive;
 
-        // 20. actor — The engine's autonomous objects and their specification's lifecycle
+        // actor — The engine's autonomous objects and their specification's lifecycle
         ctx.Report("Actors");
-        // The code's own list of actors constructed with musculoskeletal animation (§65)
+        // The code's own list of actors constructed with musculoskeletal animation
         var musculoskeletal = ActorTables.ReadAlwaysAnimated(ctx.Rom).ToHashSet();
         var actorRecords = new List<ActorRecord>();
         foreach (var i in archive.Listings.Where(l => l.Type == BorgType.Actor).Select(l => l.Index).Order())
@@ -73,14 +73,14 @@ internal static class GraphicsImporter
                     [.. s.Branches.Select(b => new ActorBranch(
                         (int)b.Request, (int)b.Chance, b.Interrupts, b.State))]))],
                 i == AlaronActor
-                    ? new(RecordId.Hex("scene", AlaronHead), 3) : null, // 3.6 — Appearance overlays
+                    ? new(RecordId.Hex("scene", AlaronHead), 3) : null, // Appearance overlays
                 musculoskeletal.Contains(i)));
         }
         if (musculoskeletal.Count(i => actorRecords.Any(a => a.Id == RecordId.Hex("actor", i))) != musculoskeletal.Count)
             throw new InvalidDataException($"The code's always-animated list names an actor that isn't a Borg7 in the archive.");
         ctx.WriteRecords("actors.json", actorRecords);
 
-        // 15. animation & 16. scene & 22. texture & 23. image — Models, materials, maps, and images
+        // animation & scene & texture & image — Models, materials, maps, and images
         ctx.Report("Scenes");
 
         // Every animation, grouped by the scene it moves
@@ -117,14 +117,14 @@ internal static class GraphicsImporter
         // The explosion record, with its texture taken from the particle slots
         ctx.WriteRecords("explosion.json", new[] { Explosion(particleTextures) });
 
-        // 22. texture — Decoded textures
+        // texture — Decoded textures
         ctx.Report("Textures");
         var textures = archive.Listings.Where(l => l.Type == BorgType.Texture).Select(l => l.Index).ToList();
         Parallel.ForEach(textures, index =>
             ctx.WriteAsset(RecordId.Hex("texture", index), "png",
                 Png.Encode(Borg1Texture.Parse(archive.Read(index)).Decode(0))));
 
-        // 23. image — HUD art (§16)
+        // image — HUD art
         ctx.Report("Images");
         var images = archive.Listings.Where(l => l.Type == BorgType.UiImage).Select(l => l.Index).ToList();
         Parallel.ForEach(images, index =>
