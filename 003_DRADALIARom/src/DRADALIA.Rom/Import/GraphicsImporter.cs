@@ -59,7 +59,7 @@ internal static class GraphicsImporter
         // actor — The engine's autonomous objects and their specification's lifecycle
         ctx.Report("Actors");
         // The code's own list of actors constructed with musculoskeletal animation
-        var musculoskeletal = ActorTables.ReadAlwaysAnimated(ctx.Rom).ToHashSet();
+        var alwaysAnimated = ActorTables.ReadAlwaysAnimated(ctx.Rom).ToHashSet();
         var actorRecords = new List<ActorRecord>();
         foreach (var i in archive.Listings.Where(l => l.Type == BorgType.Actor).Select(l => l.Index).Order())
         {
@@ -74,9 +74,9 @@ internal static class GraphicsImporter
                         (int)b.Request, (int)b.Chance, b.Interrupts, b.State))]))],
                 i == AlaronActor
                     ? new(RecordId.Hex("scene", AlaronHead), 3) : null, // Appearance overlays
-                musculoskeletal.Contains(i)));
+                alwaysAnimated.Contains(i)));
         }
-        if (musculoskeletal.Count(i => actorRecords.Any(a => a.Id == RecordId.Hex("actor", i))) != musculoskeletal.Count)
+        if (alwaysAnimated.Count(i => actorRecords.Any(a => a.Id == RecordId.Hex("actor", i))) != alwaysAnimated.Count)
             throw new InvalidDataException($"The code's always-animated list names an actor that isn't a Borg7 in the archive.");
         ctx.WriteRecords("actors.json", actorRecords);
 
