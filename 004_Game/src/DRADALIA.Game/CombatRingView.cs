@@ -21,7 +21,7 @@ public partial class CombatRingView : Node3D
 	{
 		Name = "Ring";
 
-		for (int i = 0; i < 20; i++)
+		for (int i = 0; i < CombatMarkers.Pool; i++)
 		{
 			Node3D node = models.Instantiate(CombatMarkers.Scene);
 			if (node is null)
