@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Runtime.CompilerServices;
 using Godot;
-using Vectors = DRADALIA.Views.Vectors;
 
 namespace DRADALIA.Views
 {
