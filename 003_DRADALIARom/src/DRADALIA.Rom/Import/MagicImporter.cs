@@ -195,7 +195,7 @@ internal static class MagicImporter
         RecordId zombie = EntityAt(tables, 190, 614);
         RecordId skeleton = EntityAt(tables, 182, 652);
         RecordId[] own = [undead];
-        RecordId[] stats = [Stat(0), Stat(1), Stat(2), Stat(4)]; // Intelligence, Willpower, Dex, Strength
+        RecordId[] stats = [Stat(Intelligence), Stat(Willpower), Stat(Dexterity), Stat(Strength)]; // Intelligence, Willpower, Dex, Strength
 
         return
         [
@@ -204,24 +204,24 @@ internal static class MagicImporter
             F(824, "Remove Poison", 83, [new CureEffect([Spell(818)], BeatsMargin: true)]),
             F(768, "Air Shield", 61, [Protection()], Lasting),
             F(769, "Control Elem", 84, [new CharmEffect()], Lasting, Resisted.Always, new TargetFilter(PartyKinds, null)),
-            F(770, "Debilitation", 31, [Boost(4, -2)], Lasting, Resisted.Always),
+            F(770, "Debilitation", 31, [Boost(Strength, -2)], Lasting, Resisted.Always),
             F(771, "Dragon Flames", 12, [Damage(2, Element.Fire)], resisted: Resisted.Always),
             F(772, "Earth Smite", 13, [Damage(4, Element.Earth)], resisted: Resisted.Always),
             F(773, "Fireball", 14, [new DamageEffect(Magnitude.Per(1), [Element.Fire])], resisted: Resisted.Always, area: true),
             F(774, "Lightning", 11, [Damage(2, Element.Air)], resisted: Resisted.Always),
-            F(776, "Strength", 51, [Boost(4, 2)], Lasting),
+            F(776, "Strength", 51, [Boost(Strength, 2)], Lasting),
             F(777, "Wind", 12, [new DamageEffect(Magnitude.Fixed(2), [Element.Air]) { For = EffectFor.Any }, new StaminaEffect(Magnitude.Per(2), false, false, true) { For = EffectFor.Caster }, new WeatherEffect(0, null) { For = EffectFor.Caster }], Lasting, Resisted.Opponents),
             F(826, "Teleportation", 0, [new TeleportEffect()]),
-            F(823, "Brilliance", 53, [Boost(0, 2)], Lasting),
-            F(822, "Stupidity", 33, [Boost(0, -2)], Lasting, Resisted.Always),
+            F(823, "Brilliance", 53, [Boost(Intelligence, 2)], Lasting),
+            F(822, "Stupidity", 33, [Boost(Intelligence, -2)], Lasting, Resisted.Always),
             F(778, "Banishing", 82, [new BanishEffect()], resisted: Resisted.Always, filter: new TargetFilter(PartyKinds, null)),
             F(780, "Charming", 84, [new CharmEffect()], Lasting, Resisted.Always, new TargetFilter(null, [EntityCategory.Undead])),
             F(781, "Control Marquis", 0, [new CharmEffect()], Lasting, Resisted.Always, new TargetFilter([marquis], null)),
             F(783, "Detecting Traps", 0, []),
-            F(784, "Endurance", 52, [Boost(3, 2)], Lasting),
+            F(784, "Endurance", 52, [Boost(Endurance, 2)], Lasting),
             F(785, "Opening", 0, []),
             F(786, "Sense Aura", 0, [new SenseAuraEffect()], resisted: Resisted.Always),
-            F(787, "Weakness", 32, [Boost(3, -2)], Lasting, Resisted.Always),
+            F(787, "Weakness", 32, [Boost(Endurance, -2)], Lasting, Resisted.Always),
             F(831, "Cheat Death", 82, [new CheatDeathEffect()], Lasting),
             F(827, "Acid Bolt", 22, [DamagePerRound(1)], Lasting, Resisted.Always),
             F(820, "Aura of Death", 0, [new MoraleEffect(Magnitude.Per(-1))], Lasting, Resisted.Always),
@@ -230,8 +230,8 @@ internal static class MagicImporter
             F(789, "Crushing Death", 13, [Damage(4)], resisted: Resisted.Always),
             F(790, "Darkness", 85, [new PartOfDayEffect(Night: true)], Lasting),
             F(791, "Haste", 73, [new FieldRadiusEffect(Magnitude.Per(1))], Lasting),
-            F(792, "Exhaustion", 34, [Boost(5, -2)], Lasting, Resisted.Always),
-            F(793, "Stamina", 54, [Boost(5, 2)], Lasting),
+            F(792, "Exhaustion", 34, [Boost(Stamina, -2)], Lasting, Resisted.Always),
+            F(793, "Stamina", 54, [Boost(Stamina, 2)], Lasting),
             F(794, "Tap Stamina", 55, [new StaminaEffect(Magnitude.Per(-2)), new StaminaEffect(Magnitude.Per(2), ToCaster: true)], Lasting, Resisted.Always),
             F(795, "Wall Of Bones", 42, [new ImmobiliseEffect(0, own)], Lasting, Resisted.Always, notResistedBy: [marquis]),
             F(796, "Spirit Shield", 61, [LayeredProtection()], Lasting),
@@ -250,11 +250,11 @@ internal static class MagicImporter
             F(806, "Starlight Shield", 61, [LayeredProtection()], Lasting),
             F(807, "Detect Moon Phase", 0, [new RevealPhaseEffect(Sun: false)]),
             F(808, "Detect Sun Phase", 0, [new RevealPhaseEffect(Sun: true)]),
-            F(809, "Dexterity", 56, [Boost(2, 2)], Lasting),
-            F(810, "Clumsiness", 35, [Boost(2, -2)], Lasting, Resisted.Always),
+            F(809, "Dexterity", 56, [Boost(Dexterity, 2)], Lasting),
+            F(810, "Clumsiness", 35, [Boost(Dexterity, -2)], Lasting, Resisted.Always),
             F(811, "Frozen Doom", 42, [new ImmobiliseEffect(0, own)], Lasting, Resisted.Always),
             F(813, "Light", 85, [new PartOfDayEffect(Night: false)], Lasting),
-            F(814, "Stealth", 0, [new SkillEffect(Skill(7), Magnitude.Per(6))], Lasting), // Stealth
+            F(814, "Stealth", 0, [new SkillEffect(Skill(Stealth), Magnitude.Per(6))], Lasting), // Stealth
             F(815, "Stellar Gravity", 41, [new FieldRadiusEffect(Magnitude.Per(-1))], Lasting, Resisted.Always),
             F(816, "Web Of Starlight", 43, [new ImmobiliseEffect(2, own), DamagePerRound(2)], Lasting, Resisted.Always),
             F(817, "Whitefire", 13, [Damage(4)], resisted: Resisted.Always),
@@ -294,7 +294,7 @@ internal static class MagicImporter
                 Effects = f.Effects,
                 Duration = f.Duration,
                 Aspect = aspect,
-                Placed = (s.Unk1E & 16) != 0,
+                Placed = (s.Unk1E & PlacedBit) != 0,
                 Resisted = f.Resisted,
                 NotResistedBy = f.NotResistedBy,
                 Filter = f.Filter,
@@ -347,17 +347,17 @@ internal static class MagicImporter
                 ],
                 null),
 
-            9 => ([new StatEffect(Stat(4), Magnitude.Fixed(10))], PotionLasts), // Strength
+            9 => ([new StatEffect(Stat(Strength), Magnitude.Fixed(10))], PotionLasts), // Strength
 
-            10 => ([new StatEffect(Stat(2), Magnitude.Fixed(10))], PotionLasts), // Dexterity
+            10 => ([new StatEffect(Stat(Dexterity), Magnitude.Fixed(10))], PotionLasts), // Dexterity
 
-            13 => ([new SkillEffect(Skill(3), Magnitude.Fixed(3))], PotionLasts), // Loremaster
+            13 => ([new SkillEffect(Skill(Loremaster), Magnitude.Fixed(3))], PotionLasts), // Loremaster
 
-            14 => ([new SkillEffect(Skill(1), Magnitude.Fixed(3))], PotionLasts), // Diplomat
+            14 => ([new SkillEffect(Skill(Diplomat), Magnitude.Fixed(3))], PotionLasts), // Diplomat
 
             15 => ([new ProtectionEffect(Magnitude.Fixed(15), null)], PotionLasts),
 
-            16 => ([new SkillEffect(Skill(7), Magnitude.Fixed(3))], PotionLasts), // Stealth
+            StealthPotion => ([new SkillEffect(Skill(Stealth), Magnitude.Fixed(3))], PotionLasts), // Stealth
 
             _ => (null, null),
         };
