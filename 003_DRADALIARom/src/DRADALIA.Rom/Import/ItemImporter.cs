@@ -199,7 +199,7 @@ internal static class ItemImporter
     /// </summary>
     private static (RecordId Spice, RecordId Herb, RecordId Gemstone) Reagents(GameDb db) =>
         (DbRecordIds.Required(db.Gear[SpicePosition].Id), DbRecordIds.Required(db.Gear[HerbPosition].Id),
-            DbRecordIds.Required(db.Gear[32].Id));
+            DbRecordIds.Required(db.Gear[GemstonePosition].Id));
 
     /// <summary>
     /// One item's description from the given string table, or null when the item has no line.
