@@ -29,7 +29,7 @@ public sealed class PakSaves
     private const ushort Black = 1;
 
     private static readonly string[] Falls = ["None", "Rain", "Snow"];
-    private static readonly RecordId StaminaStat = RecordId.Decimal("stat", 5);
+    private static readonly RecordId StaminaStat = RecordId.Decimal("stat", StaminaStatNumber);
     private static readonly string[] StatNames =
         ["Intelligence", "Willpower", "Dexterity", "Endurance", "Strength", "Stamina", "Level"];
 
