@@ -301,7 +301,7 @@ public static class SeamWelds
                         continue;
 
                     // Short of a quarter of the shorter of the two edges.
-                    if (limit > 0.25f * Math.Min(Length(points, edge), Length(points, across)))
+                    if (limit > EdgeShare * Math.Min(Length(points, edge), Length(points, across)))
                         continue;
 
                     // The two triangles must lie on opposite sides of the seam.
@@ -398,7 +398,7 @@ public static class SeamWelds
     {
         Vector3 axis = Vector3.Normalize(q - p);
         Vector3 x = a - p - axis * Vector3.Dot(a - p, axis), y = b - p - axis * Vector3.Dot(b - p, axis);
-        return x.LengthSquared() >= 1e-12f && y.LengthSquared() >= 1e-12f && Vector3.Dot(Vector3.Normalize(x), Vector3.Normalize(y)) < 0.5f;
+        return x.LengthSquared() >= 1e-12f && y.LengthSquared() >= 1e-12f && Vector3.Dot(Vector3.Normalize(x), Vector3.Normalize(y)) < Fold;
     }
 
     // Distance of x from the line through p and q.
