@@ -82,13 +82,13 @@ public sealed class AresCheckpoint
             continue;
 
          var body = Word(state, q + 8);
-         var terrain = Word(state, q + 12);
+         var end = Word(state, q + 12);
 
-         if ((body & 3) != 0 || body < 0x8000_0020 || body >= 0x8080_0000 || terrain != body + 45_016)
+         if ((body & 3) != 0 || body < 0x8000_0020 || body >= 0x8080_0000 || end != body + 45_016)
             continue;
 
-         var buffer = body - 32;
-         var phys = q - ((int)(buffer & 0x7f_ffff));
+         var funnel = body - 32;
+         var phys = q - ((int)(funnel & 0x7f_ffff));
 
          if (phys < 4 || phys + RdramSize > state.Length)
             continue;
@@ -96,7 +96,7 @@ public sealed class AresCheckpoint
          if (found is not null)
             throw new InvalidDataException("The flag table is in this state more than once.");
 
-         found = (phys, buffer);
+         found = (phys, funnel);
       }
 
       return found is { } f
