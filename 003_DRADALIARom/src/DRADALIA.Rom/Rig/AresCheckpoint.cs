@@ -87,7 +87,7 @@ public sealed class AresCheckpoint
          if ((body & 3) != 0 || body < 0x8000_0020 || body >= 0x8080_0000 || end != body + 45_016)
             continue;
 
-         var funnel = body - 32;
+         var funnel = body - HeaderSize;
          var phys = q - ((int)(funnel & 0x7f_ffff));
 
          if (phys < 4 || phys + RdramSize > state.Length)
