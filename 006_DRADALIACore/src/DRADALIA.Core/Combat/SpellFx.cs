@@ -231,9 +231,7 @@ public sealed class SpellFx
 
         if (!p.Cleared)
         {
-            p.Combatant.Tint.Clear(FadeTicks);
-            p.Combatant.Unfogged = false;
-            p.Combatant.PoseHeld = false;
+            LetGo(p.Combatant);
         }
 
         _bodies[index] = null;
@@ -675,9 +673,7 @@ public sealed class SpellFx
         {
             if (p is { Live: true, Cleared: false })
             {
-                p.Combatant.Tint.Clear(FadeTicks);
-                p.Combatant.Unfogged = false;
-                p.Combatant.PoseHeld = false;
+                LetGo(p.Combatant);
             }
         }
 
@@ -686,6 +682,14 @@ public sealed class SpellFx
         Array.Clear(_visuals);
         Array.Clear(_bodies);
         _auraCount = 0;
+    }
+
+    /// <summary>Takes off what the casts put on a character: its glow's tint, its unfog and its held pose.</summary>
+    private static void LetGo(Combatant c)
+    {
+        c.Tint.Clear(FadeTicks);
+        c.Unfogged = false;
+        c.PoseHeld = false;
     }
 
     private Player? PlayerOf(SpellFxVisual v) =>
