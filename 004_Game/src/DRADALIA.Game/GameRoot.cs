@@ -328,11 +328,11 @@ public partial class GameRoot : Node, ITrekHost, IPauseMenuHost, ICombatHost
         _chunks.ReadAhead();
         _chunks.SyncWanderers();
         _chunks.Fade(SceneView.Aimed(trek.Player.Sphere.Position, trek.Camera.Position, trek.Camera.Aim, ViewCone.Original), _range);
+        var chunkAim = BodyShadow.ChunkAim(trek.Camera.Aim, trek.Chunks.MapAt(trek.Player.Sphere.Position)?.Origin);
         foreach (var wanderer in _chunks.Wanderers)
         {
             wanderer.Sync();
-            wanderer.Draw(trek.Chunks.World, trek.Camera.Aim,
-                BodyShadow.ChunkAim(trek.Camera.Aim, trek.Chunks.MapAt(trek.Player.Sphere.Position)?.Origin), _range.Bodies);
+            wanderer.Draw(trek.Chunks.World, trek.Camera.Aim, chunkAim, _range.Bodies);
         }
         var eye = _camera.Current.GlobalPosition;
         Billboards.Face(_chunks.BillboardFacings, eye);
