@@ -261,7 +261,7 @@ public sealed class AudioEngine
         var weight = (255 - Math.Abs(signed * 2)) << 16;
         var sequenceTerm = (short)(weight >> 17);
         var trackTerm = (short)((track * (weight >> 16)) >>> 8);
-        return (byte)(signed < 0 ? sequence + sequenceTerm - trackTerm
+        return (byte)(signed < 0 ? sequence - sequenceTerm + trackTerm
                                  : trackTerm + sequence - sequenceTerm);
     }
 
