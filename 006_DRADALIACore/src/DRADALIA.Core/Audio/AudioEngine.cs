@@ -261,8 +261,7 @@ public sealed class AudioEngine
         var weight = (255 - Math.Abs(signed * 2)) << 16;
         var sequenceTerm = (short)(weight >> 17);
         var trackTerm = (short)((track * (weight >> 16)) >>> 8);
-        return (byte)(signed < 0 ? sequence - sequenceTerm + trackTerm
-                                 : trackTerm + sequence - sequenceTerm);
+        return (byte)(sequence - sequenceTerm + trackTerm);
     }
 
     void StartVoice(ref Track track, Instrument instrument, byte volume, byte pan, byte priority)
